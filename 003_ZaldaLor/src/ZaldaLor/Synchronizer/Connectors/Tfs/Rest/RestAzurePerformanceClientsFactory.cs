@@ -1,0 +1,9 @@
+namespace ZaldaLor.Synchronizer.Connectors.Tfs.Rest
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    public class RestAzurePerformanceClientsFactory
+    {
+    }
+}

@@ -1,0 +1,23 @@
+using Microsoft.TeamFoundation.WorkItemTracking.Client;
+using Microsoft.TeamFoundation.WorkItemTracking.Proxy;
+using Microsoft.VisualStudio.Services.Common;
+using ZaldaLor.Synchronizer.Connectors.Generic;
+using ZaldaLor.Synchronizer.Connectors.Tfs.Domain;
+using ZaldaLor.Synchronizer.Connectors.Tfs.Sources;
+using ZaldaLor.Synchronizer.Connectors.Tfs.Sources.Links;
+using ZaldaLor.Synchronizer.Domain;
+using ZaldaLor.Synchronizer.Tfs;
+using System;
+
+namespace ZaldaLor.Synchronizer.Connectors.Tfs
+{
+    /// <summary>
+    /// A TFS connector that also exposes link types. Callers own the connector and must dispose it.
+    /// </summary>
+    public interface TfsConnector : IConnector, IDisposable
+    {
+        ITfsLinkTypesSynchronizationSource GetLinkTypesSource();
+    }
+
+
+}

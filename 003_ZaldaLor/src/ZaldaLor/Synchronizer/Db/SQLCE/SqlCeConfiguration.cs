@@ -1,0 +1,11 @@
+using System.Data.Entity;
+
+namespace ZaldaLor.Synchronizer.Db.SQLCE
+{
+    public class SqlCeConfiguration : DbConfiguration
+    {
+        public SqlCeConfiguration()
+        {
+        }
+    }
+}

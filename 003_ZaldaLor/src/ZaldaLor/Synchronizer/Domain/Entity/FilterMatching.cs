@@ -1,0 +1,11 @@
+namespace ZaldaLor.Synchronizer.Domain.Entity
+{
+    /// <summary>
+    /// Whether an item must match any one filter or all of them.
+    /// </summary>
+    public enum FilterMatching
+    {
+        AtLeastOneFilter,
+        AllFilters
+    }
+}

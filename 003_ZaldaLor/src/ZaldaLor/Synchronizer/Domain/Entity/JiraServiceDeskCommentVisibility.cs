@@ -1,0 +1,8 @@
+namespace ZaldaLor.Synchronizer.Domain.Entity
+{
+    public enum JiraServiceDeskCommentVisibility
+    {
+        External,
+        Internal
+    }
+}

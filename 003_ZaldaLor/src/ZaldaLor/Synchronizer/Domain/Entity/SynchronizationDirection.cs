@@ -1,0 +1,12 @@
+namespace ZaldaLor.Synchronizer.Domain.Entity
+{
+    /// <summary>
+    /// Unknown = 0 is the default value before a direction is set.
+    /// </summary>
+    public enum SynchronizationDirection
+    {
+        Unknown = 0,
+        JiraToTfs = 1,
+        TfsToJira = 2
+    }
+}

@@ -1,0 +1,14 @@
+namespace ZaldaLor.Synchronizer.Models
+{
+    /// <summary>
+    /// NoError is the value when no license problem is found.
+    /// </summary>
+    public enum LicenseError
+    {
+        AddOnNotFound,
+        UnknownError,
+        Invalid,
+        AddOnTooOld,
+        NoError
+    }
+}

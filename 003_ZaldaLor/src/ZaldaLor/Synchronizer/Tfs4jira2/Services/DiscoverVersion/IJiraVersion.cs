@@ -1,0 +1,26 @@
+using Atlassian.Jira.Remote;
+using log4net;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using ZaldaLor.RestApi.TFS;
+using ZaldaLor.Synchronizer.Common.Http;
+using ZaldaLor.Synchronizer.Exceptions;
+using ZaldaLor.Synchronizer.Extensions;
+using ZaldaLor.Synchronizer.Services.Selectors.Meta;
+using ZaldaLor.Synchronizer.Tfs;
+using ZaldaLor.Synchronizer.Tfs4jira2.Exceptions;
+using ZaldaLor.Synchronizer.Tfs4jira2.HttpClientFactories;
+
+namespace ZaldaLor.Synchronizer.Tfs4jira2.Services.DiscoverVersion
+{
+    /// <summary>
+    /// Finds the version of a Jira instance.
+    /// </summary>
+    public interface IJiraVersion
+    {
+        /// <summary>
+        /// onDemand tells which kind of Jira is being asked.
+        /// </summary>
+        SoftwareVersion Version(string jiraUrl, bool onDemand, IAuthentication auth);
+    }
+}

@@ -1,0 +1,48 @@
+using JetBrains.Annotations;
+using log4net.Core;
+using ZaldaLor.Synchronizer.Connectors.Jira.Common;
+using ZaldaLor.Synchronizer.Connectors.Jira.Common.Http;
+using ZaldaLor.Synchronizer.Connectors.Jira.Connectors.Jira;
+using ZaldaLor.Synchronizer.Connectors.Jira.Connectors.Jira.Authentication;
+using ZaldaLor.Synchronizer.Domain.Entity;
+using ZaldaLor.Synchronizer.Synchronizer.Settings;
+using ZaldaLor.Synchronizer.Synchronizer.Settings.Entity.ValueObjects.Proxy;
+using ZaldaLor.Synchronizer.Synchronizer.Settings.Factory;
+using ZaldaLor.Synchronizer.Tfs4jira2.Utils;
+using ZaldaLor.Synchronizer.Utils;
+using ZaldaLor.Synchronizer.Synchronizer.Services.Logging;
+
+namespace ZaldaLor.Synchronizer.Tfs4jira2.Services.DiscoverVersion
+{
+	/// <summary>
+	/// Version lookups for both connected systems and for this tool itself. Every getter is
+	/// annotated to never return null.
+	/// </summary>
+	public interface IVersionDiscover
+	{
+		[NotNull]
+		SoftwareVersion FetchJiraVersion([NotNull] SyncProfile profile);
+
+		[NotNull]
+		SoftwareVersion UpdateAndFetchJiraVersion([NotNull] SyncProfile profile);
+
+		[NotNull]
+		SoftwareVersion Tfs4JiraVersion();
+
+		/// <summary>
+		/// Returns a version for the team development server side of the given profile. Never null
+		/// per its annotation.
+		/// </summary>
+		[NotNull]
+		SoftwareVersion FetchTfsVersion([NotNull] SyncProfile profile);
+
+		[NotNull]
+		SoftwareVersion UpdateAndFetchTfsVersion([NotNull] SyncProfile profile);
+
+		/// <summary>
+		/// Takes the profile after its settings changed, so both versions can be looked up again
+		/// for the new connection details.
+		/// </summary>
+		void TryUpdateVersions([NotNull] SyncProfile updatedProfile);
+	}
+}

@@ -1,0 +1,30 @@
+using Newtonsoft.Json.Linq;
+
+namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization;
+
+public class IssueCustomField
+{
+    private readonly ZaldaLor.Synchronizer.Domain.Entity.SyncProfile syncProfile;
+
+    public IssueCustomField(ZaldaLor.Synchronizer.Domain.Entity.SyncProfile syncProfile)
+    {
+        this.syncProfile = syncProfile;
+    }
+
+    /// <summary>
+    /// Never returns false; a missing TFS id custom field aborts the issue with an exception
+    /// instead, so the error is recorded per issue rather than silently skipped.
+    /// </summary>
+    public bool VerifyCustomField(Newtonsoft.Json.Linq.JToken issue)
+    {
+        // Only a null token counts as missing; an empty value still passes and is handled later as
+        // "no linked work item".
+        if (issue["fields"][syncProfile.JiraTfsCustomFieldId] == null)
+        {
+            string text = $"Jira Issue {issue["key"].Value<string>()} of type {issue["fields"]["issuetype"]["name"]}, ";
+            string text2 = text + "has no tfs id custom field :" + syncProfile.JiraTfsCustomFieldId + " for related work item id.";
+            throw new JiraIssueSynchronizationException(issue, new ZaldaLor.Synchronizer.Exceptions.SynchronizationException(text2, ZaldaLor.Synchronizer.Domain.Entity.SynchronizationDirection.JiraToTfs));
+        }
+        return true;
+    }
+}

@@ -1,0 +1,21 @@
+using Newtonsoft.Json.Linq;
+using ZaldaLor.Synchronizer.Connectors.Jira.Common;
+using ZaldaLor.Synchronizer.Connectors.Jira.Connectors.Jira;
+using ZaldaLor.Synchronizer.Connectors.Jira.Connectors.Jira.Real;
+using ZaldaLor.Synchronizer.Connectors.Jira.Connectors.Jira.Real.Api;
+using ZaldaLor.Synchronizer.Connectors.Jira.Models;
+using ZaldaLor.Synchronizer.Synchronizer.Services.Logging;
+using ZaldaLor.Synchronizer.Synchronizer.Settings.Factory;
+using ZaldaLor.Synchronizer.Domain.Entity;
+using LanguageExt;
+
+namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Sources.Jira.Hierarchy
+{
+	public interface IJiraEpicChecker
+	{
+		/// <summary>
+		/// Decides from the issue type id whether issues of that type are epics.
+		/// </summary>
+		bool IsIssueEpic(SyncProfile syncProfile, string issueTypeId);
+	}
+}

@@ -1,0 +1,12 @@
+using log4net;
+
+namespace ZaldaLor.Synchronizer.Tfs4jira2.Utils
+{
+    public class FeatureToggle
+    {
+        public FeatureToggle()
+        {
+            
+        }
+    }
+}

@@ -1,0 +1,17 @@
+namespace ZaldaLor.Synchronizer.Utils.Jira
+{
+	public enum JiraProjectType
+	{
+		/// <summary>
+		/// First member, so it is the default when the project type has not been set.
+		/// </summary>
+		Unknown,
+		Classic,
+		NextGen
+	}
+	public enum JiraProjectTypeKey
+	{
+		ServiceDesk,
+		Other
+	}
+}

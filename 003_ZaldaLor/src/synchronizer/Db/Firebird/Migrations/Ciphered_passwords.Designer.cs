@@ -1,0 +1,28 @@
+namespace synchronizer.Db.Firebird.Migrations
+{
+    using System.CodeDom.Compiler;
+    using System.Data.Entity.Migrations;
+    using System.Data.Entity.Migrations.Infrastructure;
+    using System.Resources;
+    
+    [GeneratedCode("EntityFramework.Migrations", "6.1.3-40302")]
+    public sealed partial class Ciphered_passwords : IMigrationMetadata
+    {
+        private readonly ResourceManager Resources = new ResourceManager(typeof(Ciphered_passwords));
+        
+        string IMigrationMetadata.Id
+        {
+            get { return "201805221216120_Ciphered_passwords"; }
+        }
+        
+        string IMigrationMetadata.Source
+        {
+            get { return null; }
+        }
+        
+        string IMigrationMetadata.Target
+        {
+            get { return Resources.GetString("Target"); }
+        }
+    }
+}

@@ -1,0 +1,28 @@
+namespace synchronizer.Db.SQLCE.Migrations
+{
+    using System.CodeDom.Compiler;
+    using System.Data.Entity.Migrations;
+    using System.Data.Entity.Migrations.Infrastructure;
+    using System.Resources;
+    
+    [GeneratedCode("EntityFramework.Migrations", "6.4.4")]
+    public sealed partial class Add_Known_Hierarchy_Links_Table : IMigrationMetadata
+    {
+        private readonly ResourceManager Resources = new ResourceManager(typeof(Add_Known_Hierarchy_Links_Table));
+        
+        string IMigrationMetadata.Id
+        {
+            get { return "202301121219149_Add_Known_Hierarchy_Links_Table"; }
+        }
+        
+        string IMigrationMetadata.Source
+        {
+            get { return null; }
+        }
+        
+        string IMigrationMetadata.Target
+        {
+            get { return Resources.GetString("Target"); }
+        }
+    }
+}

@@ -1,0 +1,27 @@
+using System.CodeDom.Compiler;
+using System.Data.Entity.Migrations.Infrastructure;
+using System.Resources;
+
+namespace synchronizer.Db.SQLCE.Migrations
+{
+    [GeneratedCode("EntityFramework.Migrations", "6.4.0")]
+    public sealed partial class Added_JiraProjectType : IMigrationMetadata
+    {
+        private readonly ResourceManager Resources = new ResourceManager(typeof(Added_JiraProjectType));
+
+        string IMigrationMetadata.Id
+        {
+            get { return "202005261438072_Added_JiraProjectType"; }
+        }
+        
+        string IMigrationMetadata.Source
+        {
+            get { return null; }
+        }
+        
+        string IMigrationMetadata.Target
+        {
+            get { return Resources.GetString("Target"); }
+        }
+    }
+}
