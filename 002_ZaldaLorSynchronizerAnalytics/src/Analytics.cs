@@ -1,5 +1,9 @@
+using System;
 using System.Threading;
 using System.Threading.Tasks;
+using ZaldaLor.Synchronizer.Analytics.Enums;
+using ZaldaLor.Synchronizer.Analytics.Events;
+using ZaldaLor.Synchronizer.Analytics.Models;
 using ZaldaLor.Synchronizer.Common.Feature;
 
 namespace ZaldaLor.Synchronizer.Analytics
@@ -39,6 +43,63 @@ namespace ZaldaLor.Synchronizer.Analytics
             await performanceDispatcher.Flush(cancellationToken);
         }
         
+        public void SynchronizationStarted(int syncSessionId, SyncMode mode, SyncDirection direction,
+            string licenseId, ProfileAnalyticsInfo profileAnalyticsInfo)
+        {
+            Dispatch(factory.CreateSynchronizationStartedEvent(syncSessionId, mode, direction, licenseId, profileAnalyticsInfo));
+        }
+
+        public void SynchronizationSucceeded(int syncSessionId, SyncMode mode, SyncDirection direction,
+            string licenseId, ProfileAnalyticsInfo profileAnalyticsInfo)
+        {
+            Dispatch(factory.CreateSynchronizationSucceededEvent(syncSessionId, mode, direction, licenseId, profileAnalyticsInfo));
+        }
+
+        public void SynchronizationFailed(int syncSessionId, SyncMode mode, SyncDirection direction,
+            string licenseId, ProfileAnalyticsInfo profileAnalyticsInfo)
+        {
+            Dispatch(factory.CreateSynchronizationFailedEvent(syncSessionId, mode, direction, licenseId, profileAnalyticsInfo));
+        }
+
+        public void ChangeSetDownloaded(ChangeSetAssociatedData[] associatedItems, Guid repoId, int changesetId)
+        {
+            Dispatch(factory.CreateChangeSetDownloadedEvent(associatedItems, repoId, changesetId));
+        }
+
+        public void CommitDownloaded(string repoId, string commitId)
+        {
+            Dispatch(factory.CreateCommitDownloadedEvent(repoId, commitId));
+        }
+
+        /// <summary>
+        /// Timings go to the performance dispatcher, and only while performance metrics are on.
+        /// </summary>
+        public void ItemSynchronizationTiming(int syncSessionId, string issueKeyOrWorkItemId, TimeSpan syncDuration)
+        {
+            if (performanceMetricsToken.IsEnabled)
+            {
+                performanceDispatcher.Dispatch(factory.CreateItemSynchronizationTimingEvent(syncSessionId, issueKeyOrWorkItemId, syncDuration));
+            }
+        }
+
+        public void RestApiCallStarted(string methodType, string path)
+        {
+            Dispatch(factory.CreateRestApiCallStartEvent(methodType, path));
+        }
+
+        public void RestApiCallFinished(string methodType, string path, int responseCode)
+        {
+            Dispatch(factory.CreateRestApiCallFinishEvent(methodType, path, responseCode.ToString()));
+        }
+
+        private void Dispatch(AnalyticsEvent analyticsEvent)
+        {
+            if (featureToken.IsEnabled)
+            {
+                dispatcher.Dispatch(analyticsEvent);
+            }
+        }
+
         public void AnalyticsConsentChange(bool consentValue)
         {
             // Consent events always go to the regular dispatcher, so they are queued even while

@@ -26,6 +26,7 @@ namespace System.Runtime.CompilerServices
         Inherited = false)]
     internal sealed partial class NullableAttribute : Attribute
     {
+        public readonly byte[] NullableFlags;
         /// <summary>
         /// A single byte is stored as a one-element flags array.
         /// </summary>
@@ -44,6 +45,7 @@ namespace System.Runtime.CompilerServices
         Inherited = false)]
     internal sealed partial class NullableContextAttribute : Attribute
     {
+        public readonly byte Flag;
         public NullableContextAttribute(byte ac) => Flag = ac;
     }
 }
