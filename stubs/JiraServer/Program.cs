@@ -1,0 +1,8 @@
+// Stand-in server: entry point (to be written).
+namespace JiraServer
+{
+    public static class Program
+    {
+        public static int Main(string[] args) => 0;
+    }
+}
