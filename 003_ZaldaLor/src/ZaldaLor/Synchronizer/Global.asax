@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="ZaldaLor.Synchronizer.MvcApplication" Language="C#" %>
