@@ -29,7 +29,6 @@ using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Domain.Enums;
 using ZaldaLor.Synchronizer.Domain.scan;
 using System.Threading;
-using Synchronizer.WebApi.Contracts.Auth;
 using ZaldaLor.Synchronizer.Connectors.Tfs;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Models;
 using ZaldaLor.Synchronizer.Models.Git;

@@ -12,7 +12,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Mappers
         {
             return new Filter
             {
-                Operator = filter.Operator,
+                Operator = (global::Synchronizer.WebApi.Contracts.Enums.FilterOperator)filter.Operator,
                 FieldId = filter.FieldId,
                 FieldValue = filter.FieldValue
             };
@@ -30,7 +30,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Mappers
                 FieldId = filter.FieldId,
                 FieldName = filter.FieldId,
                 FieldValue = filter.FieldValue,
-                Operator = filter.Operator
+                Operator = (FilterOperator)filter.Operator
             };
         }
 

@@ -72,7 +72,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Mappers
             {
                 Guid = syncProfile.Guid.ToString(),
                 Name = syncProfile.Name,
-                State = syncProfile.State,
+                State = (ProfileState)syncProfile.State,
                 SyncInterval = syncProfile.SyncInterval,
                 SyncDirection = (global::Synchronizer.WebApi.Contracts.Enums.SynchronizationDirection)syncProfile.SyncDirection,
                 JiraConfiguration = jiraConfigurationMapper.Map(syncProfile),

@@ -195,7 +195,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Services
             SetJiraInstance(syncProfile, profileConfiguration);
             SetTfsInstance(syncProfile, profileConfiguration);
 
-            syncProfile.State = profileConfiguration.State;
+            syncProfile.State = (SyncProfileState)profileConfiguration.State;
             syncProfile.Name = profileConfiguration.Name;
             syncProfile.SyncDirection = (int)profileConfiguration.SyncDirection;
             syncProfile.SyncInterval = profileConfiguration.SyncInterval;
