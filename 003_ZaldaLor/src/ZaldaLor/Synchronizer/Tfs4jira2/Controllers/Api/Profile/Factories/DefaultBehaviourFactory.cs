@@ -37,16 +37,16 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Factories
                 // leaves default(K).
                 case ValueConstants.RAISE_ERROR_VALUE:
                     K actionTypeRaiseError;
-                    Enum.TryParse("RaiseError",out actionTypeRaiseError);
+                    Enum.TryParse("Error",out actionTypeRaiseError);
                     return actionTypeRaiseError;
                 case ValueConstants.EMPTY_VALUE:
                     K actionTypeEmpty;
-                    Enum.TryParse("EmptyValue",out actionTypeEmpty);
+                    Enum.TryParse("EmptyField",out actionTypeEmpty);
                     return actionTypeEmpty;
 
                 case ValueConstants.SKIP_VALUE:
                     K actionTypeDoNothing;
-                    Enum.TryParse("DoNothing", out actionTypeDoNothing);
+                    Enum.TryParse("Skip", out actionTypeDoNothing);
                     return actionTypeDoNothing;
                 // Null falls back to default(K), the enum member whose value is zero.
                 case null:
