@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 
 namespace JiraServer
@@ -91,12 +92,21 @@ namespace JiraServer
                 var rendered = new JObject();
                 foreach (var p in fields.Properties())
                 {
-                    bool text = (string)s.Schema(p.Name)?["type"] == "string";
-                    rendered[p.Name] = text && p.Value.Type == JTokenType.String ? Render((string)p.Value) : null;
+                    string type = (string)s.Schema(p.Name)?["type"];
+                    rendered[p.Name] = p.Value.Type != JTokenType.String ? null
+                        : type == "string" ? Render(s, issue, (string)p.Value)
+                        : type == "datetime" || type == "date" ? RenderDate((string)p.Value, type == "date") : null;
                 }
                 rendered["comment"] = new JObject
                 {
-                    ["comments"] = new JArray(issue.Comments.Select(x => { var r = CommentJson(c, issue, x); r["body"] = Render((string)x["body"]); return r; })),
+                    ["comments"] = new JArray(issue.Comments.Select(x =>
+                    {
+                        var r = CommentJson(c, issue, x);
+                        r["body"] = Render(s, issue, (string)x["body"]);
+                        r["created"] = RenderDate((string)x["created"], false);
+                        r["updated"] = RenderDate((string)x["updated"], false);
+                        return r;
+                    })),
                     ["maxResults"] = issue.Comments.Count, ["total"] = issue.Comments.Count, ["startAt"] = 0
                 };
                 json["renderedFields"] = rendered;
@@ -108,11 +118,29 @@ namespace JiraServer
             return json;
         }
 
-        /// <summary>Wiki text as HTML: escaped, one paragraph per blank-line block, line breaks kept.</summary>
-        private static string Render(string wiki)
+        /// <summary>
+        /// Wiki text as HTML: escaped, one paragraph per blank-line block, line breaks kept, and !name! / !name|...! of an
+        /// attached image shown from /secure/attachment/{id}/{id}_{name}, as Jira Server renders it.
+        /// </summary>
+        private static string Render(Store s, Issue issue, string wiki)
         {
             var paragraphs = wiki.Replace("\r\n", "\n").Split(new[] { "\n\n" }, StringSplitOptions.RemoveEmptyEntries);
-            return string.Join("\n", paragraphs.Select(p => "<p>" + WebUtility.HtmlEncode(p).Replace("\n", "<br/>\n") + "</p>"));
+            string html = string.Join("\n", paragraphs.Select(p => "<p>" + WebUtility.HtmlEncode(p).Replace("\n", "<br/>\n") + "</p>"));
+            return Regex.Replace(html, "!([^!|\n]+)(\\|[^!\n]*)?!", m =>
+            {
+                string name = WebUtility.HtmlDecode(m.Groups[1].Value);
+                var attachment = s.Attachments.FirstOrDefault(a => a.IssueKey == issue.Key && a.FileName == name);
+                if (attachment == null) return m.Value;
+                string src = "/secure/attachment/" + attachment.Id + "/" + attachment.Id + "_" + Uri.EscapeDataString(name);
+                return "<span class=\"image-wrap\" style=\"\"><img src=\"" + src + "\" style=\"border: 0px solid black\" /></span>";
+            });
+        }
+
+        /// <summary>Dates in renderedFields read as Jira shows them, e.g. "14/Dec/26 5:44 AM".</summary>
+        private static string RenderDate(string stored, bool dateOnly)
+        {
+            var date = DateTime.Parse(stored, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
+            return date.ToString(dateOnly ? "dd/MMM/yy" : "dd/MMM/yy h:mm tt", CultureInfo.InvariantCulture);
         }
 
         private static string FieldName(Store s, string fieldId) =>

@@ -122,7 +122,8 @@ namespace JiraServer
 
         private static JObject IssueTypeJson(Call c, JObject type) => new JObject
         {
-            ["self"] = c.BaseUrl + "/rest/api/2/issuetype/" + type["id"], ["id"] = type["id"], ["name"] = type["name"], ["subtask"] = type["subtask"], ["description"] = ""
+            ["self"] = c.BaseUrl + "/rest/api/2/issuetype/" + type["id"], ["id"] = type["id"], ["name"] = type["name"], ["subtask"] = type["subtask"], ["description"] = "",
+            ["hierarchyLevel"] = Store.HierarchyLevel(type)
         };
 
         private static JObject Named(Call c, JObject item, string kind) => new JObject { ["self"] = c.BaseUrl + $"/rest/api/2/{kind}/{item["id"]}", ["id"] = item["id"], ["name"] = item["name"] };

@@ -457,7 +457,10 @@ namespace JiraServer
             ["id"] = project["id"], ["key"] = project["key"], ["name"] = project["name"], ["projectTypeKey"] = project["projectTypeKey"]
         };
 
-        public static JObject TypeRef(JObject type) => new JObject { ["id"] = type["id"], ["name"] = type["name"], ["subtask"] = type["subtask"] };
+        public static JObject TypeRef(JObject type) => new JObject { ["id"] = type["id"], ["name"] = type["name"], ["subtask"] = type["subtask"], ["hierarchyLevel"] = HierarchyLevel(type) };
+
+        /// <summary>1 for epics, -1 for sub-tasks, 0 for the other types.</summary>
+        public static int HierarchyLevel(JObject type) => (bool)type["subtask"] ? -1 : (string)type["name"] == "Epic" ? 1 : 0;
 
         public static JObject PriorityRef(JObject priority) => new JObject { ["id"] = priority["id"], ["name"] = priority["name"] };
 
