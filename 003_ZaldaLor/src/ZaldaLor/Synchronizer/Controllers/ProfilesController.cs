@@ -21,7 +21,6 @@ using ZaldaLor.Synchronizer.Tfs4jira2.Synchronizers;
 using ZaldaLor.Synchronizer.Utils;
 using ZaldaLor.Synchronizer.Utils.Extension;
 using ZaldaLor.Synchronizer.Utils.Json;
-using Swashbuckle.Swagger.Annotations;
 
 namespace ZaldaLor.Synchronizer.Controllers {
 	public class ProfilesController: BaseController {

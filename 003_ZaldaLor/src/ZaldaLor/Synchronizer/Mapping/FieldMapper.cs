@@ -3,13 +3,8 @@ namespace ZaldaLor.Synchronizer.Mapping
     using Domain;
     using Domain.Constants;
     using Domain.Entity;
-    using Report;
     using ZaldaLor.Synchronizer.Tfs4jira2.Exceptions;
-    using ZaldaLor.Synchronizer.Tfs4jira2.Mapping;
-    using ZaldaLor.Synchronizer.Tfs4jira2.Mapping.Diagnostics;
-    using ZaldaLor.Synchronizer.Tfs4jira2.Mapping.Mappers;
     using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization;
-    using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Comments;
     using System.Collections.Generic;
     using System.Linq;
 

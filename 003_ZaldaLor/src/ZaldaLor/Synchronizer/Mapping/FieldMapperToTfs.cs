@@ -12,6 +12,7 @@ using ZaldaLor.Synchronizer.Mapping.Transformers.Users;
 using ZaldaLor.Synchronizer.Services;
 using ZaldaLor.Synchronizer.Tfs4jira2.Exceptions;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization;
+using SynchronizationContext = ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Jira;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Tfs;

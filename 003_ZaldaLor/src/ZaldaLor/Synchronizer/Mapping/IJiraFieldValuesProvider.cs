@@ -3,6 +3,7 @@ using ZaldaLor.Synchronizer.Connectors.Generic.Models;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Rest.Fetching;
 using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization;
+using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Model;
 using System.Collections.Generic;
 
 namespace ZaldaLor.Synchronizer.Mapping

@@ -2,6 +2,8 @@ using Newtonsoft.Json.Linq;
 using ZaldaLor.Synchronizer.Connectors.Generic.Models;
 using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization;
+using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Model;
+using SynchronizationContext = ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 using System.Collections.Generic;
 using System.Threading;
 

@@ -17,7 +17,6 @@ namespace ZaldaLor.Synchronizer.Mapping
 {
     using Microsoft.VisualStudio.Services.WebApi.Patch;
 
-    using ZaldaLor.Synchronizer.Common.Util;
     using ZaldaLor.Synchronizer.Domain;
     using ZaldaLor.Synchronizer.Domain.Constants;
 

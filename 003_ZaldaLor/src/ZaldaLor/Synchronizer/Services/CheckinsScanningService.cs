@@ -17,7 +17,7 @@ using ZaldaLor.Synchronizer.Connectors.Generic.Models;
 using ZaldaLor.Synchronizer.Domain;
 using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Domain.scan;
-using ZaldaLor.Synchronizer.Exceptions.CheckinsExceptions;
+using static ZaldaLor.Synchronizer.Exceptions.CheckinsExceptions;
 using ZaldaLor.Synchronizer.Helpers;
 using ZaldaLor.Synchronizer.Models.Git;
 using ZaldaLor.Synchronizer.Services.Checkins;

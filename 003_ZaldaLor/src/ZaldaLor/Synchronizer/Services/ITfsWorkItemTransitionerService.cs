@@ -5,7 +5,6 @@ using ZaldaLor.Synchronizer.Connectors.Tfs;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Models;
 using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Services;
-using ZaldaLor.Synchronizer.Tfs4jira2.Properties;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Model;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Sources;
 using System.Collections.Generic;

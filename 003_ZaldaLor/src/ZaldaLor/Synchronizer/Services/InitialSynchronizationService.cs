@@ -5,12 +5,12 @@ using System.Threading;
 using System.Threading.Tasks;
 using log4net;
 using ZaldaLor.Synchronizer.Domain.Entity;
-using ZaldaLor.Synchronizer.Domain.Entity.Common;
 using ZaldaLor.Synchronizer.Helpers;
 using ZaldaLor.Synchronizer.Models;
 using ZaldaLor.Synchronizer.Services.Analytics;
 using ZaldaLor.Synchronizer.Services.Initial;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization;
+using SynchronizationContext = ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 
 [assembly: InternalsVisibleTo("Tests.Synchronizer.Core")]
 namespace ZaldaLor.Synchronizer.Services {

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Net;
 using LanguageExt.UnsafeValueAccess;
 using Newtonsoft.Json.Linq;
-using Evleno.Utils.Domain;
+using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Model;
 using ZaldaLor.Synchronizer.Client;
 using ZaldaLor.Synchronizer.Common.Http;
 using ZaldaLor.Synchronizer.Connectors.Generic.Models;

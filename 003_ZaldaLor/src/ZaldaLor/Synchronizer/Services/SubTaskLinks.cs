@@ -1,6 +1,7 @@
 using ZaldaLor.Synchronizer.Connectors.Generic.Models;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Models.Links;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization;
+using SynchronizationContext = ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 using ZaldaLor.Synchronizer.Tfs4jira2.Utils;
 using System.Linq;
 using System.Threading;

@@ -29,7 +29,7 @@ using ZaldaLor.Synchronizer.Exceptions;
 using ZaldaLor.Synchronizer.Extensions;
 using ZaldaLor.Synchronizer.Mapping;
 using ZaldaLor.Synchronizer.Resources;
-using ZaldaLor.Synchronizer.SynchronizationService.ChangesToIgnoreManager;
+using ZaldaLor.Synchronizer.Connectors.Tfs.Sources;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne;

@@ -5,6 +5,8 @@ using ZaldaLor.Synchronizer.Connectors.Generic.Models;
 using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Mapping;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization;
+using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Model;
+using SynchronizationContext = ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Sources;
 using System;
 using System.Collections.Generic;

@@ -2,6 +2,7 @@ using ZaldaLor.Synchronizer.Connectors.Tfs.Models;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Rest.Sources;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Soap;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Soap.Sources;
+using ZaldaLor.Synchronizer.Connectors.Tfs.Soap.Sources.Users;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Sources;
 
 namespace ZaldaLor.Synchronizer.Connectors.Tfs

@@ -2,11 +2,9 @@ using Microsoft.TeamFoundation.WorkItemTracking.Client;
 using Microsoft.TeamFoundation.WorkItemTracking.Proxy;
 using Microsoft.VisualStudio.Services.Common;
 using ZaldaLor.Synchronizer.Connectors.Generic;
-using ZaldaLor.Synchronizer.Connectors.Tfs.Domain;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Sources;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Sources.Links;
 using ZaldaLor.Synchronizer.Domain;
-using ZaldaLor.Synchronizer.Tfs;
 using System;
 
 namespace ZaldaLor.Synchronizer.Connectors.Tfs

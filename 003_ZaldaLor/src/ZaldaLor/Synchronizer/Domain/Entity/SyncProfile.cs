@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Linq;
-using ZaldaLor.Synchronizer.Common.Validation;
 using ZaldaLor.Synchronizer.Context;
 using ZaldaLor.Synchronizer.Exceptions;
 using ZaldaLor.Synchronizer.Helpers;

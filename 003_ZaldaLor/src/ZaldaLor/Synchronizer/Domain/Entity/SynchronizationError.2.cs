@@ -10,15 +10,9 @@ using System.Globalization;
 
 namespace ZaldaLor.Synchronizer.Domain.Entity
 {
-    public class SynchronizationError
+    public partial class SynchronizationError
     {
         public int Id { get; set; }
-
-        [MaxLength(256)]
-        public string JiraIssueKey { get; set; }
-
-        [MaxLength(500)]
-        public string TfsWorkItemId { get; set; }
 
         public DateTime TimestampUtc { get; set; }
 

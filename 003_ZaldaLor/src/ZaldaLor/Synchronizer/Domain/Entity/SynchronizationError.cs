@@ -17,10 +17,8 @@ namespace ZaldaLor.Synchronizer.Domain.Entity
         }
     }
 
-    public class SynchronizationError
+    public partial class SynchronizationError
     {
-        public int Id { get; set; }
-
         /// <summary>
         /// The issue key and work item id form one composite index, in that column order, to serve
         /// the lookup above.
@@ -32,12 +30,5 @@ namespace ZaldaLor.Synchronizer.Domain.Entity
         [MaxLength(500)]
         [Index("IX_Issue_WorkItem_Error", 2)]
         public string TfsWorkItemId { get; set; }
-
-        [MaxLength(4000)]
-        public string ErrorMessage { get; set; }
-
-        public string ExceptionTrace { get; set; }
-
-        public SyncProfile SyncProfile { get; set; }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using log4net;
 using ZaldaLor.Synchronizer.Domain.Entity;
-using ZaldaLor.Synchronizer.Domain.wizard;
 
 namespace ZaldaLor.Synchronizer.Services.Analytics
 {

@@ -8,7 +8,7 @@ using ZaldaLor.Synchronizer.Connectors.Generic.Models.Comments;
 using ZaldaLor.Synchronizer.Domain;
 using ZaldaLor.Synchronizer.Services.Jira.Comments;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization;
-using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Issue;
+using SynchronizationContext = ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Model;
 
 namespace ZaldaLor.Synchronizer.Services.Comments

@@ -1,10 +1,6 @@
 using System.Threading.Tasks;
 using ZaldaLor.Synchronizer.Connectors.Generic.Models;
 using ZaldaLor.Synchronizer.Connectors.Generic.Models.Comments;
-using ZaldaLor.Synchronizer.Tfs4jira2.Converters;
-using ZaldaLor.Synchronizer.Tfs4jira2.Converters.Markup;
-using ZaldaLor.Synchronizer.Tfs4jira2.Converters.Markup.Writers;
-using ZaldaLor.Synchronizer.Tfs4jira2.Services.DelegatingImplementation;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Model;
 using SynchronizationContext = ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 

@@ -6,7 +6,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ZaldaLor.Synchronizer.Connectors.Generic.Models;
 using ZaldaLor.Synchronizer.Services.Jira;
-using ZaldaLor.Synchronizer.Utils.Constants;
 using SynchronizationProfile = ZaldaLor.Synchronizer.Domain.SynchronizationProfile;
 
 namespace ZaldaLor.Synchronizer.Services.ElementPairing

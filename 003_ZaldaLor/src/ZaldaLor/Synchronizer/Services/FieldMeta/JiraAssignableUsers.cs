@@ -8,7 +8,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 
-using JsonService = ZaldaLor.Synchronizer.Tfs4jira2.JsonService;
+using JsonService = ZaldaLor.Synchronizer.Services.JsonService;
 
 namespace ZaldaLor.Synchronizer.Services.FieldMeta
 {

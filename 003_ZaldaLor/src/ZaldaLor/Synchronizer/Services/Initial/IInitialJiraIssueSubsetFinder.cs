@@ -7,12 +7,8 @@ using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Services.Selectors;
 using ZaldaLor.Synchronizer.Tfs4jira2.Queries;
 using ZaldaLor.Synchronizer.Tfs4jira2.Queries.FieldQueries;
-using ZaldaLor.Synchronizer.Tfs4jira2.Queries.Results;
 using ZaldaLor.Synchronizer.Tfs4jira2.Repositories;
-using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Services.Jira;
-using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Services.Tfs;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Sources.Tfs;
-using ZaldaLor.Synchronizer.Utils.Constants;
 using ZaldaLor.Synchronizer.Utils.Jira;
 using SynchronizationContext = ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 

@@ -4,9 +4,6 @@ using Newtonsoft.Json.Linq;
 using ZaldaLor.Synchronizer.Connectors.Generic.Models;
 using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Services.Jira;
-using ZaldaLor.Synchronizer.Synchronization.Common;
-using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Source;
-using ZaldaLor.Synchronizer.Utils.Constants;
 using SynchronizationContext = ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 
 namespace ZaldaLor.Synchronizer.Services.Initial

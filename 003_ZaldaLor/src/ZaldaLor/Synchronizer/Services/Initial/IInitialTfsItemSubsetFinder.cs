@@ -5,9 +5,7 @@ using Microsoft.TeamFoundation.WorkItemTracking.Client;
 using ZaldaLor.Synchronizer.Connectors.Generic.Models;
 using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Tfs4jira2.Repositories;
-using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Services.Initial.Tfs;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Sources.Tfs;
-using ZaldaLor.Synchronizer.Utils.Constants;
 using SynchronizationContext = ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 
 namespace ZaldaLor.Synchronizer.Services.Initial

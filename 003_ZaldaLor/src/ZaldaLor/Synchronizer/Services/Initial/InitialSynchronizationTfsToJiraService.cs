@@ -11,7 +11,6 @@ using log4net;
 using LanguageExt;
 using ZaldaLor.Synchronizer.Connectors.Generic.Models;
 using ZaldaLor.Synchronizer.Connectors.Generic.Models.Attachments;
-using ZaldaLor.Synchronizer.Connectors.Tfs.Queries;
 using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Exceptions;
 using ZaldaLor.Synchronizer.Helpers;

@@ -9,6 +9,7 @@ using ZaldaLor.Synchronizer.Connectors.Generic.Sources;
 using ZaldaLor.Synchronizer.Connectors.Tfs;
 using ZaldaLor.Synchronizer.Mapping.WorkItem;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization;
+using SynchronizationContext = ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 
 namespace ZaldaLor.Synchronizer.Services.Initial
 {

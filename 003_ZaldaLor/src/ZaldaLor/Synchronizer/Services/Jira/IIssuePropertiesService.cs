@@ -4,9 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using log4net;
 using Newtonsoft.Json;
-using ZaldaLor.Synchronizer.Common.ExceptionHandling;
 using ZaldaLor.Synchronizer.Exceptions;
-using ZaldaLor.Synchronizer.Tfs4jira2.Client;
 using ZaldaLor.Synchronizer.Utils.Jira;
 using SynchronizationProfile = ZaldaLor.Synchronizer.Domain.SynchronizationProfile;
 

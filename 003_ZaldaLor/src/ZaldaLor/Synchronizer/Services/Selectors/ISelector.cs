@@ -1,17 +1,13 @@
-using Atlassian.Jira;
 using log4net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Exceptions;
 using ZaldaLor.Synchronizer.Models;
-using ZaldaLor.Synchronizer.Models.Jira;
 using ZaldaLor.Synchronizer.Services.Jira;
-using ZaldaLor.Synchronizer.Tfs4jira2.Client;
 using ZaldaLor.Synchronizer.Tfs4jira2.Models.Jira;
 using ZaldaLor.Synchronizer.Tfs4jira2.Repositories;
 using ZaldaLor.Synchronizer.Utils;
-using ZaldaLor.Synchronizer.Utils.Exceptions;
 using ZaldaLor.Synchronizer.Utils.Jira;
 using SynchronizationProfile = ZaldaLor.Synchronizer.Domain.SynchronizationProfile;
 

@@ -5,7 +5,6 @@ using ZaldaLor.Synchronizer.Connectors.Generic.Models;
 using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Models;
 using ZaldaLor.Synchronizer.Services.Jira.Meta;
-using ZaldaLor.Synchronizer.Tfs4jira2.Client;
 using ZaldaLor.Synchronizer.Tfs4jira2.Models.Jira;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Sources.Jira;
 using SynchronizationProfile = ZaldaLor.Synchronizer.Domain.SynchronizationProfile;

@@ -11,6 +11,7 @@ using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Exceptions;
 using ZaldaLor.Synchronizer.Models;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization;
+using SynchronizationContext = ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 
 namespace ZaldaLor.Synchronizer.Services.Workers;
 

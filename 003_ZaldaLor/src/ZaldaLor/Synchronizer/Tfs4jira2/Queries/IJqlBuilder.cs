@@ -1,9 +1,7 @@
 using System.Collections.Generic;
-using Atlassian.Jira;
 using log4net;
 using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Exceptions;
-using ZaldaLor.Synchronizer.Utils.Constants;
 using Synchronizer.WebApi.Contracts.Enums;
 using FilterMatching = ZaldaLor.Synchronizer.Domain.Entity.FilterMatching;
 

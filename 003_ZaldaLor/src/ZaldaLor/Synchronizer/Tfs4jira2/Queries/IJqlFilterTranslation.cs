@@ -1,9 +1,7 @@
-using Atlassian.Jira;
 using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Exceptions;
 using ZaldaLor.Synchronizer.Models;
 using ZaldaLor.Synchronizer.Services.Jira.Meta;
-using ZaldaLor.Synchronizer.Utils.Constants;
 
 namespace ZaldaLor.Synchronizer.Tfs4jira2.Queries
 {

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using ZaldaLor.Synchronizer.Extensions;
 using LanguageExt;
-using MongoRepository;
-using ZaldaLor.Synchronizer.MongoDbModels;
 
 namespace ZaldaLor.Synchronizer.Tfs4jira2.Repositories
 {

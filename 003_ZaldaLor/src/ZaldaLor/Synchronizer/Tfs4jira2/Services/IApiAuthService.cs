@@ -3,10 +3,7 @@ using System.Security.Claims;
 using System.Web;
 using log4net;
 using Microsoft.IdentityModel.Tokens;
-using ZaldaLor.Synchronizer.Common.ExceptionHandling;
 using ZaldaLor.Synchronizer.Exceptions;
-using ZaldaLor.Synchronizer.Tfs4jira2.Services.Exceptions;
-using ZaldaLor.Synchronizer.Web.Security;
 
 namespace ZaldaLor.Synchronizer.Tfs4jira2.Services
 {

@@ -1,6 +1,4 @@
 using System;
-using MongoRepository;
-using ZaldaLor.Synchronizer.Tfs4jira2.MongoDbRepositories;
 
 namespace ZaldaLor.Synchronizer.Tfs4jira2.Services
 {

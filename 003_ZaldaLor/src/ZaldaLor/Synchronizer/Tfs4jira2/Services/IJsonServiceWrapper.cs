@@ -4,18 +4,13 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 using RestSharp;
-using ZaldaLor.Synchronizer.Common.ExceptionHandling;
 using ZaldaLor.Synchronizer.Exceptions;
-using ZaldaLor.Synchronizer.Common.Http.Jira;
 using System.Collections.Generic;
 using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json.Linq;
-using HttpMethod = ZaldaLor.Synchronizer.Client.HttpMethod;
 using System.Net;
 using Newtonsoft.Json;
 using System.Net.Http;
-using Castle.Core.Internal;
-using ZaldaLor.Synchronizer.Tfs4jira2.Models.Exceptions;
 
 namespace ZaldaLor.Synchronizer.Tfs4jira2.Services
 {

@@ -1,14 +1,10 @@
 using Microsoft.IdentityModel.Tokens;
-using MongoRepository;
 using System.Net.Http;
 using System.Web.Http.Results;
 using Newtonsoft.Json;
 using ZaldaLor.Synchronizer.Domain;
 using ZaldaLor.Synchronizer.Domain.Entity;
-using Ex1 = ZaldaLor.Synchronizer.Tfs4jira2.Services.Exceptions;
-using Ex = ZaldaLor.Synchronizer.Tfs4jira2.Models.Exceptions;
 using ZaldaLor.Synchronizer.Tfs4jira2.Models.Migration;
-using ZaldaLor.Synchronizer.Tfs4jira2.MongoDbRepositories;
 
 namespace ZaldaLor.Synchronizer.Tfs4jira2.Services
 {

@@ -1,8 +1,6 @@
 using Microsoft.IdentityModel.Tokens;
-using ZaldaLor.Synchronizer.Common.ExceptionHandling;
 using ZaldaLor.Synchronizer.Exceptions;
 using ZaldaLor.Synchronizer.Tfs4jira2.Repositories;
-using ZaldaLor.Synchronizer.Tfs4jira2.Services.Exceptions;
 
 namespace ZaldaLor.Synchronizer.Tfs4jira2.Services
 {

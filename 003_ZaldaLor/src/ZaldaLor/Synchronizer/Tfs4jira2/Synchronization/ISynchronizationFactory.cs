@@ -1,13 +1,7 @@
-using ZaldaLor.Synchronizer.Connectors.Jira.Connectors.Jira;
-using ZaldaLor.Synchronizer.Connectors.Jira.Connectors.Jira.Real;
-using ZaldaLor.Synchronizer.Connectors.Jira.Connectors.Jira.Real.Api;
 using ZaldaLor.Synchronizer.Connectors.Tfs;
-using ZaldaLor.Synchronizer.Connectors.Tfs.Real.Api;
 using ZaldaLor.Synchronizer.Domain;
 using ZaldaLor.Synchronizer.Tfs4jira2.Models.Jira;
-using ZaldaLor.Synchronizer.Tfs4jira2.Models.Tfs;
 using ZaldaLor.Synchronizer.Tfs4jira2.Services.JiraFields;
-using ZaldaLor.Synchronizer.Tfs4jira2.Services.Tfs;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Hierarchy;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.LinksFilter;

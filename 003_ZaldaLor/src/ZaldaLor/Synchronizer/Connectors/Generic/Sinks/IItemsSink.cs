@@ -1,6 +1,7 @@
 using ZaldaLor.Synchronizer.Connectors.Generic.Models;
 using ZaldaLor.Synchronizer.Connectors.Generic.Models.Comments;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization;
+using SynchronizationContext = ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;

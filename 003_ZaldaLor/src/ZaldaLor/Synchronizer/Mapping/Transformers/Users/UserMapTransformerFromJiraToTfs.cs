@@ -4,6 +4,7 @@ using ZaldaLor.Synchronizer.Domain;
 using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Tfs4jira2.Repositories;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization;
+using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Model;
 
 namespace ZaldaLor.Synchronizer.Mapping.Transformers.Users {
     /// <summary>

@@ -1,8 +1,6 @@
 using SynchronizationProfile = ZaldaLor.Synchronizer.Domain.SynchronizationProfile;
 using System.Threading.Tasks;
 using System.Threading;
-using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Exceptions;
-using Atlassian.Jira;
 
 namespace ZaldaLor.Synchronizer.Services.Jira.Comments
 {

@@ -1,4 +1,3 @@
-using Atlassian.Jira;
 using Newtonsoft.Json.Linq;
 using ZaldaLor.Synchronizer.Exceptions;
 using ZaldaLor.Synchronizer.Tfs4jira2.Queries;

@@ -7,9 +7,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ZaldaLor.Synchronizer.Client;
 using ZaldaLor.Synchronizer.Common.Http;
-using ZaldaLor.Synchronizer.Tfs4jira2.HttpClientFactories;
-using ZaldaLor.Synchronizer.Tfs4jira2.Models.Exceptions;
-using HttpMethod = ZaldaLor.Synchronizer.Client.HttpMethod;
 
 namespace ZaldaLor.Synchronizer.Services.Selectors.Meta
 {

@@ -1,6 +1,6 @@
 namespace ZaldaLor.Synchronizer.Services.Selectors.RawData
 {
-	using Exceptions;
+	using ZaldaLor.Synchronizer.Exceptions;
 	using System;
 	using Helpers;
 	using Newtonsoft.Json.Linq;

@@ -1,17 +1,10 @@
-using Atlassian.Jira;
-using Castle.Components.DictionaryAdapter;
-using Castle.DynamicProxy.Generators;
-using Flurl.Http;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RestSharp;
 using ZaldaLor.Synchronizer.Client;
 using ZaldaLor.Synchronizer.Common.Http;
-using ZaldaLor.Synchronizer.Common.Http.Jira;
 using ZaldaLor.Synchronizer.Extensions;
 using ZaldaLor.Synchronizer.Services.Selectors.Meta;
-using ZaldaLor.Synchronizer.Tfs4jira2.Models.Exceptions;
-using ZaldaLor.Synchronizer.Tfs4jira2.MongoDbRepositories;
 using ZaldaLor.Synchronizer.Tfs4jira2.Services;
 using ZaldaLor.Synchronizer.Utils.Jira;
 using HttpMethod = System.Net.Http.HttpMethod;

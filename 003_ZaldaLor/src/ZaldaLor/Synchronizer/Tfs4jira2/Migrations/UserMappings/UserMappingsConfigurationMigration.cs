@@ -6,6 +6,7 @@ using ZaldaLor.Synchronizer.Domain;
 using ZaldaLor.Synchronizer.Services;
 using ZaldaLor.Synchronizer.Tfs4jira2.Repositories;
 using ZaldaLor.Synchronizer.Tfs4jira2.Services;
+using ZaldaLor.Synchronizer.Tfs4jira2.Services.UserProviders;
 using static Microsoft.VisualStudio.Services.Common.EnumerableExtensions;
 
 namespace ZaldaLor.Synchronizer.Tfs4jira2.Migrations.UserMappings

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ZaldaLor.Synchronizer.Constants;
 using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Extensions;
-using ZaldaLor.Synchronizer.Jira.Utils;
 using ZaldaLor.Synchronizer.Mapping;
 
 namespace ZaldaLor.Synchronizer.Tfs4jira2.Queries.FieldQueries

@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using Atlassian.Jira;
 using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Exceptions;
 using Synchronizer.WebApi.Contracts.Enums;

@@ -1,4 +1,3 @@
-using Atlassian.Jira;
 using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Exceptions;
 using FilterOperator = ZaldaLor.Synchronizer.Domain.Entity.FilterOperator;

@@ -1,15 +1,10 @@
 using Microsoft.TeamFoundation.VersionControl.Common;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ZaldaLor.Synchronizer.Common.ExceptionHandling;
-using ZaldaLor.Synchronizer.Connectors.Generic.Exceptions;
 using ZaldaLor.Synchronizer.Connectors.Generic.Models;
 using ZaldaLor.Synchronizer.Exceptions;
-using ZaldaLor.Synchronizer.Tfs4jira2.Services.DelegatingImplementation;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Model;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Sources.Tfs;
-using ZaldaLor.Synchronizer.Utils.Constants;
-using ZaldaLor.Synchronizer.Utils.Exceptions;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;

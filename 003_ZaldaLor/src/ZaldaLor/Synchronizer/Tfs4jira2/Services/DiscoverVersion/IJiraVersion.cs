@@ -1,15 +1,11 @@
-using Atlassian.Jira.Remote;
 using log4net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ZaldaLor.RestApi.TFS;
 using ZaldaLor.Synchronizer.Common.Http;
 using ZaldaLor.Synchronizer.Exceptions;
 using ZaldaLor.Synchronizer.Extensions;
 using ZaldaLor.Synchronizer.Services.Selectors.Meta;
-using ZaldaLor.Synchronizer.Tfs;
 using ZaldaLor.Synchronizer.Tfs4jira2.Exceptions;
-using ZaldaLor.Synchronizer.Tfs4jira2.HttpClientFactories;
 
 namespace ZaldaLor.Synchronizer.Tfs4jira2.Services.DiscoverVersion
 {

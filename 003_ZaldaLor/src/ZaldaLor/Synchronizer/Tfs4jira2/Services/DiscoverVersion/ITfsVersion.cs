@@ -1,9 +1,6 @@
 using System.Net.Http;
 using log4net;
-using ZaldaLor.RestApi.TFS;
 using ZaldaLor.Synchronizer.Domain.Entity;
-using ZaldaLor.Synchronizer.HttpClient;
-using ZaldaLor.Synchronizer.Tfs;
 using ZaldaLor.Synchronizer.Tfs4jira2.Models;
 using ZaldaLor.Synchronizer.Tfs4jira2.Exceptions;
 

@@ -1,16 +1,8 @@
 using JetBrains.Annotations;
 using log4net.Core;
-using ZaldaLor.Synchronizer.Connectors.Jira.Common;
-using ZaldaLor.Synchronizer.Connectors.Jira.Common.Http;
-using ZaldaLor.Synchronizer.Connectors.Jira.Connectors.Jira;
-using ZaldaLor.Synchronizer.Connectors.Jira.Connectors.Jira.Authentication;
 using ZaldaLor.Synchronizer.Domain.Entity;
-using ZaldaLor.Synchronizer.Synchronizer.Settings;
-using ZaldaLor.Synchronizer.Synchronizer.Settings.Entity.ValueObjects.Proxy;
-using ZaldaLor.Synchronizer.Synchronizer.Settings.Factory;
 using ZaldaLor.Synchronizer.Tfs4jira2.Utils;
 using ZaldaLor.Synchronizer.Utils;
-using ZaldaLor.Synchronizer.Synchronizer.Services.Logging;
 
 namespace ZaldaLor.Synchronizer.Tfs4jira2.Services.DiscoverVersion
 {

@@ -9,7 +9,6 @@ using ZaldaLor.Synchronizer.Services;
 using ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Services;
 using ZaldaLor.Synchronizer.Tfs4jira2.Models.Migration;
 using ZaldaLor.Synchronizer.Client;
-using ZaldaLor.Synchronizer.Common.Exceptions;
 using Synchronizer.WebApi.Contracts;
 using Synchronizer.WebApi.Contracts.Enums;
 

@@ -1,11 +1,11 @@
 namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Enricher
 {
     using Domain.Entity;
-    using Exceptions;
+    using ZaldaLor.Synchronizer.Exceptions;
     using log4net;
     using Model;
     using Newtonsoft.Json.Linq;
-    using Services.Selectors.RawData;
+    using ZaldaLor.Synchronizer.Services.Selectors.RawData;
     using Sources.Jira;
     using Caster;
     using ZaldaLor.Synchronizer.Extensions;
@@ -13,6 +13,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Enricher
     using Connectors.Generic.Models;
     using System.Linq;
     using System.Threading;
+    using SynchronizationContext = ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
     using Microsoft.VisualStudio.Services.Common;
     using Microsoft.TeamFoundation.WorkItemTracking.Client;
     using System;

@@ -1,9 +1,8 @@
 namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Service
 {
     using Client;
-    using Collections.Generic;
     using Domain.Entity;
-    using Exceptions;
+    using ZaldaLor.Synchronizer.Exceptions;
     using ZaldaLor.Synchronizer.Extensions;
     using ZaldaLor.Synchronizer.Domain;
     using log4net;
@@ -13,14 +12,16 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Service
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
     using RemoteLinks;
-    using Services.ElementPairing;
-    using Services.Selectors.RawData;
+    using ZaldaLor.Synchronizer.Services;
+    using ZaldaLor.Synchronizer.Services.ElementPairing;
+    using ZaldaLor.Synchronizer.Services.Selectors.RawData;
     using SingleSynchronization;
     using Sources.Jira;
     using ZaldaLor.Synchronizer.Connectors.Generic.Models;
     using System;
     using System.Collections.Generic;
     using System.Threading;
+    using SynchronizationContext = ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
     using System.Threading.Tasks;
     using Tfs4jira2.Extensions;
 

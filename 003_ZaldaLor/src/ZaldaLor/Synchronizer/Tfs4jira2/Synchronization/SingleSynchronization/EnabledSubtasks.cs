@@ -18,7 +18,7 @@ public class EnabledSubtasks
     /// Non-subtasks always pass. A subtask passes unless its parent's type maps to the "-skip-"
     /// marker, meaning the parent would not be synchronized.
     /// </summary>
-    public bool ParentInSyncedProjectForSubtasks(Newtonsoft.Json.Linq.JToken issue, ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.SynchronizationContext context, System.Threading.CancellationToken cancellationToken)
+    public bool ParentInSyncedProjectForSubtasks(Newtonsoft.Json.Linq.JToken issue, ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationContext context, System.Threading.CancellationToken cancellationToken)
     {
         if (issue["fields"]["issuetype"]["subtask"].Value<bool>())
         {

@@ -34,7 +34,7 @@ public class IssueWorkItemPair
     /// Fetches each side only when its key or id is non-empty; an empty value leaves both the
     /// key/id and the fetched object null.
     /// </summary>
-    private void Construct(string issueKey, string workItemId, bool isMarkedForForcedSynchronization, ZaldaLor.Synchronizer.Services.IJiraService jiraService, ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.SynchronizationContext context, System.Threading.CancellationToken cancellationToken)
+    private void Construct(string issueKey, string workItemId, bool isMarkedForForcedSynchronization, ZaldaLor.Synchronizer.Services.IJiraService jiraService, ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationContext context, System.Threading.CancellationToken cancellationToken)
     {
         IsMarkedForForcedSynchronization = isMarkedForForcedSynchronization;
         if (!string.IsNullOrEmpty(issueKey))
@@ -60,7 +60,7 @@ public class IssueWorkItemPair
         }
     }
 
-    public IssueWorkItemPair(ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.SynchronizationContext context, Newtonsoft.Json.Linq.JToken issue, ZaldaLor.Synchronizer.Services.IJiraService jiraService, ZaldaLor.Synchronizer.Analytics.IAnalytics analytics, bool isMarkedForForcedSynchronization, System.Threading.CancellationToken cancellationToken)
+    public IssueWorkItemPair(ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationContext context, Newtonsoft.Json.Linq.JToken issue, ZaldaLor.Synchronizer.Services.IJiraService jiraService, ZaldaLor.Synchronizer.Analytics.IAnalytics analytics, bool isMarkedForForcedSynchronization, System.Threading.CancellationToken cancellationToken)
     {
         this.analytics = analytics ?? throw new ArgumentNullException("analytics");
         try
@@ -80,7 +80,7 @@ public class IssueWorkItemPair
         }
     }
 
-    public IssueWorkItemPair(ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.SynchronizationContext context, ZaldaLor.Synchronizer.Connectors.Generic.Models.IItem wi, ZaldaLor.Synchronizer.Services.IJiraService jiraService, ZaldaLor.Synchronizer.Analytics.IAnalytics analytics, bool isMarkedForForcedSynchronization, System.Threading.CancellationToken cancellationToken)
+    public IssueWorkItemPair(ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationContext context, ZaldaLor.Synchronizer.Connectors.Generic.Models.IItem wi, ZaldaLor.Synchronizer.Services.IJiraService jiraService, ZaldaLor.Synchronizer.Analytics.IAnalytics analytics, bool isMarkedForForcedSynchronization, System.Threading.CancellationToken cancellationToken)
     {
         this.analytics = analytics ?? throw new ArgumentNullException("analytics");
         try
@@ -124,7 +124,7 @@ public class IssueWorkItemPair
         this.analytics = analytics;
     }
 
-    public async Task<IssueWorkItemPair> SynchronizeToTfsAsync(ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Service.SimplePairSynchronizer simplePairSynchronizer, ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.SynchronizationContext context, System.Threading.CancellationToken cancellationToken)
+    public async Task<IssueWorkItemPair> SynchronizeToTfsAsync(ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Service.SimplePairSynchronizer simplePairSynchronizer, ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationContext context, System.Threading.CancellationToken cancellationToken)
     {
         try
         {
@@ -142,7 +142,7 @@ public class IssueWorkItemPair
         }
     }
 
-    public async Task<IssueWorkItemPair> SynchronizeToJiraAsync(ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Service.SimplePairSynchronizer simplePairSynchronizer, ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.SynchronizationContext context, System.Threading.CancellationToken cancellationToken)
+    public async Task<IssueWorkItemPair> SynchronizeToJiraAsync(ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Service.SimplePairSynchronizer simplePairSynchronizer, ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationContext context, System.Threading.CancellationToken cancellationToken)
     {
         try
         {
@@ -155,7 +155,7 @@ public class IssueWorkItemPair
         }
     }
 
-    private async Task<IssueWorkItemPair> SynchronizeToJiraAsyncInternal(ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Service.SimplePairSynchronizer simplePairSynchronizer, ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.SynchronizationContext context, System.Threading.CancellationToken cancellationToken)
+    private async Task<IssueWorkItemPair> SynchronizeToJiraAsyncInternal(ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Service.SimplePairSynchronizer simplePairSynchronizer, ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationContext context, System.Threading.CancellationToken cancellationToken)
     {
         analytics.PeriodicItemSynchronizationStarted(context.SyncSessionId, ZaldaLor.Synchronizer.Domain.Entity.SynchronizationDirection.TfsToJira, context.License?.LicenseId, context.SyncProfile);
         IssueWorkItemPair result;
@@ -175,7 +175,7 @@ public class IssueWorkItemPair
         return result;
     }
 
-    private async Task<IssueWorkItemPair> SynchronizeToTfsAsyncInternal(ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Service.SimplePairSynchronizer simplePairSynchronizer, ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.SynchronizationContext context, System.Threading.CancellationToken cancellationToken)
+    private async Task<IssueWorkItemPair> SynchronizeToTfsAsyncInternal(ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Service.SimplePairSynchronizer simplePairSynchronizer, ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationContext context, System.Threading.CancellationToken cancellationToken)
     {
         IssueWorkItemPair result;
         // With no linked work item id, the issue is synchronized to a newly created work item.

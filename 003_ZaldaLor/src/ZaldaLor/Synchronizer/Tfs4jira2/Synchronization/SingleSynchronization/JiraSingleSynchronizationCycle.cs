@@ -19,7 +19,7 @@ public class JiraSingleSynchronizationCycle
     private readonly IssueCustomField issueCustomField;
     private readonly ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.IssueWorkItemRelation issueWorkItemRelation;
     private readonly ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.IssueDirectionOfSynchronization issueDirectionOfSynchronization;
-    private readonly ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.SynchronizationLog synchronizationLog;
+    private readonly ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationLog synchronizationLog;
     private readonly ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Service.SimplePairSynchronizer simplePairSynchronizer;
     private readonly DisabledSubtasks disabledSubtasks;
     private readonly EnabledSubtasks enabledSubtasks;
@@ -27,7 +27,7 @@ public class JiraSingleSynchronizationCycle
     private readonly ForcedSynchronization forcedSynchronization;
     private readonly ZaldaLor.Synchronizer.Analytics.IAnalytics analytics;
 
-    public JiraSingleSynchronizationCycle(ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.SynchronizationContext context, ZaldaLor.Synchronizer.Services.SynchronizationService synchronizationService, ZaldaLor.Synchronizer.Services.ITfsService tfsService, ZaldaLor.Synchronizer.Services.IJiraService jiraService, ZaldaLor.Synchronizer.Services.IFilterService filterService, ZaldaLor.Synchronizer.Services.ISyncProfileService profileService, ZaldaLor.Synchronizer.Services.ICommentSynchronizationService commentsSynchronizer, ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.ISynchronizationFactory synchronizationFactory, ZaldaLor.Synchronizer.Services.ISubtaskSynchronizationService subtasksSynchronizer, ZaldaLor.Synchronizer.Mapping.FieldMapperToTfs fieldMapperToTfs, ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Sources.Jira.IJiraSourceFactory jiraSourceFactory, ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.LinksFilter.ITfsLinksFilter tfsLinksFilter, ZaldaLor.Synchronizer.Analytics.IAnalytics analytics, ZaldaLor.Synchronizer.Client.IAuthenticationFactory basicAuthenticationFactory, ZaldaLor.Synchronizer.Services.ElementPairing.IPairingService<ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.RemoteLinks.RemoteLinkPair, string, string> remoteLinkPairingService)
+    public JiraSingleSynchronizationCycle(ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationContext context, ZaldaLor.Synchronizer.Services.SynchronizationService synchronizationService, ZaldaLor.Synchronizer.Services.ITfsService tfsService, ZaldaLor.Synchronizer.Services.IJiraService jiraService, ZaldaLor.Synchronizer.Services.IFilterService filterService, ZaldaLor.Synchronizer.Services.ISyncProfileService profileService, ZaldaLor.Synchronizer.Services.ICommentSynchronizationService commentsSynchronizer, ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.ISynchronizationFactory synchronizationFactory, ZaldaLor.Synchronizer.Services.ISubtaskSynchronizationService subtasksSynchronizer, ZaldaLor.Synchronizer.Mapping.FieldMapperToTfs fieldMapperToTfs, ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Sources.Jira.IJiraSourceFactory jiraSourceFactory, ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.LinksFilter.ITfsLinksFilter tfsLinksFilter, ZaldaLor.Synchronizer.Analytics.IAnalytics analytics, ZaldaLor.Synchronizer.Client.IAuthenticationFactory basicAuthenticationFactory, ZaldaLor.Synchronizer.Services.ElementPairing.IPairingService<ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.RemoteLinks.RemoteLinkPair, string, string> remoteLinkPairingService)
     {
         this.jiraService = jiraService;
         if (jiraSourceFactory == null)
@@ -45,7 +45,7 @@ public class JiraSingleSynchronizationCycle
         issueCustomField = new IssueCustomField(context.SyncProfile);
         issueWorkItemRelation = new ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.IssueWorkItemRelation(context.SyncProfile);
         issueDirectionOfSynchronization = new ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.IssueDirectionOfSynchronization(synchronizationService);
-        synchronizationLog = new ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.SynchronizationLog(context.SyncProfile, profileService);
+        synchronizationLog = new ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationLog(context.SyncProfile, profileService);
         if (basicAuthenticationFactory == null)
         {
             throw new System.ArgumentNullException("basicAuthenticationFactory");
@@ -57,7 +57,7 @@ public class JiraSingleSynchronizationCycle
         forcedSynchronization = new ForcedSynchronization(synchronizationService, context, jiraService, analytics);
     }
 
-    public async Task SynchronizeAsync(System.Threading.CancellationToken cancellationToken, ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.SynchronizationContext context)
+    public async Task SynchronizeAsync(System.Threading.CancellationToken cancellationToken, ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationContext context)
     {
         // Each stage is lazy; CatchExceptions turns per-item exceptions into Either values, so one
         // failing issue does not stop the others.

@@ -5,10 +5,10 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization;
 public class ReferencedWorkItem
 {
     private static readonly log4net.ILog Log = log4net.LogManager.GetLogger(typeof(ReferencedWorkItem));
-    private readonly ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.SynchronizationLog synchronizationLog;
+    private readonly ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationLog synchronizationLog;
     private readonly ZaldaLor.Synchronizer.Domain.Entity.SyncProfile syncProfile;
 
-    public ReferencedWorkItem(ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.SynchronizationLog synchronizationLog, ZaldaLor.Synchronizer.Domain.Entity.SyncProfile syncProfile)
+    public ReferencedWorkItem(ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationLog synchronizationLog, ZaldaLor.Synchronizer.Domain.Entity.SyncProfile syncProfile)
     {
         this.synchronizationLog = synchronizationLog;
         this.syncProfile = syncProfile;

@@ -4,7 +4,6 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Sources
     using log4net;
     using Newtonsoft.Json.Linq;
     using ZaldaLor.Synchronizer.Connectors.Generic.Models;
-    using ZaldaLor.Synchronizer.Domain.Exception;
     using System.Linq;
 
 

@@ -3,7 +3,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Sources
     using Domain.Entity;
     using log4net;
     using Models.Jira;
-    using Services;
+    using ZaldaLor.Synchronizer.Services;
     using ZaldaLor.Synchronizer.Connectors.Generic.Models;
     using ZaldaLor.Synchronizer.Domain;
     using System;

@@ -6,7 +6,6 @@ using Microsoft.TeamFoundation.WorkItemTracking.Client;
 using Microsoft.TeamFoundation.WorkItemTracking.WebApi.Models;
 
 using ZaldaLor.Synchronizer.Connectors.Generic.Models;
-using ZaldaLor.Synchronizer.Connectors.Tfs.Utils;
 
 namespace ZaldaLor.Synchronizer.Connectors.Tfs.Rest.Models
 {

@@ -19,6 +19,7 @@ using ZaldaLor.Synchronizer.Domain;
 using ZaldaLor.Synchronizer.Exceptions;
 using ZaldaLor.Synchronizer.Mapping;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization;
+using SynchronizationContext = ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 
 namespace ZaldaLor.Synchronizer.Connectors.Tfs.Rest.Sinks
 {

@@ -7,7 +7,6 @@ using ZaldaLor.Synchronizer.Connectors.Generic.Sources;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Models;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Models.Attachments;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Rest.Models.Attachments;
-using ZaldaLor.Synchronizer.Repository;
 using SynchronizationContext = ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 
 namespace ZaldaLor.Synchronizer.Connectors.Tfs.Rest.Sources;

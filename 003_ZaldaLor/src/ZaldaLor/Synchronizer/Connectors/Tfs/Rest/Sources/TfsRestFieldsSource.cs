@@ -5,7 +5,6 @@ using Microsoft.TeamFoundation.WorkItemTracking.WebApi.Models;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Models;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Sources;
 using ZaldaLor.Synchronizer.Extensions;
-using ZaldaLor.Synchronizer.Repository;
 using System.Linq;
 using System.Threading;
 using ZaldaLor.Synchronizer.Services;

@@ -10,11 +10,8 @@ using ZaldaLor.Synchronizer.Connectors.Generic.Sources;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Rest.Models;
 using ZaldaLor.Synchronizer.Domain;
 using ZaldaLor.Synchronizer.Domain.Entity;
-using ZaldaLor.Synchronizer.Domain.NewMapping;
 using ZaldaLor.Synchronizer.Extensions;
 using ZaldaLor.Synchronizer.Helpers;
-using ZaldaLor.Synchronizer.Repository;
-using FieldType = ZaldaLor.Synchronizer.Connectors.Generic.Models.FieldType;
 
 namespace ZaldaLor.Synchronizer.Connectors.Tfs.Rest.Sources;
 

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Net.Http;
 using System.Security.Cryptography;
-using ZaldaLor.Synchronizer.Tfs4jira2.Models.Exceptions;
 using SynchronizationProfile = ZaldaLor.Synchronizer.Domain.SynchronizationProfile;
 using JiraAttUploadResult = Newtonsoft.Json.Linq.JToken;
 

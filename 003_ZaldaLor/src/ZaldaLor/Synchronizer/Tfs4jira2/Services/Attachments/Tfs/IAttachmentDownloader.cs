@@ -2,13 +2,9 @@ using Microsoft.TeamFoundation.Client;
 using Microsoft.TeamFoundation.WorkItemTracking.Client;
 using Microsoft.VisualStudio.Services.Common;
 using ZaldaLor.Synchronizer.Exceptions;
-using ZaldaLor.Synchronizer.Tfs;
-using ZaldaLor.Synchronizer.Utils.Common;
 using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Tfs4jira2.Exceptions;
-using ZaldaLor.Synchronizer.Tfs4jira2.Services.Attachments.Exceptions;
 using ZaldaLor.Synchronizer.Tfs4jira2.Utils;
-using ZaldaLor.Synchronizer.Utils.Constants;
 using SynchronizationProfile = ZaldaLor.Synchronizer.Domain.SynchronizationProfile;
 
 namespace ZaldaLor.Synchronizer.Tfs4jira2.Services.Attachments.Tfs

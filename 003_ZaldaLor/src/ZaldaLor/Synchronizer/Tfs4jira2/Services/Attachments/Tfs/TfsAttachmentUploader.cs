@@ -1,6 +1,5 @@
 using System;
 using Microsoft.TeamFoundation.WorkItemTracking.Client;
-using ZaldaLor.Synchronizer.Connectors.Attachments;
 using ZaldaLor.Synchronizer.Connectors.Generic.Models;
 using ZaldaLor.Synchronizer.Extensions;
 using ZaldaLor.Synchronizer.Tfs4jira2.Services.Attachments.Jira;

@@ -20,15 +20,10 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using Task = System.Threading.Tasks.Task;
-using static ZaldaLor.Synchronizer.MarkupConverter.Converter;
 using static ZaldaLor.Synchronizer.Services.JiraIssueTransitionerService;
 using ZaldaLor.Synchronizer.Tfs4jira2.Services.Attachments;
-using ZaldaLor.Synchronizer.Transfer;
 using System.Web;
 using ZaldaLor.Synchronizer.Common;
-using ZaldaLor.Synchronizer.DataFormatter;
-using ZaldaLor.Synchronizer.IntermediateModel.Serialization.Configuration;
-using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Configuration;
 
 namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne
 {

@@ -3,15 +3,8 @@ using System.Threading.Tasks;
 using JetBrains.Annotations;
 using Newtonsoft.Json.Linq;
 using ZaldaLor.Synchronizer.Connectors.Generic.Models;
-using ZaldaLor.Synchronizer.Connectors.Jira.Connectors.Jira;
-using ZaldaLor.Synchronizer.Connectors.Jira.Connectors.Jira.Real;
-using ZaldaLor.Synchronizer.Connectors.Jira.Connectors.Jira.Real.Api;
 using ZaldaLor.Synchronizer.Domain.Entity;
-using ZaldaLor.Synchronizer.Synchronizer.Services.Logging;
-using ZaldaLor.Synchronizer.Synchronizer.Settings;
-using ZaldaLor.Synchronizer.Synchronizer.Settings.Factory;
 using ZaldaLor.Synchronizer.Tfs4jira2.Models.Jira;
-using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Extensions;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Model;
 using ZaldaLor.Synchronizer.Utils;
 

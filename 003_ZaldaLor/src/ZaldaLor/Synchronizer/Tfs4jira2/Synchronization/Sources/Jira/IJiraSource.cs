@@ -5,30 +5,17 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ZaldaLor.Synchronizer.Connectors.Generic;
 using ZaldaLor.Synchronizer.Connectors.Generic.Models;
-using ZaldaLor.Synchronizer.Connectors.Jira.Common;
-using ZaldaLor.Synchronizer.Connectors.Jira.Common.Http;
-using ZaldaLor.Synchronizer.Connectors.Jira.Connectors.Jira;
-using ZaldaLor.Synchronizer.Connectors.Jira.Connectors.Jira.Authentication;
-using ZaldaLor.Synchronizer.Connectors.Jira.Connectors.Jira.Real;
-using ZaldaLor.Synchronizer.Connectors.Jira.Connectors.Jira.Real.Api;
 using ZaldaLor.Synchronizer.Connectors.Jira.Models;
 using ZaldaLor.Synchronizer.Domain;
 using ZaldaLor.Synchronizer.Domain.Entity;
-using ZaldaLor.Synchronizer.Synchronizer.Services.FeatureToggling;
-using ZaldaLor.Synchronizer.Synchronizer.Services.Logging;
-using ZaldaLor.Synchronizer.Synchronizer.Services.ReverseSetting;
-using ZaldaLor.Synchronizer.Synchronizer.Settings.Factory;
-using ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.JiraSettings.Dto;
 using ZaldaLor.Synchronizer.Tfs4jira2.Models.Jira;
 using ZaldaLor.Synchronizer.Tfs4jira2.Utils;
 using ZaldaLor.Synchronizer.Tfs4jira2.Services.JiraFields;
-using ZaldaLor.Synchronizer.Tfs4jira2.Services.Tfs;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Model;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Sources.Jira.Hierarchy;
 using ZaldaLor.Synchronizer.Utils.Jira;
 using Task = System.Threading.Tasks.Task;
-using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Extensions;
 
 namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Sources.Jira
 {

@@ -1,11 +1,6 @@
 using ZaldaLor.Synchronizer.Connectors.Jira;
-using ZaldaLor.Synchronizer.Connectors.Jira.Connectors.Jira.Real;
 using ZaldaLor.Synchronizer.Domain.Entity;
-using ZaldaLor.Synchronizer.Synchronizer.Services.ReverseSetting;
-using ZaldaLor.Synchronizer.Synchronizer.Settings;
-using ZaldaLor.Synchronizer.Synchronizer.Settings.Factory;
 using ZaldaLor.Synchronizer.Tfs4jira2.Services.JiraFields;
-using ZaldaLor.Synchronizer.Tfs4jira2.Services.Tfs;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Model;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Sources.Jira.Hierarchy;

@@ -4,7 +4,6 @@ using ZaldaLor.Synchronizer.Client;
 using ZaldaLor.Synchronizer.Common.Http;
 using ZaldaLor.Synchronizer.Connectors.Generic.Models;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Model;
-using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Selectors;
 using System;
 using System.Collections.Generic;
 using System.Linq;

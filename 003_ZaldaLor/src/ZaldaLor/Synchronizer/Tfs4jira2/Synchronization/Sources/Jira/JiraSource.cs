@@ -1,8 +1,6 @@
 using log4net;
 using ZaldaLor.Synchronizer.Connectors.Generic.Models;
-using ZaldaLor.Synchronizer.Domain.Entity.SyncLog;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Model;
-using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Selectors;
 using System;
 using System.Collections.Generic;
 using System.Net;

@@ -5,7 +5,6 @@ using System.Threading;
 using LanguageExt;
 using Microsoft.TeamFoundation.WorkItemTracking.WebApi;
 using Microsoft.TeamFoundation.WorkItemTracking.WebApi.Models;
-using ZaldaLor.Synchronizer.Connectors.Tfs.Factories;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Models;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Models.Links;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Rest.Models.Links;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using ZaldaLor.Synchronizer.Connectors.Tfs.Factories;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Models;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Models.Links;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Rest.Models.Links;

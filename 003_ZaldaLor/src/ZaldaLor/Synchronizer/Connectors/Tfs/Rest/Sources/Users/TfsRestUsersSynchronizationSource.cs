@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Threading;
 using LanguageExt;
 using Microsoft.VisualStudio.Services.Graph.Client;
-using ZaldaLor.Synchronizer.Connectors.Tfs.Factories;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Models;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Sources.Users;
 using ZaldaLor.Synchronizer.Exceptions;

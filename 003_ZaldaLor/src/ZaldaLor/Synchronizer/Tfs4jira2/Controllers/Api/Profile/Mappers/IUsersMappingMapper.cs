@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Synchronizer.WebApi.Contracts;
 using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.UserMapping.Services;
-using ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.UserMapping.Services.Helpers;
 
 namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Mappers
 {

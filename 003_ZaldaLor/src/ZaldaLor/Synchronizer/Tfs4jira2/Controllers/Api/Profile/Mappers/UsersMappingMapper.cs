@@ -13,7 +13,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Mappers
     /// </summary>
     public class UsersMappingMapper : IUsersMappingMapper
     {
-        public UsersMapping Map(IReadOnlyCollection<UserMapping> userMappings, SyncProfile syncProfile)
+        public UsersMapping Map(IReadOnlyCollection<Domain.Entity.UserMapping> userMappings, SyncProfile syncProfile)
         {
             // The profile-level configuration takes precedence; the first mapping's configuration
             // is only a fallback.

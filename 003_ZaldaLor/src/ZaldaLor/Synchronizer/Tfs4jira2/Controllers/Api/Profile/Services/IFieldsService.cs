@@ -2,12 +2,8 @@ using Synchronizer.WebApi.Contracts;
 using System.Collections.Generic;
 using System.Threading;
 using ZaldaLor.Synchronizer.Domain.Entity;
-using ZaldaLor.Synchronizer.Tfs4jira2.Converters;
 using ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Mappers;
-using ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Services.Helpers.FieldValueCollectors;
 using ZaldaLor.Synchronizer.Tfs4jira2.Repositories;
-using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Common;
-using ZaldaLor.Synchronizer.Validators;
 
 namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Services
 {

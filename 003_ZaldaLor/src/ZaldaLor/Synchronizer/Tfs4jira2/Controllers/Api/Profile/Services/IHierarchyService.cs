@@ -8,14 +8,10 @@ using ZaldaLor.Synchronizer.Services.Selectors.IssueType;
 using ZaldaLor.Synchronizer.Services.Selectors.Meta;
 using ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Mappers;
 using ZaldaLor.Synchronizer.Tfs4jira2.Repositories;
-using ZaldaLor.Synchronizer.Validators;
-using ZaldaLor.Synchronizer.Synchronization.Common;
 using ZaldaLor.Synchronizer.Tfs4jira2.Extensions;
 using ZaldaLor.Synchronizer.Tfs4jira2.Services;
-using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Common;
 using ZaldaLor.Synchronizer.Tfs4jira2.Utils;
 using SynchronizationProfile = ZaldaLor.Synchronizer.Domain.SynchronizationProfile;
-using Ex0 = ZaldaLor.Synchronizer.Tfs4jira2.Repositories.Exceptions;
 
 namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Services
 {

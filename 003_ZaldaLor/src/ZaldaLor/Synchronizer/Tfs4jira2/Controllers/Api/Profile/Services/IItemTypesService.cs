@@ -3,8 +3,6 @@ using ZaldaLor.Synchronizer.Domain.Entity;
 using System.Threading;
 using ZaldaLor.Synchronizer.Extensions;
 using ZaldaLor.Synchronizer.Tfs4jira2.Repositories;
-using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Common;
-using ZaldaLor.Synchronizer.Validators;
 
 namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Services
 {

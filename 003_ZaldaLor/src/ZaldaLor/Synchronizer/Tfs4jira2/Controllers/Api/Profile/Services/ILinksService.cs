@@ -1,24 +1,18 @@
 using Synchronizer.WebApi.Contracts;
 using System.Collections.Generic;
 using System.Net.Http;
-using Microsoft.Ajax.Utilities;
 using ZaldaLor.Synchronizer.Client;
 using ZaldaLor.Synchronizer.Common;
 using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Models;
-using ZaldaLor.Synchronizer.Models.Jira;
 using ZaldaLor.Synchronizer.Models.Tfs;
 using ZaldaLor.Synchronizer.Services.Jira;
 using ZaldaLor.Synchronizer.Services.Selectors;
 using ZaldaLor.Synchronizer.Tfs4jira2.Repositories;
-using ZaldaLor.Synchronizer.Validators;
-using ZaldaLor.Synchronizer.Synchronization.Common;
 using ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Mappers;
 using ZaldaLor.Synchronizer.Tfs4jira2.Services;
 using ZaldaLor.Synchronizer.Tfs4jira2.Utils;
-using Magnum.Extensions;
 using Newtonsoft.Json;
-using ZaldaLor.Synchronizer.Utils.Common;
 
 namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Services
 {

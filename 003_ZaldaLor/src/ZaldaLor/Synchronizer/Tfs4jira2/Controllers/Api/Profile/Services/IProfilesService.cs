@@ -5,7 +5,6 @@ using ZaldaLor.Synchronizer.Services.Jira;
 using ZaldaLor.Synchronizer.Services.Selectors;
 using ZaldaLor.Synchronizer.Tfs4jira2.Repositories;
 using ZaldaLor.Synchronizer.Tfs4jira2.Utils;
-using Ex0 = ZaldaLor.Synchronizer.Tfs4jira2.Repositories.Exceptions;
 
 namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Services
 {

@@ -258,7 +258,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Services
             syncProfile.TfsPassword = password;
         }
 
-        private IReadOnlyCollection<UserMapping> GetAllStoredUserMappings(SyncProfile profile)
+        private IReadOnlyCollection<Domain.Entity.UserMapping> GetAllStoredUserMappings(SyncProfile profile)
         {
             // The configuration id is converted to int for the repository; a null id converts to
             // 0.

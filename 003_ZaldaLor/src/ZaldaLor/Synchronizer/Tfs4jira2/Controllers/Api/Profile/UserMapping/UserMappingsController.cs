@@ -10,7 +10,6 @@ using ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.UserMapping.DTO;
 using ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.UserMapping.MappingStrategies;
 using ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.UserMapping.Services;
 using ZaldaLor.Synchronizer.Tfs4jira2.Exceptions;
-using ZaldaLor.Synchronizer.Tfs4jira2.Filters;
 using ZaldaLor.Synchronizer.Tfs4jira2.Repositories;
 using ZaldaLor.Synchronizer.Tfs4jira2.Services.DiscoverVersion;
 using ZaldaLor.Synchronizer.Tfs4jira2.Services.UserProviders.Tfs;

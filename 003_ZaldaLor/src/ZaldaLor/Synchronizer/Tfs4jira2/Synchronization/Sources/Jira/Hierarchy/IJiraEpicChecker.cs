@@ -1,11 +1,5 @@
 using Newtonsoft.Json.Linq;
-using ZaldaLor.Synchronizer.Connectors.Jira.Common;
-using ZaldaLor.Synchronizer.Connectors.Jira.Connectors.Jira;
-using ZaldaLor.Synchronizer.Connectors.Jira.Connectors.Jira.Real;
-using ZaldaLor.Synchronizer.Connectors.Jira.Connectors.Jira.Real.Api;
 using ZaldaLor.Synchronizer.Connectors.Jira.Models;
-using ZaldaLor.Synchronizer.Synchronizer.Services.Logging;
-using ZaldaLor.Synchronizer.Synchronizer.Settings.Factory;
 using ZaldaLor.Synchronizer.Domain.Entity;
 using LanguageExt;
 
