@@ -60,8 +60,8 @@ namespace ZaldaLor.Synchronizer.Services
         /// </summary>
         License CheckLicenseForBtfJira(string jiraUrl, string jiraUser, string jiraPassword);
         License CheckLicenseForOnDemandJira(string jiraUrl);
-        Jira.JiraCreateMeta GetCreateMeta(SyncProfile syncProfile);
-        Jira.JiraCreateMeta GetCreateMeta(string url, string project, string user, string password, bool onDemand);
+        Tfs4jira2.Models.Jira.JiraCreateMeta GetCreateMeta(SyncProfile syncProfile);
+        Tfs4jira2.Models.Jira.JiraCreateMeta GetCreateMeta(string url, string project, string user, string password, bool onDemand);
         Task<TestQueryResult> TestJqlAsync(SyncProfile profile, string jqlQuery);
     }
 }

@@ -10,7 +10,6 @@ using LanguageExt;
 using log4net;
 using Newtonsoft.Json.Linq;
 using ZaldaLor.Synchronizer.Connectors;
-using ZaldaLor.Synchronizer.Connectors.Generic.Fields;
 using ZaldaLor.Synchronizer.Connectors.Generic.Models;
 using ZaldaLor.Synchronizer.Connectors.Generic.Sources;
 using ZaldaLor.Synchronizer.Connectors.Jira;
@@ -27,7 +26,6 @@ using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster;
 using ZaldaLor.Synchronizer.Utils;
 using ZaldaLor.Synchronizer.Utils.Jira;
-using ZaldaLor.Synchronizer.Enums;
 
 #pragma warning disable CS1591
 
@@ -1372,7 +1370,7 @@ namespace ZaldaLor.Synchronizer.Services
             mapping.ValueMappings.Clear();
         }
 
-        public async System.Threading.Tasks.Task SaveSynchronizationOrError(Tfs4jira2.Synchronization.SynchronizationContext context, string? issueKey, int? workItemId, Exceptions.SynchronizationException? exception, SaveSynchronizationFlags flags, CancellationToken cancellationToken)
+        public async System.Threading.Tasks.Task SaveSynchronizationOrError(Tfs4jira2.Synchronization.SynchronizationContext context, string? issueKey, int? workItemId, ZaldaLor.Synchronizer.Exceptions.SynchronizationException? exception, SaveSynchronizationFlags flags, CancellationToken cancellationToken)
         {
             Log.Debug($"Saving synchronization or error in profile '{context.SynchronizationProfile.Name}' for issue {issueKey} and work item {workItemId}");
             // There is nothing to look up when neither side is known, so no synchronization or

@@ -9,6 +9,7 @@ using System.Net;
 using System.Net.Http;
 using log4net;
 using LanguageExt;
+using LanguageExt.UnsafeValueAccess;
 using ZaldaLor.Synchronizer.Connectors.Generic.Models;
 using ZaldaLor.Synchronizer.Connectors.Generic.Models.Attachments;
 using ZaldaLor.Synchronizer.Domain.Entity;
@@ -246,7 +247,7 @@ namespace ZaldaLor.Synchronizer.Services.Initial
             Log.Debug("Performing initial TFS -> Jira synchronization (mode = " + context.SyncProfile.InitialSyncMode + ")");
             // Ids that were already synchronized as side effects of earlier items in this subset.
             // It is local to this call, so it does not carry across subsets.
-            var alreadyProcessedWorkItemIds = new HashSet<int>();
+            var alreadyProcessedWorkItemIds = new System.Collections.Generic.HashSet<int>();
             foreach (IItem workItem in filteredSubset)
             {
                 // The total is checked before each item so that an item is never processed past
@@ -317,7 +318,7 @@ namespace ZaldaLor.Synchronizer.Services.Initial
             Log.Debug($"Initial synchronization: TFS work item {workItemId} is unpaired -- trying to create a new Jira issue");
             synchronizationService.SynchronizeWorkItem(workItemId.ToString(System.Globalization.CultureInfo.InvariantCulture), context, out List<Tuple<string, int>> synchronizedElementsTuples, cancellationToken);
             context.SyncProfile.InitialSyncWorkItemsSynchronized++;
-            return new HashSet<int>(synchronizedElementsTuples.Select(pair => pair.Item2));
+            return new System.Collections.Generic.HashSet<int>(synchronizedElementsTuples.Select(pair => pair.Item2));
         }
 
         /// <summary>
@@ -334,7 +335,7 @@ namespace ZaldaLor.Synchronizer.Services.Initial
             var logComment = $"Work item #{workItemId} was skipped because it's already linked with Jira issue {linkedIssueKey}.";
             Log.Info(logComment);
             initialSyncLogService.AddLog(context.SyncProfile, InitialSyncLogType.Skipped,logComment);
-            return new HashSet<int>();
+            return new System.Collections.Generic.HashSet<int>();
         }
 
         private async Task<ISet<int>> ProcessLinkedWorkItemInResyncUpdateModeAsync(ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationContext context, int workItemId, string linkedIssueKey, CancellationToken cancellationToken)
@@ -348,7 +349,7 @@ namespace ZaldaLor.Synchronizer.Services.Initial
             context.SyncProfile.InitialSyncWorkItemsSynchronized++;
 
             // The item's own id is added even if the pair sync does not report it.
-            return new HashSet<int>(synchronized.Select(pair => pair.Item2)) { workItemId };
+            return new System.Collections.Generic.HashSet<int>(synchronized.Select(pair => pair.Item2)) { workItemId };
         }
     }
 }

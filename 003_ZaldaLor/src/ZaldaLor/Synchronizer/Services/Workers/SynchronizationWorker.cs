@@ -11,6 +11,7 @@ using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Exceptions;
 using ZaldaLor.Synchronizer.Models;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization;
+using ZaldaLor.Synchronizer.Utils.Jira;
 using SynchronizationContext = ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 
 namespace ZaldaLor.Synchronizer.Services.Workers;
@@ -106,7 +107,7 @@ public class SynchronizationWorker : LongRunningWorker
             {
                 // The project type is filled in before the profile is re-read, so the reloaded
                 // profile carries it.
-                if (syncProfile.JiraProjectType == JiraProjectType.Undefined)
+                if (syncProfile.JiraProjectType == JiraProjectType.Unknown)
                 {
                     syncProfileService.UpdateJiraProjectType(syncProfile);
                 }
@@ -135,7 +136,7 @@ public class SynchronizationWorker : LongRunningWorker
     {
         try
         {
-            if (syncProfile.JiraProjectType == JiraProjectType.Undefined)
+            if (syncProfile.JiraProjectType == JiraProjectType.Unknown)
             {
                 syncProfileService.UpdateJiraProjectType(syncProfile);
             }

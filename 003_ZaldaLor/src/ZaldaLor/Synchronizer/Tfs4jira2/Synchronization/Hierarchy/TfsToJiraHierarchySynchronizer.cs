@@ -16,6 +16,7 @@ using ZaldaLor.Synchronizer.Domain;
 using log4net;
 using LanguageExt;
 using LanguageExt.UnsafeValueAccess;
+using ZaldaLor.Synchronizer.Connectors.Generic.DataTypes;
 using ZaldaLor.Synchronizer.Extensions;
 using ZaldaLor.Synchronizer.Mapping;
 using ZaldaLor.Synchronizer.Tfs4jira2.Services;

@@ -1,4 +1,5 @@
 using log4net;
+using LanguageExt.UnsafeValueAccess;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ZaldaLor.Synchronizer.Connectors.Generic.Models;
@@ -20,6 +21,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using Task = System.Threading.Tasks.Task;
+using static ZaldaLor.Synchronizer.MarkupConverter.Converter;
 using static ZaldaLor.Synchronizer.Services.JiraIssueTransitionerService;
 using ZaldaLor.Synchronizer.Tfs4jira2.Services.Attachments;
 using System.Web;

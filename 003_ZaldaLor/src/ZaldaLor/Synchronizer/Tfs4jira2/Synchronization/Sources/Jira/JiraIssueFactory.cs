@@ -6,6 +6,7 @@ using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Sources.Jira.Hierarchy;
 using System;
 using System.Threading.Tasks;
 using ZaldaLor.Synchronizer.Services.Jira.Projects;
+using ZaldaLor.Synchronizer.Utils.Jira;
 using Newtonsoft.Json.Linq;
 
 namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Sources.Jira
@@ -40,7 +41,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Sources.Jira
 
             // The epic check is skipped for Service Management projects, so their issues always
             // come out with isIssueEpic false.
-            if (jiraProjectTypeKeyDiscoverer.DiscoverProjectType(context.SynchronizationProfile) != JiraProjectTypeKey.JiraServiceManagement)
+            if (jiraProjectTypeKeyDiscoverer.DiscoverProjectType(context.SynchronizationProfile) != JiraProjectTypeKey.ServiceDesk)
             {
                 // This throws if the JSON has no fields.issuetype.id, so cloud issues must be
                 // loaded with that field present.

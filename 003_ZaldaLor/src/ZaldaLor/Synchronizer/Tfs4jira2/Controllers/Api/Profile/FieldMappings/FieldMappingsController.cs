@@ -114,7 +114,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.FieldMappings
         {
             // Status and issue type fields are hidden from both the mapping list and the
             // selectable Jira fields.
-            ISet<string> jiraFieldsToSkip = new HashSet<string> { "###TFS4JIRA###.JIRA.Status", "issuetype", "###TFS4JIRA###.JIRA.subtask.issuetype" };
+            ISet<string> jiraFieldsToSkip = new System.Collections.Generic.HashSet<string> { "###TFS4JIRA###.JIRA.Status", "issuetype", "###TFS4JIRA###.JIRA.subtask.issuetype" };
             // Built once so every mapping in the list is checked against the same profile view.
             SynchronizationProfile profileTransation = new SynchronizationProfile(profile);
             return new FieldMappingListResponse

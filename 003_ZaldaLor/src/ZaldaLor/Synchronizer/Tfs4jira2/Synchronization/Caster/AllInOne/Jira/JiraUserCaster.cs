@@ -140,7 +140,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Jira
 		/// Throws for a missing user or a missing account id; returns normally only when both are
 		/// present.
 		/// </summary>
-		private void AssertJiraUserInfoHasAccountId(LanguageExt.Option<Models.JiraUserInfo> jiraUserInfo)
+		private void AssertJiraUserInfoHasAccountId(LanguageExt.Option<ZaldaLor.Synchronizer.Models.JiraUserInfo> jiraUserInfo)
 		{
 			jiraUserInfo
 					.Some(jui =>
