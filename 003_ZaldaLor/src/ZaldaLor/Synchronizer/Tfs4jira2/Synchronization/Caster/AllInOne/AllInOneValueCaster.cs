@@ -1,4 +1,5 @@
 using log4net;
+using LanguageExt.UnsafeValueAccess;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ZaldaLor.Synchronizer.Connectors.Generic.Models;
@@ -23,12 +24,8 @@ using Task = System.Threading.Tasks.Task;
 using static ZaldaLor.Synchronizer.MarkupConverter.Converter;
 using static ZaldaLor.Synchronizer.Services.JiraIssueTransitionerService;
 using ZaldaLor.Synchronizer.Tfs4jira2.Services.Attachments;
-using ZaldaLor.Synchronizer.Transfer;
 using System.Web;
 using ZaldaLor.Synchronizer.Common;
-using ZaldaLor.Synchronizer.DataFormatter;
-using ZaldaLor.Synchronizer.IntermediateModel.Serialization.Configuration;
-using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Configuration;
 
 namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne
 {
