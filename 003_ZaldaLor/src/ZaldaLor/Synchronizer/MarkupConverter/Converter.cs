@@ -11,8 +11,8 @@ namespace ZaldaLor.Synchronizer.MarkupConverter
 {
     /// <summary>
     /// Converts TFS HTML into Jira wiki markup. Every converter class of the Converters namespace
-    /// is created once and registers the tags it handles; a tag no converter registers is
-    /// bypassed, so only its children's text is kept.
+    /// is created once and registers the tags it handles; text, comments and pre are handled here.
+    /// A tag no converter registers is bypassed, so only its children's text is kept.
     /// </summary>
     public class Converter
     {
@@ -36,6 +36,7 @@ namespace ZaldaLor.Synchronizer.MarkupConverter
             byPassConverter = created.OfType<ByPass>().Single();
             var drop = created.OfType<Drop>().Single();
             Register("#text", new Text(this));
+            Register("pre", new Pre(this));
             Register("#comment", drop);
         }
 
@@ -61,6 +62,27 @@ namespace ZaldaLor.Synchronizer.MarkupConverter
             markup = Regex.Replace(markup, @"[ \t]+(\r?\n)(?=[ \t]*\r?\n)", "$1");
             markup = Regex.Replace(markup, @"(\r?\n){3,}", Environment.NewLine + Environment.NewLine);
             return markup.Trim('\r', '\n', ' ');
+        }
+
+        /// <summary>
+        /// Preformatted text keeps its lines: Jira renders a code block as a pre of class
+        /// code-(language), which becomes {code:language} again; any other pre becomes {noformat}.
+        /// </summary>
+        private class Pre : ConverterBase
+        {
+            public Pre(Converter converter) : base(converter)
+            {
+            }
+
+            public override string Convert(HtmlNode node)
+            {
+                var language = node.GetAttributeValue("class", string.Empty).Split(' ')
+                    .FirstOrDefault(cssClass => cssClass.StartsWith("code-", StringComparison.Ordinal));
+                string macro = language == null ? "{noformat}" : "{code:" + language.Substring("code-".Length) + "}";
+                string closing = language == null ? "{noformat}" : "{code}";
+                string text = WebUtility.HtmlDecode(node.InnerText).Trim('\r', '\n');
+                return Environment.NewLine + macro + Environment.NewLine + text + Environment.NewLine + closing + Environment.NewLine;
+            }
         }
 
         /// <summary>

@@ -4,6 +4,7 @@ using ZaldaLor.Synchronizer.Exceptions;
 using ZaldaLor.Synchronizer.MarkupConverter.Converters.Steps;
 using ZaldaLor.Synchronizer.Tfs4jira2.Connectors.Generic.Models.Tfs.TestSuite;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Tfs.HtmlToSteps;
+using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Tfs.RichTextCaster;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.RichTextCaster.ConfluenceToHTML;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Model;
 using System;

@@ -29,14 +29,38 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Tfs.Ht
 			return string.Concat(node.ChildNodes.Select(ConvertChildToString));
 		}
 
+		/// <summary>
+		/// Text outside the table cells adds no steps.
+		/// </summary>
+		protected void ConvertStepsModelChildren(HtmlNode node)
+		{
+			foreach (var child in node.ChildNodes.Where(child => child.NodeType == HtmlNodeType.Element))
+			{
+				var converter = ConverterFor(child);
+				if (converter == null)
+				{
+					ConvertStepsModelChildren(child);
+				}
+				else
+				{
+					converter.ConvertToStepsModel(child);
+				}
+			}
+		}
+
 		private string ConvertChildToString(HtmlNode child)
 		{
 			if (child.NodeType == HtmlNodeType.Text)
 			{
 				return child.InnerHtml;
 			}
-			var converter = AvailableNodeConverters.Find(nodeConverter => nodeConverter.SupporrtedTags.Contains(child.Name));
+			var converter = ConverterFor(child);
 			return converter == null ? ConvertStringChildren(child) : converter.ConvertToString(child);
+		}
+
+		private IHtmlNodeConverter ConverterFor(HtmlNode node)
+		{
+			return AvailableNodeConverters.Find(nodeConverter => nodeConverter.SupporrtedTags.Contains(node.Name));
 		}
 	}
 }
