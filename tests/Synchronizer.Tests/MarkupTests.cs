@@ -88,9 +88,9 @@ namespace Synchronizer.Tests
         {
             string markup = Create<Converter>().Convert(
                 "<div><b>Bold <b>inner</b></b> and <span style=\"font-style:italic\">italic</span>&nbsp;text</div>\n" +
-                "<div>second   line<br>third &amp; last</div><ol><li>a<ol><li>b</li></ol></li></ol>");
+                "<div>second   line<br>third &amp; <u>last</u> <i>one</i></div><ol><li>a<ol><li>b</li></ol></li></ol>");
 
-            Assert.Equal("*Bold inner* and _italic_ text\n\nsecond line  \nthird & last\n# a\n## b", Lines(markup));
+            Assert.Equal("*Bold inner* and _italic_ text\n\nsecond line  \nthird & +last+ _one_\n# a\n## b", Lines(markup));
         }
 
         [Fact]
@@ -110,7 +110,7 @@ namespace Synchronizer.Tests
         }
 
         [Fact]
-        public void Jira_steps_table_becomes_tfs_steps_and_new_rows_get_new_ids()
+        public void Jira_steps_table_becomes_tfs_steps_each_time_and_new_rows_get_new_ids()
         {
             var doc = new HtmlDocument();
             doc.LoadHtml(
@@ -120,7 +120,10 @@ namespace Synchronizer.Tests
                 "<tr>\n<td class='confluenceTd'>2</td>\n<td class='confluenceTd'>Log in</td>\n<td class='confluenceTd'>Welcome</td>\n<td class='confluenceTd'>&nbsp;</td>\n</tr>\n" +
                 "</tbody></table>\n</div>");
 
-            string steps = new HtmlToStepsConverter().Convert(doc.DocumentNode);
+            // The converter is a singleton of the app, so it converts one table after another.
+            var converter = new HtmlToStepsConverter();
+            converter.Convert(doc.DocumentNode);
+            string steps = converter.Convert(doc.DocumentNode);
 
             Assert.Equal(
                 "<steps id=\"0\" last=\"5\">" +

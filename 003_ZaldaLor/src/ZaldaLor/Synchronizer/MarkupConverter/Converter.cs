@@ -111,7 +111,8 @@ namespace ZaldaLor.Synchronizer.MarkupConverter
 
                 if (string.IsNullOrWhiteSpace(text))
                 {
-                    return IsNextToBlock(node.PreviousSibling) || IsNextToBlock(node.NextSibling) || node.ParentNode == null || BlockTags.Contains(node.ParentNode.Name)
+                    // Only white space between two inline elements separates words.
+                    return IsNextToBlock(node.PreviousSibling) || IsNextToBlock(node.NextSibling)
                         ? string.Empty
                         : " ";
                 }

@@ -34,9 +34,9 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Tfs.Ht
             // The first converter listing the tag name is used; an unlisted tag gives null and the
             // next call throws.
             var converter = AvailableNodeConverters.Find(nodeConverter => nodeConverter.SupporrtedTags.Contains(node.Name));
+            // The model is shared across calls, so the steps of an earlier conversion are dropped.
+            StepsModel.Steps.Clear();
             converter.ConvertToStepsModel(node);
-            // The model is shared across calls, so steps from earlier conversions are written
-            // again.
             return StepsModel.ConvertToXml();
         }
     }
