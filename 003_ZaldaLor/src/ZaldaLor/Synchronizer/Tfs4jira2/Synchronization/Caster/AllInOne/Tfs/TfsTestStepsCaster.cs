@@ -5,6 +5,7 @@ using ZaldaLor.Synchronizer.MarkupConverter.Converters.Steps;
 using ZaldaLor.Synchronizer.Mapping;
 using ZaldaLor.Synchronizer.Services;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Tfs.HtmlToSteps;
+using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Tfs.RichTextCaster;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.RichTextCaster.ConfluenceToHTML;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Model;
 using System;
