@@ -47,7 +47,7 @@ namespace ZaldaLor.Synchronizer.Mapping
 
             // Relations are only filled in when the work item is requested with the Relations
             // expansion.
-            WorkItem workItem = await workItemHttpClient.GetWorkItemAsync(itemId, null, null, WorkItemExpand.Relations, null, cancellationToken).ConfigureAwait(false);
+            var workItem = await workItemHttpClient.GetWorkItemAsync(itemId, null, null, WorkItemExpand.Relations, null, cancellationToken).ConfigureAwait(false);
 
             // The URL must be built the same way as in GetTfsWorkItemRelations, or links added
             // there will not be found here.
