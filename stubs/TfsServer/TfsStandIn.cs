@@ -17,7 +17,8 @@ namespace TfsServer
 {
     public partial class TfsStandIn : IDisposable
     {
-        public static string DefaultDataFile => Path.Combine(Path.GetDirectoryName(typeof(TfsStandIn).Assembly.Location), "tfsserver.json");
+        /// <summary>tfsserver.json beside the program (CodeBase, not Location: test runners run a shadow copy).</summary>
+        public static string DefaultDataFile => Path.Combine(Path.GetDirectoryName(new Uri(typeof(TfsStandIn).Assembly.CodeBase).LocalPath), "tfsserver.json");
 
         private readonly HttpListener listener = new HttpListener();
         private readonly List<Route> routes = new List<Route>();
