@@ -53,16 +53,16 @@ namespace ZaldaLor.Synchronizer.Helpers
         }
 
         /// <summary>
-        /// Any direction other than the two known ones is reported as Undefined rather than
+        /// Any direction other than the two known ones is reported as Unknown rather than
         /// failing.
         /// </summary>
         private static SyncDirection MapDirection(SynchronizationDirection direction)
         {
             return direction switch
             {
-                SynchronizationDirection.TfsToJira => SyncDirection.TfsToJira,
-                SynchronizationDirection.JiraToTfs => SyncDirection.JiraToTfs,
-                _ => SyncDirection.Undefined
+                SynchronizationDirection.TfsToJira => SyncDirection.AzureToJira,
+                SynchronizationDirection.JiraToTfs => SyncDirection.JiraToAzure,
+                _ => SyncDirection.Unknown
             };
         }
     }

@@ -266,6 +266,7 @@ namespace ZaldaLor.Synchronizer.IoC
       ServiceCollectionServiceExtensions.AddSingleton<IApplicationSettingsRepository>(serviceCollection, (IApplicationSettingsRepository) instance61);
       ApplicationSettingsService instance62 = new ApplicationSettingsService(instance38, configurationFile, instance58, instance60, instance61);
       ServiceCollectionServiceExtensions.AddSingleton<IApplicationSettingsService>(serviceCollection, (IApplicationSettingsService) instance62);
+      CryptoService.SynchronizerKeySource = () => instance62.SynchronizerCryptoKey;
       // The analytics module returns a pair made of the analytics facade and its background
       // worker. The worker is registered as one more IWorker beside the synchronization workers
       // further down.

@@ -112,7 +112,7 @@ namespace ZaldaLor.Synchronizer.Services
                 return new KeyValuePair<string, string>(string.Empty, string.Empty);
             }
 
-            IProjectCustomFieldsSource projectCustomFieldsSource = tfsFieldsSourceFactory.CreateFieldsSource(synchronizationProfile.TfsCredentials);
+            var projectCustomFieldsSource = tfsFieldsSourceFactory.CreateFieldsSource(synchronizationProfile.TfsCredentials);
 
             IEnumerable<KeyValuePair<string, string>> customFields = projectCustomFieldsSource.GetCustomFields(synchronizationProfile.TfsProject, cancellationToken);
 

@@ -7,6 +7,12 @@ namespace ZaldaLor.Synchronizer.Domain.Entity
     {
         Unknown = 0,
         JiraToTfs = 1,
-        TfsToJira = 2
+        TfsToJira = 2,
+        None = Unknown,
+
+        // Stored mapping directions (DatabaseSynchronizationDirection) with bit 4, "only on item creation".
+        MapToJiraOnlyOnItemCreation = 5,
+        MapToTfsOnlyOnItemCreation = 6,
+        MapBothWaysOnlyOnItemCreation = 7
     }
 }

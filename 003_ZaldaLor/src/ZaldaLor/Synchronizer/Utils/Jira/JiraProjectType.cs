@@ -6,12 +6,14 @@ namespace ZaldaLor.Synchronizer.Utils.Jira
 		/// First member, so it is the default when the project type has not been set.
 		/// </summary>
 		Unknown,
+		Undefined = Unknown,
 		Classic,
 		NextGen
 	}
 	public enum JiraProjectTypeKey
 	{
 		ServiceDesk,
+		JiraServiceManagement = ServiceDesk,
 		Other
 	}
 }

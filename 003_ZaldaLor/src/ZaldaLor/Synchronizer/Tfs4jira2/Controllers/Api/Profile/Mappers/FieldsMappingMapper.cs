@@ -8,7 +8,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Mappers
     /// Turns one stored field mapping into a field row. It uses the direction mapper that allows
     /// DoNotMap, so a field can report that it is not synchronized.
     /// </summary>
-    public class FieldsMappingMapper
+    public class FieldsMappingMapper : IFieldsMappingMapper
     {
         private readonly SynchronizationDirectionWithDoNotSyncMapper synchronizationDirectionMapper;
         private readonly IMappingConfigurationMapper<ValuesAction, ValueMappingDto> mappingConfigurationMapper;

@@ -3,7 +3,7 @@ using Synchronizer.WebApi.Contracts;
 
 namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Mappers
 {
-    public class HierarchyMapper
+    public class HierarchyMapper : IHierarchyMapper
     {
         /// <summary>
         /// Copies the hierarchy settings stored flat on the profile into the response's hierarchy

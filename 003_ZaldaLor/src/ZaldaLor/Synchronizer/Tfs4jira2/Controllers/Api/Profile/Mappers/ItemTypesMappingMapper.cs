@@ -8,7 +8,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Mappers
     /// Item-type mappings use the direction mapper without DoNotMap, so an unrecognised stored
     /// direction is reported as both ways based on last modified.
     /// </summary>
-    public class ItemTypesMappingMapper
+    public class ItemTypesMappingMapper : IItemTypesMappingMapper
     {
         private readonly SynchronizationDirectionMapper synchronizationDirectionMapper;
         private readonly IMappingConfigurationMapper<ItemTypeAction, ValueMappingDto> mappingConfigurationMapper;

@@ -3,7 +3,7 @@ using Synchronizer.WebApi.Contracts;
 
 namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Mappers
 {
-    public class JiraConfigurationMapper
+    public class JiraConfigurationMapper : IJiraConfigurationMapper
     {
         public JiraConfiguration Map(SyncProfile syncProfile)
         {

@@ -3,7 +3,7 @@ using Synchronizer.WebApi.Contracts;
 
 namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Mappers
 {
-    public class LinksMappingMapper
+    public class LinksMappingMapper : ILinksMappingMapper
     {
         /// <summary>
         /// Copies one link-type pair with its inversion flag.

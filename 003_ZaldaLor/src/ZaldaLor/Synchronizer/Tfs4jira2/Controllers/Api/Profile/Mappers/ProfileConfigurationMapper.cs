@@ -12,15 +12,15 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Mappers
     /// </summary>
     public class ProfileConfigurationMapper : IProfileConfigurationMapper
     {
-        private readonly JiraConfigurationMapper jiraConfigurationMapper;
-        private readonly TfsConfigurationMapper tfsConfigurationMapper;
-        private readonly HierarchyMapper hierarchyMapper;
-        private readonly ItemTypesMappingMapper itemTypesMappingMapper;
-        private readonly FieldsMappingMapper fieldsMappingMapper;
-        private readonly StatusMappingMapper statusMappingMapper;
+        private readonly IJiraConfigurationMapper jiraConfigurationMapper;
+        private readonly ITfsConfigurationMapper tfsConfigurationMapper;
+        private readonly IHierarchyMapper hierarchyMapper;
+        private readonly IItemTypesMappingMapper itemTypesMappingMapper;
+        private readonly IFieldsMappingMapper fieldsMappingMapper;
+        private readonly IStatusMappingMapper statusMappingMapper;
         private readonly IFiltersMapper filtersMapper;
-        private readonly SubtaskMappingMapper subtaskMappingMapper;
-        private readonly LinksMappingMapper linksMappingMapper;
+        private readonly ISubtaskMappingMapper subtaskMappingMapper;
+        private readonly ILinksMappingMapper linksMappingMapper;
 
         private readonly IJqlFilterTranslation jqlFilterTranslation;
 
@@ -32,15 +32,15 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Mappers
         private readonly ISet<string> fieldMappingsToIgnore;
 
         public ProfileConfigurationMapper(
-            JiraConfigurationMapper jiraConfigurationMapper,
-            TfsConfigurationMapper tfsConfigurationMapper,
-            HierarchyMapper hierarchyMapper,
-            ItemTypesMappingMapper itemTypesMappingMapper,
-            FieldsMappingMapper fieldsMappingMapper,
-            StatusMappingMapper statusMappingMapper,
+            IJiraConfigurationMapper jiraConfigurationMapper,
+            ITfsConfigurationMapper tfsConfigurationMapper,
+            IHierarchyMapper hierarchyMapper,
+            IItemTypesMappingMapper itemTypesMappingMapper,
+            IFieldsMappingMapper fieldsMappingMapper,
+            IStatusMappingMapper statusMappingMapper,
             IFiltersMapper filtersMapper,
-            SubtaskMappingMapper subtaskMappingMapper,
-            LinksMappingMapper linksMappingMapper,
+            ISubtaskMappingMapper subtaskMappingMapper,
+            ILinksMappingMapper linksMappingMapper,
             IJqlFilterTranslation jqlFilterTranslation)
         {
             this.jiraConfigurationMapper = jiraConfigurationMapper;

@@ -9,7 +9,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Mappers
     /// as both ways based on last modified. Values carry the primary flag through
     /// StatusValueMappingDto.
     /// </summary>
-    public class StatusMappingMapper
+    public class StatusMappingMapper : IStatusMappingMapper
     {
         private readonly SynchronizationDirectionMapper synchronizationDirectionMapper;
         private readonly IMappingConfigurationMapper<StatusAction, StatusValueMappingDto> mappingConfigurationMapper;

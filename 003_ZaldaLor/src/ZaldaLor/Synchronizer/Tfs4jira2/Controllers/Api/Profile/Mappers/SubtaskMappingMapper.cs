@@ -8,7 +8,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Mappers
     /// Subtask mappings use the DoNotMap-aware direction mapper, and the TFS link type used for
     /// subtasks comes from the profile, not from the field mapping.
     /// </summary>
-    public class SubtaskMappingMapper
+    public class SubtaskMappingMapper : ISubtaskMappingMapper
     {
         private readonly SynchronizationDirectionWithDoNotSyncMapper synchronizationDirectionMapper;
         private readonly IMappingConfigurationMapper<SubtasksAction, ValueMappingDto> mappingConfigurationMapper;

@@ -6,7 +6,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Mappers
     /// <summary>
     /// Builds the TFS connection settings transfer object from the stored profile fields.
     /// </summary>
-    public class TfsConfigurationMapper
+    public class TfsConfigurationMapper : ITfsConfigurationMapper
     {
         public TfsConfiguration Map(SyncProfile syncProfile)
         {

@@ -1,0 +1,28 @@
+namespace ZaldaLor.Synchronizer.Domain.Entity
+{
+    /// <summary>
+    /// Values of FieldMapping.MappingMode (stored as int). 0, a new mapping, copies the value
+    /// through the casters; 2 maps through the value mappings and 3 through the user mappings.
+    /// </summary>
+    public static class MappingMode
+    {
+        public const int CUSTOM = 0;
+        public const int TFS_TEXT_WHITELIST = 1;
+        public const int VALUEMAPPER = 2;
+        public const int USERMAPPER = 3;
+        public const int TFS_TEXT_REGEX = 4;
+        public const int TFS_TEXT_TRANSFORM = 5;
+
+        public const int Direct = CUSTOM;
+        public const int SourceMapping = CUSTOM;
+        public const int ValueMapping = VALUEMAPPER;
+        public const int MapValue = VALUEMAPPER;
+        public const int MAP_VALUES = VALUEMAPPER;
+        public const int USER_MAP = USERMAPPER;
+
+        /// <summary>
+        /// Sprint fields: to Jira the sprint is set only while the issue has none.
+        /// </summary>
+        public const int OnlyIfEmpty = TFS_TEXT_WHITELIST;
+    }
+}
