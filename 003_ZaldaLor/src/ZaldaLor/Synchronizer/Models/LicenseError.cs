@@ -6,6 +6,7 @@ namespace ZaldaLor.Synchronizer.Models
     public enum LicenseError
     {
         AddOnNotFound,
+        NotFound = AddOnNotFound,
         UnknownError,
         Invalid,
         AddOnTooOld,

@@ -126,7 +126,7 @@ namespace ZaldaLor.Synchronizer.Services
         {
             // The direction is a flags value, so the profile may enable this direction, the other
             // one, or both.
-            if ((context.SyncProfile.CommentSyncDirection & SynchronizationDirection.FromExternalToAzure) == 0)
+            if ((context.SyncProfile.CommentSyncDirection & SyncDirection.JiraToTfs) == 0)
             {
                 Log.Debug("Synchronization of comments from Jira is turned off");
                 return 0;
@@ -158,7 +158,7 @@ namespace ZaldaLor.Synchronizer.Services
         private async Task<int> SyncFromTfsToJira(IJiraIssue jiraIssue, IItem workItem, SynchronizationContext context,
             ICollection<CommentPair> commentPairs, CancellationToken cancelToken)
         {
-            if ((context.SyncProfile.CommentSyncDirection & SynchronizationDirection.FromAzureToExternal) == 0)
+            if ((context.SyncProfile.CommentSyncDirection & SyncDirection.TfsToJira) == 0)
             {
                 Log.Debug("Synchronization of comments from TFS is turned off");
                 return 0;

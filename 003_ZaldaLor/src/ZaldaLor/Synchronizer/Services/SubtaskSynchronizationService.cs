@@ -32,7 +32,7 @@ namespace ZaldaLor.Synchronizer.Services
         /// </summary>
         private ITfsWorkItemLinkType GetSubtaskTfsWorkItemLinkType(SynchronizationContext context, CancellationToken cancellationToken)
         {
-            if (context.SyncProfile.SubtaskSyncDirection == SynchronizationDirection.None) return null;
+            if (context.SyncProfile.SubtaskSyncDirection == (int)SynchronizationDirection.None) return null;
 
             return context.TfsConnector.GetLinkTypesSource()
                 .GetLinkTypesForSubtasks(cancellationToken)

@@ -6,6 +6,7 @@ namespace ZaldaLor.Synchronizer.Domain.Entity
     public enum FilterMatching
     {
         AtLeastOneFilter,
-        AllFilters
+        AllFilters,
+        AnyFilters = AtLeastOneFilter
     }
 }

@@ -7,6 +7,7 @@ namespace ZaldaLor.Synchronizer.Domain.Entity
     {
         Draft = 0,
         Disabled = 1,
-        Enabled = 2
+        Enabled = 2,
+        Running = Enabled
     }
 }

@@ -34,7 +34,7 @@ namespace ZaldaLor.Synchronizer.Services.Jira.Comments
             // API.
             if (jiraProjectTypeKeyDiscoverer.DiscoverProjectType(synchronizationProfile) ==
                 Utils.Jira.JiraProjectTypeKey.ServiceDesk &&
-                synchronizationProfile.JiraServiceDeskCommentVisibility != ServiceDeskCommentVisibility.External)
+                synchronizationProfile.JiraServiceDeskCommentVisibility != Domain.Entity.JiraServiceDeskCommentVisibility.External)
             {
                 return jiraInternalServiceDeskCommentService;
             }

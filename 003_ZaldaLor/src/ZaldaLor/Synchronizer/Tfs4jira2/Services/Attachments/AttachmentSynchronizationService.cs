@@ -37,6 +37,18 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services.Attachments
         private static readonly ILog Log = LogManager.GetLogger(typeof(AttachmentSynchronizationService));
         private static readonly char[] ForbiddenFileNameChars = Path.GetInvalidFileNameChars();
 
+        /// <summary>
+        /// The attachment name becomes a file name in the cache directory, so a name with path or
+        /// other forbidden characters is refused before anything is written.
+        /// </summary>
+        private static void ValidateFileName(string fileName)
+        {
+            if (string.IsNullOrEmpty(fileName) || fileName.IndexOfAny(ForbiddenFileNameChars) >= 0)
+            {
+                throw new ArgumentException($"Attachment file name '{fileName}' is not a valid file name");
+            }
+        }
+
         private readonly IAuthenticationFactory basicAuthenticationFactory;
         private readonly IAuthenticationFactory ntlmAuthenticationFactory;
         private readonly IPairingService<AttachmentPair, long, long> attachmentsPairingService;

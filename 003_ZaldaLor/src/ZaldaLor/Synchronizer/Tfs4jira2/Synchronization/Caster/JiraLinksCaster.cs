@@ -23,7 +23,9 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster
             /// </summary>
             Forward = 1,
             Backward = 2,
-            Both = 3
+            Both = 3,
+            Outward = Forward,
+            Inward = Backward
         }
 
         private readonly SynchronizationProfile synchronizationProfile;

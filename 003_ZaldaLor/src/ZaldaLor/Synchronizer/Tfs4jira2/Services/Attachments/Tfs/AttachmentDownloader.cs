@@ -17,6 +17,18 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services.Attachments.Tfs
         private readonly IAuthenticationFactory ntlmAuthenticationFactory;
         private static readonly char[] ForbiddenFileNameChars = Path.GetInvalidFileNameChars();
 
+        /// <summary>
+        /// The attachment name becomes a file name in the cache directory, so a name with path or
+        /// other forbidden characters is refused before anything is written.
+        /// </summary>
+        private static void ValidateFileName(string fileName)
+        {
+            if (string.IsNullOrEmpty(fileName) || fileName.IndexOfAny(ForbiddenFileNameChars) >= 0)
+            {
+                throw new ArgumentException($"Attachment file name '{fileName}' is not a valid file name");
+            }
+        }
+
         public AttachmentDownloader(IAuthenticationFactory basicAuthenticationFactory, IAuthenticationFactory ntlmAuthenticationFactory)
         {
             this.basicAuthenticationFactory = basicAuthenticationFactory ?? throw new ArgumentNullException(nameof(basicAuthenticationFactory));
