@@ -70,7 +70,7 @@ namespace ZaldaLor.Synchronizer.Controllers {
 	    {
 	        using (DbConnectionPool.CreateManualConnection())
 	        {
-                ViewBag.DisplayBackButton = CustomAuthorize.CheckIfUserAuthorized(Request, _applicationSettingsService);
+                ViewBag.DisplayBackButton = CustomAuthorize.HasAccess(HttpContext);
 
                 if (id == null)
                 {

@@ -8,9 +8,10 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization;
 
 /// <summary>
 /// One periodic pass of a profile: the Jira-to-TFS cycle over issues changed since the last
-/// successful scan, then the TFS-to-Jira pass over work items changed since then. Nothing runs
-/// while the guard stops synchronization without filters. Each failing pair is saved as an error
-/// and the others go on.
+/// successful scan, then the TFS-to-Jira pass over work items changed since then. While the guard
+/// stops synchronization without filters nothing runs and the worker is told so by
+/// SynchronizationWithoutFiltersStoppedException. Each failing pair is saved as an error and the
+/// others go on.
 /// </summary>
 public class SingleSynchronizationCycle
 {
@@ -52,7 +53,7 @@ public class SingleSynchronizationCycle
     {
         if (synchronizationWithoutFiltersGuard.ShouldPeriodicSynchronizationBeStopped(context.SyncProfile))
         {
-            return;
+            throw new ZaldaLor.Synchronizer.Exceptions.SynchronizationWithoutFiltersStoppedException();
         }
 
         await jiraSingleSynchronizationCycle.SynchronizeAsync(cancellationToken, context).ConfigureAwait(false);
