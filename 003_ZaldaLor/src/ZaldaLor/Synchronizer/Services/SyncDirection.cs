@@ -1,8 +1,8 @@
 namespace ZaldaLor.Synchronizer.Services
 {
     /// <summary>
-    /// Flags of SyncProfile.SyncDirection and SubtaskSyncDirection: 1 from TFS to Jira, 2 from
-    /// Jira to TFS.
+    /// Flags of SyncProfile.SyncDirection, SubtaskSyncDirection, CommentSyncDirection and
+    /// AttachmentMappingMode: 1 from TFS to Jira, 2 from Jira to TFS.
     /// </summary>
     public static class SyncDirection
     {

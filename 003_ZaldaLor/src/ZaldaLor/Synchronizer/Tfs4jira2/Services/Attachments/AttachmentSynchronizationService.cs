@@ -108,7 +108,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services.Attachments
             var count = 0;
             var attachmentsSizes = new List<long>();
 
-            if ((context.SyncProfile.AttachmentMappingMode & ZaldaLor.Synchronizer.Domain.AttachmentMappingMode.tfs4jira) == 0)
+            if ((context.SyncProfile.AttachmentMappingMode & ZaldaLor.Synchronizer.Services.SyncDirection.JiraToTfs) == 0)
             {
                 Log.Debug($"Not syncing attachments for pair #{workItem.Id} - {issue.Key} - not configured");
                 return new AttachmentSyncResult(count, attachmentsSizes);
@@ -220,7 +220,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services.Attachments
         {
             var attachmentsSizes = new List<long>();
             var attachmentsCount = 0;
-            if ((syncProfile.AttachmentMappingMode & ZaldaLor.Synchronizer.Domain.AttachmentMappingMode.jira4tfs) == 0)
+            if ((syncProfile.AttachmentMappingMode & ZaldaLor.Synchronizer.Services.SyncDirection.TfsToJira) == 0)
             {
                 return new AttachmentSyncResult(attachmentsCount, attachmentsSizes);
             }
