@@ -37,6 +37,18 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services.Attachments
         private static readonly ILog Log = LogManager.GetLogger(typeof(AttachmentSynchronizationService));
         private static readonly char[] ForbiddenFileNameChars = Path.GetInvalidFileNameChars();
 
+        /// <summary>
+        /// The attachment name becomes a file name in the cache directory, so a name with path or
+        /// other forbidden characters is refused before anything is written.
+        /// </summary>
+        private static void ValidateFileName(string fileName)
+        {
+            if (string.IsNullOrEmpty(fileName) || fileName.IndexOfAny(ForbiddenFileNameChars) >= 0)
+            {
+                throw new ArgumentException($"Attachment file name '{fileName}' is not a valid file name");
+            }
+        }
+
         private readonly IAuthenticationFactory basicAuthenticationFactory;
         private readonly IAuthenticationFactory ntlmAuthenticationFactory;
         private readonly IPairingService<AttachmentPair, long, long> attachmentsPairingService;
@@ -96,7 +108,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services.Attachments
             var count = 0;
             var attachmentsSizes = new List<long>();
 
-            if ((context.SyncProfile.AttachmentMappingMode & ZaldaLor.Synchronizer.Domain.AttachmentMappingMode.tfs4jira) == 0)
+            if ((context.SyncProfile.AttachmentMappingMode & ZaldaLor.Synchronizer.Services.SyncDirection.JiraToTfs) == 0)
             {
                 Log.Debug($"Not syncing attachments for pair #{workItem.Id} - {issue.Key} - not configured");
                 return new AttachmentSyncResult(count, attachmentsSizes);
@@ -208,7 +220,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services.Attachments
         {
             var attachmentsSizes = new List<long>();
             var attachmentsCount = 0;
-            if ((syncProfile.AttachmentMappingMode & ZaldaLor.Synchronizer.Domain.AttachmentMappingMode.jira4tfs) == 0)
+            if ((syncProfile.AttachmentMappingMode & ZaldaLor.Synchronizer.Services.SyncDirection.TfsToJira) == 0)
             {
                 return new AttachmentSyncResult(attachmentsCount, attachmentsSizes);
             }
