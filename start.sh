@@ -20,7 +20,7 @@ stop() {
 trap stop EXIT
 trap 'exit 0' INT TERM
 
-for s in JiraServer:$((port + 1)) TfsServer:$((port + 2)); do
+for s in JiraServer:$((port + 1)) TfsServer:$((port + 2)) CloudServices:$((port + 3)); do
   name=${s%%:*}; sport=${s##*:}
   exe=$root/stubs/$name/bin/Debug/$name.exe
   if [ -f "$exe" ]; then
@@ -29,6 +29,7 @@ for s in JiraServer:$((port + 1)) TfsServer:$((port + 2)); do
     echo "$name stand-in: http://127.0.0.1:$sport/"
   fi
 done
+[ "$port" = 8080 ] || echo "note: Web.config points the outside services at 127.0.0.1:8083, not at the CloudServices stand-in on $((port + 3))"
 
 fastcgi-mono-server4 /applications=/:"$site" /socket=tcp:127.0.0.1:$((port + 1000)) > "$run/fastcgi.log" 2>&1 &
 pids+=($!)

@@ -15,7 +15,7 @@ namespace ZaldaLor.Synchronizer.Analytics
     {
         private const string ANALYTICS_FUNCTION = "events";
 
-        public static readonly Uri AnalyticsUri = new Uri("https://product-events.example/");
+        public static Uri AnalyticsUri => new Uri(new Services.ConfigService().Get("analyticsUrl", "https://product-events.example/"));
         
         private readonly IHttpClientFactory httpClientFactory;
         private readonly IAnalyticsEventContentFactory analyticsEventContentFactory;

@@ -156,7 +156,7 @@ namespace ZaldaLor.Synchronizer.Client
         /// </summary>
         private async Task Send(Dictionary<string, string> data)
         {
-            var client = httpClientFactory.Create("http://www.google-analytics.com/collect", NullAuth.None);
+            var client = httpClientFactory.Create(ApplicationProperties.GoogleAnalyticsUrl, NullAuth.None);
 
             var httpContent = PreparePostDataString(data, GetCommonAnalyticsParams);
             await client.PostAsync(string.Empty, httpContent);
