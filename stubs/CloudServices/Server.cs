@@ -121,7 +121,7 @@ namespace CloudServices
         {
             MigrationToken(request);
             string synchronizerId = route.Groups["sid"].Value;
-            var command = commands.FirstOrDefault(c => c["synchronizerId"].Type == JTokenType.Null
+            var command = commands.FirstOrDefault(c => (string)c["synchronizerId"] == null
                                                        || string.Equals((string)c["synchronizerId"], synchronizerId, StringComparison.OrdinalIgnoreCase));
             if (command == null)
                 return (204, null);
@@ -163,7 +163,7 @@ namespace CloudServices
             foreach (var profile in profiles.OfType<JObject>())
             {
                 var jira = profile["jiraConfiguration"] as JObject ?? new JObject();
-                jira["url"] = token["jiraCloudUrl"];
+                jira["url"] = ((string)token["jiraCloudUrl"]).TrimEnd('/');
                 jira["isCloud"] = true;
                 profile["jiraConfiguration"] = jira;
             }
@@ -337,9 +337,9 @@ namespace CloudServices
                 response.OutputStream.Write(bytes, 0, bytes.Length);
                 response.Close();
             }
-            catch (HttpListenerException)
+            catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException)
             {
-                // the client went away
+                // the client went away, or the listener already answered (411 for a body without a length)
             }
         }
 
