@@ -11,6 +11,7 @@ using ZaldaLor.Synchronizer.Analytics;
 using ZaldaLor.Synchronizer.Analytics.Enums;
 using ZaldaLor.Synchronizer.Analytics.Models;
 using ZaldaLor.Synchronizer.Services;
+using SyncDirection = ZaldaLor.Synchronizer.Analytics.Enums.SyncDirection;
 
 namespace Synchronizer.Tests
 {
