@@ -20,13 +20,18 @@ stop() {
 trap stop EXIT
 trap 'exit 0' INT TERM
 
-for s in JiraServer:$((port + 1)) TfsServer:$((port + 2)); do
+for s in JiraServer:$((port + 1)) TfsServer:$((port + 2)) DirectoryServer:$((port + 4)) SmtpServer:$((port + 5)); do
   name=${s%%:*}; sport=${s##*:}
   exe=$root/stubs/$name/bin/Debug/$name.exe
   if [ -f "$exe" ]; then
-    mono "$exe" "$sport" > "$run/$name.log" 2>&1 &
+    if [ "$name" = SmtpServer ]; then
+      mono "$exe" "$sport" "$run/mails" > "$run/$name.log" 2>&1 &
+      echo "$name stand-in: smtp 127.0.0.1:$sport (mails kept in $run/mails)"
+    else
+      mono "$exe" "$sport" > "$run/$name.log" 2>&1 &
+      echo "$name stand-in: http://127.0.0.1:$sport/"
+    fi
     pids+=($!)
-    echo "$name stand-in: http://127.0.0.1:$sport/"
   fi
 done
 
