@@ -23,7 +23,6 @@ using ZaldaLor.Synchronizer.Exceptions;
 using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Domain.scan;
 using System.Threading;
-using Synchronizer.WebApi.Contracts.Auth;
 using ZaldaLor.Synchronizer.Connectors.Tfs;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Models;
 using ZaldaLor.Synchronizer.Models.Git;

@@ -1,5 +1,4 @@
 using Microsoft.TeamFoundation.WorkItemTracking.Client;
-using Microsoft.TeamFoundation.WorkItemTracking.Proxy;
 using Microsoft.VisualStudio.Services.Common;
 using ZaldaLor.Synchronizer.Connectors.Generic;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Sources;

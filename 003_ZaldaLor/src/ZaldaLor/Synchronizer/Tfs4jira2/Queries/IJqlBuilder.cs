@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using log4net;
 using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Exceptions;
-using Synchronizer.WebApi.Contracts.Enums;
 using FilterMatching = ZaldaLor.Synchronizer.Domain.Entity.FilterMatching;
 
 namespace ZaldaLor.Synchronizer.Tfs4jira2.Queries

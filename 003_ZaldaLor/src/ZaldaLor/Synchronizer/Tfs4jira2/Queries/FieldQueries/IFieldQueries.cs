@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Exceptions;
-using Synchronizer.WebApi.Contracts.Enums;
 using FilterOperator = ZaldaLor.Synchronizer.Domain.Entity.FilterOperator;
 
 namespace ZaldaLor.Synchronizer.Tfs4jira2.Queries.FieldQueries

@@ -150,7 +150,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.FieldMappings
         private IReadOnlyCollection<KeyValuePair<string, string>> GetJiraFieldKeyNamePairs(ISet<string> jiraFieldsToSkip, SyncProfile profile)
         {
             // The second argument's meaning lies in the fields source and is passed as it stands.
-            IReadOnlyDictionary<string, string> jiraFieldsAvailableToMap = jiraFieldsSource.GetFieldsAvailableToMap(profile, true);
+            var jiraFieldsAvailableToMap = jiraFieldsSource.GetFieldsAvailableToMap(profile, true);
             return jiraFieldsAvailableToMap.Where(fm => !jiraFieldsToSkip.Contains(fm.Key)).ToArray();
         }
 

@@ -252,7 +252,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.UserMapping
             // ValueUnsafe returns the contained value or null when the option is empty, so a user
             // without an e-mail or id produces a UserToMap with null fields instead of being
             // dropped.
-            return this.jiraUsersProvider.GetUsersForProfile(profile: new SynchronizationProfile(profile))
+            return this.jiraUsersProvider.GetUsersForProfile(synchronizationProfile: new SynchronizationProfile(profile))
                 .Select(jiraUserInfo => new UserToMap(
                     profile.OnDemandJira ? jiraUserInfo.AccountId.ValueUnsafe() : jiraUserInfo.UserName.ValueUnsafe(),
                     jiraUserInfo.DisplayName.ValueUnsafe(), jiraUserInfo.Email.ValueUnsafe()))
@@ -262,7 +262,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.UserMapping
         private IReadOnlyCollection<UserToMap> FetchJiraUsersMatchingQuery(SyncProfile profile, string query)
         {
             var syncProfile = new SynchronizationProfile(profile);
-            return this.jiraUsersProvider.FetchUsersMatchingQuery(profile: syncProfile, query: query)
+            return this.jiraUsersProvider.FetchUsersMatchingQuery(synchronizationProfile: syncProfile, query: query)
                 .Select(jiraUserInfo => new UserToMap(
                     profile.OnDemandJira ? jiraUserInfo.AccountId.ValueUnsafe() : jiraUserInfo.UserName.ValueUnsafe(),
                     jiraUserInfo.DisplayName.ValueUnsafe(), jiraUserInfo.Email.ValueUnsafe()))

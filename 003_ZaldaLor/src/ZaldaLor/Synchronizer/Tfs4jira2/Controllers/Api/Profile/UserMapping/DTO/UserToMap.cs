@@ -5,7 +5,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.UserMapping.DT
     /// </summary>
     public readonly struct UserToMap
     {
-        public UserToMap(string key, string displayName, string email)
+        public UserToMap(string key, string displayName, string email = null)
         {
             this.Key = key;
             this.DisplayName = displayName;
