@@ -10,7 +10,7 @@ namespace ZaldaLor.Synchronizer.Client
         public Task<System.IO.Stream> Get(string url, IAuthentication authentication)
         {
             // Any non-success status is disallowed: the list of accepted extra codes is empty.
-            return Client.RestClient.Request(HttpMethod.Get, url, content: null, allowedResponseCodes: System.Array.Empty<HttpStatusCode>(), authentication, customHeaders: null);
+            return Client.RestClient.Request(HttpMethod.Get, url, json: null, expectedCodes: System.Array.Empty<HttpStatusCode>(), authentication, headers: null);
         }
     }
 }

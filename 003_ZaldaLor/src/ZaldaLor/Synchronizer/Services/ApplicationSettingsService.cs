@@ -106,7 +106,7 @@ namespace ZaldaLor.Synchronizer.Services
             SetSettings(new[] { new KeyValuePair<string, string>(key, value) });
         }
 
-        public void SetSettings(KeyValuePair<string, string>[] settings) {
+        public void SetSettings(params KeyValuePair<string, string>[] settings) {
             applicationSettingsRepository.Save(settings);
         }
 

@@ -16,6 +16,6 @@ namespace ZaldaLor.Synchronizer.Services
 
         void SetSetting(string key, string value);
 
-        void SetSettings(KeyValuePair<string, string>[] settings);
+        void SetSettings(params KeyValuePair<string, string>[] settings);
     }
 }

@@ -37,7 +37,7 @@ namespace ZaldaLor.Synchronizer.Services
                 // Reversed direction marks parentWorkItem as the parent, the same shape that
                 // ParentPredicate matches.
                 workItem.ItemsLinkCollection.Add(new WorkItemsLink(parentWorkItem.Id,
-                    subtaskTfsWorkItemLinkType.ReferenceName, isReversed: true));
+                    subtaskTfsWorkItemLinkType.ReferenceName, isReversedDirection: true));
             }
 
             // Saves only when something changed, so an item already linked to the right parent

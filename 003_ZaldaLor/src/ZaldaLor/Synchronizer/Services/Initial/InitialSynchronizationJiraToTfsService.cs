@@ -136,7 +136,7 @@ namespace ZaldaLor.Synchronizer.Services.Initial
                 return;
             }
 
-            var jiraFieldsMeta = jiraService.GetCachedFieldsMetadata(context.SyncProfile, mappableItemTypes: null);
+            var jiraFieldsMeta = jiraService.GetCachedFieldsMetadata(context.SyncProfile, ensureFieldForMappingIncluded: null);
             var initialSyncIssueSkipper = new SkippedIssuesAdaptorTillInitialSyncIsRefactored(
                 new SkipIssues(jiraService, fieldMapperToTfs));
             var filteredIssuesToSynchronize = filterService.FilterIssues(
@@ -273,7 +273,7 @@ namespace ZaldaLor.Synchronizer.Services.Initial
             if (synchronizationService.SynchronizeIssue(
                 issueKey: issueKey,
                 context: context,
-                synchronizationResults: out synchronizationResults,
+                createdPairs: out synchronizationResults,
                 cancellationToken: cancellationToken
             ) != null)
             {
@@ -317,10 +317,10 @@ namespace ZaldaLor.Synchronizer.Services.Initial
             var synchronizationResults = await initialSynchronizationPairSync.SynchronizePairAsync(
                 issueKey: issueKey,
                 workItemId: linkedWorkItemId,
-                shouldUpdateFieldsRegardlessOfChanges: true,
+                force: true,
                 context: context,
                 cancellationToken: cancellationToken,
-                direction: SynchronizationDirection.JiraToTfs
+                forceDirection: SynchronizationDirection.JiraToTfs
             ).ConfigureAwait(false);
 
             // This counter advances whenever SynchronizePairAsync returns. A thrown exception
@@ -348,7 +348,7 @@ namespace ZaldaLor.Synchronizer.Services.Initial
                 return;
             }
 
-            var jiraFieldsMeta = jiraService.GetCachedFieldsMetadata(context.SyncProfile, mappableItemTypes: null);
+            var jiraFieldsMeta = jiraService.GetCachedFieldsMetadata(context.SyncProfile, ensureFieldForMappingIncluded: null);
             var initialSyncIssueSkipper = new SkippedIssuesAdaptorTillInitialSyncIsRefactored(
                 new SkipIssues(jiraService, fieldMapperToTfs));
             var issuesToSynchronize = filterService.FilterIssues(

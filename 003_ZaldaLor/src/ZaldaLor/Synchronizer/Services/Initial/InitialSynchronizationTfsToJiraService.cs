@@ -343,7 +343,7 @@ namespace ZaldaLor.Synchronizer.Services.Initial
             Log.Debug($"Initial synchronization: TFS work item #{workItemId} is already paired with Jira issue {linkedIssueKey} and synchronization mode is ResyncUpdate"
                 + " -- trying to update the issue");
             string stringWorkItemId = workItemId.ToString(CultureInfo.InvariantCulture);
-            IEnumerable<Tuple<string, int>> synchronized = await initialSynchronizationPairSync.SynchronizePairAsync(linkedIssueKey, stringWorkItemId, shouldResynchronize: true, context,
+            IEnumerable<Tuple<string, int>> synchronized = await initialSynchronizationPairSync.SynchronizePairAsync(linkedIssueKey, stringWorkItemId, force: true, context,
                     cancellationToken, SynchronizationDirection.TfsToJira)
                 .ConfigureAwait(continueOnCapturedContext: false);
             context.SyncProfile.InitialSyncWorkItemsSynchronized++;

@@ -153,7 +153,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services
 		private void RegisterSynchronizerInConnectApp(string synchronizerId, MigrationSettings migrationSettings) =>
 			jsonServiceWrapper.PutJson(url: $"{BuildInfo.OnDemandDeploymentUrl}/rest/selfhosted/migration/{synchronizerId}/entry",
 				authentication: BearerAuth.Create(migrationSettings.MigrationToken),
-				content: null,
-				expectedStatusCode: HttpStatusCode.Accepted);
+				json: null,
+				expectedCode: HttpStatusCode.Accepted);
 	}
 }

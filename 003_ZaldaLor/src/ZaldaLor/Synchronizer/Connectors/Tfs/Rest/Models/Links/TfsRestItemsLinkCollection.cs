@@ -115,7 +115,7 @@ namespace ZaldaLor.Synchronizer.Connectors.Tfs.Rest.Models.Links
         public void AddParent(int parentId)
         {
             var currentParentLink = GetParentWorkItemLink();
-            IItemsLink parentLink = new WorkItemsLink(parentId, "System.LinkTypes.Hierarchy", reversedDirection: true);
+            IItemsLink parentLink = new WorkItemsLink(parentId, "System.LinkTypes.Hierarchy", isReversedDirection: true);
 
             // Re-adding the current parent is a no-op; a different parent first records removal of
             // the old one, then records the new one as added.
