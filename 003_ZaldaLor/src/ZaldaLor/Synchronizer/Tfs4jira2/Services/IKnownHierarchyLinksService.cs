@@ -1,7 +1,6 @@
 using System.Transactions;
 using log4net;
 using LanguageExt;
-using Microsoft.SqlServer.Server;
 using ZaldaLor.Synchronizer.Connectors.Generic.Models;
 using ZaldaLor.Synchronizer.Domain;
 using ZaldaLor.Synchronizer.Domain.Entity;

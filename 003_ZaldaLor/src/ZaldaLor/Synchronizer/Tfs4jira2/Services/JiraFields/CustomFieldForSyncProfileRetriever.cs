@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using NuGet;
 using ZaldaLor.Synchronizer.Tfs4jira2.Models.Jira;
 
 namespace ZaldaLor.Synchronizer.Tfs4jira2.Services.JiraFields
