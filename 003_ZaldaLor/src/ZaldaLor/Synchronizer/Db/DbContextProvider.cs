@@ -5,7 +5,6 @@ using ZaldaLor.Synchronizer.Db.Firebird;
 using ZaldaLor.Synchronizer.Db.SQLCE;
 using ZaldaLor.Synchronizer.Db.SQLExpress;
 using ZaldaLor.Synchronizer.Domain;
-using ZaldaLor.Synchronizer.Util;
 
 namespace ZaldaLor.Synchronizer.Db
 {

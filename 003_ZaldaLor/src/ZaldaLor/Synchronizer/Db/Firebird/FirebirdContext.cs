@@ -33,7 +33,7 @@ namespace ZaldaLor.Synchronizer.Db.Firebird
                 Log.Info("Initializing Firebird database");
                 // Migrations run to the latest version when the database is first used.
                 Database.SetInitializer(
-                    new MigrateDatabaseToLatestVersion<FirebirdContext, Configuration>());
+                    new MigrateDatabaseToLatestVersion<FirebirdContext, global::synchronizer.Db.Firebird.Migrations.Configuration>());
 
                 // Must run before any context opens a connection, because the connection string is
                 // read only from configuration.

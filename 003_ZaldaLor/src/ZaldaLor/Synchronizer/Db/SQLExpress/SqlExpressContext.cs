@@ -26,7 +26,7 @@ namespace ZaldaLor.Synchronizer.Db.SQLExpress
             {
                 // Migrations run to the latest version when the database is first used.
                 Database.SetInitializer(
-                    new MigrateDatabaseToLatestVersion<SqlExpressContext, Configuration>());
+                    new MigrateDatabaseToLatestVersion<SqlExpressContext, global::synchronizer.Db.SQLExpress.Migrations.Configuration>());
             }
             catch (Exception ex)
             {

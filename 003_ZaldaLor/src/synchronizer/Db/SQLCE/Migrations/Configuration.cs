@@ -6,7 +6,6 @@ using System.Data.Entity.Migrations;
 using System.Linq;
 using ZaldaLor.Synchronizer.Db.SQLCE;
 using ZaldaLor.Synchronizer.Domain.Entity;
-using ZaldaLor.Synchronizer.Domain.Tfs;
 using System.Configuration;
 
 namespace synchronizer.Db.SQLCE.Migrations
