@@ -9,6 +9,7 @@ namespace synchronizer.Db.Firebird.Migrations
     using System.Data.Entity.Migrations;
     using System.Data.Entity.Migrations.Infrastructure;
     using System.Data.Entity.Migrations.Model;
+    using System.Data.Entity.Migrations.Sql;
 
     internal sealed class Configuration : DbMigrationsConfiguration<FirebirdContext>
     {
