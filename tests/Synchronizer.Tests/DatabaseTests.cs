@@ -141,5 +141,31 @@ namespace Synchronizer.Tests
                 Assert.Equal(0, context.SynchronizationErrors.Count());
             }
         }
+
+        [Fact]
+        public void SynchronizationRecordIsFoundForItsProfileAndGoesWithIt()
+        {
+            var profile = new SyncProfile(Guid.NewGuid()) { Name = "Profile S" };
+            var other = new SyncProfile(Guid.NewGuid()) { Name = "Profile T" };
+            var at = new DateTime(2024, 5, 6, 7, 8, 9, 123, DateTimeKind.Utc).AddTicks(4567);
+            using (var context = DbContextProvider.GetContext())
+            {
+                context.Profiles.Add(profile);
+                context.Profiles.Add(other);
+                context.Synchronizations.Add(new Synchronization("AB-2", "42", at, at, 3) { SyncProfile = profile });
+                context.SaveChanges();
+            }
+
+            using (var context = DbContextProvider.GetContext())
+            {
+                var found = context.Synchronizations.LastSynchronization(profile, "ab-2", "42");
+                Assert.Equal(3, found.TfsWorkItemRevision);
+                Assert.Equal(at, found.SynchronizationDate.ToUniversalTime());
+                Assert.Null(context.Synchronizations.LastSynchronization(other, "AB-2", "42"));
+                context.Profiles.Remove(context.Profiles.Single(p => p.Guid == profile.Guid));
+                context.SaveChanges();
+                Assert.Null(context.Synchronizations.LastSynchronization(profile, "AB-2", "42"));
+            }
+        }
     }
 }
