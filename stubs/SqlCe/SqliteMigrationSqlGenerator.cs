@@ -65,6 +65,9 @@ namespace SqlCe.Stub
                     case DropTableOperation drop:
                         Add("DROP TABLE " + Quote(Name(drop.Name)));
                         break;
+                    case AlterColumnOperation _:
+                        // SQLite enforces neither lengths nor declared types, and cannot alter a column: the column stays.
+                        break;
                     case DropForeignKeyOperation _:
                         // Foreign keys live inside their table in SQLite; they go with the table or column they belong to.
                         break;
@@ -127,11 +130,8 @@ namespace SqlCe.Stub
         {
             if (!string.IsNullOrWhiteSpace(column.StoreType))
                 return column.StoreType;
-            var storeType = ProviderManifest.GetStoreType(column.TypeUsage);
-            var name = storeType.EdmType.Name;
-            if (storeType.Facets.TryGetValue("MaxLength", false, out var max) && max.Value is int length && !max.IsUnbounded && column.MaxLength != null)
-                name += "(" + length + ")";
-            return name;
+            var name = ProviderManifest.GetStoreType(column.TypeUsage).EdmType.Name;
+            return column.MaxLength != null && column.MaxLength < int.MaxValue ? name + "(" + column.MaxLength + ")" : name;
         }
 
         private static bool IsInteger(ColumnModel column)
