@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Microsoft.TeamFoundation.VersionControl.Common.Internal;
 using ZaldaLor.Synchronizer.Client;
 using ZaldaLor.Synchronizer.Domain.scan;
 

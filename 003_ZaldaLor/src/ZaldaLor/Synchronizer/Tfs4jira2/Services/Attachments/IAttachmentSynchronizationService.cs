@@ -1,4 +1,3 @@
-using Microsoft.TeamFoundation.VersionControl.Common;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ZaldaLor.Synchronizer.Common.ExceptionHandling;

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.TeamFoundation.WorkItemTracking.Client;
-using Microsoft.TeamFoundation.WorkItemTracking.Common;
 using ZaldaLor.Synchronizer.Connectors.Generic.Models;
 
 namespace ZaldaLor.Synchronizer.Connectors.Tfs.Soap.Models
