@@ -12,7 +12,8 @@ namespace TfsServer
 {
     public class VersionControlStore
     {
-        public static string DefaultDataFile => Path.Combine(Path.GetDirectoryName(typeof(VersionControlStore).Assembly.Location), "tfvc.json");
+        /// <summary>tfvc.json beside the program (its original place, also when a test runner shadow-copies the assembly).</summary>
+        public static string DefaultDataFile => Path.Combine(Path.GetDirectoryName(new Uri(typeof(VersionControlStore).Assembly.CodeBase).LocalPath), "tfvc.json");
 
         private readonly JObject data;
 
