@@ -9,7 +9,6 @@ using Microsoft.TeamFoundation.VersionControl.Client;
 using Microsoft.TeamFoundation.WorkItemTracking.Client;
 using ZaldaLor.Synchronizer.Db;
 using ZaldaLor.Synchronizer.Extensions;
-using ZaldaLor.Synchronizer.Models.Git.Item;
 using ZaldaLor.Synchronizer.Utils;
 using AssociatedWorkItemInfo = Microsoft.TeamFoundation.VersionControl.Client.AssociatedWorkItemInfo;
 
