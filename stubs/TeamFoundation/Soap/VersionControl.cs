@@ -211,8 +211,20 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
 
         public Change[] Changes { get; }
 
-        /// <summary>The associated work items, read from the collection's work item store on first use.</summary>
-        public WorkItem[] WorkItems => workItems ?? (workItems = AssociatedWorkItems.Select(item => server.WorkItemStore.GetWorkItem(item.Id)).ToArray());
+        /// <summary>The associated work items the user may read (deleted ones are left out), read from the work item store on first use.</summary>
+        public WorkItem[] WorkItems => workItems ?? (workItems = AssociatedWorkItems.Select(item => ReadWorkItem(item.Id)).Where(item => item != null).ToArray());
+
+        private WorkItem ReadWorkItem(int id)
+        {
+            try
+            {
+                return server.WorkItemStore.GetWorkItem(id);
+            }
+            catch (DeniedOrNotExistException)
+            {
+                return null;
+            }
+        }
 
         private static string UniqueName(JToken identity)
         {
