@@ -62,9 +62,10 @@ namespace TfsServer
 
         private static IEnumerable<JObject> Pushes(JObject repo) => (repo["pushes"] as JArray ?? new JArray()).OfType<JObject>();
 
+        /// <summary>A date of the query string; a '+' of a time zone offset arrives decoded as a space.</summary>
         private static DateTime? ParseQueryDate(string text)
         {
-            return string.IsNullOrEmpty(text) ? (DateTime?)null : DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
+            return string.IsNullOrEmpty(text) ? (DateTime?)null : DateTime.Parse(text.Replace(' ', '+'), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
         }
 
         private string RepositoryUrl(Request r, JObject repo)

@@ -17,7 +17,8 @@ namespace TfsServer
 {
     public partial class TfsStandIn : IDisposable
     {
-        public static string DefaultDataFile => Path.Combine(Path.GetDirectoryName(typeof(TfsStandIn).Assembly.Location), "tfsserver.json");
+        /// <summary>tfsserver.json beside the program (CodeBase, not Location: test runners run a shadow copy).</summary>
+        public static string DefaultDataFile => Path.Combine(Path.GetDirectoryName(new Uri(typeof(TfsStandIn).Assembly.CodeBase).LocalPath), "tfsserver.json");
 
         private readonly HttpListener listener = new HttpListener();
         private readonly List<Route> routes = new List<Route>();
@@ -120,7 +121,7 @@ namespace TfsServer
 
             try
             {
-                Write(context.Response, reply);
+                Write(context.Response, reply, context.Request.HttpMethod == "HEAD");
             }
             catch (Exception e) when (e is HttpListenerException || e is IOException || e is ObjectDisposedException)
             {
@@ -136,7 +137,8 @@ namespace TfsServer
                 segments.RemoveAt(0);
             }
 
-            if (segments.Count > 0 && segments[0].Equals(CollectionName, StringComparison.OrdinalIgnoreCase))
+            var collectionGiven = segments.Count > 0 && segments[0].Equals(CollectionName, StringComparison.OrdinalIgnoreCase);
+            if (collectionGiven)
             {
                 segments.RemoveAt(0);
             }
@@ -156,7 +158,13 @@ namespace TfsServer
             JObject project = null;
             if (apiIndex == 1)
             {
-                project = FindProject(segments[0]) ?? throw new ServerError(404, $"TF200016: The following project does not exist: {segments[0]}. Verify that the name of the project is correct and that the project exists on the specified server.");
+                project = FindProject(segments[0]);
+                if (project == null && !collectionGiven)
+                {
+                    throw new ServerError(404, $"TF400813: The collection '{segments[0]}' was not found on this server.");
+                }
+
+                project = project ?? throw new ServerError(404, $"TF200016: The following project does not exist: {segments[0]}. Verify that the name of the project is correct and that the project exists on the specified server.");
             }
 
             var request = new Request(this, http, project, ReadBody(http));
@@ -183,7 +191,7 @@ namespace TfsServer
                 }
 
                 knownPath = true;
-                if (!route.Method.Equals(http.HttpMethod, StringComparison.OrdinalIgnoreCase))
+                if (!route.Method.Equals(http.HttpMethod == "HEAD" ? "GET" : http.HttpMethod, StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
@@ -210,7 +218,7 @@ namespace TfsServer
             }
         }
 
-        private static void Write(HttpListenerResponse response, Reply reply)
+        private static void Write(HttpListenerResponse response, Reply reply, bool headersOnly)
         {
             response.StatusCode = reply.Status;
             response.ContentType = reply.ContentType;
@@ -220,7 +228,11 @@ namespace TfsServer
             }
 
             response.ContentLength64 = reply.Body.Length;
-            response.OutputStream.Write(reply.Body, 0, reply.Body.Length);
+            if (!headersOnly)
+            {
+                response.OutputStream.Write(reply.Body, 0, reply.Body.Length);
+            }
+
             response.OutputStream.Close();
         }
 

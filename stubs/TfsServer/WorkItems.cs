@@ -43,9 +43,9 @@ namespace TfsServer
                 .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(id => WorkItemReply(r, Get(int.Parse(id)), r.Query("$expand")))));
             Map("POST", "{project}/_apis/wit/workitems/\\$(?<type>[^/]+)", r => WorkItemReply(r,
-                CreateWorkItem(r.Project ?? throw new ServerError(400, "A project is required to create a work item."), r["type"], (JArray)r.BodyJson, r.User, r.QueryBool("validateOnly")),
+                CreateWorkItem(r.Project ?? throw new ServerError(400, "A project is required to create a work item."), r["type"], (JArray)r.BodyJson, r.User, r.QueryBool("validateOnly"), r.QueryBool("bypassRules")),
                 r.Query("$expand")));
-            Map("PATCH", "{project}/_apis/wit/workitems/(?<id>\\d+)", r => WorkItemReply(r, UpdateWorkItem(Get(r), (JArray)r.BodyJson, r.User, r.QueryBool("validateOnly")), r.Query("$expand")));
+            Map("PATCH", "{project}/_apis/wit/workitems/(?<id>\\d+)", r => WorkItemReply(r, UpdateWorkItem(Get(r), (JArray)r.BodyJson, r.User, r.QueryBool("validateOnly"), r.QueryBool("bypassRules")), r.Query("$expand")));
             Map("DELETE", "{project}/_apis/wit/workitems/(?<id>\\d+)", r => DeleteWorkItem(r, Get(r), r.QueryBool("destroy")));
             Map("GET", "{project}/_apis/wit/workitems/(?<id>\\d+)/revisions", r =>
             {
@@ -107,7 +107,7 @@ namespace TfsServer
             return item;
         }
 
-        public StoredWorkItem CreateWorkItem(JObject project, string typeName, JArray patch, JObject user, bool validateOnly = false)
+        public StoredWorkItem CreateWorkItem(JObject project, string typeName, JArray patch, JObject user, bool validateOnly = false, bool bypassRules = false)
         {
             var type = FindWorkItemType(typeName) ?? throw new ServerError(404, $"TF201036: The work item type {typeName} does not exist in project {project["name"]}.");
             var stamp = NextStamp();
@@ -123,7 +123,7 @@ namespace TfsServer
                 ["System.CreatedBy"] = IdentityJson(user),
             };
             var item = new StoredWorkItem(validateOnly ? 0 : nextWorkItemId, project, type);
-            Apply(item, fields, item.Relations, patch, user, true);
+            Apply(item, fields, item.Relations, patch, user, true, bypassRules);
             Commit(item, fields, user, stamp);
             if (!validateOnly)
             {
@@ -133,12 +133,12 @@ namespace TfsServer
             return item;
         }
 
-        public StoredWorkItem UpdateWorkItem(StoredWorkItem item, JArray patch, JObject user, bool validateOnly)
+        public StoredWorkItem UpdateWorkItem(StoredWorkItem item, JArray patch, JObject user, bool validateOnly, bool bypassRules = false)
         {
             var fields = (JObject)item.Fields.DeepClone();
             fields.Remove("System.History");
             var relations = (JArray)item.Relations.DeepClone();
-            Apply(item, fields, relations, patch, user, false);
+            Apply(item, fields, relations, patch, user, false, bypassRules);
             if (validateOnly)
             {
                 return item;
@@ -161,7 +161,7 @@ namespace TfsServer
         }
 
         /// <summary>Applies the JSON patch operations to copies of the fields and relations, checking each value.</summary>
-        private void Apply(StoredWorkItem item, JObject fields, JArray relations, JArray patch, JObject user, bool creating)
+        private void Apply(StoredWorkItem item, JObject fields, JArray relations, JArray patch, JObject user, bool creating, bool bypassRules)
         {
             if (patch == null)
             {
@@ -186,7 +186,20 @@ namespace TfsServer
                     else if (op == "add" || op == "replace")
                     {
                         CheckFieldOfType(item.Type, reference);
-                        fields[reference] = NormalizeFieldValue(item, field, value);
+                        if ((bool?)field["readOnly"] == true && !bypassRules)
+                        {
+                            throw new ServerError(400, $"TF401326: Invalid field status 'ReadOnly' for field '{reference}'.");
+                        }
+
+                        var normalized = NormalizeFieldValue(item, field, value);
+                        if (normalized == null)
+                        {
+                            fields.Remove(reference);
+                        }
+                        else
+                        {
+                            fields[reference] = normalized;
+                        }
                     }
                     else if (op == "test")
                     {
@@ -349,14 +362,21 @@ namespace TfsServer
             var kind = (string)field["type"];
             if ((bool?)field["isIdentity"] == true)
             {
-                var text = value.Type == JTokenType.Object ? (string)value["uniqueName"] ?? (string)value["displayName"] : (string)value;
-                if (string.IsNullOrWhiteSpace(text))
+                var identity = value.Type == JTokenType.Object ? (string)value["uniqueName"] ?? (string)value["displayName"] : (string)value;
+                if (string.IsNullOrWhiteSpace(identity))
                 {
                     return null;
                 }
 
-                var user = FindUser(text) ?? throw new ServerError(400, $"TF401320: Rule Error for field {field["name"]}. Error code: ValidIdentity. The identity '{text}' is unknown.");
+                var user = FindUser(identity) ?? throw new ServerError(400, $"TF401320: Rule Error for field {field["name"]}. Error code: ValidIdentity. The identity '{identity}' is unknown.");
                 return IdentityJson(user);
+            }
+
+            var allowed = AllowedValues(item.Type, field);
+            var text = value.Type == JTokenType.String ? (string)value : value.ToString();
+            if (allowed != null && reference != "System.State" && !allowed.Contains(text))
+            {
+                throw new ServerError(400, $"TF401320: Rule Error for field {field["name"]}. Error code: AllowExistingValue, HasValues, LimitedToValues. The value '{text}' is not allowed.");
             }
 
             try
@@ -378,13 +398,7 @@ namespace TfsServer
                 throw new ServerError(400, $"TF401326: Invalid field value {value} for field {reference}.");
             }
 
-            var allowed = AllowedValues(item.Type, field);
-            if (allowed != null && reference != "System.State" && !allowed.Contains((string)value))
-            {
-                throw new ServerError(400, $"TF401320: Rule Error for field {field["name"]}. Error code: AllowExistingValue, HasValues, LimitedToValues. The value '{value}' is not allowed.");
-            }
-
-            return value.Type == JTokenType.String ? value : new JValue(value.ToString());
+            return new JValue(text);
         }
 
         private void Commit(StoredWorkItem item, JObject fields, JObject user, DateTime stamp)
