@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Microsoft.TeamFoundation.WorkItemTracking.Client;
 using TfsServer;
 using Xunit;
@@ -13,6 +14,7 @@ using ZaldaLor.Synchronizer.Connectors.Tfs.Soap.Models;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Soap.Models.Attachments;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Soap.Models.Links;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Soap.Sources;
+using ZaldaLor.Synchronizer.Connectors.Tfs.Soap.Sources.Links;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Sources.Tfs;
 
 namespace Synchronizer.Tests
@@ -91,6 +93,23 @@ namespace Synchronizer.Tests
             var readBack = OpenStore().GetWorkItem(2);
             Assert.Equal(1, new TfsSoapItemsLinkCollection(readBack).GetParentId());
             Assert.Equal("Parent", readBack.Links.OfType<RelatedLink>().Single().LinkTypeEnd.Name);
+        }
+
+        [Fact]
+        public void CustomFieldsAreTheStringFieldsOutsideTheSystemAndMicrosoftNamespaces()
+        {
+            var custom = new TfsSoapFieldSource(credentials).GetCustomFields(AlphaId, CancellationToken.None);
+
+            Assert.Equal(new[] { "Custom.JiraKey" }, custom.Select(field => field.Key));
+        }
+
+        [Fact]
+        public void OnlyTheTreeLinkTypeServesForSubtasksAndRelatedIsANetwork()
+        {
+            var linkTypes = new TfsSoapLinkTypesSynchronizationSource(OpenStore());
+
+            Assert.Equal(new[] { "System.LinkTypes.Hierarchy" }, linkTypes.GetLinkTypesForSubtasks(CancellationToken.None).Select(type => type.ReferenceName));
+            Assert.True(linkTypes.DoesLinkTypeHasNetworkTopology("System.LinkTypes.Related", CancellationToken.None));
         }
 
         [Fact]
