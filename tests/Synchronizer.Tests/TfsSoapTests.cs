@@ -70,7 +70,7 @@ namespace Synchronizer.Tests
             var revisions = readBack.Revisions.Cast<Revision>().Select(revision => new TfsSoapRevision(revision)).ToList();
             Assert.Equal(new[] { 1, 2 }, revisions.Select(revision => revision.Rev));
             Assert.Equal("Seen on the second floor", revisions[1].History);
-            Assert.Equal("Printer jams", readBack.Revisions[0].Fields["System.Title"].Value);
+            Assert.Equal("Printer jams", readBack.Revisions.First().Fields["System.Title"].Value);
             Assert.Equal("Printer jams on A3", new TfsSoapFields(readBack.Fields)["System.Title"]);
 
             var attachment = new TfsSoapAttachmentCollection(readBack.Attachments, project.Id).Single();

@@ -117,6 +117,7 @@ namespace Microsoft.TeamFoundation.Client
             return null;
         }
 
+        /// <summary>Drops the services handed out (the memory cache of connections disposes expired ones).</summary>
         public void Dispose()
         {
             services.Clear();

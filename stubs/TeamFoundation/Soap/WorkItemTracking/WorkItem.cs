@@ -295,15 +295,11 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
 
         public int Count => attachments.Count;
 
-        public Attachment this[int index] => attachments[index];
-
         public int Add(Attachment attachment)
         {
             attachments.Add(attachment ?? throw new ArgumentNullException(nameof(attachment)));
             return attachments.Count - 1;
         }
-
-        public void Remove(Attachment attachment) => attachments.Remove(attachment);
 
         public IEnumerator<Attachment> GetEnumerator() => attachments.GetEnumerator();
 
@@ -336,10 +332,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             this.revisions = revisions.ToList();
         }
 
-        public int Count => revisions.Count;
-
-        public Revision this[int index] => revisions[index];
-
         public IEnumerator<Revision> GetEnumerator() => revisions.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -362,7 +354,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         private LinkCollection links;
         private AttachmentCollection attachments;
         private List<Link> savedLinks = new List<Link>();
-        private List<Attachment> savedAttachments = new List<Attachment>();
         private RevisionCollection revisions;
 
         public WorkItem(WorkItemType type)
@@ -418,12 +409,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
 
         public DateTime ChangedDate => (DateTime?)fields["System.ChangedDate"]?.Value ?? DateTime.MinValue;
 
-        public string Title
-        {
-            get => fields["System.Title"]?.Value as string;
-            set => fields["System.Title"].Value = value;
-        }
-
         /// <summary>The comment of the revision being made (read back: of the last revision).</summary>
         public string History
         {
@@ -439,7 +424,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
 
         public bool IsDirty => IsNew || fields.Any(field => field.IsDirty)
                                      || links.Any(link => link.ServerIndex < 0) || savedLinks.Any(link => !links.Contains(link))
-                                     || attachments.Any(attachment => !attachment.IsSaved) || savedAttachments.Any(attachment => !attachments.Contains(attachment));
+                                     || attachments.Any(attachment => !attachment.IsSaved);
 
         /// <summary>The fields that are not valid now (empty but required, not an allowed value, not of the field's type).</summary>
         public ArrayList Validate()
@@ -524,13 +509,12 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             }
         }
 
-        /// <summary>Removes the links and attachments taken away locally, found by position among the server's relations now.</summary>
+        /// <summary>Removes the links taken away locally, found by position among the server's relations now.</summary>
         private void AddRemovals(JArray patch, JObject current)
         {
             var serverRelations = ((current["relations"] as JArray) ?? new JArray()).OfType<JObject>()
                 .Select(relation => (string)relation["rel"] + "|" + ((string)relation["url"])?.ToLowerInvariant()).ToList();
-            var removedKeys = savedLinks.Where(link => !links.Contains(link)).Select(link => link.Key(Store))
-                .Concat(savedAttachments.Where(attachment => !attachments.Contains(attachment)).Select(attachment => "AttachedFile|" + attachment.Uri.AbsoluteUri.ToLowerInvariant()));
+            var removedKeys = savedLinks.Where(link => !links.Contains(link)).Select(link => link.Key(Store));
             foreach (var index in removedKeys.Select(key => serverRelations.IndexOf(key)).Where(index => index >= 0).Distinct().OrderByDescending(index => index))
             {
                 patch.Add(new JObject { ["op"] = "remove", ["path"] = "/relations/" + index });
@@ -595,7 +579,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             links = new LinkCollection(loadedLinks);
             savedLinks = loadedLinks;
             attachments = new AttachmentCollection(loadedAttachments);
-            savedAttachments = loadedAttachments;
             revisions = null;
         }
 

@@ -251,8 +251,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             this.nodes = (nodes ?? new JArray()).OfType<JObject>().Select(node => new Node(parentPath, node)).ToList();
         }
 
-        public int Count => nodes.Count;
-
         public IEnumerator<Node> GetEnumerator() => nodes.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -298,14 +296,10 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             this.types = types.Select(type => new WorkItemType(project, type)).ToList();
         }
 
-        public int Count => types.Count;
-
         public WorkItemType this[int index] => types[index];
 
         public WorkItemType this[string typeName] => types.FirstOrDefault(type => string.Equals(type.Name, typeName, StringComparison.OrdinalIgnoreCase))
                                                      ?? throw new DeniedOrNotExistException($"TF26027: The work item type '{typeName}' does not exist.");
-
-        public bool Contains(string typeName) => types.Any(type => string.Equals(type.Name, typeName, StringComparison.OrdinalIgnoreCase));
 
         public IEnumerator<WorkItemType> GetEnumerator() => types.GetEnumerator();
 
@@ -431,14 +425,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             this.fields = fields.ToList();
         }
 
-        public int Count => fields.Count;
-
-        /// <summary>By reference name or by name; null when there is no such field.</summary>
-        public FieldDefinition this[string name] => fields.FirstOrDefault(field => string.Equals(field.ReferenceName, name, StringComparison.OrdinalIgnoreCase))
-                                                    ?? fields.FirstOrDefault(field => string.Equals(field.Name, name, StringComparison.OrdinalIgnoreCase));
-
-        public bool Contains(string name) => this[name] != null;
-
         public IEnumerator<FieldDefinition> GetEnumerator() => fields.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -463,8 +449,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         public string Name { get; }
 
         public bool IsForwardLink { get; }
-
-        public WorkItemLinkTypeEnd OppositeEnd => IsForwardLink ? LinkType.ReverseEnd : LinkType.ForwardEnd;
     }
 
     /// <summary>A link type between work items, made of the server's forward and reverse relation types.</summary>
