@@ -222,7 +222,7 @@ namespace Microsoft.TeamFoundation.Framework.Client
                 TfsHttp.Q("queryMembership", queryMembership.ToString()),
                 TfsHttp.Q("propertyNameFilters", readOptions.HasFlag(ReadIdentityOptions.ExtendedProperties) ? "*" : null));
             var found = (answer?["value"] as JArray ?? new JArray()).OfType<JObject>().Select(identity => new TeamFoundationIdentity(identity)).ToList();
-            return descriptors.Select(descriptor => found.FirstOrDefault(identity => identity.Descriptor?.ToString() == descriptor.ToString())).ToArray();
+            return descriptors.Select(descriptor => found.FirstOrDefault(identity => string.Equals(identity.Descriptor?.ToString(), descriptor.ToString(), StringComparison.OrdinalIgnoreCase))).ToArray();
         }
     }
 }

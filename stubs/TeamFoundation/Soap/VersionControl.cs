@@ -2,7 +2,6 @@
 // history of a project collection, read from the server's TFVC REST API ({collection}/_apis/tfvc/changesets...).
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using Microsoft.TeamFoundation.Client;
 using Microsoft.TeamFoundation.WorkItemTracking.Client;
