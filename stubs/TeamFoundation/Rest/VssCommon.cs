@@ -132,6 +132,11 @@ namespace Microsoft.VisualStudio.Services.Common
             }
         }
 
+        public static void Add<TKey, TValue>(this IList<KeyValuePair<TKey, TValue>> list, TKey key, TValue value)
+        {
+            list.Add(new KeyValuePair<TKey, TValue>(key, value));
+        }
+
         public static TCollection AddRange<T, TCollection>(this TCollection collection, IEnumerable<T> values) where TCollection : ICollection<T>
         {
             foreach (var value in values)

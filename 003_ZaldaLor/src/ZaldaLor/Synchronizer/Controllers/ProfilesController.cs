@@ -4,23 +4,17 @@ using System.Reactive.Linq;
 using System.Web;
 using System.Web.Mvc;
 using log4net;
-using ZaldaLor.Synchronizer.Attributes;
 using ZaldaLor.Synchronizer.Connectors.Jira;
 using ZaldaLor.Synchronizer.Connectors.Tfs;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Models;
-using ZaldaLor.Synchronizer.Connectors.Jira.Config;
 using ZaldaLor.Synchronizer.Domain;
 using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Exceptions;
 using ZaldaLor.Synchronizer.Security;
 using ZaldaLor.Synchronizer.Services;
-using ZaldaLor.Synchronizer.Synchronizers;
 using ZaldaLor.Synchronizer.Tfs4jira2.Models;
 using ZaldaLor.Synchronizer.Tfs4jira2.Services;
-using ZaldaLor.Synchronizer.Tfs4jira2.Synchronizers;
 using ZaldaLor.Synchronizer.Utils;
-using ZaldaLor.Synchronizer.Utils.Extension;
-using ZaldaLor.Synchronizer.Utils.Json;
 
 namespace ZaldaLor.Synchronizer.Controllers {
 	public class ProfilesController: BaseController {

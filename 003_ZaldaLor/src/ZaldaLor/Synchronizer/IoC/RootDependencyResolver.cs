@@ -367,7 +367,7 @@ namespace ZaldaLor.Synchronizer.IoC
       // service.
       ISynchronizationContextFactory instance94 = (ISynchronizationContextFactory) new SynchronizationContextFactory(instance1, tfsConnectorFactory, instance2);
       ServiceCollectionServiceExtensions.AddSingleton<ISynchronizationContextFactory>(serviceCollection, instance94);
-      JiraIssueTransitionerService instance95 = new JiraIssueTransitionerService((IJiraFieldValuesProvider) instance54, (IAuthenticationFactory) instance10, instance21);
+      JiraIssueTransitionerService instance95 = new JiraIssueTransitionerService(instance54, (IAuthenticationFactory) instance10, instance21);
       ServiceCollectionServiceExtensions.AddSingleton<IJiraIssueTransitionerService>(serviceCollection, (IJiraIssueTransitionerService) instance95);
       IJqlClauseConfigurationProvider instance96 = (IJqlClauseConfigurationProvider) new JqlClauseConfigurationProvider();
       ServiceCollectionServiceExtensions.AddSingleton<IJqlClauseConfigurationProvider>(serviceCollection, instance96);
@@ -416,7 +416,7 @@ namespace ZaldaLor.Synchronizer.IoC
       ServiceCollectionServiceExtensions.AddSingleton<ICommentSynchronizationService>(serviceCollection, (ICommentSynchronizationService) instance120);
       ITfsLinksFilter instance121 = (ITfsLinksFilter) new TfsLinksFilter();
       ServiceCollectionServiceExtensions.AddSingleton<ITfsLinksFilter>(serviceCollection, instance121);
-      SynchronizationService instance122 = new SynchronizationService((IJiraFieldValuesProvider) instance54, instance111, (ICommentSynchronizationService) instance120, (ISubtaskSynchronizationService) instance112, (IJiraSourceFactory) instance27, instance121, (IInitialSyncLogService) instance88, instance10, instance42);
+      SynchronizationService instance122 = new SynchronizationService(instance54, instance111, (ICommentSynchronizationService) instance120, (ISubtaskSynchronizationService) instance112, (IJiraSourceFactory) instance27, instance121, (IInitialSyncLogService) instance88, instance10, instance42);
       ServiceCollectionServiceExtensions.AddSingleton<ISynchronizationService>(serviceCollection, (ISynchronizationService) instance122);
       IFilterService instance123 = (IFilterService) new FilterService((IInitialSyncLogService) instance88);
       ServiceCollectionServiceExtensions.AddSingleton<IFilterService>(serviceCollection, instance123);

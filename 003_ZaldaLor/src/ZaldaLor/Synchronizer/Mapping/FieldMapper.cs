@@ -1,7 +1,6 @@
 namespace ZaldaLor.Synchronizer.Mapping
 {
     using Domain;
-    using Domain.Constants;
     using Domain.Entity;
     using ZaldaLor.Synchronizer.Tfs4jira2.Exceptions;
     using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization;

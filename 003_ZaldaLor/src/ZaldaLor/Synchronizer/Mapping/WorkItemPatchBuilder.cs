@@ -18,7 +18,6 @@ namespace ZaldaLor.Synchronizer.Mapping
     using Microsoft.VisualStudio.Services.WebApi.Patch;
 
     using ZaldaLor.Synchronizer.Domain;
-    using ZaldaLor.Synchronizer.Domain.Constants;
 
     /// <summary>
     /// Builds one JSON Patch document for a work item; every Add* call appends to the same Patch,

@@ -450,7 +450,7 @@ namespace ZaldaLor.Synchronizer.Services
             // with 5400 s (90 min) and a work item with 120 min logs 30 m.
             double previousTimeSpent = GetTimeSpentValue(issue["fields"]["timespent"]);
             Dictionary<string, JiraFieldMeta> fieldsMeta = GetCachedFieldsMetadata(context.SyncProfile);
-            var mappedJiraFields = FieldMapper.GetJiraFieldsMapped(context.SyncProfile.FieldMappings);
+            var mappedJiraFields = FieldMapper.GetJiraFieldsMapped(context.SyncProfile.FieldMappings, false);
 
             // This is built once and shared by the value caster and the transitioner, so both see
             // the same mapping metadata.

@@ -73,7 +73,7 @@ namespace ZaldaLor.Synchronizer.Services
 				var cacheKey = GetSprintCacheKey(syncProfile);
 				// Fewer than two active profiles share this key means only this profile, or none,
 				// uses it, so dropping it affects no other profile.
-				if (context.Profiles.Where(profile => profile.JiraUrl == syncProfile.JiraUrl && profile.JiraProjectType == syncProfile.JiraProjectType && profile.StateInt == (int) SyncProfile.State.Active).Length() < 2)
+				if (context.Profiles.Where(profile => profile.JiraUrl == syncProfile.JiraUrl && profile.JiraProjectType == syncProfile.JiraProjectType && profile.StateInt == (int) SyncProfileState.Enabled).Length() < 2)
 				{
 					Log.Debug($"Invalidating sprints cache for Jira instance: {syncProfile.JiraUrl} with project type: {syncProfile.JiraProjectType}");
 					cache.Remove(cacheKey);
@@ -214,11 +214,11 @@ namespace ZaldaLor.Synchronizer.Services
 				return false;
 			}
 
-			// Refetches only when the profile maps the Jira sprint custom field in a mode other
-			// than Property.
+			// Refetches only when the profile maps the Jira sprint custom field by sprint name (a
+			// sprint id needs no lookup).
 			var sprintFieldMapping = syncProfile.FieldMappings.FirstOrDefault(mapping => mapping.JiraCustomFieldName == "com.pyxis.greenhopper.jira:gh-sprint");
 
-			return sprintFieldMapping != null && sprintFieldMapping.MappingMode != FieldMapping.Scope.Property;
+			return sprintFieldMapping != null && sprintFieldMapping.MappingMode != FieldMappingMode.MAPPING_BY_ID;
 		}
 
 		private void MoveIssueToSprintUsingLegacyApi(SyncProfile syncProfile, string issueKey, int? sprintId)

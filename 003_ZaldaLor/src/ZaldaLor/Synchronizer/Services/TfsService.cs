@@ -28,7 +28,6 @@ using ZaldaLor.Synchronizer.Domain.scan;
 using ZaldaLor.Synchronizer.Exceptions;
 using ZaldaLor.Synchronizer.Extensions;
 using ZaldaLor.Synchronizer.Mapping;
-using ZaldaLor.Synchronizer.Resources;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Sources;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster;
@@ -39,7 +38,6 @@ using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.FieldsFilter;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Sources;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Sources.Jira;
 using ZaldaLor.Synchronizer.Services.Analytics;
-using ZaldaLor.Synchronizer.Services.synchronizer;
 using SynchronizationContext = ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SynchronizationContext;
 
 namespace ZaldaLor.Synchronizer.Services

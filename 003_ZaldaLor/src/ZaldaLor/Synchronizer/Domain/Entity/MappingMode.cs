@@ -1,12 +1,12 @@
 namespace ZaldaLor.Synchronizer.Domain.Entity
 {
     /// <summary>
-    /// Values of FieldMapping.MappingMode (stored as int). 0, a new mapping, copies the value
-    /// through the casters; 2 maps through the value mappings and 3 through the user mappings.
+    /// Values of FieldMapping.MappingMode (stored as int): 1 (a new mapping), 4, 5 and 8 copy the
+    /// value through the casters; 2 maps through the value mappings and 3 through the user mappings.
     /// </summary>
     public static class MappingMode
     {
-        public const int CUSTOM = 0;
+        public const int CUSTOM = FieldMapping.MAPPING_MODE_WITHOUT_CONVERSION;
         public const int TFS_TEXT_WHITELIST = 1;
         public const int VALUEMAPPER = 2;
         public const int USERMAPPER = 3;
@@ -19,10 +19,5 @@ namespace ZaldaLor.Synchronizer.Domain.Entity
         public const int MapValue = VALUEMAPPER;
         public const int MAP_VALUES = VALUEMAPPER;
         public const int USER_MAP = USERMAPPER;
-
-        /// <summary>
-        /// Sprint fields: to Jira the sprint is set only while the issue has none.
-        /// </summary>
-        public const int OnlyIfEmpty = TFS_TEXT_WHITELIST;
     }
 }

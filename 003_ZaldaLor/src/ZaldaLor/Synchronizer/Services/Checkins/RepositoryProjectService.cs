@@ -41,11 +41,11 @@ namespace ZaldaLor.Synchronizer.Services.Checkins
 
         /// <summary>
         /// Keeps the first repository for each GitRepoCollection in input order, so a collection is
-        /// not fetched twice. The comparison of collection values is exact, as done by Set.
+        /// not fetched twice. The comparison of collection values is exact.
         /// </summary>
         private IList<TfsRepository> FilterOutTfsRepositoriesWithDuplicatedGitCollections(IList<TfsRepository> tfsRepositories)
         {
-            var uniqueGitCollections = new Set<string>();
+            var uniqueGitCollections = new System.Collections.Generic.HashSet<string>();
             return tfsRepositories.Where(repo =>
             {
                 if (uniqueGitCollections.Contains(repo.GitRepoCollection))

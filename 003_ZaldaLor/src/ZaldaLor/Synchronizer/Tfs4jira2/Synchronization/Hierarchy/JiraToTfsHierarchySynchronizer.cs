@@ -73,7 +73,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Hierarchy
 			// remove the parent.
 			var parentJiraIssueKey = issueModel.Parent.Value;
             var linkInDatabase = knownHierarchyLinksService.GetLinkByJiraChild(issueModel.Key, synchronizationProfile);
-            var parentInDatabase = linkInDatabase.Bind(link => link.ParentJiraIssueKey);
+            var parentInDatabase = linkInDatabase.Bind(link => Prelude.Optional(link.ParentJiraIssueKey));
                 
 			//skip if relation is already saved in the database
 			if (parentInDatabase.IsSome && parentJiraIssueKey.Equals(parentInDatabase))

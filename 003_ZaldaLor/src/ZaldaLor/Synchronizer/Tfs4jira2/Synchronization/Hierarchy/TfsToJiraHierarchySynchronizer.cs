@@ -16,7 +16,6 @@ using ZaldaLor.Synchronizer.Domain;
 using log4net;
 using LanguageExt;
 using LanguageExt.UnsafeValueAccess;
-using ZaldaLor.Synchronizer.Connectors.Generic.DataTypes;
 using ZaldaLor.Synchronizer.Extensions;
 using ZaldaLor.Synchronizer.Mapping;
 using ZaldaLor.Synchronizer.Tfs4jira2.Services;
@@ -84,7 +83,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Hierarchy
 	        var linkInDatabase = knownHierarchyLinksService.GetLinkByTfsChild(workItem.Id, context.SynchronizationProfile);
 	        // Stored parents are matched by work item id here, while the other direction matches
 	        // them by issue key.
-	        var parentInDatabase = linkInDatabase.Bind(link => link.ParentTfsWorkItemId);
+	        var parentInDatabase = linkInDatabase.Map(link => link.ParentTfsWorkItemId);
 	        
 	        //skip if relation is already saved in the database
 	        if (parentInDatabase.IsSome && parentWorkItemId.Equals(parentInDatabase))

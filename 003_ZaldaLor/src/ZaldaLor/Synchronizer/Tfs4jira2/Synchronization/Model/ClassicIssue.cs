@@ -104,7 +104,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Model
 
         private void SetEpicLinkField(string parentKey)
         {
-            Parent.Value = Option<string>.Optional(parentKey);
+            Parent.Value = Prelude.Optional(parentKey);
         }
 
         private Option<string> GetEpicNameFieldId()

@@ -83,7 +83,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Model
 
         private void SetParentLinkField(string parentKey)
         {
-            Parent.Value = Option<string>.Optional(parentKey);
+            Parent.Value = Prelude.Optional(parentKey);
         }
     }
 }

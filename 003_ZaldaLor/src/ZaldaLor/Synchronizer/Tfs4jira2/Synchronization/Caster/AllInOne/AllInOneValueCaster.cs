@@ -324,7 +324,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne
                     {
                         tfsValue = embeddedImageSyncFacadeProvider
                             .GetEmbeddedImageSyncFacade(Platform.Jira)
-                            .SyncAsync(workItem, jiraIssueModel, context, valueStr)
+                            .SyncAsync(workItem, jiraIssueModel, context, valueStr, LanguageExt.Option<string>.None)
                             .SynchronouslyGetResult();
                     }
                     catch (Exception e)

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Threading;
 using Microsoft.VisualStudio.Services.Graph.Client;
-using ZaldaLor.Synchronizer.Connectors.Tfs.Factories;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Models;
 using ZaldaLor.Synchronizer.Connectors.Tfs.Sources.Users;
 using ZaldaLor.Synchronizer.Models.Tfs;

@@ -3,7 +3,6 @@ using ZaldaLor.Synchronizer.Connectors.Tfs;
 using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Services;
 using ZaldaLor.Synchronizer.Tfs4jira2.Exceptions;
-using ZaldaLor.Synchronizer.Tfs4jira2.Filters;
 using ZaldaLor.Synchronizer.Tfs4jira2.Repositories;
 using ZaldaLor.Synchronizer.Tfs4jira2.Services.JiraFields;
 using System;

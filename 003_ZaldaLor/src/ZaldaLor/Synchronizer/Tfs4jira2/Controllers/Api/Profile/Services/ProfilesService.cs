@@ -210,7 +210,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Services
             syncProfile.UseTfsHistory = profileConfiguration.CustomTfsFieldNameForJiraIssueKey.IsNullOrEmpty();
             // The wizard step is set to the subtasks tab for every profile built here, whether
             // created or updated.
-            syncProfile.ProfileWizardStep = (int)SynchronizerConstants.WizardTabKey.Subtasks;
+            syncProfile.ProfileWizardStep = (int)Tfs4jira2.Synchronization.Model.SynchronizerConstants.WizardTabKey.Subtasks;
             syncProfile.JiraProjectType = JiraProjectType.Unknown;
             syncProfile.DisabledReason = profileConfiguration.DisabledReason;
 
@@ -504,7 +504,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Services
 
             users.Mapping.ForEach(mapping =>
             {
-                var userMapping = new UserMapping
+                var userMapping = new Domain.Entity.UserMapping
                 {
                     UserMappingsConfiguration = userMappingsConfiguration,
                     TfsUserDisplayName = mapping.TfsUser,

@@ -3,7 +3,6 @@ using System;
 using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Mapping;
 using ZaldaLor.Synchronizer.Services;
-using ZaldaLor.Synchronizer.Services.Target;
 using ZaldaLor.Synchronizer.Tfs4jira2.Exceptions;
 using ZaldaLor.Synchronizer.Tfs4jira2.Services.UserProviders;
 
@@ -12,7 +11,6 @@ using Microsoft.TeamFoundation.WorkItemTracking.Client;
 using Newtonsoft.Json.Linq;
 
 using System.Reactive.PlatformServices;
-using ZaldaLor.Synchronizer.Services.Tfs;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Model;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Jira;
 using ZaldaLor.Synchronizer.Tfs4jira2;

@@ -28,7 +28,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Jira
         {
             if (fieldMeta.IsSprintField)
             {
-                var sprintOperation = mapping.MappingMode == MappingMode.OnlyIfEmpty ? JiraSprintFieldValue.Type.OnlyIfEmpty : JiraSprintFieldValue.Type.Normal;
+                var sprintOperation = mapping.MappingMode == FieldMappingMode.MAPPING_BY_ID ? JiraSprintFieldValue.Type.SprintId : JiraSprintFieldValue.Type.SprintName;
                 return new JiraSprintFieldValue(value.RawValue.NullableToString().Trim(), sprintOperation);
             }
             throw new MappingException("This is not a sprint field, wrong mapping configured?", mapping);

@@ -8,7 +8,6 @@ using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Extensions;
 using ZaldaLor.Synchronizer.Mapping;
 using ZaldaLor.Synchronizer.Models.Tfs;
-using ZaldaLor.Synchronizer.Services.UserInputs;
 using ZaldaLor.Synchronizer.Tfs4jira2.Exceptions;
 using ZaldaLor.Synchronizer.Tfs4jira2.Services;
 using ZaldaLor.Synchronizer.Tfs4jira2.Services.UserProviders;

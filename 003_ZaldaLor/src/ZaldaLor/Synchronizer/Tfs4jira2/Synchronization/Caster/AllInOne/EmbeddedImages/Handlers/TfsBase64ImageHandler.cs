@@ -103,11 +103,11 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Embedd
 
                 // Read, append, save: the whole pairing list for the issue is rewritten, so
                 // concurrent writers for the same issue can lose entries.
-                var pairing = attachmentPairingService.GetPairing(jiraIssue.Key, profile).SynchronouslyGetResult().ToList();
+                var pairing = attachmentPairingService.GetPairing(jiraIssue.Key, profile, System.Threading.CancellationToken.None).SynchronouslyGetResult().ToList();
                 // Throws if the work item has no attachment with this file name; the pairing is
                 // then not saved although the Jira upload already happened.
                 pairing.Add(new AttachmentPair(attachmentResult.Id, wi.AttachmentCollection.First(x => x.Name == fileInfo.ValueUnsafe().FileName).Id));
-                attachmentPairingService.SavePairing(jiraIssue.Key, pairing, profile).SynchronouslyGetResult();
+                attachmentPairingService.SavePairing(jiraIssue.Key, pairing, profile, System.Threading.CancellationToken.None).SynchronouslyGetResult();
             });
         }
     }

@@ -44,18 +44,18 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Embedd
             // duplicates.
             var tfsAttachment = wi.AttachmentCollection.FirstOrDefault(x => x.Name == fileName);
             if (tfsAttachment == null)
-                tfsAttachmentUploader.PostAttachmentToTfs(wi, attachmentFilePath, context);
+                tfsAttachmentUploader.PostAttachmentToTfs(wi, attachmentFilePath, context, System.Threading.CancellationToken.None);
 
             jiraAttachmentUploader.PostAttachmentToJira(issue.Key, attachmentFilePath, context.SynchronizationProfile, out var attachmentResult);
             
             // The stored list is replaced whole on save, so the existing pairs must be loaded
             // first or they would be dropped.
-            var pairing = (await attachmentPairingService.GetPairing(issue.Key, context.SynchronizationProfile)
+            var pairing = (await attachmentPairingService.GetPairing(issue.Key, context.SynchronizationProfile, System.Threading.CancellationToken.None)
                 .ConfigureAwait(false)).ToList();
             // Relies on the work item collection holding the attachment under this name after the
             // upload above; First throws otherwise, after the Jira upload, leaving it unpaired.
             pairing.Add(new AttachmentPair(attachmentResult.Id, wi.AttachmentCollection.First(x => x.Name == fileName).Id));
-            await attachmentPairingService.SavePairing(issue.Key, pairing, context.SynchronizationProfile).ConfigureAwait(false);
+            await attachmentPairingService.SavePairing(issue.Key, pairing, context.SynchronizationProfile, System.Threading.CancellationToken.None).ConfigureAwait(false);
 
             // Every occurrence of the TFS URL becomes the Jira file name.
             return currentValue.Replace(tfsUrl, attachmentResult.FileName);
