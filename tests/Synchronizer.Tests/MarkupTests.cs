@@ -3,6 +3,7 @@ using System.Linq;
 using HtmlAgilityPack;
 using Xunit;
 using ZaldaLor.Synchronizer.MarkupConverter;
+using ZaldaLor.Synchronizer.Services;
 using ZaldaLor.Synchronizer.MarkupConverter.Converters.Steps;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Tfs.HtmlToSteps;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Tfs.RichTextCaster;
@@ -26,17 +27,6 @@ namespace Synchronizer.Tests
             "</tbody></table>\n</div>\n\n\n" +
             "<div class=\"code panel\" style=\"border-width: 1px;\"><div class=\"codeContent panelContent\">\n" +
             "<pre class=\"code-java\">int x = 1;\nx++;</pre>\n</div></div>";
-
-        /// <summary>
-        /// The converters take the app's IConfigService, which both the web project and 001 declare while both are
-        /// referenced here; the config service of the assembly declaring the parameter type is used.
-        /// </summary>
-        private static T Create<T>()
-        {
-            var configServiceType = typeof(T).GetConstructors()[0].GetParameters()[0].ParameterType;
-            var configService = Activator.CreateInstance(configServiceType.Assembly.GetType("ZaldaLor.Synchronizer.Services.ConfigService"));
-            return (T)Activator.CreateInstance(typeof(T), configService);
-        }
 
         /// <summary>
         /// What TfsRichTextCasterWithConversion.IntermediateValueToTfsValue does with Jira's rendered value.
@@ -64,7 +54,7 @@ namespace Synchronizer.Tests
             Assert.Contains("<table class='confluenceTable' border=\"1\" style=\"border-collapse: collapse\"><tbody><tr><th", tfsHtml);
             Assert.Contains("<div class=\"code panel\"", tfsHtml);
 
-            string markup = Create<Converter>().Convert(tfsHtml);
+            string markup = new Converter(new ConfigService()).Convert(tfsHtml);
 
             Assert.Equal(
                 "h2. Summary\n\nSome *bold* and _italic_ text.\n\n* one\n* two\n** nested\n# first\n# second\n\n" +
@@ -86,7 +76,7 @@ namespace Synchronizer.Tests
         [Fact]
         public void Tfs_editor_html_becomes_jira_markup()
         {
-            string markup = Create<Converter>().Convert(
+            string markup = new Converter(new ConfigService()).Convert(
                 "<div><b>Bold <b>inner</b></b> and <span style=\"font-style:italic\">italic</span>&nbsp;text</div>\n" +
                 "<div>second   line<br>third &amp; <u>last</u> <i>one</i></div><ol><li>a<ol><li>b</li></ol></li></ol>");
 
@@ -96,7 +86,7 @@ namespace Synchronizer.Tests
         [Fact]
         public void Tfs_test_steps_become_a_jira_table()
         {
-            var converter = Create<StepsToMarkupConverter>();
+            var converter = new StepsToMarkupConverter(new ConfigService());
 
             string markup = converter.Convert(
                 "<steps id=\"0\" last=\"3\"><step id=\"2\" type=\"ActionStep\">" +
