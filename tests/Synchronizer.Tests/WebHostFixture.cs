@@ -35,6 +35,14 @@ namespace Synchronizer.Tests
             Jira = new JiraServer.Server(JiraPort, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "jira-seed.json"));
             Jira.Start();
             Tfs = new TfsStandInFixture();
+            Cloud = new CloudServices.Server(FreePort());
+            Cloud.Start();
+
+            // The outside services at the cloud stand-in, and the analytics consent the start-up copies into the database.
+            var webConfig = Path.Combine(Site, "Web.config");
+            File.WriteAllText(webConfig, File.ReadAllText(webConfig)
+                .Replace("http://127.0.0.1:8083", Cloud.BaseUrl)
+                .Replace("key=\"analyticsOn\" value=\"false\"", "key=\"analyticsOn\" value=\"true\""));
 
             var webPort = FreePort();
             var fastCgiPort = FreePort();
@@ -95,6 +103,7 @@ http {{
         public string JiraUrl => $"http://127.0.0.1:{JiraPort}";
         public JiraServer.Server Jira { get; }
         public TfsStandInFixture Tfs { get; }
+        public CloudServices.Server Cloud { get; }
 
         /// <summary>A browser session signed in as the shipped admin user.</summary>
         public WebSession SignIn(string user = "admin", string password = "admin")
@@ -116,6 +125,7 @@ http {{
             }
             Jira.Dispose();
             Tfs.Dispose();
+            Cloud.Dispose();
             try { Directory.Delete(runFolder, true); } catch (IOException) { }
         }
 

@@ -1,4 +1,6 @@
 using System.Web.Http;
+using System.Web.Http.ExceptionHandling;
+using ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api;
 using ZaldaLor.Synchronizer.Tfs4jira2.Auth;
 using ZaldaLor.Synchronizer.IoC;
 
@@ -16,6 +18,7 @@ namespace ZaldaLor.Synchronizer
 
             configuration.Filters.Add(new AuthorizeAttribute());
             configuration.Filters.Add(rootDependencyResolver.GetService(typeof(AuthenticationFilter)) as AuthenticationFilter);
+            configuration.Services.Replace(typeof(IExceptionHandler), new GlobalExceptionHandler());
         }
 
         private static void MapRoutes(HttpConfiguration configuration)
@@ -37,6 +40,8 @@ namespace ZaldaLor.Synchronizer
                 new DependencyResolverFilterProvider(rootDependencyResolver);
             
                 
+            // Takes the place of the default action filter provider, so each action filter runs once.
+            configuration.Services.RemoveAll(typeof(System.Web.Http.Filters.IFilterProvider), provider => provider is System.Web.Http.Filters.ActionDescriptorFilterProvider);
             configuration.Services.Add(typeof(System.Web.Http.Filters.IFilterProvider), filterProvider);
         }
     }
