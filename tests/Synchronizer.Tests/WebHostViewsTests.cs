@@ -1,3 +1,4 @@
+using System;
 using System.Net;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -33,6 +34,7 @@ namespace Synchronizer.Tests
             AssertPage(session, "Settings", "<h2>Settings</h2>");
             AssertPage(session, "Migration", "<h2>Migration to the cloud edition</h2>");
             AssertPage(session, "LoggingEvents", "<h2>Logging events</h2>");
+            AssertPage(session, "Tfs/InitialSync/" + Guid.NewGuid(), "<h2>Initial synchronization: profile not found</h2>");
 
             var guid = (string)JObject.Parse(session.PostText("Tfs/AddNewDraftSyncProfile", ("name", "Pages sync"), ("profilewizardstep", "0")))["guid"];
             try
@@ -42,12 +44,23 @@ namespace Synchronizer.Tests
                 AssertPage(session, "Tfs/InitialSync/" + guid, "<h2>Initial synchronization: Pages sync</h2>");
                 AssertPage(session, "ProfileWizard/Index/" + guid, "value=\"Pages sync\"");
                 AssertPage(session, "SyncError/Index/" + guid, "Profile: Pages sync");
-                AssertPage(session, "Checkins/Index/new?syncProfileGuid=" + guid, "<h2>Check-ins scanning configuration</h2>");
+                AssertPage(session, "Checkins/Index/new?syncProfileGuid=" + guid, "name=\"copySyncProfileMode\"");
                 AssertPage(session, $"Profiles/{guid}/mappings/links", guid);
             }
             finally
             {
                 session.PostText("Tfs/DeleteSyncProfile", ("guid", guid));
+            }
+
+            var config = (string)JObject.Parse(session.PostText("Checkins/AddNewConfig", ("jiraurl", host.JiraUrl + "/"), ("password", "shared")))["guid"];
+            try
+            {
+                AssertPage(session, "Checkins/Index", $"<td>{host.JiraUrl}</td>");
+                AssertPage(session, "Checkins/Index/" + config, $"value=\"{host.JiraUrl}\"");
+            }
+            finally
+            {
+                session.PostText("Checkins/DeleteConfig", ("guid", config));
             }
         }
 
