@@ -60,7 +60,9 @@ namespace Synchronizer.Tests
             var log = JObject.Parse(session.GetText("Home/Log"));
             Assert.Contains(log["log"], line => ((string)line).Contains($"Starting Synchronizer version: {ZaldaLor.Synchronizer.BuildInfo.Version}"));
             Assert.Equal(Path.Combine(host.Site, "App_Data", "log"), ((string)log["logPath"]).TrimEnd('/'));
-            Assert.Contains("<h2>Logging events</h2>", session.GetText("LoggingEvents/Index"));
+            var page = session.GetText("LoggingEvents/Index");
+            Assert.Contains("<h2>Logging events</h2>", page);
+            Assert.Contains("fetch('/Home/Log'", page);
         }
 
         [Fact]
