@@ -35,6 +35,7 @@ namespace Synchronizer.Tests
             AssertPage(session, "Migration", "<h2>Migration to the cloud edition</h2>");
             AssertPage(session, "LoggingEvents", "<h2>Logging events</h2>");
             AssertPage(session, "Tfs/InitialSync/" + Guid.NewGuid(), "<h2>Initial synchronization: profile not found</h2>");
+            AssertPage(session, "Tfs/Index/" + Guid.NewGuid(), "<p>Profile not found</p>");
 
             var guid = (string)JObject.Parse(session.PostText("Tfs/AddNewDraftSyncProfile", ("name", "Pages sync"), ("profilewizardstep", "0")))["guid"];
             try

@@ -155,7 +155,7 @@ namespace ZaldaLor.Synchronizer.Controllers
                     profileConfigurationAnalyticsService.ManualProfileEdit();
                 }
 
-                Option<ITfsFieldMetaSource> fieldMetaSource = GetFieldMetaSourceOrNone(profile);
+                Option<ITfsFieldMetaSource> fieldMetaSource = profile == null ? Option<ITfsFieldMetaSource>.None : GetFieldMetaSourceOrNone(profile);
                 if (fieldMetaSource.IsSome)
                 {
                     ViewBag.FieldMetaSource = fieldMetaSource.ValueUnsafe();
