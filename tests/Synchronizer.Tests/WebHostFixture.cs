@@ -14,7 +14,8 @@ namespace Synchronizer.Tests
 {
     /// <summary>
     /// The program as ./start.sh hosts it: a copy of the web root in a temp folder (its own App_Data and database),
-    /// fastcgi-mono-server4 and nginx on free loopback ports, with the Jira and TFS stand-ins in-process. Started once
+    /// fastcgi-mono-server4 and nginx on free loopback ports, with the Jira, TFS and cloud services stand-ins in-process
+    /// (the copy's Web.config points the outside services at the last and turns the analytics consent on). Started once
     /// for the tests of the "web host" collection.
     /// </summary>
     public sealed class WebHostFixture : IDisposable
