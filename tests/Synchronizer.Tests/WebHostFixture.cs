@@ -14,7 +14,8 @@ namespace Synchronizer.Tests
 {
     /// <summary>
     /// The program as ./start.sh hosts it: a copy of the web root in a temp folder (its own App_Data and database),
-    /// fastcgi-mono-server4 and nginx on free loopback ports, with the Jira and TFS stand-ins in-process. Started once
+    /// fastcgi-mono-server4 and nginx on free loopback ports, with the Jira, TFS and cloud services stand-ins in-process
+    /// (the copy's Web.config points the outside services at the last and turns the analytics consent on). Started once
     /// for the tests of the "web host" collection.
     /// </summary>
     public sealed class WebHostFixture : IDisposable
@@ -35,6 +36,14 @@ namespace Synchronizer.Tests
             Jira = new JiraServer.Server(JiraPort, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "jira-seed.json"));
             Jira.Start();
             Tfs = new TfsStandInFixture();
+            Cloud = new CloudServices.Server(FreePort());
+            Cloud.Start();
+
+            // The outside services at the cloud stand-in, and the analytics consent the start-up copies into the database.
+            var webConfig = Path.Combine(Site, "Web.config");
+            File.WriteAllText(webConfig, File.ReadAllText(webConfig)
+                .Replace("http://127.0.0.1:8083", Cloud.BaseUrl)
+                .Replace("key=\"analyticsOn\" value=\"false\"", "key=\"analyticsOn\" value=\"true\""));
 
             var webPort = FreePort();
             var fastCgiPort = FreePort();
@@ -95,6 +104,7 @@ http {{
         public string JiraUrl => $"http://127.0.0.1:{JiraPort}";
         public JiraServer.Server Jira { get; }
         public TfsStandInFixture Tfs { get; }
+        public CloudServices.Server Cloud { get; }
 
         /// <summary>A browser session signed in as the shipped admin user.</summary>
         public WebSession SignIn(string user = "admin", string password = "admin")
@@ -116,6 +126,7 @@ http {{
             }
             Jira.Dispose();
             Tfs.Dispose();
+            Cloud.Dispose();
             try { Directory.Delete(runFolder, true); } catch (IOException) { }
         }
 
