@@ -1,6 +1,8 @@
 // Stands in for a TFS / Azure DevOps server (none can be had here): the HTTP core. An HttpListener on 127.0.0.1, a
 // route table that other files of this partial class fill (every instance method named Register*Routes is called at
-// start), the collection/project prefix of each path, Basic credentials (accepted as given) and JSON replies.
+// start), the collection/project prefix of each path, Basic credentials (checked against a user's password where the
+// data file gives one, else accepted as given) and JSON replies. Every reply carries the X-TFS-ProcessId header; the
+// home page under /tfs asks for Windows login (NTLM) as an on-premises server does, the root one is a cloud server's.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,6 +25,7 @@ namespace TfsServer
         private readonly HttpListener listener = new HttpListener();
         private readonly List<Route> routes = new List<Route>();
         private readonly object gate = new object();
+        private readonly string processId = Guid.NewGuid().ToString();
         private Thread loop;
 
         public TfsStandIn(int port, string dataFile = null)
@@ -121,6 +124,7 @@ namespace TfsServer
 
             try
             {
+                reply.Headers["X-TFS-ProcessId"] = processId;
                 Write(context.Response, reply, context.Request.HttpMethod == "HEAD");
             }
             catch (Exception e) when (e is HttpListenerException || e is IOException || e is ObjectDisposedException)
@@ -132,7 +136,8 @@ namespace TfsServer
         {
             var path = Uri.UnescapeDataString(http.Url.AbsolutePath).TrimEnd('/');
             var segments = path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).ToList();
-            if (segments.Count > 0 && segments[0].Equals("tfs", StringComparison.OrdinalIgnoreCase))
+            var onPremises = segments.Count > 0 && segments[0].Equals("tfs", StringComparison.OrdinalIgnoreCase);
+            if (onPremises)
             {
                 segments.RemoveAt(0);
             }
@@ -146,7 +151,14 @@ namespace TfsServer
             var apiIndex = segments.FindIndex(s => s.StartsWith("_"));
             if (apiIndex < 0)
             {
-                // The server's home page: answers reachability checks without credentials.
+                // The server's home page: answers reachability checks without credentials (on premises: a login challenge).
+                if (segments.Count == 0 && onPremises)
+                {
+                    var challenge = Reply.Error(401, "TF400813: The user is not authorized to access this resource.");
+                    challenge.Headers["WWW-Authenticate"] = "Negotiate,NTLM";
+                    return challenge;
+                }
+
                 return segments.Count == 0 ? new Reply(200, "text/html", Encoding.UTF8.GetBytes("<html><body>TFS stand-in</body></html>")) : Reply.Error(404, "Page not found.");
             }
 
@@ -301,6 +313,10 @@ namespace TfsServer
                 var decoded = Encoding.UTF8.GetString(Convert.FromBase64String(header.Substring(6).Trim()));
                 var userName = decoded.Contains(":") ? decoded.Substring(0, decoded.IndexOf(':')) : decoded;
                 User = server.FindUserForCredentials(userName);
+                if (User?["password"] != null && (string)User["password"] != decoded.Substring(userName.Length).TrimStart(':'))
+                {
+                    User = null;
+                }
             }
             else if (header != null)
             {

@@ -239,7 +239,8 @@ namespace ZaldaLor.Synchronizer.Services
 
             var jiraIssueData = JiraService.GetFieldMetadata(profile, mapping);
             var jiraAllowedValues = jiraIssueData.AllowedValues;
-            var tfsAllowedValues = _tfsFieldMetaSourceFactory.GetFieldMetaSource(new SynchronizationProfile(profile), _configService).GetFieldMetadata(mapping, cancellationToken).AllowedValues;
+            // The states come from the work item types mapped above, so the stored profile (with those mappings) is read.
+            var tfsAllowedValues = _tfsFieldMetaSourceFactory.GetFieldMetaSource(new SynchronizationProfile(Get(profile.Guid)), _configService).GetFieldMetadata(mapping, cancellationToken).AllowedValues;
 
             // Process templates differ. Where TFS offers "New" it maps Jira "Open" to it,
             // otherwise to "Active". Likewise "Done" is used if present, otherwise "Closed".

@@ -312,8 +312,10 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services
             if (stream == null)
                 return "";
 
-            var reader = new StreamReader(stream);
-            return reader.ReadToEnd();
+            using (var reader = new StreamReader(stream))
+            {
+                return reader.ReadToEnd();
+            }
         }
 
         /// <summary>

@@ -50,9 +50,9 @@ namespace ZaldaLor.Synchronizer.Connectors.Tfs.Soap
 
             try
             {
-                // The cache key is a hash of the whole credentials object, so a change to any
-                // field, such as the password, gives a separate cache entry.
-                var tfsCredentialsHash = hashService.CalculateHash(tfsCredentials);
+                // The cache key hashes the server URL together with the credentials, so a change
+                // to either, such as the password, gives a separate cache entry.
+                var tfsCredentialsHash = hashService.CalculateHash((HashableUriWrapper)new Uri(tfsCredentials.Url), tfsCredentials);
 
                 if (configurationServers.TryGetValue(tfsCredentialsHash, out var configurationServer))
                 {

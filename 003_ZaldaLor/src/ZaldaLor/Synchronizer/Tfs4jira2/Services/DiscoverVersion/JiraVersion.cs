@@ -35,8 +35,10 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services.DiscoverVersion
             
             try
             {
-                var response = GetHttpResponseFromUrl(jiraUrl, auth);
-                return new SoftwareVersion(GetVersionFromWebResponse(response));
+                using (var response = GetHttpResponseFromUrl(jiraUrl, auth))
+                {
+                    return new SoftwareVersion(GetVersionFromWebResponse(response));
+                }
             }
             catch (Exception e)
             {
