@@ -145,9 +145,9 @@ namespace JiraServer
                 response.OutputStream.Write(bytes, 0, bytes.Length);
                 response.Close();
             }
-            catch (HttpListenerException)
+            catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException)
             {
-                // the client went away
+                // the client went away, or the listener already answered (411 for a body without a length)
             }
         }
 
