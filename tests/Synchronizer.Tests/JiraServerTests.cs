@@ -31,6 +31,7 @@ namespace Synchronizer.Tests
         public readonly JiraServer.Server Jira;
         public readonly TfsStandInFixture Tfs = new TfsStandInFixture();
         public readonly IDependencyResolver Resolver;
+        private readonly List<SyncProfile> profiles = new List<SyncProfile>();
 
         public StandInsFixture(DatabaseFixture db)
         {
@@ -51,7 +52,7 @@ namespace Synchronizer.Tests
         public T Get<T>() => (T)Resolver.GetService(typeof(T));
 
         /// <summary>A profile of Jira project SW and TFS project Alpha (REST), saved as the program saves it.</summary>
-        public SyncProfile NewProfile(string name, SyncProfileState state)
+        public SyncProfile NewProfile(string name, SyncProfileState state, DateTime? lastScan = null)
         {
             var profile = new SyncProfile(Guid.NewGuid())
             {
@@ -63,7 +64,7 @@ namespace Synchronizer.Tests
                 JiraTfsCustomFieldId = "customfield_10108",
                 TfsUrl = Tfs.TfsUrl,
                 TfsCollection = "DefaultCollection",
-                TfsProject = "Alpha",
+                TfsProject = TfsStandInFixture.AlphaProjectId,
                 TfsUser = "ada@example.com",
                 TfsPassword = "personal-access-token",
                 HostedTfs = true,
@@ -71,12 +72,16 @@ namespace Synchronizer.Tests
                 SyncInterval = 60,
                 State = state,
             };
+            if (lastScan.HasValue) profile.LastAttemptedScan = profile.LastSuccessfulScan = lastScan.Value;
             Get<ISyncProfileService>().Add(profile);
+            profiles.Add(profile);
             return profile;
         }
 
+        /// <summary>The profiles made here go with the fixture, so the other tests of the database find none of them.</summary>
         public void Dispose()
         {
+            profiles.ForEach(Get<ISyncProfileService>().Delete);
             Jira.Dispose();
             Tfs.Dispose();
         }
