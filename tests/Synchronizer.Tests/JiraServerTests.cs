@@ -96,7 +96,7 @@ namespace Synchronizer.Tests
     {
         private readonly StandInsFixture standIns;
 
-        public JiraServerTests(DatabaseFixture db, StandInsFixture standIns)
+        public JiraServerTests(StandInsFixture standIns)
         {
             this.standIns = standIns;
         }

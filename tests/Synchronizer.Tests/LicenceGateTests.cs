@@ -29,7 +29,7 @@ namespace Synchronizer.Tests
     {
         private readonly StandInsFixture standIns;
 
-        public LicenceGateTests(DatabaseFixture db, StandInsFixture standIns)
+        public LicenceGateTests(StandInsFixture standIns)
         {
             this.standIns = standIns;
         }
