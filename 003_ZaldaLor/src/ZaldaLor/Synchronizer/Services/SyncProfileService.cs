@@ -203,6 +203,8 @@ namespace ZaldaLor.Synchronizer.Services
             // and saves it.
             AddTypesDefaultMappings(profile, cancellationToken);
             AddDefaultSubtasksMappingIfAbsent(profile, cancellationToken);
+            // The state values are read for the mapped work item types, so the profile is read again with them.
+            profile = Get(profile.Guid);
             AddStatusesDefaultMappings(profile, cancellationToken);
             AddFieldsDefaultMappings(profile, cancellationToken);
         }
