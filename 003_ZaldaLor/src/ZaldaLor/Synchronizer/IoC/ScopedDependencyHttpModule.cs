@@ -12,17 +12,18 @@ namespace ZaldaLor.Synchronizer.IoC
         {
             context.EndRequest += (sender, args) =>
             {
-                DisposeDependencyScope();
+                DisposeDependencyScope(((HttpApplication)sender).Context);
             };
         }
 
         /// <summary>
         /// Does nothing when no scope was stored under that key or the stored item is not an
-        /// IDependencyScope.
+        /// IDependencyScope. The request's own context is used: after an asynchronous action
+        /// HttpContext.Current is not set on the thread that ends the request.
         /// </summary>
-        private static void DisposeDependencyScope()
+        private static void DisposeDependencyScope(HttpContext httpContext)
         {
-            (System.Web.HttpContext.Current.Items["ScopedDependencyResolver"] as System.Web.Http.Dependencies.IDependencyScope)?.Dispose();
+            (httpContext.Items["ScopedDependencyResolver"] as System.Web.Http.Dependencies.IDependencyScope)?.Dispose();
         }
 
         public void Dispose()
