@@ -32,8 +32,16 @@ namespace Synchronizer.Tests
         public void Explore()
         {
             var session = host.SignIn();
+            File.AppendAllText("/tmp/r16/explore.txt", session.PostText("Home/SetLogLevel", ("level", "DEBUG")));
+            System.Threading.Thread.Sleep(3000);
             var p = CreateProfile(session, "explore");
             var guid = Newtonsoft.Json.Linq.JObject.Parse(p)["guid"]?.ToString();
+            var sw = System.Diagnostics.Stopwatch.StartNew();
+            System.Threading.Tasks.Task.Run(() => { System.Threading.Thread.Sleep(15000); System.Diagnostics.Process.Start("kill", "-QUIT " + File.ReadAllText("/tmp/r16pid-fastcgi-mono-server4")).WaitForExit(); });
+            File.AppendAllText("/tmp/r16/explore.txt", "U1 " + session.PostText("Tfs/UpdateSyncProfile", ("guid", guid), ("name", "explore"), ("jiraurl", host.JiraUrl), ("jirauser", "admin"), ("jiraproject", "SW"),
+                ("jiratfscfid", "customfield_10108"), ("tfsurl", host.Tfs.TfsUrl), ("tfsuser", "ada@example.com"), ("tfsdomain", ""), ("tfscollectionid", "DefaultCollection"), ("tfsproject", TfsStandInFixture.AlphaProjectId), ("tfsjiracfname", "Custom.JiraKey"), ("hostedtfs", "true")) + sw.Elapsed + "\n");
+            File.AppendAllText("/tmp/r16/explore.txt", "AD " + session.PostText("Tfs/SetActiveDirectoryConfiguration", ("guid", guid), ("host", "x"), ("enabled", "false")) + sw.Elapsed + "\n");
+            return;
             void Log(string what, string text) { if (text.Contains("exceptionMessage")) text = System.Text.RegularExpressions.Regex.Replace(text.Substring(text.IndexOf("<body")), "<[^>]+>", " "); File.AppendAllText("/tmp/r16/explore.txt", what + ": " + (text.Length > 3000 ? text.Substring(0, 3000) : text) + "\n"); }
             string Api(HttpMethod m, string path, string json = null) { var r = new HttpRequestMessage(m, $"api/profiles/{guid}/{path}"); if (json != null) r.Content = new StringContent(json, Encoding.UTF8, "application/json"); var a = session.Client.SendAsync(r).Result; return (int)a.StatusCode + " " + a.Content.ReadAsStringAsync().Result; }
             Log("GetMappedFields", session.PostText("Tfs/GetMappedFields", ("guid", guid)));

@@ -35,8 +35,11 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services.DiscoverVersion
             
             try
             {
-                var response = GetHttpResponseFromUrl(jiraUrl, auth);
-                return new SoftwareVersion(GetVersionFromWebResponse(response));
+                // The response is closed so that its connection goes back to the host's limited pool.
+                using (var response = GetHttpResponseFromUrl(jiraUrl, auth))
+                {
+                    return new SoftwareVersion(GetVersionFromWebResponse(response));
+                }
             }
             catch (Exception e)
             {
