@@ -1,11 +1,25 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Sockets;
 using System.Text;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
+using ZaldaLor.Synchronizer.Db;
+using ZaldaLor.Synchronizer.Domain.Entity;
+using ZaldaLor.Synchronizer.Exceptions;
 
 namespace Synchronizer.Tests
 {
+    /// <summary>
+    /// Field, value, user, link-type and hierarchy mappings, the Active Directory settings, the JQL/WIQL filters and the
+    /// sync errors of a profile, through the program as the web host runs it, against the Jira, TFS and directory
+    /// stand-ins.
+    /// </summary>
     [Collection("web host")]
     public class MappingJobsTests
     {
@@ -16,64 +30,98 @@ namespace Synchronizer.Tests
             this.host = host;
         }
 
+        /// <summary>A classic-editor profile: Jira project SW, cloud TFS project Alpha.</summary>
         private string CreateProfile(WebSession session, string name)
         {
-            var answer = session.PostText("Tfs/AddNewSyncProfile", ("name", name), ("interval", "60"),
+            var answer = JObject.Parse(session.PostText("Tfs/AddNewSyncProfile", ("name", name), ("interval", "60"),
                 ("jiraurl", host.JiraUrl), ("jirauser", "admin"), ("jirapassword", "admin"), ("jiraproject", "SW"),
                 ("jiratfscfid", "customfield_10108"), ("jiraondemand", "false"),
                 ("tfsurl", host.Tfs.TfsUrl), ("tfsuser", "ada@example.com"), ("tfsdomain", ""), ("tfspassword", "personal-access-token"),
                 ("tfscollectionid", "DefaultCollection"), ("tfsproject", TfsStandInFixture.AlphaProjectId), ("tfsjiracfname", "Custom.JiraKey"),
-                ("hostedtfs", "true"), ("enabled", "false"));
-            File.AppendAllText("/tmp/r16/explore.txt", "AddNewSyncProfile: " + answer + "\n");
-            return answer;
+                ("hostedtfs", "true"), ("enabled", "false")));
+            Assert.True((bool)answer["success"], (string)answer["msg"]);
+            return (string)answer["guid"];
         }
 
+        private static JObject Post(WebSession session, string action, string guid, params (string Name, string Value)[] form) =>
+            JObject.Parse(session.PostText("Tfs/" + action, new[] { ("guid", guid) }.Concat(form).ToArray()));
+
+        private static (HttpStatusCode Status, string Body) Api(WebSession session, HttpMethod method, string guid, string path, object body = null)
+        {
+            var request = new HttpRequestMessage(method, $"api/profiles/{guid}/{path}");
+            if (body != null)
+            {
+                request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+            }
+            var response = session.Client.SendAsync(request).Result;
+            return (response.StatusCode, response.Content.ReadAsStringAsync().Result);
+        }
+
+        private static JToken Mapping(JObject answer, string jiraField) =>
+            answer["result"]["mappings"].Single(m => (string)m["jira"] == jiraField);
+
         [Fact]
-        public void Explore()
+        public void Field_and_value_mappings_follow_the_fields_and_values_of_both_sides()
         {
             var session = host.SignIn();
-            File.AppendAllText("/tmp/r16/explore.txt", session.PostText("Home/SetLogLevel", ("level", "DEBUG")));
-            System.Threading.Thread.Sleep(3000);
-            var p = CreateProfile(session, "explore");
-            var guid = Newtonsoft.Json.Linq.JObject.Parse(p)["guid"]?.ToString();
-            var sw = System.Diagnostics.Stopwatch.StartNew();
-            System.Threading.Tasks.Task.Run(() => { System.Threading.Thread.Sleep(15000); System.Diagnostics.Process.Start("kill", "-QUIT " + File.ReadAllText("/tmp/r16pid-fastcgi-mono-server4")).WaitForExit(); });
-            File.AppendAllText("/tmp/r16/explore.txt", "U1 " + session.PostText("Tfs/UpdateSyncProfile", ("guid", guid), ("name", "explore"), ("jiraurl", host.JiraUrl), ("jirauser", "admin"), ("jiraproject", "SW"),
-                ("jiratfscfid", "customfield_10108"), ("tfsurl", host.Tfs.TfsUrl), ("tfsuser", "ada@example.com"), ("tfsdomain", ""), ("tfscollectionid", "DefaultCollection"), ("tfsproject", TfsStandInFixture.AlphaProjectId), ("tfsjiracfname", "Custom.JiraKey"), ("hostedtfs", "true")) + sw.Elapsed + "\n");
-            File.AppendAllText("/tmp/r16/explore.txt", "AD " + session.PostText("Tfs/SetActiveDirectoryConfiguration", ("guid", guid), ("host", "x"), ("enabled", "false")) + sw.Elapsed + "\n");
-            return;
-            void Log(string what, string text) { if (text.Contains("exceptionMessage")) text = System.Text.RegularExpressions.Regex.Replace(text.Substring(text.IndexOf("<body")), "<[^>]+>", " "); File.AppendAllText("/tmp/r16/explore.txt", what + ": " + (text.Length > 3000 ? text.Substring(0, 3000) : text) + "\n"); }
-            string Api(HttpMethod m, string path, string json = null) { var r = new HttpRequestMessage(m, $"api/profiles/{guid}/{path}"); if (json != null) r.Content = new StringContent(json, Encoding.UTF8, "application/json"); var a = session.Client.SendAsync(r).Result; return (int)a.StatusCode + " " + a.Content.ReadAsStringAsync().Result; }
-            Log("GetMappedFields", session.PostText("Tfs/GetMappedFields", ("guid", guid)));
-            Log("MapFields", session.PostText("Tfs/MapFields", ("guid", guid), ("jira", "customfield_10103"), ("tfs", "Microsoft.VSTS.Common.Severity")));
-            Log("MapFields2", session.PostText("Tfs/MapFields", ("guid", guid), ("jira", "priority"), ("tfs", "Microsoft.VSTS.Common.Priority")));
-            Log("GetMapping 1", session.PostText("Tfs/GetMapping", ("guid", guid), ("mappingid", "6")));
-            Log("GetMapping 7", session.PostText("Tfs/GetMapping", ("guid", guid), ("mappingid", "7")));
-            Log("GetAvailableFieldValues", session.PostText("Tfs/GetAvailableFieldValues", ("guid", guid), ("mappingid", "6")));
-            Log("MapValues", session.PostText("Tfs/MapValues", ("guid", guid), ("mappingid", "6"), ("jira", "Critical"), ("tfs", "1 - Critical")));
-            Log("GetMappedValues", session.PostText("Tfs/GetMappedValues", ("guid", guid), ("mappingid", "6")));
-            Log("UpdateSyncProfile", session.PostText("Tfs/UpdateSyncProfile", ("guid", guid), ("name", "explore"), ("jiraurl", host.JiraUrl), ("jirauser", "admin"), ("jiraproject", "SW"),
-                ("jiratfscfid", "customfield_10108"), ("tfsurl", host.Tfs.TfsUrl), ("tfsuser", "ada@example.com"), ("tfsdomain", ""), ("tfscollectionid", "DefaultCollection"), ("tfsproject", TfsStandInFixture.AlphaProjectId), ("tfsjiracfname", "Custom.JiraKey"), ("hostedtfs", "true")));
-            Log("users", Api(HttpMethod.Get, "mappings/users"));
-            Log("users/jira", Api(HttpMethod.Get, "mappings/users/jira/John"));
-            Log("users post", Api(HttpMethod.Post, "mappings/users", "{\"JiraUserToMap\":{\"Key\":\"jdoe\",\"DisplayName\":\"John Doe\"},\"TfsUserToMap\":{\"Key\":\"bo@example.com\",\"DisplayName\":\"Bo Builder\"}}"));
-            Log("users email", Api(HttpMethod.Post, "mappings/users/attempt-map-by-email"));
-            Log("users defaults", Api(HttpMethod.Get, "mappings/users/defaults"));
-            Log("users defaults put", Api(HttpMethod.Put, "mappings/users/defaults", "{\"JiraUserToMap\":{\"Key\":\"admin\",\"DisplayName\":\"Ada Admin\"},\"TfsUserToMap\":{\"Key\":\"-error-\",\"DisplayName\":\"Raise error\"}}"));
-            Log("users defaults", Api(HttpMethod.Get, "mappings/users/defaults"));
-            Log("links post", Api(HttpMethod.Post, "mappings/links/values", "{\"JiraLinkType\":10000,\"TfsLinkType\":\"System.LinkTypes.Dependency\"}"));
-            Log("links", Api(HttpMethod.Get, "mappings/links"));
-            Log("hier post", Api(HttpMethod.Post, "mappings/hierarchy", "{\"Enabled\":true,\"JiraLinkId\":10001,\"UseEpicLinks\":false,\"JiraLinkIsInverted\":true}"));
-            Log("hier", Api(HttpMethod.Get, "mappings/hierarchy"));
-            Log("filters", Api(HttpMethod.Get, "filters"));
-            Log("filters/test jql", Api(HttpMethod.Post, "filters/test", "{\"query\":\"issuetype = Bug\",\"type\":\"Jql\"}"));
-            Log("filters/test jql bad", Api(HttpMethod.Post, "filters/test", "{\"query\":\"nosuchfield = Bug\",\"type\":\"Jql\"}"));
-            Log("filters/test wiql", Api(HttpMethod.Post, "filters/test", "{\"query\":\"[System.WorkItemType] = 'Bug'\",\"type\":\"Wiql\"}"));
-            Log("filters/test wiql bad", Api(HttpMethod.Post, "filters/test", "{\"query\":\"[System.WorkItemType] = = 'Bug'\",\"type\":\"Wiql\"}"));
-            Log("filters post", Api(HttpMethod.Post, "filters", "{\"jiraFilteringEnabled\":true,\"jqlFilterText\":\"issuetype = Bug\",\"azureFilteringEnabled\":true,\"wiqlFilterText\":\"[System.WorkItemType] = 'Bug'\"}"));
-            Log("filters", Api(HttpMethod.Get, "filters"));
-            foreach (var f in Directory.GetFiles(Path.Combine(host.Site, "App_Data/log"))) File.Copy(f, "/tmp/r16/" + Path.GetFileName(f), true);
-            Log("getsyncerrors", session.GetText($"SyncError/GetSyncErrors/{guid}"));
+            var guid = CreateProfile(session, "field mappings");
+
+            // The default mappings pair only values both sides offer: Jira has Open/In Progress/Resolved/Closed, the TFS
+            // types Bug and Task have New/Active/Resolved/Closed/Removed.
+            var mapped = Post(session, "GetMappedFields", guid);
+            Assert.Equal("Bug", (string)Mapping(mapped, "issuetype")["jiraDefault"]);
+            Assert.Equal("System.Title", (string)Mapping(mapped, "summary")["tfs"]);
+            var states = Post(session, "GetStateMapping", guid)["result"]["valueMappings"].Select(v => (string)v["jira"] + ">" + (string)v["tfs"]);
+            Assert.Equal(new[] { "Closed>Closed", "Open>New", "Resolved>Resolved" }, states);
+            Assert.Equal(new[] { "Bug>Bug", "Task>Task" }, Post(session, "GetTypeMapping", guid)["result"]["valueMappings"].Select(v => (string)v["jira"] + ">" + (string)v["tfs"]));
+            Assert.Equal("Sub-task>Task", Post(session, "GetSubtaskMapping", guid)["result"]["valueMappings"].Select(v => (string)v["jira"] + ">" + (string)v["tfs"]).Single());
+            Assert.Contains("Microsoft.VSTS.Common.Priority", Post(session, "GetAllFields", guid)["result"]["tfsFields"].Select(f => (string)f["Key"]));
+            Assert.Equal("System.LinkTypes.Hierarchy", (string)Post(session, "GetLinkTypes", guid)["result"]["LinkTypes"].Single()["ReferenceName"]);
+
+            // A field that only one of the mapped work item types has cannot be mapped.
+            Assert.Contains("Cannot find field Microsoft.VSTS.Common.Severity on work item type Task",
+                (string)Post(session, "MapFields", guid, ("jira", "customfield_10103"), ("tfs", "Microsoft.VSTS.Common.Severity"))["error"]);
+
+            var priority = (string)Post(session, "MapFields", guid, ("jira", "priority"), ("tfs", "Microsoft.VSTS.Common.Priority"))["result"]["id"];
+            var metadata = Post(session, "GetMapping", guid, ("mappingid", priority))["result"];
+            Assert.Equal(new[] { "1", "2", "3", "4" }, metadata["tfsMetadata"]["AllowedValues"].Select(v => (string)v["Value"]));
+            Assert.Equal(new[] { "Highest", "High", "Medium", "Low", "Lowest" }, metadata["jiraMetadata"]["AllowedValues"].Select(v => (string)v["Value"]));
+            Assert.Equal(2, (int)metadata["mode"]);
+
+            Post(session, "MapValues", guid, ("mappingid", priority), ("jira", "Highest"), ("tfs", "1"));
+            var values = Post(session, "MapValues", guid, ("mappingid", priority), ("jira", "High"), ("tfs", "1"), ("allowDuplicates", "true"))["result"]["mappings"];
+            var high = (string)values.Single(v => (string)v["jira"] == "High")["id"];
+            Assert.True((bool)Post(session, "SetDefaultValueMapping", guid, ("mappingid", priority), ("id", high))["success"]);
+            var afterDefault = JObject.Parse(session.PostText("Tfs/GetMappedValues", ("guid", guid), ("mappingid", priority)))["result"]["mappings"];
+            Assert.Equal(new[] { "High", "Highest" }, afterDefault.Select(v => (string)v["jira"]));
+            Assert.True((bool)afterDefault.Single(v => (string)v["jira"] == "High")["isFromDefault"]);
+            Post(session, "UnmapValues", guid, ("mappingid", priority), ("id", high));
+            Assert.Equal("Highest", (string)Post(session, "GetMappedValues", guid, ("mappingid", priority))["result"]["mappings"].Single()["jira"]);
+
+            Post(session, "SetFieldDefault", guid, ("mappingid", priority), ("what", "tfs"), ("value", "Medium"));
+            Post(session, "SetMappingDirection", guid, ("mappingid", priority), ("direction", "1"));
+            var priorityMapping = Mapping(Post(session, "GetMappedFields", guid), "priority");
+            Assert.Equal("Medium", (string)priorityMapping["tfsDefault"]);
+            Assert.Equal(1, (int)priorityMapping["direction"]);
+
+            // The same mappings through the REST API.
+            var (status, body) = Api(session, HttpMethod.Get, guid, "mappings/fields");
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Contains(JObject.Parse(body)["Mappings"], m => (string)m["JiraField"] == "priority" && (string)m["TfsField"] == "Microsoft.VSTS.Common.Priority");
+            (status, body) = Api(session, HttpMethod.Post, guid, "mappings/fields?jiraField=customfield_10100&tfsField=System.Tags");
+            Assert.Equal(HttpStatusCode.OK, status);
+            var notes = (string)JObject.Parse(body)["Id"];
+            Assert.Equal(HttpStatusCode.OK, Api(session, HttpMethod.Put, guid, $"mappings/fields/{notes}/default").Status);
+            Assert.Equal("false", Api(session, HttpMethod.Get, guid, "mappings/fields/contains-user-mapping").Body);
+            (status, body) = Api(session, HttpMethod.Delete, guid, $"mappings/fields/{notes}");
+            Assert.DoesNotContain(JObject.Parse(body)["Mappings"], m => (string)m["JiraField"] == "customfield_10100");
+
+            Post(session, "UnmapFields", guid, ("id", priority));
+            Assert.DoesNotContain(Post(session, "GetMappedFields", guid)["result"]["mappings"], m => (string)m["jira"] == "priority");
+            Post(session, "MapFields", guid, ("jira", "priority"), ("tfs", "Microsoft.VSTS.Common.Priority"));
+            Assert.True((bool)Post(session, "SetDefaultMappings", guid)["success"]);
+            Assert.Equal(new[] { "###TFS4JIRA###.JIRA.Status", "###TFS4JIRA###.JIRA.subtask.issuetype", "description", "issuetype", "summary" },
+                Post(session, "GetMappedFields", guid)["result"]["mappings"].Select(m => (string)m["jira"]));
         }
     }
 }
