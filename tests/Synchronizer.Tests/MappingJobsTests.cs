@@ -123,5 +123,145 @@ namespace Synchronizer.Tests
             Assert.Equal(new[] { "###TFS4JIRA###.JIRA.Status", "###TFS4JIRA###.JIRA.subtask.issuetype", "description", "issuetype", "summary" },
                 Post(session, "GetMappedFields", guid)["result"]["mappings"].Select(m => (string)m["jira"]));
         }
+
+        [Fact]
+        public void User_mappings_pair_the_users_of_both_sides_and_the_directory_settings_are_tested_before_use()
+        {
+            var session = host.SignIn();
+            var guid = CreateProfile(session, "user mappings");
+            // Saving the profile in the classic editor gives it its user mapping configuration.
+            Assert.True((bool)Post(session, "UpdateSyncProfile", guid, ("name", "user mappings"), ("jiraurl", host.JiraUrl), ("jirauser", "admin"),
+                ("jiraproject", "SW"), ("jiratfscfid", "customfield_10108"), ("tfsurl", host.Tfs.TfsUrl), ("tfsuser", "ada@example.com"), ("tfsdomain", ""),
+                ("tfscollectionid", "DefaultCollection"), ("tfsproject", TfsStandInFixture.AlphaProjectId), ("tfsjiracfname", "Custom.JiraKey"), ("hostedtfs", "true"))["success"]);
+            // A TFS account with the e-mail address of the Jira user jdoe.
+            lock (host.Tfs.Server.Data)
+            {
+                var users = (JArray)host.Tfs.Server.Data["users"];
+                if (!users.Any(u => (string)u["mailAddress"] == "jdoe@example.test"))
+                {
+                    users.Add(new JObject { ["id"] = "4d5e6f70-8192-4a3b-9c4d-5e6f708192a3", ["displayName"] = "Johnny Doe", ["uniqueName"] = "jdoe@example.test",
+                        ["mailAddress"] = "jdoe@example.test", ["domain"] = "example.test", ["principalName"] = "jdoe@example.test" });
+                }
+            }
+
+            var initial = JObject.Parse(Api(session, HttpMethod.Get, guid, "mappings/users").Body);
+            Assert.Equal(new[] { "admin", "jdoe", "asmith" }, initial["JiraUsers"].Select(u => (string)u["Key"]));
+            Assert.Contains("Johnny Doe", initial["AzureUsers"].Select(u => (string)u["Key"]));
+            Assert.Empty(initial["Mappings"]);
+
+            var byEmail = JObject.Parse(Api(session, HttpMethod.Post, guid, "mappings/users/attempt-map-by-email").Body);
+            Assert.Equal(1, (int)byEmail["MappedUsersCounter"]);
+            Assert.Equal("jdoe>Johnny Doe", byEmail["Mappings"].Select(m => (string)m["JiraUserToMap"]["Key"] + ">" + (string)m["TfsUserToMap"]["Key"]).Single());
+
+            var (status, body) = Api(session, HttpMethod.Post, guid, "mappings/users", new
+            {
+                JiraUserToMap = new { Key = "asmith", DisplayName = "Anna Smith" },
+                TfsUserToMap = new { Key = "Bo Builder", DisplayName = "Bo Builder" }
+            });
+            Assert.Equal(HttpStatusCode.OK, status);
+            var anna = (string)JObject.Parse(body)["Id"];
+            Assert.Equal(new[] { "Anna Smith" }, JArray.Parse(Api(session, HttpMethod.Get, guid, "mappings/users/jira/Anna").Body).Select(u => (string)u["DisplayName"]));
+            Assert.Empty(JArray.Parse(Api(session, HttpMethod.Get, guid, "mappings/users/jira/Anna/true").Body));
+            Assert.Equal("true", Api(session, HttpMethod.Delete, guid, "mappings/users/" + anna).Body);
+            Assert.Single(JObject.Parse(Api(session, HttpMethod.Get, guid, "mappings/users").Body)["Mappings"]);
+
+            var defaults = JObject.Parse(Api(session, HttpMethod.Get, guid, "mappings/users/defaults").Body);
+            Assert.Equal("-error-", (string)defaults["DefaultValues"]["JiraUserToMap"]["Key"]);
+            Assert.Equal(new[] { "-error-", "-empty-" }, defaults["SpecialValues"].Select(v => (string)v["Key"]));
+            Assert.Equal(HttpStatusCode.NoContent, Api(session, HttpMethod.Put, guid, "mappings/users/defaults", new
+            {
+                JiraUserToMap = new { Key = "admin", DisplayName = "Ada Admin" },
+                TfsUserToMap = new { Key = "-empty-", DisplayName = "Empty value" }
+            }).Status);
+            defaults = JObject.Parse(Api(session, HttpMethod.Get, guid, "mappings/users/defaults").Body);
+            Assert.Equal("admin>-empty-", (string)defaults["DefaultValues"]["JiraUserToMap"]["Key"] + ">" + (string)defaults["DefaultValues"]["TfsUserToMap"]["Key"]);
+
+            // Active Directory: the settings are checked against the directory before they are kept.
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            using (var directory = new DirectoryServer.Server(port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "directory-seed.json")))
+            {
+                directory.Start();
+                var adHost = "127.0.0.1:" + port;
+                Assert.True((bool)Post(session, "TestActiveDirectoryConfiguration", guid, ("host", adHost), ("type", "sAMAccountName"), ("user", @"CORP\admin"), ("password", "admin"))["success"]);
+                Assert.Equal("Active directory connection test failed due to: Invalid user credentials",
+                    (string)Post(session, "TestActiveDirectoryConfiguration", guid, ("host", adHost), ("type", "sAMAccountName"), ("user", @"CORP\admin"), ("password", "wrong"))["error"]);
+                Assert.Equal("Active directory connection test failed due to: Unsupported identity type: mail",
+                    (string)Post(session, "TestActiveDirectoryConfiguration", guid, ("host", adHost), ("type", "mail"), ("user", @"CORP\admin"), ("password", "admin"))["error"]);
+
+                Assert.False((bool)Post(session, "SetActiveDirectoryConfiguration", guid, ("host", adHost), ("type", "userPrincipalName"), ("user", @"CORP\admin"), ("password", "wrong"), ("enabled", "true"))["success"]);
+                Assert.False((bool)Post(session, "GetActiveDirectoryConfiguration", guid)["result"]["enabled"]);
+                Assert.True((bool)Post(session, "SetActiveDirectoryConfiguration", guid, ("host", adHost), ("type", "userPrincipalName"), ("user", @"CORP\admin"), ("password", "admin"), ("enabled", "true"))["success"]);
+            }
+            var configuration = Post(session, "GetActiveDirectoryConfiguration", guid)["result"];
+            Assert.True((bool)configuration["enabled"]);
+            Assert.Equal("userPrincipalName", (string)configuration["type"]);
+            Assert.Equal(@"CORP\admin", (string)configuration["login"]);
+        }
+
+        [Fact]
+        public void Link_type_and_hierarchy_mappings_offer_the_link_types_of_both_sides()
+        {
+            var session = host.SignIn();
+            var guid = CreateProfile(session, "link mappings");
+            Assert.Contains($"/api/profiles/{guid}/mappings/links", session.GetText($"Profiles/{guid}/mappings/links"));
+
+            var available = JObject.Parse(Api(session, HttpMethod.Get, guid, "mappings/links/availableValues").Body);
+            Assert.Equal(new[] { "10000:blocks", "10001:relates to", "10002:duplicates" }, available["jiraLinkTypeWithLabels"].Select(l => (string)l["JiraLinkType"] + ":" + (string)l["LabelB"]));
+            Assert.Contains("System.LinkTypes.Dependency:Successor", available["tfsLinkTypeWithLabels"].Select(l => (string)l["TfsLinkType"] + ":" + (string)l["LabelB"]));
+
+            var (status, body) = Api(session, HttpMethod.Post, guid, "mappings/links/values", new { JiraLinkType = 10000, TfsLinkType = "System.LinkTypes.Dependency" });
+            Assert.Equal(HttpStatusCode.OK, status);
+            var id = (string)JObject.Parse(body)["Id"];
+            Assert.Equal("10000>System.LinkTypes.Dependency", JObject.Parse(Api(session, HttpMethod.Get, guid, "mappings/links").Body)["LinkTypesMappings"]
+                .Select(m => (string)m["JiraLinkType"] + ">" + (string)m["TfsLinkType"]).Single());
+            Api(session, HttpMethod.Delete, guid, "mappings/links/values/" + id);
+            Assert.Empty(JObject.Parse(Api(session, HttpMethod.Get, guid, "mappings/links").Body)["LinkTypesMappings"]);
+
+            var hierarchy = JObject.Parse(Api(session, HttpMethod.Get, guid, "mappings/hierarchy").Body);
+            Assert.False((bool)hierarchy["hierarchyConfiguration"]["Enabled"]);
+            Assert.False((bool)hierarchy["isEpicNameMapped"]);
+            Assert.Equal(HttpStatusCode.NoContent, Api(session, HttpMethod.Post, guid, "mappings/hierarchy",
+                new { Enabled = true, JiraLinkId = 10001, UseEpicLinks = false, JiraLinkIsInverted = true }).Status);
+            hierarchy = JObject.Parse(Api(session, HttpMethod.Get, guid, "mappings/hierarchy").Body);
+            Assert.Equal("True 10001 False True", string.Join(" ", new[] { "Enabled", "JiraLinkId", "UseEpicLinks", "JiraLinkIsInverted" }.Select(k => (string)hierarchy["hierarchyConfiguration"][k])));
+        }
+
+        [Fact]
+        public void Filters_run_their_queries_against_both_sides_before_they_are_kept()
+        {
+            var session = host.SignIn();
+            var guid = CreateProfile(session, "filters");
+            var data = JObject.Parse(Api(session, HttpMethod.Get, guid, "filters").Body);
+            Assert.False((bool)data["filtersSynchronization"]["jiraFilteringEnabled"]);
+            Assert.Equal("AND project = \"SW\"", (string)data["jqlAppendix"]);
+
+            var jql = JObject.Parse(Api(session, HttpMethod.Post, guid, "filters/test", new { query = "issuetype = Bug", type = "Jql" }).Body);
+            Assert.True((bool)jql["success"]);
+            Assert.Equal(1, (int)jql["total"]);
+            var badJql = JObject.Parse(Api(session, HttpMethod.Post, guid, "filters/test", new { query = "nosuchfield = Bug", type = "Jql" }).Body);
+            Assert.False((bool)badJql["success"]);
+            Assert.Contains("Field 'nosuchfield' does not exist", (string)badJql["reason"]);
+            var wiql = JObject.Parse(Api(session, HttpMethod.Post, guid, "filters/test", new { query = "[System.WorkItemType] = 'User Story'", type = "Wiql" }).Body);
+            Assert.True((bool)wiql["success"]);
+            Assert.Equal(1, (int)wiql["total"]);
+            var badWiql = JObject.Parse(Api(session, HttpMethod.Post, guid, "filters/test", new { query = "[System.WorkItemType] = = 'Bug'", type = "Wiql" }).Body);
+            Assert.False((bool)badWiql["success"]);
+            Assert.StartsWith("TF51006", (string)badWiql["reason"]);
+
+            var (status, body) = Api(session, HttpMethod.Post, guid, "filters",
+                new { jiraFilteringEnabled = true, jqlFilterText = "issuetype = Bug", azureFilteringEnabled = true, wiqlFilterText = "[System.WorkItemType] = = 'Bug'" });
+            Assert.Equal(HttpStatusCode.BadRequest, status);
+            Assert.Contains("TF51006", body);
+            Assert.False((bool)JObject.Parse(Api(session, HttpMethod.Get, guid, "filters").Body)["filtersSynchronization"]["jiraFilteringEnabled"]);
+
+            (status, body) = Api(session, HttpMethod.Post, guid, "filters",
+                new { jiraFilteringEnabled = true, jqlFilterText = "issuetype = Bug", azureFilteringEnabled = false, wiqlFilterText = "" });
+            Assert.Equal(HttpStatusCode.Created, status);
+            var saved = JObject.Parse(Api(session, HttpMethod.Get, guid, "filters").Body)["filtersSynchronization"];
+            Assert.Equal("True issuetype = Bug False", $"{saved["jiraFilteringEnabled"]} {saved["jqlFilterText"]} {saved["azureFilteringEnabled"]}");
+        }
     }
 }
