@@ -263,5 +263,76 @@ namespace Synchronizer.Tests
             var saved = JObject.Parse(Api(session, HttpMethod.Get, guid, "filters").Body)["filtersSynchronization"];
             Assert.Equal("True issuetype = Bug False", $"{saved["jiraFilteringEnabled"]} {saved["jqlFilterText"]} {saved["azureFilteringEnabled"]}");
         }
+
+        [Fact]
+        public void Sync_errors_of_a_profile_are_listed_marked_for_a_new_run_and_deleted()
+        {
+            var session = host.SignIn();
+            var guid = CreateProfile(session, "sync errors");
+            var jira = new HttpClient { BaseAddress = new Uri(host.JiraUrl + "/") };
+            jira.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.ASCII.GetBytes("admin:admin")));
+            RecordErrors(guid, new[] { "SW-1", "SW-2" }.Select(key => jira.GetStringAsync("rest/api/2/issue/" + key).Result).ToArray());
+
+            Assert.Contains("Profile: sync errors", session.GetText("SyncError/Index/" + guid));
+            JObject Errors() => JObject.Parse(session.GetText($"SyncError/GetSyncErrors/{guid}?limit=-1&offset=0"));
+            string Forced(JObject errors) => string.Join(" ", errors["rows"].OrderBy(r => (string)r["JiraIssueKey"]).Select(r => (string)r["JiraIssueKey"] + "=" + (bool)r["ForceSynchronization"]));
+            var listed = Errors();
+            Assert.True((bool)listed["success"], (string)listed["message"]);
+            Assert.Equal(2, (int)listed["total"]);
+            var second = listed["rows"].Single(r => (string)r["JiraIssueKey"] == "SW-2");
+            Assert.Equal(host.JiraUrl + "/browse/SW-2", (string)second["IssueUrl"]);
+            Assert.Equal(host.Tfs.TfsUrl + "/Alpha/_workitems/edit/2", (string)second["WorkItemUrl"]);
+
+            Assert.True((bool)JObject.Parse(session.PostText("SyncError/MarkForForcedSynchronization/" + guid, ("issueKey", "SW-2"), ("workItemId", "2")))["success"]);
+            Assert.Equal("SW-1=False SW-2=True", Forced(Errors()));
+            session.PostText("SyncError/MarkAllForForcedSynchronization/" + guid);
+            Assert.Equal("SW-1=True SW-2=True", Forced(Errors()));
+
+            Assert.True((bool)JObject.Parse(session.PostText("SyncError/DeleteSyncError/" + guid, ("issueKey", "SW-1"), ("workItemId", "1")))["success"]);
+            Assert.Equal("SW-2", (string)Errors()["rows"].Single()["JiraIssueKey"]);
+            session.PostText("SyncError/DeleteAllSyncErrors/" + guid);
+            Assert.Equal(0, (int)Errors()["total"]);
+        }
+
+        /// <summary>
+        /// Records a failed synchronization of each issue (paired with the work item of the same number) in the
+        /// database of the site copy, as the synchronization does: the error is added to the profile's errors and saved.
+        /// </summary>
+        private void RecordErrors(string guid, string[] issues)
+        {
+            var domain = AppDomain.CreateDomain("site-database", null, new AppDomainSetup
+            {
+                ApplicationBase = Path.GetDirectoryName(typeof(MappingJobsTests).Assembly.Location),
+                ConfigurationFile = typeof(MappingJobsTests).Assembly.Location + ".config",
+            });
+            try
+            {
+                domain.SetData("DataDirectory", Path.Combine(host.Site, "App_Data"));
+                domain.SetData("profile", guid);
+                domain.SetData("issues", issues);
+                domain.DoCallBack(RecordErrorsInThisDomain);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        private static void RecordErrorsInThisDomain()
+        {
+            var guid = Guid.Parse((string)AppDomain.CurrentDomain.GetData("profile"));
+            using (var context = DbContextProvider.GetContext())
+            {
+                var profile = context.Profiles.Single(p => p.Guid == guid);
+                foreach (var issue in ((string[])AppDomain.CurrentDomain.GetData("issues")).Select(JObject.Parse))
+                {
+                    var error = new SynchronizationError(issue, null, new SynchronizationException("Value 'Blocker' is not allowed for field 'priority'"));
+                    error.TfsWorkItemId = ((string)issue["key"]).Split('-')[1];
+                    error.TfsWorkItemRevision = 1;
+                    profile.SynchronizationErrors.Add(error);
+                }
+                context.SaveChanges();
+            }
+        }
     }
 }
