@@ -103,11 +103,16 @@ namespace Synchronizer.Tests
             var priorityMapping = Mapping(Post(session, "GetMappedFields", guid), "priority");
             Assert.Equal("Medium", (string)priorityMapping["tfsDefault"]);
             Assert.Equal(1, (int)priorityMapping["direction"]);
+            Post(session, "SetMappingMode", guid, ("mappingid", priority), ("mode", "1"));
+            Assert.Equal(1, (int)Post(session, "GetMapping", guid, ("mappingid", priority))["result"]["mode"]);
+            Assert.Equal(new[] { "1", "2", "3", "4" }, Post(session, "GetAvailableFieldValues", guid, ("mappingid", priority))["result"]["tfsMetadata"]["AllowedValues"].Select(v => (string)v["Value"]));
+            Assert.True((bool)Post(session, "UpdateMappingFields", guid, ("mappingid", priority), ("jiraField", "priority"), ("tfsField", "System.Reason"))["success"]);
+            Assert.Equal("System.Reason", (string)Mapping(Post(session, "GetMappedFields", guid), "priority")["tfs"]);
 
             // The same mappings through the REST API.
             var (status, body) = Api(session, HttpMethod.Get, guid, "mappings/fields");
             Assert.Equal(HttpStatusCode.OK, status);
-            Assert.Contains(JObject.Parse(body)["Mappings"], m => (string)m["JiraField"] == "priority" && (string)m["TfsField"] == "Microsoft.VSTS.Common.Priority");
+            Assert.Contains(JObject.Parse(body)["Mappings"], m => (string)m["JiraField"] == "priority" && (string)m["TfsField"] == "System.Reason");
             (status, body) = Api(session, HttpMethod.Post, guid, "mappings/fields?jiraField=customfield_10100&tfsField=System.Tags");
             Assert.Equal(HttpStatusCode.OK, status);
             var notes = (string)JObject.Parse(body)["Id"];
