@@ -138,23 +138,24 @@ namespace Synchronizer.Tests
             Assert.True((bool)Post(session, "UpdateSyncProfile", guid, ("name", "user mappings"), ("jiraurl", host.JiraUrl), ("jirauser", "admin"),
                 ("jiraproject", "SW"), ("jiratfscfid", "customfield_10108"), ("tfsurl", host.Tfs.TfsUrl), ("tfsuser", "ada@example.com"), ("tfsdomain", ""),
                 ("tfscollectionid", "DefaultCollection"), ("tfsproject", TfsStandInFixture.AlphaProjectId), ("tfsjiracfname", "Custom.JiraKey"), ("hostedtfs", "true"))["success"]);
-            // A TFS account with the e-mail address of the Jira user jdoe.
-            lock (host.Tfs.Server.Data)
+            // A TFS account with the e-mail address of the Jira user jdoe, for this test only.
+            var johnny = new JObject { ["id"] = "4d5e6f70-8192-4a3b-9c4d-5e6f708192a3", ["displayName"] = "Johnny Doe", ["uniqueName"] = "jdoe@example.test",
+                ["mailAddress"] = "jdoe@example.test", ["domain"] = "example.test", ["principalName"] = "jdoe@example.test" };
+            var tfsUsers = (JArray)host.Tfs.Server.Data["users"];
+            lock (tfsUsers) tfsUsers.Add(johnny);
+            JObject initial, byEmail;
+            try
             {
-                var users = (JArray)host.Tfs.Server.Data["users"];
-                if (!users.Any(u => (string)u["mailAddress"] == "jdoe@example.test"))
-                {
-                    users.Add(new JObject { ["id"] = "4d5e6f70-8192-4a3b-9c4d-5e6f708192a3", ["displayName"] = "Johnny Doe", ["uniqueName"] = "jdoe@example.test",
-                        ["mailAddress"] = "jdoe@example.test", ["domain"] = "example.test", ["principalName"] = "jdoe@example.test" });
-                }
+                initial = JObject.Parse(Api(session, HttpMethod.Get, guid, "mappings/users").Body);
+                byEmail = JObject.Parse(Api(session, HttpMethod.Post, guid, "mappings/users/attempt-map-by-email").Body);
             }
-
-            var initial = JObject.Parse(Api(session, HttpMethod.Get, guid, "mappings/users").Body);
+            finally
+            {
+                lock (tfsUsers) johnny.Remove();
+            }
             Assert.Equal(new[] { "admin", "jdoe", "asmith" }, initial["JiraUsers"].Select(u => (string)u["Key"]));
             Assert.Contains("Johnny Doe", initial["AzureUsers"].Select(u => (string)u["Key"]));
             Assert.Empty(initial["Mappings"]);
-
-            var byEmail = JObject.Parse(Api(session, HttpMethod.Post, guid, "mappings/users/attempt-map-by-email").Body);
             Assert.Equal(1, (int)byEmail["MappedUsersCounter"]);
             Assert.Equal("jdoe>Johnny Doe", byEmail["Mappings"].Select(m => (string)m["JiraUserToMap"]["Key"] + ">" + (string)m["TfsUserToMap"]["Key"]).Single());
 
