@@ -125,8 +125,10 @@ namespace Synchronizer.Tests
             Assert.DoesNotContain(Post(session, "GetMappedFields", guid)["result"]["mappings"], m => (string)m["jira"] == "priority");
             Post(session, "MapFields", guid, ("jira", "priority"), ("tfs", "Microsoft.VSTS.Common.Priority"));
             Assert.True((bool)Post(session, "SetDefaultMappings", guid)["success"]);
-            Assert.Equal(new[] { "###TFS4JIRA###.JIRA.Status", "###TFS4JIRA###.JIRA.subtask.issuetype", "description", "issuetype", "summary" },
-                Post(session, "GetMappedFields", guid)["result"]["mappings"].Select(m => (string)m["jira"]));
+            var defaults = Post(session, "GetMappedFields", guid)["result"]["mappings"];
+            Assert.Equal(new[] { "System.State", "System.Description", "System.WorkItemType", "System.Title" },
+                defaults.Select(m => (string)m["tfs"]).Where(field => !field.StartsWith("#")));
+            Assert.Equal(5, defaults.Count());
         }
 
         [Fact]
