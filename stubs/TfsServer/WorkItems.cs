@@ -128,6 +128,7 @@ namespace TfsServer
             if (!validateOnly)
             {
                 workItems[nextWorkItemId++] = item;
+                MirrorLinks(item, new JArray(), user);
             }
 
             return item;
@@ -144,9 +145,44 @@ namespace TfsServer
                 return item;
             }
 
+            var before = item.Relations;
             item.Relations = relations;
             Commit(item, fields, user, NextStamp());
+            MirrorLinks(item, before, user);
             return item;
+        }
+
+        /// <summary>A work item link stands at both ends: the link types added to or removed from the item are added to
+        /// or removed from the other end as their opposite type (Parent / Child, Related / Related), a new revision there.</summary>
+        private void MirrorLinks(StoredWorkItem item, JArray before, JObject user)
+        {
+            IEnumerable<(string Rel, int Target)> Links(JArray relations) => relations.OfType<JObject>()
+                .Where(r => (string)FindRelationType((string)r["rel"])?["attributes"]?["usage"] == "workItemLink")
+                .Select(r => ((string)FindRelationType((string)r["rel"])["attributes"]["oppositeEndReferenceName"], ParseWorkItemId((string)r["url"]).Value));
+            var added = Links(item.Relations).Except(Links(before)).Select(l => (l, true));
+            var removed = Links(before).Except(Links(item.Relations)).Select(l => (l, false));
+            foreach (var change in added.Concat(removed).GroupBy(c => c.Item1.Target))
+            {
+                var other = Get(change.Key);
+                var relations = (JArray)other.Relations.DeepClone();
+                foreach (var ((rel, _), add) in change)
+                {
+                    var existing = relations.OfType<JObject>().FirstOrDefault(r => (string)r["rel"] == rel && ParseWorkItemId((string)r["url"]) == item.Id);
+                    if (add && existing == null)
+                    {
+                        relations.Add(new JObject { ["rel"] = rel, ["url"] = $"{CollectionUrl}/{item.Project["id"]}/_apis/wit/workItems/{item.Id}", ["attributes"] = new JObject { ["authorizedDate"] = lastStamp } });
+                    }
+                    else if (!add)
+                    {
+                        existing?.Remove();
+                    }
+                }
+
+                var fields = (JObject)other.Fields.DeepClone();
+                fields.Remove("System.History");
+                other.Relations = relations;
+                Commit(other, fields, user, NextStamp());
+            }
         }
 
         private object DeleteWorkItem(Request r, StoredWorkItem item, bool destroy)

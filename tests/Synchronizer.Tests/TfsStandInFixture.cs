@@ -1,7 +1,13 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using TfsServer;
+using ZaldaLor.Synchronizer.Connectors;
+using ZaldaLor.Synchronizer.Connectors.Tfs;
+using ZaldaLor.Synchronizer.Domain;
+using ZaldaLor.Synchronizer.Domain.Entity;
+using ZaldaLor.Synchronizer.Services;
 
 namespace Synchronizer.Tests
 {
@@ -9,6 +15,7 @@ namespace Synchronizer.Tests
     public sealed class TfsStandInFixture : IDisposable
     {
         public const string AlphaProjectId = "0a1b2c3d-4e5f-4a6b-8c7d-9e0f1a2b3c4d";
+        public const string CollectionId = "5f0c8a43-2d8e-4b57-9d1c-3a4e6f7b8c90";
 
         public TfsStandInFixture()
         {
@@ -25,8 +32,61 @@ namespace Synchronizer.Tests
         /// <summary>The server URL as a profile holds it (TfsUrl), without the collection.</summary>
         public string TfsUrl => Server.BaseUrl.TrimEnd('/');
 
-        public Uri CollectionUri => new Uri(Server.CollectionUrl);
+        /// <summary>A two-way profile on the stand-in's project Alpha, cloud (REST) or on-premises (SOAP), that maps
+        /// title, state and area path and keeps the Jira key in Custom.JiraKey.</summary>
+        public SyncProfile Profile(bool hostedTfs)
+        {
+            var profile = new SyncProfile(Guid.NewGuid())
+            {
+                Name = hostedTfs ? "Cloud" : "On-premises",
+                HostedTfs = hostedTfs,
+                TfsUrl = TfsUrl,
+                TfsUser = "ada@example.com",
+                TfsDomain = hostedTfs ? null : "EXAMPLE",
+                TfsPassword = "personal-access-token",
+                TfsCollection = CollectionId,
+                TfsProject = AlphaProjectId,
+                TfsJiraCustomFieldName = "Custom.JiraKey",
+                SyncDirection = 3,
+            };
+            foreach (var field in new[] { "System.Title", "System.State", "System.AreaPath" })
+            {
+                profile.FieldMappings.Add(new FieldMapping { TfsField = field });
+            }
+
+            return profile;
+        }
 
         public void Dispose() => Server.Dispose();
+    }
+
+    /// <summary>The services as the web application wires them: one RootDependencyResolver for the test run.</summary>
+    public sealed class TfsWiring
+    {
+        public static readonly TfsWiring Instance = new TfsWiring();
+
+        private readonly System.Web.Http.Dependencies.IDependencyResolver resolver;
+
+        private TfsWiring()
+        {
+            // The web host's application folder (TfsService keeps its client cache under App_Data there).
+            if (System.Web.HttpRuntime.AppDomainAppPath == null)
+            {
+                var appPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "zl-tfs-" + Guid.NewGuid().ToString("N"));
+                System.IO.Directory.CreateDirectory(appPath);
+                AppDomain.CurrentDomain.SetData(".appPath", appPath + System.IO.Path.DirectorySeparatorChar);
+            }
+
+            var type = typeof(TfsConnectorFactory).Assembly.GetType("ZaldaLor.Synchronizer.IoC.RootDependencyResolver", true);
+            resolver = (System.Web.Http.Dependencies.IDependencyResolver)Activator.CreateInstance(type, true);
+            // As Global.asax does: DependencyResolver.SetResolver(rootDependencyResolver) (System.Web.Mvc, not referenced here).
+            var mvcResolver = type.GetInterfaces().Single(i => i.FullName == "System.Web.Mvc.IDependencyResolver");
+            mvcResolver.Assembly.GetType("System.Web.Mvc.DependencyResolver", true).GetMethod("SetResolver", new[] { mvcResolver }).Invoke(null, new object[] { resolver });
+        }
+
+        public T Resolve<T>() => (T)resolver.GetService(typeof(T));
+
+        public ITfsConnector Connect(SyncProfile profile) =>
+            Resolve<ITfsConnectorFactory>().CreateTfsConnector(new SynchronizationProfile(profile), Resolve<IConfigService>());
     }
 }

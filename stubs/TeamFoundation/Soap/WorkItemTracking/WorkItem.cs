@@ -301,6 +301,13 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             return attachments.Count - 1;
         }
 
+        /// <summary>The work item keeps one collection for its life: reading it again refills it.</summary>
+        internal void Reset(IEnumerable<Attachment> loaded)
+        {
+            attachments.Clear();
+            attachments.AddRange(loaded);
+        }
+
         public IEnumerator<Attachment> GetEnumerator() => attachments.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -576,9 +583,13 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
                 loadedLinks.Add(link);
             }
 
-            links = new LinkCollection(loadedLinks);
+            // Links and Attachments stay the same collections for the work item's life (callers keep them).
+            links = links ?? new LinkCollection(Enumerable.Empty<Link>());
+            links.Clear();
+            loadedLinks.ForEach(links.Add);
             savedLinks = loadedLinks;
-            attachments = new AttachmentCollection(loadedAttachments);
+            attachments = attachments ?? new AttachmentCollection(Enumerable.Empty<Attachment>());
+            attachments.Reset(loadedAttachments);
             revisions = null;
         }
 
