@@ -52,6 +52,7 @@ namespace Synchronizer.Tests
                 var bug = items.GetItem(created.Id, cancel).GetAwaiter().GetResult();
                 bug.Fields["System.Title"] = "Printer jams on A3";
                 bug.Fields["System.State"] = "Active";
+                bug.ItemsLinkCollection.AddParent(1);
                 sink.SaveAsync(bug, cancel).GetAwaiter().GetResult();
                 bug.CommentCollection.Add(new CommentToCreate(10001, "Seen on the second floor"));
                 sink.CreateCommentsAsync(bug, context, cancel).GetAwaiter().GetResult();
@@ -64,9 +65,36 @@ namespace Synchronizer.Tests
                 Assert.Equal("Printer jams on A3", found.Fields["System.Title"]);
                 Assert.Equal(new[] { "New", "Active", "Active", "Active" }, found.RevisionCollection.Select(revision => revision.Status));
                 Assert.Equal("Seen on the second floor", Assert.Single(found.CommentCollection).Text);
+                Assert.Equal(1, found.ItemsLinkCollection.GetParentId().IfNone(0));
                 var attachment = Assert.Single(found.AttachmentCollection);
                 Assert.Equal((Path.GetFileName(file), 14L, false), (attachment.Name, attachment.SizeInBytes, attachment.ShouldBeCreated));
             }
+        }
+
+        [Fact]
+        public void OnlyTheTreeLinkTypeServesForSubtasksAndCustomFieldsAreTheOwnStringFields()
+        {
+            var profile = OnPremisesProfile();
+            using (var connector = wiring.Connect(profile))
+            {
+                var linkTypes = connector.GetLinkTypesSource();
+
+                Assert.Equal(new[] { "System.LinkTypes.Hierarchy" }, linkTypes.GetLinkTypesForSubtasks(CancellationToken.None).Select(type => type.ReferenceName));
+                Assert.True(linkTypes.DoesLinkTypeHasNetworkTopology("System.LinkTypes.Related", CancellationToken.None));
+            }
+
+            var fields = wiring.Resolve<ITfsFieldsSourceFactory>().CreateFieldsSource(profile.GetTfsCredentials());
+            Assert.Equal(new[] { "Custom.JiraKey" }, fields.GetCustomFields(TfsStandInFixture.AlphaProjectId, CancellationToken.None).Select(field => field.Key));
+        }
+
+        [Fact]
+        public void UnknownCollectionGivesTheProjectsOwnError()
+        {
+            var profile = OnPremisesProfile();
+            profile.TfsCollection = Guid.NewGuid().ToString();
+
+            var error = Assert.Throws<NullReferenceException>(() => wiring.Connect(profile));
+            Assert.Equal("teamProjectCollection shouldn't be null", error.Message);
         }
 
         [Fact]
