@@ -94,9 +94,15 @@ namespace TfsServer
             Map("GET", "/_apis/identities", r =>
             {
                 var filter = r.Query("searchFilter") ?? "General";
-                var value = r.Query("filterValue") ?? string.Empty;
+                // A collection group may be named with the collection's id in place of its name: "[{id}]\{group}".
+                var value = (r.Query("filterValue") ?? string.Empty).Replace($"[{Data["collection"]["id"]}]", $"[{CollectionName}]");
                 IEnumerable<JObject> candidates = Objects("users").Concat(Objects("groups"));
-                if (!string.IsNullOrEmpty(value))
+                var descriptors = r.Query("descriptors")?.Split(',');
+                if (descriptors != null)
+                {
+                    candidates = candidates.Where(u => descriptors.Contains((string)UserIdentityJson(u)["descriptor"], StringComparer.OrdinalIgnoreCase));
+                }
+                else if (!string.IsNullOrEmpty(value))
                 {
                     candidates = candidates.Where(u => filter.Equals("DisplayName", StringComparison.OrdinalIgnoreCase)
                         ? string.Equals((string)u["displayName"], value, StringComparison.OrdinalIgnoreCase)
@@ -307,13 +313,14 @@ namespace TfsServer
             return new JObject
             {
                 ["id"] = user["id"],
-                ["descriptor"] = (isGroup ? "Microsoft.TeamFoundation.Identity;" : "Microsoft.IdentityModel.Claims.ClaimsIdentity;") + user["uniqueName"],
+                // Users are the server's Windows accounts; a group lists its members by their descriptors.
+                ["descriptor"] = (isGroup ? "Microsoft.TeamFoundation.Identity;" : "System.Security.Principal.WindowsIdentity;") + user["uniqueName"],
                 ["subjectDescriptor"] = user["descriptor"] ?? ("aad." + user["id"]),
                 ["providerDisplayName"] = user["uniqueName"],
                 ["customDisplayName"] = user["displayName"],
                 ["isActive"] = true,
                 ["isContainer"] = isGroup,
-                ["members"] = isGroup ? user["members"] : new JArray(),
+                ["members"] = isGroup ? new JArray(user["members"].Select(id => (string)UserIdentityJson(Objects("users").Concat(Objects("groups")).First(u => (string)u["id"] == (string)id))["descriptor"])) : new JArray(),
                 ["properties"] = new JObject
                 {
                     ["Account"] = new JObject { ["$type"] = "System.String", ["$value"] = user["uniqueName"] },

@@ -6,9 +6,11 @@ using System.Threading;
 using Xunit;
 using ZaldaLor.Synchronizer.Connectors.Generic.Models.Comments;
 using ZaldaLor.Synchronizer.Connectors.Tfs;
+using ZaldaLor.Synchronizer.Domain;
 using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Domain.scan;
 using ZaldaLor.Synchronizer.Services;
+using ZaldaLor.Synchronizer.Tfs4jira2.Services.UserProviders.Tfs;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Sources.Jira;
 
 namespace Synchronizer.Tests
@@ -85,6 +87,17 @@ namespace Synchronizer.Tests
 
             var fields = wiring.Resolve<ITfsFieldsSourceFactory>().CreateFieldsSource(profile.GetTfsCredentials());
             Assert.Equal(new[] { "Custom.JiraKey" }, fields.GetCustomFields(TfsStandInFixture.AlphaProjectId, CancellationToken.None).Select(field => field.Key));
+        }
+
+        [Fact]
+        public void UserMappingListsTheUsersOfTheCollection()
+        {
+            var profile = new SynchronizationProfile(OnPremisesProfile());
+
+            var users = wiring.Resolve<TfsUsersProviderFactory>().CreateUsersProvider(profile).GetAllAvailableUsers(profile, CancellationToken.None);
+
+            Assert.Equal(new[] { ("Ada Admin", "ada@example.com"), ("Bo Builder", "bo@example.com"), ("Cy Checker", "cy@example.com") },
+                users.Select(user => (user.DisplayName, user.Email)).OrderBy(user => user.DisplayName));
         }
 
         [Fact]
