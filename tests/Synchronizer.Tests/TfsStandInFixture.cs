@@ -69,12 +69,10 @@ namespace Synchronizer.Tests
 
         private TfsWiring()
         {
-            // The web host's application folder (TfsService keeps its client cache under App_Data there).
+            // The web host's application folder, here the test's (TfsService names its client cache under App_Data there).
             if (System.Web.HttpRuntime.AppDomainAppPath == null)
             {
-                var appPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "zl-tfs-" + Guid.NewGuid().ToString("N"));
-                System.IO.Directory.CreateDirectory(appPath);
-                AppDomain.CurrentDomain.SetData(".appPath", appPath + System.IO.Path.DirectorySeparatorChar);
+                AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
             }
 
             var type = typeof(TfsConnectorFactory).Assembly.GetType("ZaldaLor.Synchronizer.IoC.RootDependencyResolver", true);
