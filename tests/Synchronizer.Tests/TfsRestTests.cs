@@ -62,6 +62,7 @@ namespace Synchronizer.Tests
                 File.WriteAllText(file, "notes for the release");
                 connector.GetAttachmentSource().PostAttachment(file, task, null, cancel);
                 await sink.CreateAttachmentsAsync(task, cancel);
+                File.Delete(file);
 
                 var readBack = await items.GetItem(created.Id, cancel);
                 Assert.Equal("Active", readBack.State);

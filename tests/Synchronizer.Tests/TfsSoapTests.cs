@@ -61,6 +61,7 @@ namespace Synchronizer.Tests
                 var file = Path.Combine(Path.GetTempPath(), "tray-" + Guid.NewGuid().ToString("N") + ".log");
                 File.WriteAllText(file, "paper tray log");
                 connector.GetAttachmentSource().PostAttachment(file, bug, context, cancel);
+                File.Delete(file);
 
                 var found = Assert.Single(items.GetWorkItemsToSync(cancel));
                 Assert.Equal(created.Id, found.Id);
