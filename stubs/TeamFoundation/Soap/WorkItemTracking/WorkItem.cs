@@ -449,6 +449,12 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         /// </summary>
         public void Save(SaveFlags saveFlags)
         {
+            // Nothing changed: nothing is sent (no new revision).
+            if (!IsDirty)
+            {
+                return;
+            }
+
             var invalid = Validate();
             if (invalid.Count > 0)
             {
