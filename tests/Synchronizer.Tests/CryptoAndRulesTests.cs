@@ -5,6 +5,9 @@ using ZaldaLor.Synchronizer.Services;
 
 namespace Synchronizer.Tests
 {
+    // Sets CryptoService.SynchronizerKeySource, which the program's wiring sets too: not in parallel with the tests on
+    // the wiring and the database (profiles' passwords are ciphered under that key).
+    [Collection("database")]
     public class CryptoAndRulesTests
     {
         private readonly CryptoService crypto = new CryptoService();
