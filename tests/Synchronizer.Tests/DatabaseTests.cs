@@ -1,22 +1,24 @@
 using System;
-using System.Collections.Generic;
 using System.Data.Entity;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Web.Http.Dependencies;
 using Xunit;
 using ZaldaLor.Synchronizer.Db;
 using ZaldaLor.Synchronizer.Domain.Entity;
-using ZaldaLor.Synchronizer.Tfs4jira2.Repositories;
+using ZaldaLor.Synchronizer.Services;
 
 namespace Synchronizer.Tests
 {
     /// <summary>
     /// The local-file database as the program chooses it (App.config: forceDbType = SyncProfileContextConnection, a
-    /// SQLite file under |DataDirectory|), in a temp folder made once per test run.
+    /// SQLite file under |DataDirectory|), in the App_Data folder of a temp application root made once per test run.
     /// </summary>
     public class DatabaseFixture : IDisposable
     {
-        public readonly string Folder = Path.Combine(Path.GetTempPath(), "zl-db-" + Guid.NewGuid().ToString("N"));
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "zl-db-" + Guid.NewGuid().ToString("N"));
+        public string Folder => Path.Combine(Root, "App_Data");
         public readonly bool ExistedBeforeFirstUse;
         public readonly bool ExistsAfterFirstUse;
 
@@ -25,18 +27,40 @@ namespace Synchronizer.Tests
         public DatabaseFixture()
         {
             Directory.CreateDirectory(Folder);
-            AppDomain.CurrentDomain.SetData("DataDirectory", Folder);
+            System.IO.File.Copy(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, Path.Combine(Root, "Web.config"));
             ExistedBeforeFirstUse = System.IO.File.Exists(File);
+            Start(Root);
+            ExistsAfterFirstUse = System.IO.File.Exists(File);
+        }
+
+        /// <summary>
+        /// A start of the program as the web host makes it: the application root (HttpRuntime.AppDomainAppPath, marked as
+        /// a hosted application so that Mono's System.Web reads the configuration from its Web.config, a copy of the test
+        /// host's) with its App_Data as |DataDirectory|; then the first use of the database.
+        /// </summary>
+        public static void Start(string root)
+        {
+            AppDomain.CurrentDomain.SetData(".appPath", root + Path.DirectorySeparatorChar);
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            AppDomain.CurrentDomain.SetData(".:!MonoAspNetHostedApp!:.", "yes");
+            AppDomain.CurrentDomain.SetData("DataDirectory", Path.Combine(root, "App_Data"));
             using (var context = DbContextProvider.GetContext())
             {
                 context.Profiles.Count();
             }
-            ExistsAfterFirstUse = System.IO.File.Exists(File);
         }
+
+        /// <summary>The program's own wiring (IoC/RootDependencyResolver, internal), made as the web host makes it.</summary>
+        private readonly Lazy<IDependencyScope> wiring = new Lazy<IDependencyScope>(Wire);
+
+        public static IDependencyScope Wire() => (IDependencyScope)Activator.CreateInstance(
+            typeof(SyncProfileService).Assembly.GetType("ZaldaLor.Synchronizer.IoC.RootDependencyResolver", true), true);
+
+        public T Get<T>() => (T)wiring.Value.GetService(typeof(T));
 
         public void Dispose()
         {
-            try { Directory.Delete(Folder, true); } catch (IOException) { }
+            try { Directory.Delete(Root, true); } catch (IOException) { }
         }
     }
 
@@ -60,7 +84,8 @@ namespace Synchronizer.Tests
         {
             Assert.False(_db.ExistedBeforeFirstUse);
             Assert.True(_db.ExistsAfterFirstUse);
-            new ApplicationSettingsRepository().Save(new[] { new KeyValuePair<string, string>("DB.TEST.START", "first") });
+            // The key that ciphers the stored passwords is made on first use and must survive a restart.
+            var cryptoKey = _db.Get<IApplicationSettingsService>().SynchronizerCryptoKey;
 
             // A second start: a new AppDomain with the same configuration and data folder.
             var domain = AppDomain.CreateDomain("second-start", null, new AppDomainSetup
@@ -70,9 +95,9 @@ namespace Synchronizer.Tests
             });
             try
             {
-                domain.SetData("DataDirectory", _db.Folder);
+                domain.SetData("root", _db.Root);
                 domain.DoCallBack(SecondStart);
-                Assert.Equal("first", domain.GetData("setting"));
+                Assert.Equal(cryptoKey, domain.GetData("setting"));
                 Assert.Equal(1, domain.GetData("migrations"));
             }
             finally
@@ -83,7 +108,9 @@ namespace Synchronizer.Tests
 
         private static void SecondStart()
         {
-            AppDomain.CurrentDomain.SetData("setting", new ApplicationSettingsRepository().GetByKey("DB.TEST.START"));
+            DatabaseFixture.Start((string)AppDomain.CurrentDomain.GetData("root"));
+            var settings = (IApplicationSettingsService)DatabaseFixture.Wire().GetService(typeof(IApplicationSettingsService));
+            AppDomain.CurrentDomain.SetData("setting", settings.SynchronizerCryptoKey);
             using (var context = DbContextProvider.GetContext())
             {
                 AppDomain.CurrentDomain.SetData("migrations", context.Database.SqlQuery<int>("SELECT COUNT(*) FROM __MigrationHistory").Single());
@@ -91,54 +118,57 @@ namespace Synchronizer.Tests
         }
 
         [Fact]
-        public void ProfileIsSavedReadUpdatedAndDeletedWithItsDependents()
+        public void ProfileIsSavedReadUpdatedAndDeletedWithItsDependentsThroughTheProfileService()
         {
+            var profiles = _db.Get<ISyncProfileService>();
+            var settings = _db.Get<IApplicationSettingsService>();
             var guid = Guid.NewGuid();
-            using (var context = DbContextProvider.GetContext())
-            {
-                var profile = new SyncProfile(guid) { Name = "Profile A", JiraUrl = "http://127.0.0.1:1/jira", TfsUrl = "http://127.0.0.1:1/tfs" };
-                var mapping = new FieldMapping { JiraField = "summary", TfsField = "System.Title" };
-                mapping.ValueMappings.Add(new ValueMapping { JiraValue = "High", TfsValue = "1" });
-                profile.FieldMappings.Add(mapping);
-                profile.SynchronizationFilters.Add(new SynchronizationFilter { FieldId = "status", FieldValue = "Open" });
-                profile.SynchronizationErrors.Add(new SynchronizationError { JiraIssueKey = "AB-1", TfsWorkItemId = "7", TimestampUtc = DateTime.UtcNow });
-                context.Profiles.Add(profile);
-                context.SaveChanges();
-            }
-            new ApplicationSettingsRepository().Save(new[] { new KeyValuePair<string, string>("DB.TEST.KEY", "one") });
+            var created = new SyncProfile(guid) { Name = "Profile A", JiraUrl = "http://127.0.0.1:1/jira", TfsUrl = "http://127.0.0.1:1/tfs", JiraPassword = "jira secret" };
+            created.FieldMappings.Add(new FieldMapping { JiraField = "priority", TfsField = "Microsoft.VSTS.Common.Priority", MappingMode = 2 });
+            created.SynchronizationErrors.Add(new SynchronizationError { JiraIssueKey = "AB-1", TfsWorkItemId = "7", TimestampUtc = DateTime.UtcNow });
+            created.SynchronizationErrors.Add(new SynchronizationError { JiraIssueKey = "AB-2", TfsWorkItemId = "8", TimestampUtc = DateTime.UtcNow });
+            profiles.Add(created);
+            settings.SetSetting("DB.TEST.KEY", "one");
 
-            // Read back and update, on the pooled connection the workers use.
-            using (DbConnectionPool.CreateManualConnection())
-            using (var context = DbContextProvider.GetContext())
-            {
-                var profile = context.Profiles.Include(p => p.FieldMappings.Select(m => m.ValueMappings)).Single(p => p.Guid == guid);
-                Assert.Equal("Profile A", profile.Name);
-                Assert.Equal("1", profile.FieldMappings.Single().ValueMappings.Single().TfsValue);
-                Assert.Equal("Open", profile.SynchronizationFilters.Single().FieldValue);
-                Assert.Equal(1, context.SynchronizationErrors.Count(e => e.SyncProfile.Guid == guid && e.JiraIssueKey == "AB-1"));
-                profile.Name = "Profile B";
-                profile.FieldMappings.Single().TfsField = "System.Description";
-                context.SaveChanges();
-            }
-            new ApplicationSettingsRepository().Save(new[] { new KeyValuePair<string, string>("DB.TEST.KEY", "two") });
-            Assert.Equal("two", new ApplicationSettingsRepository().GetByKey("DB.TEST.KEY"));
+            // Updates, each through its own context as the admin pages make them.
+            var mapping = profiles.Get(guid).FieldMappings.Single();
+            profiles.AddValueMappingToMapping(created, mapping, "High", "1", false);
+            profiles.AddValueMappingToMapping(created, mapping, "Highest", "1", true);
+            profiles.SetMappingDirection(created, mapping, 1);
+            profiles.AddSynchronizationFilter(guid, new SynchronizationFilter { FieldId = "status", FieldValue = "Open" });
+            profiles.SetSynchronizationQueryFilter(guid, new SynchronizationQueryFilter { JiraFilteringEnabled = true, JqlFilterText = "project = AB" });
+            profiles.RemoveSynchronizationError(created, "AB-1", null);
+            var edited = profiles.Get(guid);
+            edited.Name = "Profile B";
+            profiles.Save(edited);
+            profiles.SetEnabled(edited, false);
+            settings.SetSetting("DB.TEST.KEY", "two");
 
-            using (var context = DbContextProvider.GetContext())
-            {
-                var profile = context.Profiles.Single(p => p.Guid == guid);
-                Assert.Equal("Profile B", profile.Name);
-                Assert.Equal("System.Description", profile.FieldMappings.Single().TfsField);
-                context.Profiles.Remove(profile);
-                context.SaveChanges();
-            }
+            var stored = profiles.Get(guid);
+            Assert.Equal("Profile B", stored.Name);
+            Assert.Equal("jira secret", stored.JiraPassword);
+            Assert.NotNull(stored.UserMappingsConfigurationId);
+            var storedMapping = stored.FieldMappings.Single();
+            Assert.Equal(1, storedMapping.MappingDirection);
+            Assert.Equal(new[] { "High:1:True", "Highest:1:False" }, storedMapping.ValueMappings.OrderBy(v => v.Id).Select(v => $"{v.JiraValue}:{v.TfsValue}:{v.IsDefault}"));
+            Assert.Equal("Open", stored.SynchronizationFilters.Single().FieldValue);
+            Assert.Equal("project = AB", stored.SynchronizationQueryFilter.JqlFilterText);
+            Assert.Equal("AB-2", stored.SynchronizationErrors.Single().JiraIssueKey);
+            Assert.Equal("two", settings.GetSetting("DB.TEST.KEY"));
+            Assert.Contains(guid, profiles.GetAllIds(CancellationToken.None));
 
+            var valueMappingIds = storedMapping.ValueMappings.Select(v => v.Id).ToList();
+            var filterId = stored.SynchronizationFilters.Single().Id;
+            profiles.Delete(stored);
+
+            Assert.Null(profiles.Get(guid));
             using (var context = DbContextProvider.GetContext())
             {
-                Assert.False(context.Profiles.Any(p => p.Guid == guid));
-                Assert.Equal(0, context.FieldMappings.Count());
-                Assert.Equal(0, context.ValueMappings.Count());
-                Assert.Equal(0, context.SynchronizationFilters.Count());
-                Assert.Equal(0, context.SynchronizationErrors.Count());
+                Assert.False(context.FieldMappings.Any(m => m.Id == storedMapping.Id));
+                Assert.False(context.ValueMappings.Any(v => valueMappingIds.Contains(v.Id)));
+                Assert.False(context.SynchronizationFilters.Any(f => f.Id == filterId));
+                Assert.False(context.SynchronizationQueryFilters.Any(f => f.Id == guid));
+                Assert.False(context.SynchronizationErrors.Any(e => e.SyncProfile.Guid == guid));
             }
         }
 
