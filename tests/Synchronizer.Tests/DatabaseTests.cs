@@ -5,9 +5,13 @@ using System.Linq;
 using System.Threading;
 using System.Web.Http.Dependencies;
 using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 using ZaldaLor.Synchronizer.Db;
 using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Services;
+
+[assembly: TestFramework("Synchronizer.Tests.TestHost", "Synchronizer.Tests")]
 
 namespace Synchronizer.Tests
 {
@@ -17,7 +21,7 @@ namespace Synchronizer.Tests
     /// </summary>
     public class DatabaseFixture : IDisposable
     {
-        public readonly string Root = Path.Combine(Path.GetTempPath(), "zl-db-" + Guid.NewGuid().ToString("N"));
+        public readonly string Root = TestHost.Root;
         public string Folder => Path.Combine(Root, "App_Data");
         public readonly bool ExistedBeforeFirstUse;
         public readonly bool ExistsAfterFirstUse;
@@ -26,41 +30,68 @@ namespace Synchronizer.Tests
 
         public DatabaseFixture()
         {
-            Directory.CreateDirectory(Folder);
-            System.IO.File.Copy(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, Path.Combine(Root, "Web.config"));
             ExistedBeforeFirstUse = System.IO.File.Exists(File);
             Start(Root);
             ExistsAfterFirstUse = System.IO.File.Exists(File);
         }
 
         /// <summary>
-        /// A start of the program as the web host makes it: the application root (HttpRuntime.AppDomainAppPath, marked as
-        /// a hosted application so that Mono's System.Web reads the configuration from its Web.config, a copy of the test
-        /// host's) with its App_Data as |DataDirectory|; then the first use of the database.
+        /// A start of the program as the web host makes it: the application root (HttpRuntime.AppDomainAppPath), marked
+        /// as a hosted application so that Mono's System.Web, once touched, reads the configuration from the root's
+        /// Web.config (a copy of the test host's), with its App_Data as |DataDirectory|; then the first use of the database.
         /// </summary>
         public static void Start(string root)
         {
-            AppDomain.CurrentDomain.SetData(".appPath", root + Path.DirectorySeparatorChar);
-            AppDomain.CurrentDomain.SetData(".appVPath", "/");
-            AppDomain.CurrentDomain.SetData(".:!MonoAspNetHostedApp!:.", "yes");
-            AppDomain.CurrentDomain.SetData("DataDirectory", Path.Combine(root, "App_Data"));
+            Host(root);
             using (var context = DbContextProvider.GetContext())
             {
                 context.Profiles.Count();
             }
         }
 
-        /// <summary>The program's own wiring (IoC/RootDependencyResolver, internal), made as the web host makes it.</summary>
+        public static void Host(string root)
+        {
+            AppDomain.CurrentDomain.SetData(".appPath", root + Path.DirectorySeparatorChar);
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            AppDomain.CurrentDomain.SetData(".:!MonoAspNetHostedApp!:.", "yes");
+            AppDomain.CurrentDomain.SetData("DataDirectory", Path.Combine(root, "App_Data"));
+        }
+
+        /// <summary>
+        /// The program's own wiring (IoC/RootDependencyResolver, internal), made and set as MVC's resolver as Global.asax
+        /// does (the REST client takes its HTTP client factory from there).
+        /// </summary>
         private readonly Lazy<IDependencyScope> wiring = new Lazy<IDependencyScope>(Wire);
 
-        public static IDependencyScope Wire() => (IDependencyScope)Activator.CreateInstance(
-            typeof(SyncProfileService).Assembly.GetType("ZaldaLor.Synchronizer.IoC.RootDependencyResolver", true), true);
+        public static IDependencyScope Wire()
+        {
+            var resolver = Activator.CreateInstance(typeof(SyncProfileService).Assembly.GetType("ZaldaLor.Synchronizer.IoC.RootDependencyResolver", true), true);
+            var mvcResolver = Type.GetType("System.Web.Mvc.DependencyResolver, System.Web.Mvc", true);
+            mvcResolver.GetMethod("SetResolver", new[] { Type.GetType("System.Web.Mvc.IDependencyResolver, System.Web.Mvc", true) }).Invoke(null, new[] { resolver });
+            return (IDependencyScope)resolver;
+        }
 
         public T Get<T>() => (T)wiring.Value.GetService(typeof(T));
 
         public void Dispose()
         {
             try { Directory.Delete(Root, true); } catch (IOException) { }
+        }
+    }
+
+    /// <summary>
+    /// Makes the test host's application root before any test runs (System.Web may be touched by any test, and from
+    /// then on reads its configuration from there).
+    /// </summary>
+    public sealed class TestHost : XunitTestFramework
+    {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "zl-db-" + Guid.NewGuid().ToString("N"));
+
+        public TestHost(IMessageSink messageSink) : base(messageSink)
+        {
+            Directory.CreateDirectory(Path.Combine(Root, "App_Data"));
+            System.IO.File.Copy(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, Path.Combine(Root, "Web.config"), true);
+            DatabaseFixture.Host(Root);
         }
     }
 
