@@ -53,3 +53,90 @@ namespace Synchronizer.Tests
         }
     }
 }
+
+namespace Synchronizer.Tests
+{
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Linq;
+    using System.Net;
+    using System.Net.Sockets;
+    using Newtonsoft.Json.Linq;
+    using ZaldaLor.Synchronizer.Domain.Entity;
+    using ZaldaLor.Synchronizer.Mapping;
+    using ZaldaLor.Synchronizer.Tfs4jira2.Queries;
+
+    /// <summary>The rules the synchronization branches on: mapping directions and modes, subtask parents.</summary>
+    [Collection("database")]
+    public class SynchronizationRulesTests
+    {
+        private readonly DatabaseFixture db;
+
+        public SynchronizationRulesTests(DatabaseFixture db)
+        {
+            this.db = db;
+        }
+
+        private static FieldMapping Mapping(string jira, string tfs, int direction) => new FieldMapping { JiraField = jira, TfsField = tfs, MappingDirection = direction };
+
+        [Fact]
+        public void Mapped_fields_go_to_jira_and_tfs_by_direction_on_create_and_update()
+        {
+            var mappings = new List<FieldMapping>
+            {
+                Mapping("summary", "System.Title", FieldMapping.MAPPING_DIRECTION_BOTH),
+                Mapping("description", "System.Description", FieldMapping.MAPPING_DIRECTION_TO_JIRA),
+                Mapping("priority", "Microsoft.VSTS.Common.Priority", FieldMapping.MAPPING_DIRECTION_TO_TFS),
+                Mapping("labels", "System.Tags", FieldMapping.MAPPING_DIRECTION_DO_NOT_SYNCHRONIZE),
+                Mapping("environment", "Microsoft.VSTS.TCM.SystemInfo", FieldMapping.MAPPING_DIRECTION_ONCE_BOTH),
+                Mapping("reporter", "System.CreatedBy", FieldMapping.MAPPING_DIRECTION_BOTH),
+                Mapping("###TFS4JIRA###.JIRA.subtask.issuetype", "###TFS4JIRA###.JIRA.subtask.System.WorkItemType", FieldMapping.MAPPING_DIRECTION_BOTH),
+            };
+
+            Assert.Equal(new[] { "summary", "description", "environment", "reporter", "###TFS4JIRA###.JIRA.subtask.issuetype" }, FieldMapper.GetJiraFieldsMapped(mappings, true));
+            Assert.Equal(new[] { "summary", "description" }, FieldMapper.GetJiraFieldsMapped(mappings, false));
+            Assert.Equal(new[] { "System.Title", "Microsoft.VSTS.Common.Priority", "Microsoft.VSTS.TCM.SystemInfo", "System.CreatedBy", "###TFS4JIRA###.JIRA.subtask.System.WorkItemType" }, FieldMapper.GetTfsFieldsMapped(mappings, true));
+            Assert.Equal(new[] { "System.Title", "Microsoft.VSTS.Common.Priority", "System.CreatedBy", "###TFS4JIRA###.JIRA.subtask.System.WorkItemType" }, FieldMapper.GetTfsFieldsMapped(mappings, false));
+        }
+
+        [Fact]
+        public void Work_item_query_keeps_to_the_mapped_types_only_when_unmapped_types_are_skipped()
+        {
+            // A type mapping as the profile pages and the API store it: values mapped one by one (mode 2).
+            var profile = new SyncProfile(Guid.NewGuid()) { SubtaskSyncDirection = 0 };
+            var types = new FieldMapping { JiraField = "issuetype", TfsField = "System.WorkItemType", MappingMode = FieldMapping.MAPPING_MODE_VALUEMAP, TfsDefaultValue = "-skip-" };
+            types.ValueMappings.Add(new ValueMapping { JiraValue = "Bug", TfsValue = "Bug" });
+            types.ValueMappings.Add(new ValueMapping { JiraValue = "Story", TfsValue = "User Story" });
+            profile.FieldMappings.Add(types);
+
+            Assert.Equal("SELECT [System.Id], [System.Title] FROM WorkItems WHERE ([System.State] = 'New') AND [System.WorkItemType] IN ('Bug', 'User Story') AND [System.TeamProject] = 'Alpha'",
+                WiqlFilterTranslation.GetFullQuery(profile, "[System.State] = 'New'", "Alpha"));
+
+            // Unmapped types are synchronized with a default type: every type is queried.
+            types.TfsDefaultValue = "Bug";
+            Assert.Equal("SELECT [System.Id], [System.Title] FROM WorkItems WHERE ([System.State] = 'New') AND [System.TeamProject] = 'Alpha'",
+                WiqlFilterTranslation.GetFullQuery(profile, "[System.State] = 'New'", "Alpha"));
+        }
+
+        [Fact]
+        public void Subtask_parent_is_read_from_jira_only_for_a_subtask_with_a_parent()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            using (var jira = new JiraServer.Server(port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "jira-seed.json")))
+            {
+                jira.Start();
+                // Made as RootDependencyResolver makes it (the wiring also sets the key that ciphers the profile's password).
+                var subtasks = new SubtaskSynchronizationService(db.Get<IJiraService>());
+                var profile = new SyncProfile(Guid.NewGuid()) { JiraUrl = jira.BaseUrl, JiraUser = "admin", JiraPassword = "admin" };
+                JToken Issue(bool subtask, string parentKey) => JObject.FromObject(new { fields = new { issuetype = new { subtask }, parent = parentKey == null ? null : new { key = parentKey } } });
+
+                Assert.Equal("SW-2", subtasks.GetParentIfMappedAsSubtask(Issue(true, "SW-2"), profile)["key"].Value<string>());
+                Assert.Null(subtasks.GetParentIfMappedAsSubtask(Issue(false, "SW-2"), profile));
+                Assert.Null(subtasks.GetParentIfMappedAsSubtask(Issue(true, null), profile));
+            }
+        }
+    }
+}

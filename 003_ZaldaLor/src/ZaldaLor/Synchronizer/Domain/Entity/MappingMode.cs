@@ -13,7 +13,8 @@ namespace ZaldaLor.Synchronizer.Domain.Entity
         public const int TFS_TEXT_REGEX = 4;
         public const int TFS_TEXT_TRANSFORM = 5;
 
-        public const int Direct = CUSTOM;
+        // A type mapping whose values are mapped one by one, as JqlQuery checks the Jira side (FieldMappingMode.ValueMap).
+        public const int Direct = VALUEMAPPER;
         public const int SourceMapping = CUSTOM;
         public const int ValueMapping = VALUEMAPPER;
         public const int MapValue = VALUEMAPPER;
