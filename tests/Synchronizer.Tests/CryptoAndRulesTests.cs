@@ -64,17 +64,21 @@ namespace Synchronizer.Tests
     using Newtonsoft.Json.Linq;
     using ZaldaLor.Synchronizer.Domain.Entity;
     using ZaldaLor.Synchronizer.Mapping;
+    using ZaldaLor.Synchronizer.Tfs4jira2.Exceptions;
     using ZaldaLor.Synchronizer.Tfs4jira2.Queries;
+    using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Model;
 
     /// <summary>The rules the synchronization branches on: mapping directions and modes, subtask parents.</summary>
     [Collection("database")]
-    public class SynchronizationRulesTests
+    public class SynchronizationRulesTests : IClassFixture<TfsStandInFixture>
     {
         private readonly DatabaseFixture db;
+        private readonly TfsStandInFixture tfs;
 
-        public SynchronizationRulesTests(DatabaseFixture db)
+        public SynchronizationRulesTests(DatabaseFixture db, TfsStandInFixture tfs)
         {
             this.db = db;
+            this.tfs = tfs;
         }
 
         private static FieldMapping Mapping(string jira, string tfs, int direction) => new FieldMapping { JiraField = jira, TfsField = tfs, MappingDirection = direction };
@@ -116,6 +120,44 @@ namespace Synchronizer.Tests
             types.TfsDefaultValue = "Bug";
             Assert.Equal("SELECT [System.Id], [System.Title] FROM WorkItems WHERE ([System.State] = 'New') AND [System.TeamProject] = 'Alpha'",
                 WiqlFilterTranslation.GetFullQuery(profile, "[System.State] = 'New'", "Alpha"));
+        }
+
+        [Fact]
+        public void Work_item_value_goes_to_jira_by_the_mapping_mode()
+        {
+            var mapper = db.Get<FieldMapperToJira>();
+            var profile = new SyncProfile(Guid.NewGuid()) { JiraUrl = "http://127.0.0.1:1", TfsUrl = tfs.TfsUrl, TfsCollection = "5f0c8a43-2d8e-4b57-9d1c-3a4e6f7b8c90", TfsProject = TfsStandInFixture.AlphaProjectId };
+            var priority = new FieldMapping { JiraField = "priority", TfsField = "Microsoft.VSTS.Common.Priority", JiraType = "priority", TfsType = "Integer", MappingMode = FieldMapping.MAPPING_MODE_VALUEMAP };
+            priority.ValueMappings.Add(new ValueMapping { JiraValue = "High", TfsValue = "1" });
+            priority.ValueMappings.Add(new ValueMapping { JiraValue = "Low", TfsValue = "4" });
+            var summary = new FieldMapping { JiraField = "summary", TfsField = "System.Title", JiraType = "string", TfsType = "String", MappingMode = FieldMapping.MAPPING_MODE_CONVERT_TYPES };
+            profile.FieldMappings.Add(priority);
+            profile.FieldMappings.Add(summary);
+            var meta = new Dictionary<string, JiraFieldMeta>
+            {
+                ["priority"] = new JiraFieldMeta { Name = "Priority", Type = "priority", AllowedValues = new List<ValueWithLabel> { "High", "Low" } },
+                ["summary"] = new JiraFieldMeta { Name = "Summary", Type = "string" },
+            };
+            var context = db.Get<ISynchronizationContextFactory>().Create(profile, meta);
+            string ToJira(string field, object value, FieldMapperToJiraDefaultBehavior behavior = FieldMapperToJiraDefaultBehavior.Unspecified) =>
+                mapper.GetJiraFieldValue(context, profile.FieldMappings, meta, field, value, JiraValue.NULL_VALUE, behavior)?.ToString(Newtonsoft.Json.Formatting.None);
+
+            // Map values (2): by the value mappings, then the default; no default is an error unless asked for none.
+            Assert.Equal("\"High\"", ToJira("priority", 1));
+            Assert.Equal("\"Low\"", ToJira("priority", 4));
+            Assert.Throws<MappingException>(() => ToJira("priority", 9));
+            Assert.Null(ToJira("priority", 9, FieldMapperToJiraDefaultBehavior.NoDefault));
+            priority.TfsDefaultValue = "Low";
+            Assert.Equal("\"Low\"", ToJira("priority", 9));
+            priority.TfsDefaultValue = "-empty-";
+            Assert.Null(ToJira("priority", 9, FieldMapperToJiraDefaultBehavior.NoEmpty));
+
+            // Copy values (1, a new mapping's mode) and the other caster modes go through the casters; others are refused.
+            Assert.Equal("\"A title\"", ToJira("summary", "A title"));
+            summary.MappingMode = FieldMapping.MAPPING_MODE_WITHOUT_CONVERSION;
+            Assert.Equal("\"A title\"", ToJira("summary", "A title"));
+            summary.MappingMode = 6;
+            Assert.Throws<MappingException>(() => ToJira("summary", "A title"));
         }
 
         [Fact]
