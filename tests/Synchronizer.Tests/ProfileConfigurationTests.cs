@@ -56,8 +56,8 @@ namespace Synchronizer.Tests
             {
                 MappingMode = mode,
                 Mapping = new List<TValue>(pairs),
-                JiraDefaultActionOrValue = new DefaultBehaviour<TAction>(),
-                TfsDefaultActionOrValue = new DefaultBehaviour<TAction>(),
+                JiraDefaultActionOrValue = new DefaultBehaviour<TAction> { Action = default(TAction) },
+                TfsDefaultActionOrValue = new DefaultBehaviour<TAction> { Action = default(TAction) },
             };
         }
 
@@ -106,8 +106,9 @@ namespace Synchronizer.Tests
                 Hierarchy = new Hierarchy { Enabled = true, JiraDefaultLinkType = 10001 },
                 QueryFilter = new QueryFilter { JiraFilteringEnabled = true, JqlFilterText = "project = SW" },
             };
+            request.ItemTypes.MappingConfiguration.MapOnlyOnCreation = true; // an item's type is only ever set on creation
             request.ItemTypes.MappingConfiguration.JiraDefaultActionOrValue.Action = ItemTypeAction.Skip;
-            request.ItemTypes.MappingConfiguration.TfsDefaultActionOrValue.Value = "Bug";
+            request.ItemTypes.MappingConfiguration.TfsDefaultActionOrValue = new DefaultBehaviour<ItemTypeAction> { Value = "Bug" };
             var created = profilesApi.CreateProfile(request, CancellationToken.None);
 
             var read = mapper.Map(profiles.Get(created.Guid), false);
@@ -115,10 +116,11 @@ namespace Synchronizer.Tests
             var readAgain = mapper.Map(profiles.Get(created.Guid), false);
 
             Assert.Equal(JsonConvert.SerializeObject(read), JsonConvert.SerializeObject(readAgain));
-            Assert.Equal("Round trip", read.Name);
-            Assert.Equal(2, read.Fields.Count);
-            Assert.Equal("User Story", read.ItemTypes.MappingConfiguration.Mapping[1].TfsValue);
-            Assert.Equal("project = SW", read.QueryFilter.JqlFilterText);
+            // What the API stores is what it was given.
+            foreach (var section in new Func<ProfileConfiguration, object>[] { c => c.ItemTypes, c => c.Fields, c => c.Statuses, c => c.Subtasks, c => c.Links, c => c.Hierarchy, c => c.QueryFilter, c => c.SyncDirection, c => c.CommentsSynchronizationDirection, c => c.AttachmentsSynchronizationDirection, c => c.HyperLinksSynchronizationDirection, c => c.SubtaskSynchronizationDirection })
+            {
+                Assert.Equal(JsonConvert.SerializeObject(section(request)), JsonConvert.SerializeObject(section(read)));
+            }
             profiles.Delete(profiles.Get(created.Guid));
         }
     }
