@@ -158,6 +158,13 @@ namespace Synchronizer.Tests
             Assert.Equal("\"A title\"", ToJira("summary", "A title"));
             summary.MappingMode = 6;
             Assert.Throws<MappingException>(() => ToJira("summary", "A title"));
+
+            // A user field mapped value by value (the assignee's "Map values") goes through the user caster.
+            var assignee = new FieldMapping { JiraField = "assignee", TfsField = "System.AssignedTo", JiraType = "user", TfsType = "String", MappingMode = FieldMapping.MAPPING_MODE_VALUEMAP };
+            assignee.ValueMappings.Add(new ValueMapping { JiraValue = "jdoe", TfsValue = "Bo Builder" });
+            profile.FieldMappings.Add(assignee);
+            meta["assignee"] = new JiraFieldMeta { Name = "Assignee", Type = "user", HasCompoundValue = true, CompoundValueAttributeName = "name" };
+            Assert.Equal("{\"name\":\"jdoe\"}", ToJira("assignee", "Bo Builder"));
         }
 
         [Fact]

@@ -15,8 +15,9 @@ namespace ZaldaLor.Synchronizer.Domain.Entity
 
         // A type mapping whose values are mapped one by one, as JqlQuery checks the Jira side (FieldMappingMode.ValueMap).
         public const int Direct = VALUEMAPPER;
-        public const int SourceMapping = CUSTOM;
-        public const int ValueMapping = VALUEMAPPER;
+        // The two modes of a user field that JiraUserCaster handles: the identity converted (1) or the display name (5).
+        public const int SourceMapping = FieldMapping.MAPPING_MODE_COPY_USER_DISPLAY_NAME;
+        public const int ValueMapping = FieldMapping.MAPPING_MODE_CONVERT_TYPES;
         public const int MapValue = VALUEMAPPER;
         public const int MAP_VALUES = VALUEMAPPER;
         public const int USER_MAP = USERMAPPER;
