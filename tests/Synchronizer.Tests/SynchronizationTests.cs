@@ -38,28 +38,76 @@ namespace Synchronizer.Tests
             return text.Length == 0 ? null : JObject.Parse(text);
         }
 
+        private string NewJiraIssue(string type, string summary, string description = null)
+        {
+            var fields = new JObject
+            {
+                ["project"] = new JObject { ["key"] = "SW" },
+                ["issuetype"] = new JObject { ["name"] = type },
+                ["summary"] = summary,
+            };
+            if (description != null) fields["description"] = description;
+            return (string)JiraCall(HttpMethod.Post, "/rest/api/2/issue", new JObject { ["fields"] = fields })["key"];
+        }
+
+        private TfsServer.StoredWorkItem TfsItemOf(string key) =>
+            sync.Tfs.WorkItems.Values.Single(w => (string)w.Fields["Custom.JiraKey"] == key);
+
         [Fact]
         public async Task Jira_issue_created_appears_in_TFS_with_mapped_type_state_and_fields()
         {
             var profile = sync.NewProfile("Jira to TFS");
-            var created = JiraCall(HttpMethod.Post, "/rest/api/2/issue", new JObject
-            {
-                ["fields"] = new JObject
-                {
-                    ["project"] = new JObject { ["key"] = "SW" },
-                    ["issuetype"] = new JObject { ["name"] = "Bug" },
-                    ["summary"] = "Login page hangs",
-                    ["description"] = "Steps: open the page",
-                }
-            });
-            var key = (string)created["key"];
+            var key = NewJiraIssue("Bug", "Login page hangs", "Steps: open the page");
 
             await sync.RunPeriodic(profile);
 
-            var item = sync.Tfs.WorkItems.Values.Single(w => (string)w.Fields["Custom.JiraKey"] == key);
+            var item = TfsItemOf(key);
             Assert.Equal("Bug", (string)item.Fields["System.WorkItemType"]);
             Assert.Equal("New", (string)item.Fields["System.State"]);
             Assert.Equal("Login page hangs", (string)item.Fields["System.Title"]);
+            Assert.Contains("Steps: open the page", (string)item.Fields["System.Description"]);
+            Assert.Equal(item.Id.ToString(), (string)JiraCall(HttpMethod.Get, "/rest/api/2/issue/" + key)["fields"]["customfield_10108"]);
+        }
+
+        [Fact]
+        public async Task Change_made_in_TFS_comes_back_to_Jira()
+        {
+            var profile = sync.NewProfile("TFS to Jira");
+            var key = NewJiraIssue("Bug", "Write the guide");
+            await sync.RunPeriodic(profile);
+            var item = TfsItemOf(key);
+
+            sync.ChangeInTfs(item.Id, ("System.Title", "Write the user guide"), ("System.State", "Resolved"));
+            await sync.RunPeriodic(profile);
+
+            var fields = JiraCall(HttpMethod.Get, "/rest/api/2/issue/" + key)["fields"];
+            Assert.Equal("Write the user guide", (string)fields["summary"]);
+            Assert.Equal("Resolved", (string)fields["status"]["name"]);
+        }
+
+        [Fact]
+        public async Task Jira_comment_and_attachment_follow_to_TFS()
+        {
+            var profile = sync.NewProfile("Comments and attachments");
+            var key = NewJiraIssue("Bug", "Crash on save");
+            await sync.RunPeriodic(profile);
+
+            // Written later than the work item's last revision (the TFS stand-in dates a burst of revisions ahead of the clock).
+            sync.Jira.Store.Now = () => DateTime.UtcNow.AddSeconds(30);
+            JiraCall(HttpMethod.Post, $"/rest/api/2/issue/{key}/comment", new JObject { ["body"] = "Seen on build 42" });
+            using (var client = new HttpClient())
+            {
+                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("admin:admin")));
+                client.DefaultRequestHeaders.Add("X-Atlassian-Token", "no-check");
+                var form = new MultipartFormDataContent { { new ByteArrayContent(Encoding.UTF8.GetBytes("stack trace")), "\"file\"", "\"crash.log\"" } };
+                Assert.True(client.PostAsync($"{sync.Jira.BaseUrl}/rest/api/2/issue/{key}/attachments", form).Result.IsSuccessStatusCode);
+            }
+            sync.Jira.Store.Now = () => DateTime.UtcNow;
+            await sync.RunPeriodic(profile);
+
+            var item = TfsItemOf(key);
+            Assert.Contains(item.Comments, c => c.Text.Contains("Seen on build 42"));
+            Assert.Contains(item.Relations, r => (string)r["rel"] == "AttachedFile" && (string)r["attributes"]?["name"] == "crash.log");
         }
     }
 }

@@ -35,7 +35,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services.DiscoverVersion
             
             try
             {
-                var response = GetHttpResponseFromUrl(jiraUrl, auth);
+                using var response = GetHttpResponseFromUrl(jiraUrl, auth);
                 return new SoftwareVersion(GetVersionFromWebResponse(response));
             }
             catch (Exception e)
