@@ -3,9 +3,11 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using ZaldaLor.Synchronizer.Db;
 
 namespace Synchronizer.Tests
 {
@@ -108,6 +110,42 @@ namespace Synchronizer.Tests
             var item = TfsItemOf(key);
             Assert.Contains(item.Comments, c => c.Text.Contains("Seen on build 42"));
             Assert.Contains(item.Relations, r => (string)r["rel"] == "AttachedFile" && (string)r["attributes"]?["name"] == "crash.log");
+        }
+
+        private string[] ErrorsOf(Guid profile, string key)
+        {
+            using var context = DbContextProvider.GetContext();
+            return context.SynchronizationErrors.Where(e => e.SyncProfile.Guid == profile && e.JiraIssueKey == key).Select(e => e.ErrorSummary).ToArray();
+        }
+
+        [Fact]
+        public async Task Value_without_mapping_records_a_sync_error_that_a_forced_resync_clears()
+        {
+            var profile = sync.NewProfile("Errors");
+            // A priority mapping with one value pair, as the mappings page adds it.
+            var mapping = sync.Profiles.AddMapping(profile, "priority", "Microsoft.VSTS.Common.Priority", CancellationToken.None);
+            sync.Profiles.AddValueMappingToMapping(profile, mapping, "High", "1", false);
+            var key = (string)JiraCall(HttpMethod.Post, "/rest/api/2/issue", new JObject
+            {
+                ["fields"] = new JObject { ["project"] = new JObject { ["key"] = "SW" }, ["issuetype"] = new JObject { ["name"] = "Bug" }, ["summary"] = "Slow search", ["priority"] = new JObject { ["name"] = "High" } }
+            })["key"];
+            await sync.RunPeriodic(profile);
+
+            // Changed later than the work item's last revision to a priority no pair maps.
+            sync.Jira.Store.Now = () => DateTime.UtcNow.AddSeconds(30);
+            JiraCall(HttpMethod.Put, "/rest/api/2/issue/" + key, new JObject { ["fields"] = new JObject { ["priority"] = new JObject { ["name"] = "Low" } } });
+            sync.Jira.Store.Now = () => DateTime.UtcNow;
+            await sync.RunPeriodic(profile);
+            Assert.NotEmpty(ErrorsOf(profile.Guid, key));
+
+            sync.Profiles.AddValueMappingToMapping(sync.Profiles.Get(profile.Guid), mapping, "Low", "4", false);
+            // The forced re-sync (SyncError page) runs in a later cycle, when the issue is older than the last scan.
+            sync.Profiles.UpdateLastScanDates(sync.Profiles.Get(profile.Guid), DateTime.Now.AddMinutes(2), true);
+            sync.Profiles.MarkAllForForcedSynchronization(profile);
+            await sync.RunPeriodic(profile);
+
+            Assert.Empty(ErrorsOf(profile.Guid, key));
+            Assert.Equal(4, (int)TfsItemOf(key).Fields["Microsoft.VSTS.Common.Priority"]);
         }
     }
 }
