@@ -147,5 +147,23 @@ namespace Synchronizer.Tests
             Assert.Empty(ErrorsOf(profile.Guid, key));
             Assert.Equal(4, (int)TfsItemOf(key).Fields["Microsoft.VSTS.Common.Priority"]);
         }
+
+        [Fact]
+        public async Task Jira_subtask_becomes_a_TFS_child_of_its_parent()
+        {
+            var profile = sync.NewProfile("Subtasks");
+            var parent = NewJiraIssue("Bug", "Checkout fails");
+            await sync.RunPeriodic(profile);
+
+            var child = (string)JiraCall(HttpMethod.Post, "/rest/api/2/issue", new JObject
+            {
+                ["fields"] = new JObject { ["project"] = new JObject { ["key"] = "SW" }, ["issuetype"] = new JObject { ["name"] = "Sub-task" }, ["summary"] = "Add a retry", ["parent"] = new JObject { ["key"] = parent } }
+            })["key"];
+            await sync.RunPeriodic(profile);
+
+            var item = TfsItemOf(child);
+            Assert.Equal("Task", (string)item.Fields["System.WorkItemType"]);
+            Assert.Contains(item.Relations, r => (string)r["rel"] == "System.LinkTypes.Hierarchy-Reverse" && ((string)r["url"]).EndsWith("/" + TfsItemOf(parent).Id));
+        }
     }
 }
