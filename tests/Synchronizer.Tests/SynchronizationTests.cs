@@ -26,7 +26,11 @@ namespace Synchronizer.Tests
         }
 
         /// <summary>The profiles a test made go with their mappings, errors and synchronizations (the database is shared).</summary>
-        public void Dispose() => sync.DeleteProfiles();
+        public void Dispose()
+        {
+            sync.Jira.Store.Now = () => DateTime.UtcNow;
+            sync.DeleteProfiles();
+        }
 
         private JObject JiraCall(HttpMethod method, string path, JObject body = null)
         {
