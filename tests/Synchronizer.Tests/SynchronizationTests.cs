@@ -1,0 +1,173 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using ZaldaLor.Synchronizer.Db;
+
+namespace Synchronizer.Tests
+{
+    /// <summary>
+    /// Synchronization of a REST (Azure DevOps) profile between the Jira and TFS stand-ins, run as SynchronizationWorker
+    /// runs it after a valid licence (SynchronizationFixture.RunPeriodic), on the SQLite database of the test host.
+    /// </summary>
+    [Collection("database")]
+    public class SynchronizationTests : IClassFixture<SynchronizationFixture>, IDisposable
+    {
+        private readonly SynchronizationFixture sync;
+
+        public SynchronizationTests(DatabaseFixture db, SynchronizationFixture sync)
+        {
+            this.sync = sync;
+        }
+
+        /// <summary>The profiles a test made go with their mappings, errors and synchronizations (the database is shared).</summary>
+        public void Dispose()
+        {
+            sync.Jira.Store.Now = () => DateTime.UtcNow;
+            sync.DeleteProfiles();
+        }
+
+        private JObject JiraCall(HttpMethod method, string path, JObject body = null)
+        {
+            using var client = new HttpClient();
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("admin:admin")));
+            var request = new HttpRequestMessage(method, sync.Jira.BaseUrl + path);
+            if (body != null) request.Content = new StringContent(body.ToString(), Encoding.UTF8, "application/json");
+            var response = client.SendAsync(request).Result;
+            var text = response.Content.ReadAsStringAsync().Result;
+            Assert.True(response.IsSuccessStatusCode, text);
+            return text.Length == 0 ? null : JObject.Parse(text);
+        }
+
+        private string NewJiraIssue(string type, string summary, string description = null)
+        {
+            var fields = new JObject
+            {
+                ["project"] = new JObject { ["key"] = "SW" },
+                ["issuetype"] = new JObject { ["name"] = type },
+                ["summary"] = summary,
+            };
+            if (description != null) fields["description"] = description;
+            return (string)JiraCall(HttpMethod.Post, "/rest/api/2/issue", new JObject { ["fields"] = fields })["key"];
+        }
+
+        private TfsServer.StoredWorkItem TfsItemOf(string key) =>
+            sync.Tfs.WorkItems.Values.Single(w => (string)w.Fields["Custom.JiraKey"] == key);
+
+        [Fact]
+        public async Task Jira_issue_created_appears_in_TFS_with_mapped_type_state_and_fields()
+        {
+            var profile = sync.NewProfile("Jira to TFS");
+            var key = NewJiraIssue("Bug", "Login page hangs", "Steps: open the page");
+
+            await sync.RunPeriodic(profile);
+
+            var item = TfsItemOf(key);
+            Assert.Equal("Bug", (string)item.Fields["System.WorkItemType"]);
+            Assert.Equal("New", (string)item.Fields["System.State"]);
+            Assert.Equal("Login page hangs", (string)item.Fields["System.Title"]);
+            Assert.Contains("Steps: open the page", (string)item.Fields["System.Description"]);
+            Assert.Equal(item.Id.ToString(), (string)JiraCall(HttpMethod.Get, "/rest/api/2/issue/" + key)["fields"]["customfield_10108"]);
+        }
+
+        [Fact]
+        public async Task Change_made_in_TFS_comes_back_to_Jira()
+        {
+            var profile = sync.NewProfile("TFS to Jira");
+            var key = NewJiraIssue("Bug", "Write the guide");
+            await sync.RunPeriodic(profile);
+            var item = TfsItemOf(key);
+
+            sync.ChangeInTfs(item.Id, ("System.Title", "Write the user guide"), ("System.State", "Resolved"));
+            await sync.RunPeriodic(profile);
+
+            var fields = JiraCall(HttpMethod.Get, "/rest/api/2/issue/" + key)["fields"];
+            Assert.Equal("Write the user guide", (string)fields["summary"]);
+            Assert.Equal("Resolved", (string)fields["status"]["name"]);
+        }
+
+        [Fact]
+        public async Task Jira_comment_and_attachment_follow_to_TFS()
+        {
+            var profile = sync.NewProfile("Comments and attachments");
+            var key = NewJiraIssue("Bug", "Crash on save");
+            await sync.RunPeriodic(profile);
+
+            // Written later than the work item's last revision (the TFS stand-in dates a burst of revisions ahead of the clock).
+            sync.Jira.Store.Now = () => DateTime.UtcNow.AddSeconds(30);
+            JiraCall(HttpMethod.Post, $"/rest/api/2/issue/{key}/comment", new JObject { ["body"] = "Seen on build 42" });
+            using (var client = new HttpClient())
+            {
+                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("admin:admin")));
+                client.DefaultRequestHeaders.Add("X-Atlassian-Token", "no-check");
+                var form = new MultipartFormDataContent { { new ByteArrayContent(Encoding.UTF8.GetBytes("stack trace")), "\"file\"", "\"crash.log\"" } };
+                Assert.True(client.PostAsync($"{sync.Jira.BaseUrl}/rest/api/2/issue/{key}/attachments", form).Result.IsSuccessStatusCode);
+            }
+            sync.Jira.Store.Now = () => DateTime.UtcNow;
+            await sync.RunPeriodic(profile);
+
+            var item = TfsItemOf(key);
+            Assert.Contains(item.Comments, c => c.Text.Contains("Seen on build 42"));
+            Assert.Contains(item.Relations, r => (string)r["rel"] == "AttachedFile" && (string)r["attributes"]?["name"] == "crash.log");
+        }
+
+        private string[] ErrorsOf(Guid profile, string key)
+        {
+            using var context = DbContextProvider.GetContext();
+            return context.SynchronizationErrors.Where(e => e.SyncProfile.Guid == profile && e.JiraIssueKey == key).Select(e => e.ErrorSummary).ToArray();
+        }
+
+        [Fact]
+        public async Task Value_without_mapping_records_a_sync_error_that_a_forced_resync_clears()
+        {
+            var profile = sync.NewProfile("Errors");
+            // A priority mapping with one value pair, as the mappings page adds it.
+            var mapping = sync.Profiles.AddMapping(profile, "priority", "Microsoft.VSTS.Common.Priority", CancellationToken.None);
+            sync.Profiles.AddValueMappingToMapping(profile, mapping, "High", "1", false);
+            var key = (string)JiraCall(HttpMethod.Post, "/rest/api/2/issue", new JObject
+            {
+                ["fields"] = new JObject { ["project"] = new JObject { ["key"] = "SW" }, ["issuetype"] = new JObject { ["name"] = "Bug" }, ["summary"] = "Slow search", ["priority"] = new JObject { ["name"] = "High" } }
+            })["key"];
+            await sync.RunPeriodic(profile);
+
+            // Changed later than the work item's last revision to a priority no pair maps.
+            sync.Jira.Store.Now = () => DateTime.UtcNow.AddSeconds(30);
+            JiraCall(HttpMethod.Put, "/rest/api/2/issue/" + key, new JObject { ["fields"] = new JObject { ["priority"] = new JObject { ["name"] = "Low" } } });
+            sync.Jira.Store.Now = () => DateTime.UtcNow;
+            await sync.RunPeriodic(profile);
+            Assert.NotEmpty(ErrorsOf(profile.Guid, key));
+
+            sync.Profiles.AddValueMappingToMapping(sync.Profiles.Get(profile.Guid), mapping, "Low", "4", false);
+            // The forced re-sync (SyncError page) runs in a later cycle, when the issue is older than the last scan.
+            sync.Profiles.UpdateLastScanDates(sync.Profiles.Get(profile.Guid), DateTime.Now.AddMinutes(2), true);
+            sync.Profiles.MarkAllForForcedSynchronization(profile);
+            await sync.RunPeriodic(profile);
+
+            Assert.Empty(ErrorsOf(profile.Guid, key));
+            Assert.Equal(4, (int)TfsItemOf(key).Fields["Microsoft.VSTS.Common.Priority"]);
+        }
+
+        [Fact]
+        public async Task Jira_subtask_becomes_a_TFS_child_of_its_parent()
+        {
+            var profile = sync.NewProfile("Subtasks");
+            var parent = NewJiraIssue("Bug", "Checkout fails");
+            await sync.RunPeriodic(profile);
+
+            var child = (string)JiraCall(HttpMethod.Post, "/rest/api/2/issue", new JObject
+            {
+                ["fields"] = new JObject { ["project"] = new JObject { ["key"] = "SW" }, ["issuetype"] = new JObject { ["name"] = "Sub-task" }, ["summary"] = "Add a retry", ["parent"] = new JObject { ["key"] = parent } }
+            })["key"];
+            await sync.RunPeriodic(profile);
+
+            var item = TfsItemOf(child);
+            Assert.Equal("Task", (string)item.Fields["System.WorkItemType"]);
+            Assert.Contains(item.Relations, r => (string)r["rel"] == "System.LinkTypes.Hierarchy-Reverse" && ((string)r["url"]).EndsWith("/" + TfsItemOf(parent).Id));
+        }
+    }
+}
