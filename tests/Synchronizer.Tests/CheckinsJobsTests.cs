@@ -121,27 +121,26 @@ namespace Synchronizer.Tests
     /// </summary>
     public static class InProcessProgram
     {
-        private static readonly object Gate = new object();
+        /// <summary>
+        /// Runs when the test assembly loads, before any test: once System.Web's configuration is in use (any test may
+        /// touch it), Mono no longer reads this process's App.config, so the database registration is taken now.
+        /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void TakeDatabaseRegistration()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "zaldalor-inprocess-" + Guid.NewGuid().ToString("N"));
+            AppDomain.CurrentDomain.SetData("DataDirectory", folder);
+            // The application root as the web host gives it (HttpRuntime.AppDomainAppPath).
+            AppDomain.CurrentDomain.SetData(".appPath", folder + Path.DirectorySeparatorChar);
+            using (var context = DbContextProvider.GetContext())
+            {
+                _ = context.Database.Connection.ConnectionString;
+            }
+        }
 
         public static object CreateResolver()
         {
-            lock (Gate)
-            {
-                if (AppDomain.CurrentDomain.GetData("DataDirectory") == null)
-                {
-                    var folder = Path.Combine(Path.GetTempPath(), "zaldalor-inprocess-" + Guid.NewGuid().ToString("N"));
-                    Directory.CreateDirectory(folder);
-                    AppDomain.CurrentDomain.SetData("DataDirectory", folder);
-                    // The application root as the web host gives it (HttpRuntime.AppDomainAppPath).
-                    AppDomain.CurrentDomain.SetData(".appPath", folder + Path.DirectorySeparatorChar);
-                    // The database first: once the wiring touches System.Web's configuration, Mono reads settings
-                    // from there and no longer from this process's App.config.
-                    using (var context = DbContextProvider.GetContext())
-                    {
-                        context.Configs.Count();
-                    }
-                }
-            }
+            Directory.CreateDirectory((string)AppDomain.CurrentDomain.GetData("DataDirectory"));
             var program = typeof(DbContextProvider).Assembly;
             var resolver = Activator.CreateInstance(program.GetType("ZaldaLor.Synchronizer.IoC.RootDependencyResolver", true), true);
             // As Application_Start: the resolver also serves MVC's DependencyResolver.Current.
@@ -298,5 +297,14 @@ namespace Synchronizer.Tests
             Assert.Contains("Repository " + marker + " is unreachable", second.Data);
             Assert.DoesNotContain("Scan failed", second.Data);
         }
+    }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>The compiler's marker for a module initializer (not in .NET Framework 4.8).</summary>
+    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
+    internal sealed class ModuleInitializerAttribute : Attribute
+    {
     }
 }
