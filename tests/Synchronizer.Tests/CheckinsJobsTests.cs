@@ -82,6 +82,10 @@ namespace Synchronizer.Tests
             Assert.Equal(2, (int)changeset["Changes"]["Count"]);
             Assert.Empty(JObject.Parse(Decrypt("shared", session.PostText("Checkins/GetIssueChangesets", ("jira", jiraUrl), ("data", Encrypt("shared", "ALPHA-70")))))["Data"]);
 
+            // Through a synchronized work item: no synchronization profile joins this Jira and TFS, so none.
+            var associated = session.PostText("Checkins/GetIssueAssociatedChangesets", ("jira", jiraUrl), ("data", Encrypt("shared", "ALPHA-7")));
+            Assert.Empty(JObject.Parse(Decrypt("shared", associated))["Data"]);
+
             var wrong = session.Post("Checkins/GetIssueChangesets", ("jira", jiraUrl), ("data", Encrypt("guessed", "ALPHA-7")));
             Assert.Equal(HttpStatusCode.BadRequest, wrong.StatusCode);
             Assert.DoesNotContain("start-up crash", wrong.Content.ReadAsStringAsync().Result);
