@@ -35,6 +35,12 @@ namespace Synchronizer.Tests
             Jira = new JiraServer.Server(JiraPort, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "jira-seed.json"));
             Jira.Start();
             Tfs = new TfsStandInFixture();
+            // The outside services Web.config points at 127.0.0.1:8083 (./start.sh) are served by a stand-in of this run.
+            var cloudPort = FreePort();
+            Cloud = new CloudServices.Server(cloudPort);
+            Cloud.Start();
+            var webConfig = Path.Combine(Site, "Web.config");
+            File.WriteAllText(webConfig, File.ReadAllText(webConfig).Replace("http://127.0.0.1:8083", Cloud.BaseUrl));
 
             var webPort = FreePort();
             var fastCgiPort = FreePort();
@@ -95,6 +101,7 @@ http {{
         public string JiraUrl => $"http://127.0.0.1:{JiraPort}";
         public JiraServer.Server Jira { get; }
         public TfsStandInFixture Tfs { get; }
+        public CloudServices.Server Cloud { get; }
 
         /// <summary>A browser session signed in as the shipped admin user.</summary>
         public WebSession SignIn(string user = "admin", string password = "admin")
@@ -116,6 +123,7 @@ http {{
             }
             Jira.Dispose();
             Tfs.Dispose();
+            Cloud.Dispose();
             try { Directory.Delete(runFolder, true); } catch (IOException) { }
         }
 
