@@ -86,9 +86,12 @@ namespace Synchronizer.Tests
             var associated = session.PostText("Checkins/GetIssueAssociatedChangesets", ("jira", jiraUrl), ("data", Encrypt("shared", "ALPHA-7")));
             Assert.Empty(JObject.Parse(Decrypt("shared", associated))["Data"]);
 
-            var wrong = session.Post("Checkins/GetIssueChangesets", ("jira", jiraUrl), ("data", Encrypt("guessed", "ALPHA-7")));
-            Assert.Equal(HttpStatusCode.BadRequest, wrong.StatusCode);
-            Assert.DoesNotContain("start-up crash", wrong.Content.ReadAsStringAsync().Result);
+            // A wrong password: mostly refused (400); when the padding happens to fit, the answer is under the configured key.
+            var wrong = session.PostText("Checkins/GetIssueChangesets", ("jira", jiraUrl), ("data", Encrypt("guessed", "ALPHA-7")));
+            Assert.DoesNotContain("start-up crash", wrong);
+            string readable;
+            try { readable = Decrypt("guessed", wrong); } catch (Exception) { readable = ""; }
+            Assert.DoesNotContain("start-up crash", readable);
 
             var authorized = JObject.Parse(session.PostText("Checkins/GetIssueChangesetsAuthorized", ("jiraurl", jiraUrl), ("issues", "ALPHA-7")));
             Assert.Equal("ALPHA-7 fix the start-up crash", (string)authorized["data"]["Data"].Single()["Comment"]);
@@ -132,13 +135,25 @@ namespace Synchronizer.Tests
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void TakeDatabaseRegistration()
         {
+            // Only where this assembly's App.config is the configuration (test runs; not a runner's own domain).
+            if (System.Configuration.ConfigurationManager.ConnectionStrings["SyncProfileContextConnection"] == null)
+            {
+                return;
+            }
             var folder = Path.Combine(Path.GetTempPath(), "zaldalor-inprocess-" + Guid.NewGuid().ToString("N"));
             AppDomain.CurrentDomain.SetData("DataDirectory", folder);
             // The application root as the web host gives it (HttpRuntime.AppDomainAppPath).
             AppDomain.CurrentDomain.SetData(".appPath", folder + Path.DirectorySeparatorChar);
-            using (var context = DbContextProvider.GetContext())
+            try
             {
-                _ = context.Database.Connection.ConnectionString;
+                using (var context = DbContextProvider.GetContext())
+                {
+                    _ = context.Database.Connection.ConnectionString;
+                }
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine("In-process program: the database registration could not be taken: " + e.Message);
             }
         }
 

@@ -5,6 +5,8 @@ using ZaldaLor.Synchronizer.Services;
 
 namespace Synchronizer.Tests
 {
+    // CryptoService.SynchronizerKeySource is static: not at the same time as tests that build the program's wiring.
+    [Collection("in-process program")]
     public class CryptoAndRulesTests
     {
         private readonly CryptoService crypto = new CryptoService();
