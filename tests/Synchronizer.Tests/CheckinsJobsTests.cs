@@ -129,36 +129,54 @@ namespace Synchronizer.Tests
     public static class InProcessProgram
     {
         /// <summary>
-        /// Runs when the test assembly loads, before any test: once System.Web's configuration is in use (any test may
-        /// touch it), Mono no longer reads this process's App.config, so the database registration is taken now.
+        /// Once System.Web's configuration is in use (any test may touch it), Mono no longer reads this process's
+        /// App.config, which holds the database registration.
         /// </summary>
-        [System.Runtime.CompilerServices.ModuleInitializer]
-        internal static void TakeDatabaseRegistration()
+        private static void TakeDatabaseRegistration()
         {
-            // Only where this assembly's App.config is the configuration (test runs; not a runner's own domain).
-            if (System.Configuration.ConfigurationManager.ConnectionStrings["SyncProfileContextConnection"] == null)
-            {
-                return;
-            }
             var folder = Path.Combine(Path.GetTempPath(), "zaldalor-inprocess-" + Guid.NewGuid().ToString("N"));
             AppDomain.CurrentDomain.SetData("DataDirectory", folder);
             // The application root as the web host gives it (HttpRuntime.AppDomainAppPath).
             AppDomain.CurrentDomain.SetData(".appPath", folder + Path.DirectorySeparatorChar);
+            Directory.CreateDirectory(folder);
+            // If a test has used System.Web already, this process's configuration is put back while the database
+            // registration is taken (Entity Framework keeps it from its first use), then System.Web's again.
+            object webConfiguration = null;
+            var change = typeof(System.Configuration.ConfigurationManager).GetMethod("ChangeConfigurationSystem", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+            if (System.Configuration.ConfigurationManager.ConnectionStrings["SyncProfileContextConnection"] == null)
+            {
+                var client = Activator.CreateInstance(typeof(System.Configuration.ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem", true), true);
+                webConfiguration = change.Invoke(null, new[] { client });
+            }
             try
             {
                 using (var context = DbContextProvider.GetContext())
                 {
-                    _ = context.Database.Connection.ConnectionString;
+                    context.Configs.Count();
                 }
             }
             catch (Exception e)
             {
                 Console.Error.WriteLine("In-process program: the database registration could not be taken: " + e.Message);
             }
+            finally
+            {
+                if (webConfiguration != null)
+                {
+                    change.Invoke(null, new[] { webConfiguration });
+                }
+            }
         }
 
         public static object CreateResolver()
         {
+            lock (typeof(InProcessProgram))
+            {
+                if (AppDomain.CurrentDomain.GetData("DataDirectory") == null)
+                {
+                    TakeDatabaseRegistration();
+                }
+            }
             Directory.CreateDirectory((string)AppDomain.CurrentDomain.GetData("DataDirectory"));
             var program = typeof(DbContextProvider).Assembly;
             var resolver = Activator.CreateInstance(program.GetType("ZaldaLor.Synchronizer.IoC.RootDependencyResolver", true), true);
@@ -316,14 +334,5 @@ namespace Synchronizer.Tests
             Assert.Contains("Repository " + marker + " is unreachable", second.Data);
             Assert.DoesNotContain("Scan failed", second.Data);
         }
-    }
-}
-
-namespace System.Runtime.CompilerServices
-{
-    /// <summary>The compiler's marker for a module initializer (not in .NET Framework 4.8).</summary>
-    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
-    internal sealed class ModuleInitializerAttribute : Attribute
-    {
     }
 }
