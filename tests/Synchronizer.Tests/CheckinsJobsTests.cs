@@ -150,6 +150,10 @@ namespace Synchronizer.Tests
             }
             try
             {
+                // Entity Framework may have read the configuration already (under System.Web's): read again.
+                var appConfig = typeof(System.Data.Entity.DbContext).Assembly.GetType("System.Data.Entity.Internal.AppConfig", true);
+                appConfig.GetField("_defaultInstance", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)?
+                    .SetValue(null, Activator.CreateInstance(appConfig, true));
                 using (var context = DbContextProvider.GetContext())
                 {
                     context.Configs.Count();
