@@ -220,7 +220,7 @@ namespace Synchronizer.Tests
     }
 
     /// <summary>The check-in workers: TFVC changesets and git pushes naming Jira keys, commit details, project names.</summary>
-    [Collection("in-process program")]
+    [Collection("database")]
     public sealed class CheckinsWorkersTests : IDisposable
     {
         private readonly TfsStandInFixture tfs = new TfsStandInFixture();
@@ -286,7 +286,7 @@ namespace Synchronizer.Tests
     /// Mail notifications: the program's log (its LogServiceAppender, as App_Data/config.Release.log4net sets it up)
     /// feeds the worker, which mails the digest through the SMTP settings stored in the database.
     /// </summary>
-    [Collection("in-process program")]
+    [Collection("database")]
     public sealed class MailNotificationJobTests : IDisposable
     {
         private readonly SmtpServer.Server smtp = new SmtpServer.Server(0, null);

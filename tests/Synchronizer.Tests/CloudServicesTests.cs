@@ -58,7 +58,7 @@ namespace Synchronizer.Tests
         public void Dispose()
         {
             program.StopWorker();
-            AppDomain.Unload(domain);
+            // The domain is not unloaded: Mono's AppDomain.Unload can crash the test host while the program's threads run there.
             File.Delete(configFile);
             server.Dispose();
         }

@@ -124,17 +124,11 @@ namespace Synchronizer.Tests
                 ApplicationBase = Path.GetDirectoryName(typeof(DatabaseTests).Assembly.Location),
                 ConfigurationFile = typeof(DatabaseTests).Assembly.Location + ".config",
             });
-            try
-            {
-                domain.SetData("root", _db.Root);
-                domain.DoCallBack(SecondStart);
-                Assert.Equal(cryptoKey, domain.GetData("setting"));
-                Assert.Equal(1, domain.GetData("migrations"));
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-            }
+            // The domain is not unloaded: Mono's AppDomain.Unload can crash the test host while the program's threads run there.
+            domain.SetData("root", _db.Root);
+            domain.DoCallBack(SecondStart);
+            Assert.Equal(cryptoKey, domain.GetData("setting"));
+            Assert.Equal(1, domain.GetData("migrations"));
         }
 
         private static void SecondStart()

@@ -313,17 +313,11 @@ namespace Synchronizer.Tests
                 ApplicationBase = Path.GetDirectoryName(typeof(MappingJobsTests).Assembly.Location),
                 ConfigurationFile = typeof(MappingJobsTests).Assembly.Location + ".config",
             });
-            try
-            {
-                domain.SetData("DataDirectory", Path.Combine(host.Site, "App_Data"));
-                domain.SetData("profile", guid);
-                domain.SetData("issues", issues);
-                domain.DoCallBack(RecordErrorsInThisDomain);
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-            }
+            // The domain is not unloaded: Mono's AppDomain.Unload can crash the test host while the program's threads run there.
+            domain.SetData("DataDirectory", Path.Combine(host.Site, "App_Data"));
+            domain.SetData("profile", guid);
+            domain.SetData("issues", issues);
+            domain.DoCallBack(RecordErrorsInThisDomain);
         }
 
         private static void RecordErrorsInThisDomain()

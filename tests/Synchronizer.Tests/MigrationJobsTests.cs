@@ -57,7 +57,7 @@ namespace Synchronizer.Tests
     }
 
     /// <summary>OnDemandProbingWorker against the cloud migration service stand-in, one command kind per pass.</summary>
-    [Collection("in-process program")]
+    [Collection("database")]
     public sealed class OnDemandProbingJobTests : IDisposable
     {
         private readonly CloudServices.Server cloud;
