@@ -144,7 +144,7 @@ namespace Synchronizer.Tests
             };
             var mailMessage = new MailMessage("synchronizer@example.test", "admins@example.test")
             {
-                Subject = "[PROD] TFS4JIRA Synchronizer encountered some problems",
+                Subject = "[PROD] Synchronizer encountered some problems",
                 Body = "<html><body>2 errors</body></html>",
                 IsBodyHtml = true
             };
@@ -155,7 +155,7 @@ namespace Synchronizer.Tests
             Assert.Equal("synchronizer@example.test", mail.From);
             Assert.Equal(new[] { "admins@example.test" }, mail.To);
             Assert.Equal("notifier", mail.User);
-            Assert.Contains("Subject: [PROD] TFS4JIRA Synchronizer encountered some problems", mail.Data);
+            Assert.Contains("Subject: [PROD] Synchronizer encountered some problems", mail.Data);
             Assert.Contains("text/html", mail.Data);
             Assert.Equal(mail.Data, File.ReadAllText(Assert.Single(Directory.GetFiles(mailFolder, "*.eml"))));
         }
