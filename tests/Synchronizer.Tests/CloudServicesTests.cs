@@ -30,10 +30,7 @@ namespace Synchronizer.Tests
 
         public CloudServicesTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = WebHostFixture.FreePort();
             server = new CloudServices.Server(port);
             server.Start();
 

@@ -173,10 +173,7 @@ namespace Synchronizer.Tests
         [Fact]
         public void Subtask_parent_is_read_from_jira_only_for_a_subtask_with_a_parent()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var port = WebHostFixture.FreePort();
             using (var jira = new JiraServer.Server(port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "jira-seed.json")))
             {
                 jira.Start();

@@ -29,10 +29,7 @@ namespace Synchronizer.Tests
 
         public DirectoryAndMailTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = WebHostFixture.FreePort();
             directory = new DirectoryServer.Server(port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "directory-seed.json"));
             directory.Start();
             customAdHost = "127.0.0.1:" + port;

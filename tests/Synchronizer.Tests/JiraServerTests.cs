@@ -37,10 +37,7 @@ namespace Synchronizer.Tests
         {
             // What the web host gives the program: the application folder (HttpRuntime.AppDomainAppPath).
             AppDomain.CurrentDomain.SetData(".appPath", db.Folder + Path.DirectorySeparatorChar);
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = WebHostFixture.FreePort();
             Jira = new JiraServer.Server(port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "jira-seed.json"));
             Jira.Start();
             var type = typeof(JiraService).Assembly.GetType("ZaldaLor.Synchronizer.IoC.RootDependencyResolver", true);

@@ -185,10 +185,7 @@ namespace Synchronizer.Tests
             Assert.Equal("admin>-empty-", (string)defaults["DefaultValues"]["JiraUserToMap"]["Key"] + ">" + (string)defaults["DefaultValues"]["TfsUserToMap"]["Key"]);
 
             // Active Directory: the settings are checked against the directory before they are kept.
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var port = WebHostFixture.FreePort();
             using (var directory = new DirectoryServer.Server(port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "directory-seed.json")))
             {
                 directory.Start();

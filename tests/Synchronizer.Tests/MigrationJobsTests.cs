@@ -66,9 +66,9 @@ namespace Synchronizer.Tests
 
         public OnDemandProbingJobTests()
         {
-            cloud = new CloudServices.Server(FreePort());
+            cloud = new CloudServices.Server(WebHostFixture.FreePort());
             cloud.Start();
-            var jiraPort = FreePort();
+            var jiraPort = WebHostFixture.FreePort();
             jira = new JiraServer.Server(jiraPort, System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "jira-seed.json"));
             jira.Start();
             JiraUrl = "http://127.0.0.1:" + jiraPort;
@@ -81,15 +81,6 @@ namespace Synchronizer.Tests
             cloud.Dispose();
             jira.Dispose();
             tfs.Dispose();
-        }
-
-        private static int FreePort()
-        {
-            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
         }
 
         [Fact]

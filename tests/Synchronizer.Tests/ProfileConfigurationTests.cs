@@ -29,9 +29,9 @@ namespace Synchronizer.Tests
         public ProfileConfigurationTests(DatabaseFixture db)
         {
             this.db = db;
-            jira = new JiraServer.Server(FreePort(), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "jira-seed.json"));
+            jira = new JiraServer.Server(WebHostFixture.FreePort(), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "jira-seed.json"));
             jira.Start();
-            tfs = new TfsServer.TfsStandIn(FreePort());
+            tfs = new TfsServer.TfsStandIn(WebHostFixture.FreePort());
             tfs.Start();
         }
 
@@ -39,15 +39,6 @@ namespace Synchronizer.Tests
         {
             jira.Dispose();
             tfs.Dispose();
-        }
-
-        private static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
         }
 
         private static MappingConfiguration<TAction, TValue> Values<TAction, TValue>(int mode, params TValue[] pairs) where TAction : struct

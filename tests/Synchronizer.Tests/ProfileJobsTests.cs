@@ -294,10 +294,7 @@ namespace Synchronizer.Tests
         /// <summary>A loopback address nothing listens on.</summary>
         private static string ClosedPortUrl()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var port = WebHostFixture.FreePort();
             return "http://127.0.0.1:" + port;
         }
     }

@@ -19,10 +19,7 @@ namespace Synchronizer.Tests
 
         public TfsStandInFixture()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var port = WebHostFixture.FreePort();
             Server = new TfsStandIn(port);
             Server.Start();
         }

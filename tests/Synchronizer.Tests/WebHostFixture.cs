@@ -142,7 +142,8 @@ http {{
             processes.Add(process);
         }
 
-        private static int FreePort()
+        /// <summary>A loopback port free at the time of asking.</summary>
+        internal static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
