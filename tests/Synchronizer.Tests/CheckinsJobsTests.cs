@@ -182,13 +182,7 @@ namespace Synchronizer.Tests
                 }
             }
             Directory.CreateDirectory((string)AppDomain.CurrentDomain.GetData("DataDirectory"));
-            var program = typeof(DbContextProvider).Assembly;
-            var resolver = Activator.CreateInstance(program.GetType("ZaldaLor.Synchronizer.IoC.RootDependencyResolver", true), true);
-            // As Application_Start: the resolver also serves MVC's DependencyResolver.Current.
-            var mvc = System.Reflection.Assembly.Load(program.GetReferencedAssemblies().First(a => a.Name == "System.Web.Mvc"));
-            var resolverType = mvc.GetType("System.Web.Mvc.IDependencyResolver");
-            mvc.GetType("System.Web.Mvc.DependencyResolver").GetMethod("SetResolver", new[] { resolverType }).Invoke(null, new[] { resolver });
-            return resolver;
+            return DatabaseFixture.Wire();
         }
 
         public static T Get<T>(object resolver) => (T)resolver.GetType().GetMethod("GetService").Invoke(resolver, new object[] { typeof(T) });

@@ -40,10 +40,8 @@ namespace Synchronizer.Tests
             int port = WebHostFixture.FreePort();
             Jira = new JiraServer.Server(port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "jira-seed.json"));
             Jira.Start();
-            var type = typeof(JiraService).Assembly.GetType("ZaldaLor.Synchronizer.IoC.RootDependencyResolver", true);
-            Resolver = (IDependencyResolver)Activator.CreateInstance(type, true);
             // As Global.asax does: RestClient takes its HttpClientFactory from MVC's current resolver.
-            System.Web.Mvc.DependencyResolver.SetResolver((System.Web.Mvc.IDependencyResolver)Resolver);
+            Resolver = (IDependencyResolver)DatabaseFixture.Wire();
         }
 
         public T Get<T>() => (T)Resolver.GetService(typeof(T));

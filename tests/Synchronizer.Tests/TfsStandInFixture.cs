@@ -72,11 +72,7 @@ namespace Synchronizer.Tests
                 AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
             }
 
-            var type = typeof(TfsConnectorFactory).Assembly.GetType("ZaldaLor.Synchronizer.IoC.RootDependencyResolver", true);
-            resolver = (System.Web.Http.Dependencies.IDependencyResolver)Activator.CreateInstance(type, true);
-            // As Global.asax does: DependencyResolver.SetResolver(rootDependencyResolver) (System.Web.Mvc, not referenced here).
-            var mvcResolver = type.GetInterfaces().Single(i => i.FullName == "System.Web.Mvc.IDependencyResolver");
-            mvcResolver.Assembly.GetType("System.Web.Mvc.DependencyResolver", true).GetMethod("SetResolver", new[] { mvcResolver }).Invoke(null, new object[] { resolver });
+            resolver = (System.Web.Http.Dependencies.IDependencyResolver)DatabaseFixture.Wire();
         }
 
         public T Resolve<T>() => (T)resolver.GetService(typeof(T));
