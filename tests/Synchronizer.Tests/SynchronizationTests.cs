@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using ZaldaLor.Synchronizer.Db;
+using ZaldaLor.Synchronizer.Services;
 
 namespace Synchronizer.Tests
 {
@@ -76,19 +77,22 @@ namespace Synchronizer.Tests
         }
 
         [Fact]
-        public async Task Change_made_in_TFS_comes_back_to_Jira()
+        public async Task Change_made_in_TFS_comes_back_to_Jira_with_rich_text_as_wiki_markup()
         {
             var profile = sync.NewProfile("TFS to Jira");
             var key = NewJiraIssue("Bug", "Write the guide");
             await sync.RunPeriodic(profile);
             var item = TfsItemOf(key);
 
-            sync.ChangeInTfs(item.Id, ("System.Title", "Write the user guide"), ("System.State", "Resolved"));
+            sync.ChangeInTfs(item.Id, ("System.Title", "Write the user guide"), ("System.State", "Resolved"),
+                ("System.Description", "<div>Cover <b>setup</b>:<ul><li>install</li></ul></div>"));
             await sync.RunPeriodic(profile);
 
             var fields = JiraCall(HttpMethod.Get, "/rest/api/2/issue/" + key)["fields"];
             Assert.Equal("Write the user guide", (string)fields["summary"]);
             Assert.Equal("Resolved", (string)fields["status"]["name"]);
+            Assert.Contains("*setup*", (string)fields["description"]);
+            Assert.Contains("* install", (string)fields["description"]);
         }
 
         [Fact]
@@ -98,8 +102,7 @@ namespace Synchronizer.Tests
             var key = NewJiraIssue("Bug", "Crash on save");
             await sync.RunPeriodic(profile);
 
-            // Written later than the work item's last revision (the TFS stand-in dates a burst of revisions ahead of the clock).
-            sync.Jira.Store.Now = () => DateTime.UtcNow.AddSeconds(30);
+            sync.JiraAfterTfs();
             JiraCall(HttpMethod.Post, $"/rest/api/2/issue/{key}/comment", new JObject { ["body"] = "Seen on build 42" });
             using (var client = new HttpClient())
             {
@@ -136,7 +139,7 @@ namespace Synchronizer.Tests
             await sync.RunPeriodic(profile);
 
             // Changed later than the work item's last revision to a priority no pair maps.
-            sync.Jira.Store.Now = () => DateTime.UtcNow.AddSeconds(30);
+            sync.JiraAfterTfs();
             JiraCall(HttpMethod.Put, "/rest/api/2/issue/" + key, new JObject { ["fields"] = new JObject { ["priority"] = new JObject { ["name"] = "Low" } } });
             sync.Jira.Store.Now = () => DateTime.UtcNow;
             await sync.RunPeriodic(profile);
@@ -168,6 +171,93 @@ namespace Synchronizer.Tests
             var item = TfsItemOf(child);
             Assert.Equal("Task", (string)item.Fields["System.WorkItemType"]);
             Assert.Contains(item.Relations, r => (string)r["rel"] == "System.LinkTypes.Hierarchy-Reverse" && ((string)r["url"]).EndsWith("/" + TfsItemOf(parent).Id));
+        }
+
+        [Fact]
+        public async Task Jira_issue_link_becomes_a_TFS_link_of_the_mapped_type()
+        {
+            var profile = sync.NewProfile("Links");
+            // The link type pair, as the profile API's links mapping adds it (Relates <-> Related).
+            sync.Links.AddLinksTypeMapping(profile, new ZaldaLor.Synchronizer.Domain.Entity.ItemsLinkTypesMapping { JiraLinkType = 10001, TfsLinkType = "System.LinkTypes.Related" });
+            var first = NewJiraIssue("Bug", "Export is slow");
+            var second = NewJiraIssue("Bug", "Import is slow");
+            await sync.RunPeriodic(profile);
+
+            sync.JiraAfterTfs();
+            JiraCall(HttpMethod.Post, "/rest/api/2/issueLink", new JObject
+            {
+                ["type"] = new JObject { ["name"] = "Relates" }, ["inwardIssue"] = new JObject { ["key"] = first }, ["outwardIssue"] = new JObject { ["key"] = second },
+            });
+            sync.Jira.Store.Now = () => DateTime.UtcNow;
+            await sync.RunPeriodic(profile);
+
+            Assert.Contains(TfsItemOf(first).Relations, r => (string)r["rel"] == "System.LinkTypes.Related" && ((string)r["url"]).EndsWith("/" + TfsItemOf(second).Id));
+        }
+
+        [Fact]
+        public async Task Jira_user_reaches_TFS_through_the_user_mapping()
+        {
+            var profile = sync.NewProfile("Users");
+            // Saving the profile (its settings page) gives it the users mapping configuration.
+            sync.Profiles.Save(profile);
+            profile = sync.Profiles.Get(profile.Guid);
+            sync.Profiles.AddMapping(profile, "assignee", "System.AssignedTo", CancellationToken.None);
+            // The pair the users mapping API stores (Jira username -> TFS display name).
+            new ZaldaLor.Synchronizer.Tfs4jira2.Repositories.UserMappingRepository().Save(profile.UserMappingsConfigurationId.Value,
+                new ZaldaLor.Synchronizer.Domain.Entity.UserMapping { JiraUsername = "jdoe", JiraDisplayName = "John Doe", TfsUserDisplayName = "Bo Builder" });
+            var key = (string)JiraCall(HttpMethod.Post, "/rest/api/2/issue", new JObject
+            {
+                ["fields"] = new JObject
+                {
+                    ["project"] = new JObject { ["key"] = "SW" }, ["issuetype"] = new JObject { ["name"] = "Bug" }, ["summary"] = "Wrong totals",
+                    ["assignee"] = new JObject { ["name"] = "jdoe" },
+                }
+            })["key"];
+
+            await sync.RunPeriodic(profile);
+
+            Assert.Contains("Bo Builder", TfsItemOf(key).Fields["System.AssignedTo"].ToString());
+        }
+
+        [Fact]
+        public async Task Initial_sync_copies_the_Jira_projects_issues_to_TFS_and_reports_progress()
+        {
+            var profile = sync.NewProfile("Initial Jira to TFS");
+            // Issues last changed half an hour ago (JQL dates are whole minutes).
+            sync.Jira.Store.Now = () => DateTime.UtcNow.AddMinutes(-30);
+            var keys = new[] { NewJiraIssue("Bug", "Old bug one"), NewJiraIssue("Bug", "Old bug two") };
+            sync.Jira.Store.Now = () => DateTime.UtcNow;
+
+            sync.StartInitial(profile, true, DateTime.Now.AddMinutes(-40), DateTime.Now.AddMinutes(-20));
+            await sync.RunInitial(profile);
+
+            var done = sync.Profiles.Get(profile.Guid);
+            Assert.Equal(InitialSynchronizationStatus.StoppedDone, done.InitialSyncStatus);
+            Assert.Equal((2, 2, 2, 0), (done.InitialSyncIssuesTotal, done.InitialSyncIssuesProcessed, done.InitialSyncIssuesSynchronized, done.InitialSyncIssuesErrors));
+            Assert.Equal(new[] { "Old bug one", "Old bug two" }, keys.Select(k => (string)TfsItemOf(k).Fields["System.Title"]));
+        }
+
+        [Fact]
+        public async Task Initial_sync_copies_the_TFS_projects_work_items_to_Jira_and_reports_progress()
+        {
+            var profile = sync.NewProfile("Initial TFS to Jira");
+            // After every earlier change in the stand-in (which stamps a burst of revisions ahead of the clock).
+            var from = sync.Tfs.NextStamp().ToLocalTime();
+            var project = sync.Tfs.FindProject(TfsStandInFixture.AlphaProjectId);
+            var ids = new[] { "First old task", "Second old task" }.Select(title => sync.Tfs.CreateWorkItem(project, "Task",
+                new JArray(new JObject { ["op"] = "add", ["path"] = "/fields/System.Title", ["value"] = title }), sync.Tfs.FindUserForCredentials("bo@example.com")).Id).ToArray();
+            // The window ends now by the stand-in's clock, as the page's end date must.
+            sync.StartInitial(profile, false, from, sync.Tfs.NextStamp().ToLocalTime());
+            await sync.RunInitial(profile);
+
+            var done = sync.Profiles.Get(profile.Guid);
+            Assert.Equal(InitialSynchronizationStatus.StoppedDone, done.InitialSyncStatus);
+            Assert.Equal((2, 2, 2, 0), (done.InitialSyncWorkItemsTotal, done.InitialSyncWorkItemsProcessed, done.InitialSyncWorkItemsSynchronized, done.InitialSyncWorkItemsErrors));
+            foreach (var id in ids)
+            {
+                var key = (string)sync.Tfs.Get(id).Fields["Custom.JiraKey"];
+                Assert.Equal((string)sync.Tfs.Get(id).Fields["System.Title"], (string)JiraCall(HttpMethod.Get, "/rest/api/2/issue/" + key)["fields"]["summary"]);
+            }
         }
     }
 }
