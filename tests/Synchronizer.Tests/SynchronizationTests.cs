@@ -220,6 +220,73 @@ namespace Synchronizer.Tests
         }
 
         [Fact]
+        public async Task On_premises_profile_synchronizes_both_ways_through_the_SOAP_connector()
+        {
+            var profile = sync.NewProfile("On-premises", hostedTfs: false);
+            var key = NewJiraIssue("Bug", "Badge reader offline");
+            await sync.RunPeriodic(profile);
+            var item = TfsItemOf(key);
+            Assert.Equal(("Bug", "Badge reader offline"), ((string)item.Fields["System.WorkItemType"], (string)item.Fields["System.Title"]));
+
+            sync.ChangeInTfs(item.Id, ("System.Title", "Badge reader offline in hall B"));
+            await sync.RunPeriodic(profile);
+
+            Assert.Equal("Badge reader offline in hall B", (string)JiraCall(HttpMethod.Get, "/rest/api/2/issue/" + key)["fields"]["summary"]);
+        }
+
+        [Fact]
+        public async Task Jira_sprint_becomes_the_TFS_iteration_path()
+        {
+            var profile = sync.NewProfile("Sprints");
+            var mapping = sync.Profiles.AddMapping(profile, "customfield_10106", "System.IterationPath", CancellationToken.None);
+            sync.Profiles.AddValueMappingToMapping(profile, mapping, "SW Sprint 2", "Alpha\\Release 1\\Sprint 2", false);
+            var key = NewJiraIssue("Bug", "Cart total rounding");
+            JiraCall(HttpMethod.Post, "/rest/agile/1.0/sprint/2/issue", new JObject { ["issues"] = new JArray(key) });
+
+            await sync.RunPeriodic(profile);
+
+            Assert.Equal("Alpha\\Release 1\\Sprint 2", (string)TfsItemOf(key).Fields["System.IterationPath"]);
+        }
+
+        [Fact]
+        public async Task Jira_remote_link_becomes_a_TFS_hyperlink()
+        {
+            var profile = sync.NewProfile("Remote links");
+            // The profile page's hyperlinks direction (TfsController.SetRemoteLinksMappingMode): both ways.
+            profile.RemoteLinksMappingMode = 3;
+            sync.Profiles.Save(profile);
+            var key = NewJiraIssue("Bug", "Docs link broken");
+            await sync.RunPeriodic(profile);
+
+            sync.JiraAfterTfs();
+            JiraCall(HttpMethod.Post, $"/rest/api/2/issue/{key}/remotelink", new JObject { ["object"] = new JObject { ["url"] = "https://docs.example.com/setup", ["title"] = "Setup guide" } });
+            sync.Jira.Store.Now = () => DateTime.UtcNow;
+            await sync.RunPeriodic(profile);
+
+            Assert.Contains(TfsItemOf(key).Relations, r => (string)r["rel"] == "Hyperlink" && (string)r["url"] == "https://docs.example.com/setup");
+        }
+
+        [Fact]
+        public async Task TFS_work_item_and_its_child_appear_in_Jira_as_issue_and_subtask()
+        {
+            var profile = sync.NewProfile("TFS hierarchy");
+            await sync.RunPeriodic(profile);
+            var project = sync.Tfs.FindProject(TfsStandInFixture.AlphaProjectId);
+            var bo = sync.Tfs.FindUserForCredentials("bo@example.com");
+            var parent = sync.Tfs.CreateWorkItem(project, "Bug", new JArray(new JObject { ["op"] = "add", ["path"] = "/fields/System.Title", ["value"] = "Fresh from TFS" }), bo).Id;
+            var child = sync.Tfs.CreateWorkItem(project, "Task", new JArray(
+                new JObject { ["op"] = "add", ["path"] = "/fields/System.Title", ["value"] = "Child from TFS" },
+                new JObject { ["op"] = "add", ["path"] = "/relations/-", ["value"] = new JObject { ["rel"] = "System.LinkTypes.Hierarchy-Reverse", ["url"] = sync.Tfs.BaseUrl + "_apis/wit/workItems/" + parent } }), bo).Id;
+
+            await sync.RunPeriodic(profile);
+
+            var parentKey = (string)sync.Tfs.Get(parent).Fields["Custom.JiraKey"];
+            Assert.Equal("Fresh from TFS", (string)JiraCall(HttpMethod.Get, "/rest/api/2/issue/" + parentKey)["fields"]["summary"]);
+            var childFields = JiraCall(HttpMethod.Get, "/rest/api/2/issue/" + (string)sync.Tfs.Get(child).Fields["Custom.JiraKey"])["fields"];
+            Assert.Equal((parentKey, "Child from TFS"), ((string)childFields["parent"]?["key"], (string)childFields["summary"]));
+        }
+
+        [Fact]
         public async Task Initial_sync_copies_the_Jira_projects_issues_to_TFS_and_reports_progress()
         {
             var profile = sync.NewProfile("Initial Jira to TFS");
