@@ -45,7 +45,7 @@ namespace Synchronizer.Tests
             return text.Length == 0 ? null : JObject.Parse(text);
         }
 
-        private string NewJiraIssue(string type, string summary, string description = null)
+        private string NewJiraIssue(string type, string summary, string description = null, JObject more = null)
         {
             var fields = new JObject
             {
@@ -54,6 +54,7 @@ namespace Synchronizer.Tests
                 ["summary"] = summary,
             };
             if (description != null) fields["description"] = description;
+            if (more != null) fields.Merge(more);
             return (string)JiraCall(HttpMethod.Post, "/rest/api/2/issue", new JObject { ["fields"] = fields })["key"];
         }
 
@@ -132,10 +133,7 @@ namespace Synchronizer.Tests
             // A priority mapping with one value pair, as the mappings page adds it.
             var mapping = sync.Profiles.AddMapping(profile, "priority", "Microsoft.VSTS.Common.Priority", CancellationToken.None);
             sync.Profiles.AddValueMappingToMapping(profile, mapping, "High", "1", false);
-            var key = (string)JiraCall(HttpMethod.Post, "/rest/api/2/issue", new JObject
-            {
-                ["fields"] = new JObject { ["project"] = new JObject { ["key"] = "SW" }, ["issuetype"] = new JObject { ["name"] = "Bug" }, ["summary"] = "Slow search", ["priority"] = new JObject { ["name"] = "High" } }
-            })["key"];
+            var key = NewJiraIssue("Bug", "Slow search", more: new JObject { ["priority"] = new JObject { ["name"] = "High" } });
             await sync.RunPeriodic(profile);
 
             // Changed later than the work item's last revision to a priority no pair maps.
@@ -162,10 +160,7 @@ namespace Synchronizer.Tests
             var parent = NewJiraIssue("Bug", "Checkout fails");
             await sync.RunPeriodic(profile);
 
-            var child = (string)JiraCall(HttpMethod.Post, "/rest/api/2/issue", new JObject
-            {
-                ["fields"] = new JObject { ["project"] = new JObject { ["key"] = "SW" }, ["issuetype"] = new JObject { ["name"] = "Sub-task" }, ["summary"] = "Add a retry", ["parent"] = new JObject { ["key"] = parent } }
-            })["key"];
+            var child = NewJiraIssue("Sub-task", "Add a retry", more: new JObject { ["parent"] = new JObject { ["key"] = parent } });
             await sync.RunPeriodic(profile);
 
             var item = TfsItemOf(child);
@@ -205,14 +200,7 @@ namespace Synchronizer.Tests
             // The pair the users mapping API stores (Jira username -> TFS display name).
             new ZaldaLor.Synchronizer.Tfs4jira2.Repositories.UserMappingRepository().Save(profile.UserMappingsConfigurationId.Value,
                 new ZaldaLor.Synchronizer.Domain.Entity.UserMapping { JiraUsername = "jdoe", JiraDisplayName = "John Doe", TfsUserDisplayName = "Bo Builder" });
-            var key = (string)JiraCall(HttpMethod.Post, "/rest/api/2/issue", new JObject
-            {
-                ["fields"] = new JObject
-                {
-                    ["project"] = new JObject { ["key"] = "SW" }, ["issuetype"] = new JObject { ["name"] = "Bug" }, ["summary"] = "Wrong totals",
-                    ["assignee"] = new JObject { ["name"] = "jdoe" },
-                }
-            })["key"];
+            var key = NewJiraIssue("Bug", "Wrong totals", more: new JObject { ["assignee"] = new JObject { ["name"] = "jdoe" } });
 
             await sync.RunPeriodic(profile);
 
@@ -271,12 +259,8 @@ namespace Synchronizer.Tests
         {
             var profile = sync.NewProfile("TFS hierarchy");
             await sync.RunPeriodic(profile);
-            var project = sync.Tfs.FindProject(TfsStandInFixture.AlphaProjectId);
-            var bo = sync.Tfs.FindUserForCredentials("bo@example.com");
-            var parent = sync.Tfs.CreateWorkItem(project, "Bug", new JArray(new JObject { ["op"] = "add", ["path"] = "/fields/System.Title", ["value"] = "Fresh from TFS" }), bo).Id;
-            var child = sync.Tfs.CreateWorkItem(project, "Task", new JArray(
-                new JObject { ["op"] = "add", ["path"] = "/fields/System.Title", ["value"] = "Child from TFS" },
-                new JObject { ["op"] = "add", ["path"] = "/relations/-", ["value"] = new JObject { ["rel"] = "System.LinkTypes.Hierarchy-Reverse", ["url"] = sync.Tfs.BaseUrl + "_apis/wit/workItems/" + parent } }), bo).Id;
+            var parent = sync.NewInTfs("Bug", "Fresh from TFS");
+            var child = sync.NewInTfs("Task", "Child from TFS", new JObject { ["rel"] = "System.LinkTypes.Hierarchy-Reverse", ["url"] = sync.Tfs.BaseUrl + "_apis/wit/workItems/" + parent });
 
             await sync.RunPeriodic(profile);
 
@@ -310,9 +294,7 @@ namespace Synchronizer.Tests
             var profile = sync.NewProfile("Initial TFS to Jira");
             // After every earlier change in the stand-in (which stamps a burst of revisions ahead of the clock).
             var from = sync.Tfs.NextStamp().ToLocalTime();
-            var project = sync.Tfs.FindProject(TfsStandInFixture.AlphaProjectId);
-            var ids = new[] { "First old task", "Second old task" }.Select(title => sync.Tfs.CreateWorkItem(project, "Task",
-                new JArray(new JObject { ["op"] = "add", ["path"] = "/fields/System.Title", ["value"] = title }), sync.Tfs.FindUserForCredentials("bo@example.com")).Id).ToArray();
+            var ids = new[] { "First old task", "Second old task" }.Select(title => sync.NewInTfs("Task", title)).ToArray();
             // The window ends now by the stand-in's clock, as the page's end date must.
             sync.StartInitial(profile, false, from, sync.Tfs.NextStamp().ToLocalTime());
             await sync.RunInitial(profile);
