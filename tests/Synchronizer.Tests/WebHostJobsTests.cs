@@ -60,9 +60,50 @@ namespace Synchronizer.Tests
             var log = JObject.Parse(session.GetText("Home/Log"));
             Assert.Contains(log["log"], line => ((string)line).Contains($"Starting Synchronizer version: {ZaldaLor.Synchronizer.BuildInfo.Version}"));
             Assert.Equal(Path.Combine(host.Site, "App_Data", "log"), ((string)log["logPath"]).TrimEnd('/'));
-            var page = session.GetText("LoggingEvents/Index");
-            Assert.Contains("<h2>Logging events</h2>", page);
-            Assert.Contains("fetch('/Home/Log'", page);
+        }
+
+        [Fact]
+        public void Mail_settings_send_a_test_mail_and_the_digest_whose_stored_events_are_listed_and_removed()
+        {
+            var session = host.SignIn();
+            Assert.Contains("GetLoggingEvents", session.GetText("LoggingEvents/Index"));
+            using (var smtp = new SmtpServer.Server(0, null))
+            {
+                smtp.Start();
+                var form = new[] { ("HostName", ""), ("Name", "Alerts"), ("Port", smtp.Port.ToString()), ("UserName", "notifier"), ("Password", "smtp-secret"),
+                    ("FromEmailAddress", "synchronizer@example.test"), ("ToEmailAddress", "admins@example.test"), ("TimeoutInSeconds", "10"), ("IsEnabled", "true") };
+                Assert.Contains("HostName - This field is required", session.PostText("Settings/SaveSmtpConfiguration", form));
+                form[0] = ("HostName", "127.0.0.1");
+                var id = (string)JObject.Parse(session.PostText("Settings/SaveSmtpConfiguration", form))["configuration"]["Id"];
+                Assert.DoesNotContain("smtp-secret", session.GetText("Settings/GetSmtpConfiguration"));
+
+                Assert.Equal("{\"success\":true}", session.PostText("Settings/SendTestMail"));
+                Assert.Contains("This is a test email sent by Synchronizer", smtp.Mails.Single().Data);
+
+                var api = new HttpClient { BaseAddress = new Uri(host.BaseUrl) };
+                api.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", session.GetText("Account/ApiToken"));
+                var error = new Random().Next(1000, 9999);
+                api.GetAsync($"api/test/throw/{error}").Wait();
+                var deadline = DateTime.UtcNow.AddSeconds(100);
+                while (!smtp.Mails.Any(mail => mail.Data.Contains($"Test error #{error}")) && DateTime.UtcNow < deadline)
+                {
+                    System.Threading.Thread.Sleep(1000);
+                }
+                Assert.Contains(smtp.Mails, mail => mail.Data.Contains($"Test error #{error}"));
+
+                var rows = JObject.Parse(session.GetText("LoggingEvents/GetLoggingEvents"))["rows"].Select(r => (string)r["Id"]).ToList();
+                Assert.True(rows.Count >= 2);
+                session.PostText("LoggingEvents/DeleteLoggingEvent", ("id", rows[0]));
+                Assert.Equal(rows.Skip(1), JObject.Parse(session.GetText("LoggingEvents/GetLoggingEvents"))["rows"].Select(r => (string)r["Id"]));
+                session.PostText("LoggingEvents/DeleteLoggingEvents", rows.Skip(1).Select(r => ("ids", r)).ToArray());
+                Assert.Empty(JObject.Parse(session.GetText("LoggingEvents/GetLoggingEvents"))["rows"]);
+
+                form[2] = ("Port", WebHostFixture.FreePort().ToString());
+                session.PostText("Settings/SaveSmtpConfiguration", form);
+                Assert.Contains("Connection refused", session.PostText("Settings/SendTestMail"));
+                Assert.Equal("{\"success\":true}", session.PostText("Settings/DeleteSmtpConfiguration", ("id", id)));
+                Assert.Equal("{\"success\":true,\"configuration\":null}", session.GetText("Settings/GetSmtpConfiguration"));
+            }
         }
 
         [Fact]

@@ -437,6 +437,7 @@ namespace ZaldaLor.Synchronizer.IoC
       // These are registered by type only. The container builds them on first request, with their
       // constructor arguments taken from the registrations above.
       ServiceCollectionServiceExtensions.AddSingleton<MailNotificationsAnalyticsService>(serviceCollection);
+      ServiceCollectionServiceExtensions.AddSingleton<SmtpConfigurationRepository>(serviceCollection);
       ServiceCollectionServiceExtensions.AddSingleton<ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Tfs.HtmlToSteps.HtmlToStepsConverter>(serviceCollection);
       ServiceCollectionServiceExtensions.AddSingleton<ZaldaLor.Synchronizer.Tfs4jira2.Repositories.UserMappingRepository>(serviceCollection);
       ServiceCollectionServiceExtensions.AddSingleton<ZaldaLor.Synchronizer.Tfs4jira2.Repositories.UserMappingsConfigurationRepository>(serviceCollection);
