@@ -119,14 +119,53 @@ namespace JiraServer
         }
 
         /// <summary>
-        /// Wiki text as HTML: escaped, one paragraph per blank-line block, line breaks kept, and !name! / !name|...! of an
-        /// attached image shown from /secure/attachment/{id}/{id}_{name}, as Jira Server renders it.
+        /// Wiki text as HTML: escaped, one paragraph per blank-line block, line breaks kept, "h1." to "h3." headings,
+        /// "* " and "# " lines as lists, *bold*, _italic_, [text|url] links, and !name! / !name|...! of an attached image
+        /// shown from /secure/attachment/{id}/{id}_{name}, as Jira Server renders them.
         /// </summary>
         private static string Render(Store s, Issue issue, string wiki)
         {
-            var paragraphs = wiki.Replace("\r\n", "\n").Split(new[] { "\n\n" }, StringSplitOptions.RemoveEmptyEntries);
-            string html = string.Join("\n", paragraphs.Select(p => "<p>" + WebUtility.HtmlEncode(p).Replace("\n", "<br/>\n") + "</p>"));
-            return Regex.Replace(html, "!([^!|\n]+)(\\|[^!\n]*)?!", m =>
+            var html = new StringBuilder();
+            foreach (var paragraph in wiki.Replace("\r\n", "\n").Split(new[] { "\n\n" }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var text = new List<string>();
+                string list = null;
+                void Close()
+                {
+                    if (text.Count > 0) html.Append("<p>" + string.Join("<br/>\n", text) + "</p>\n");
+                    if (list != null) html.Append("</" + list + ">\n");
+                    text.Clear();
+                    list = null;
+                }
+                foreach (var line in paragraph.Split('\n'))
+                {
+                    var heading = Regex.Match(line, @"^h([1-3])\.\s+(.*)");
+                    var item = Regex.Match(line, @"^([*#])\s+(.*)");
+                    if (heading.Success)
+                    {
+                        Close();
+                        html.Append("<h" + heading.Groups[1].Value + ">" + Inline(heading.Groups[2].Value) + "</h" + heading.Groups[1].Value + ">\n");
+                    }
+                    else if (item.Success)
+                    {
+                        string tag = item.Groups[1].Value == "*" ? "ul" : "ol";
+                        if (list != tag)
+                        {
+                            Close();
+                            html.Append("<" + tag + ">\n");
+                            list = tag;
+                        }
+                        html.Append("<li>" + Inline(item.Groups[2].Value) + "</li>\n");
+                    }
+                    else
+                    {
+                        if (list != null) Close();
+                        text.Add(Inline(line));
+                    }
+                }
+                Close();
+            }
+            return Regex.Replace(html.ToString().TrimEnd('\n'), "!([^!|\n]+)(\\|[^!\n]*)?!", m =>
             {
                 string name = WebUtility.HtmlDecode(m.Groups[1].Value);
                 var attachment = s.Attachments.FirstOrDefault(a => a.IssueKey == issue.Key && a.FileName == name);
@@ -134,6 +173,13 @@ namespace JiraServer
                 string src = "/secure/attachment/" + attachment.Id + "/" + attachment.Id + "_" + Uri.EscapeDataString(name);
                 return "<span class=\"image-wrap\" style=\"\"><img src=\"" + src + "\" style=\"border: 0px solid black\" /></span>";
             });
+        }
+
+        private static string Inline(string wiki)
+        {
+            string html = Regex.Replace(WebUtility.HtmlEncode(wiki), @"\[([^|\]]+)\|([^\]]+)\]", "<a href=\"$2\">$1</a>");
+            html = Regex.Replace(html, @"(?<![\w*])\*([^*]+)\*(?![\w*])", "<b>$1</b>");
+            return Regex.Replace(html, @"(?<![\w_])_([^_]+)_(?![\w_])", "<em>$1</em>");
         }
 
         /// <summary>Dates in renderedFields read as Jira shows them, e.g. "14/Dec/26 5:44 AM".</summary>

@@ -135,11 +135,8 @@ namespace Synchronizer.Tests
         public void User_mappings_pair_the_users_of_both_sides_and_the_directory_settings_are_tested_before_use()
         {
             var session = host.SignIn();
+            // The classic New profile gives it its user mapping configuration.
             var guid = CreateProfile(session, "user mappings");
-            // Saving the profile in the classic editor gives it its user mapping configuration.
-            Assert.True((bool)Post(session, "UpdateSyncProfile", guid, ("name", "user mappings"), ("jiraurl", host.JiraUrl), ("jirauser", "admin"),
-                ("jiraproject", "SW"), ("jiratfscfid", "customfield_10108"), ("tfsurl", host.Tfs.TfsUrl), ("tfsuser", "ada@example.com"), ("tfsdomain", ""),
-                ("tfscollectionid", "DefaultCollection"), ("tfsproject", TfsStandInFixture.AlphaProjectId), ("tfsjiracfname", "Custom.JiraKey"), ("hostedtfs", "true"))["success"]);
             // A TFS account with the e-mail address of the Jira user jdoe, for this test only.
             var johnny = new JObject { ["id"] = "4d5e6f70-8192-4a3b-9c4d-5e6f708192a3", ["displayName"] = "Johnny Doe", ["uniqueName"] = "jdoe@example.test",
                 ["mailAddress"] = "jdoe@example.test", ["domain"] = "example.test", ["principalName"] = "jdoe@example.test" };

@@ -36,6 +36,7 @@ namespace Synchronizer.Tests
             Assert.Contains("Migration to the cloud edition", session.GetText("Migration/Index"));
             var api = session.Client;
             var token = MigrationToken(host.JiraUrl, DateTime.UtcNow.AddHours(1));
+            Assert.False((bool)JObject.Parse(api.GetStringAsync("api/migration/settings").Result)["jiraTokenSet"]);
 
             var wrongPassword = api.PostAsync("api/migration/jira-connection", Json(new { jiraEmail = "admin@example.test", jiraToken = "wrong", migrationToken = token, enableMigratedProfiles = false })).Result;
             Assert.Equal(HttpStatusCode.Unauthorized, wrongPassword.StatusCode);

@@ -65,7 +65,7 @@ namespace Synchronizer.Tests
         public async Task Jira_issue_created_appears_in_TFS_with_mapped_type_state_and_fields()
         {
             var profile = sync.NewProfile("Jira to TFS");
-            var key = NewJiraIssue("Bug", "Login page hangs", "Steps: open the page");
+            var key = NewJiraIssue("Bug", "Login page hangs", "h2. Steps\n*open* the _page_\n# wait\nsee [docs|http://docs.example.test/]");
 
             await sync.RunPeriodic(profile);
 
@@ -73,7 +73,10 @@ namespace Synchronizer.Tests
             Assert.Equal("Bug", (string)item.Fields["System.WorkItemType"]);
             Assert.Equal("New", (string)item.Fields["System.State"]);
             Assert.Equal("Login page hangs", (string)item.Fields["System.Title"]);
-            Assert.Contains("Steps: open the page", (string)item.Fields["System.Description"]);
+            Assert.Contains("<h2>Steps</h2>", (string)item.Fields["System.Description"]);
+            Assert.Contains("<b>open</b> the <em>page</em>", (string)item.Fields["System.Description"]);
+            Assert.Contains("<ol>\n<li>wait</li>\n</ol>", (string)item.Fields["System.Description"]);
+            Assert.Contains("see <a href=\"http://docs.example.test/\">docs</a>", (string)item.Fields["System.Description"]);
             Assert.Equal(item.Id.ToString(), (string)JiraCall(HttpMethod.Get, "/rest/api/2/issue/" + key)["fields"]["customfield_10108"]);
         }
 
@@ -220,6 +223,11 @@ namespace Synchronizer.Tests
             await sync.RunPeriodic(profile);
 
             Assert.Equal("Badge reader offline in hall B", (string)JiraCall(HttpMethod.Get, "/rest/api/2/issue/" + key)["fields"]["summary"]);
+
+            // A work item without a Jira key yet (its key field unset) becomes a new Jira issue.
+            var fresh = sync.NewInTfs("Bug", "Door sensor from TFS");
+            await sync.RunPeriodic(profile);
+            Assert.Equal("Door sensor from TFS", (string)JiraCall(HttpMethod.Get, "/rest/api/2/issue/" + (string)sync.Tfs.Get(fresh).Fields["Custom.JiraKey"])["fields"]["summary"]);
         }
 
         [Fact]

@@ -48,10 +48,13 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
 
         public object OriginalValue { get; private set; }
 
-        /// <summary>Setting converts the value to the field's type; a value that does not convert makes the field invalid.</summary>
+        /// <summary>
+        /// Setting converts the value to the field's type; a value that does not convert makes the field invalid. An unset
+        /// text field reads as "".
+        /// </summary>
         public object Value
         {
-            get => value;
+            get => value ?? (FieldDefinition.SystemType == typeof(string) ? string.Empty : null);
             set
             {
                 if (workItem == null || workItem.IsReadOnly)
@@ -375,7 +378,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
 
             SetIfPresent("System.TeamProject", type.Project.Name);
             SetIfPresent("System.WorkItemType", type.Name);
-            if (fields["System.State"]?.Value == null && type.InitialState != null)
+            if (string.IsNullOrEmpty(fields["System.State"]?.Value as string) && type.InitialState != null)
             {
                 SetIfPresent("System.State", type.InitialState);
             }
@@ -471,7 +474,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
                 AddRemovals(patch, current);
             }
 
-            foreach (var field in fields.Where(field => (IsNew ? field.Value != null : field.IsDirty)
+            foreach (var field in fields.Where(field => field.IsDirty
                                                          && !field.FieldDefinition.ReadOnly && !ImpliedFields.Contains(field.ReferenceName)))
             {
                 patch.Add(field.Value == null

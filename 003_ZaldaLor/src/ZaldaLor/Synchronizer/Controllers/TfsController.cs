@@ -538,6 +538,7 @@ namespace ZaldaLor.Synchronizer.Controllers
                 profile.AttachmentMappingMode = 3;
                 _tfsService.TestTfsConnection(profile.HostedTfs, profile.TfsUrl, profile.TfsUser, profile.TfsDomain, profile.TfsPassword);
                 _syncProfileService.Add(profile);
+                _syncProfileService.Save(profile);
                 _syncProfileService.UpdateJiraProjectType(profile);
                 _syncProfileService.AddDefaultMappings(profile, cancellationToken);
                 versionDiscover.TryUpdateVersions(profile);

@@ -86,11 +86,14 @@ namespace ZaldaLor.Synchronizer.Services
             }
         }
 
+        /// <summary>
+        /// Nothing stored (null or empty) reads as an empty string.
+        /// </summary>
         public string DecodeSynchronizerPassword(string encryptedPassword, Guid guid)
         {
             if (string.IsNullOrEmpty(encryptedPassword))
             {
-                return encryptedPassword;
+                return string.Empty;
             }
 
             try
