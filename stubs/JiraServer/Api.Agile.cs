@@ -20,7 +20,6 @@ namespace JiraServer
                                                  && (project == null || s.FindProject(project)?["key"]?.ToString() == (string)b["projectKey"]));
                 return PagedValues(c, boards.Select(b => BoardJson(s, c, b)));
             });
-            server.Route("GET", A + "/board/(?<id>\\d+)", c => Ok(BoardJson(s, c, Board(s, c))));
             server.Route("GET", A + "/board/(?<id>\\d+)/sprint", c =>
             {
                 var board = Board(s, c);
@@ -28,7 +27,6 @@ namespace JiraServer
                 var sprints = s.Sprints.Where(sp => (int)sp["boardId"] == (int)board["id"] && (states.Count == 0 || states.Contains((string)sp["state"])));
                 return PagedValues(c, sprints.Select(sp => SprintJson(c, sp)));
             });
-            server.Route("GET", A + "/sprint/(?<id>\\d+)", c => Ok(SprintJson(c, Sprint(s, c["id"]))));
             server.Route("POST", A + "/sprint/(?<id>\\d+)/issue", c =>
             {
                 var sprint = Sprint(s, c["id"]);

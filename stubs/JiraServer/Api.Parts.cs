@@ -35,20 +35,6 @@ namespace JiraServer
                 var body = (JObject)c.Json;
                 return Ok(CommentJson(c, issue, s.AddComment(issue, (string)body["body"], c.User, body["visibility"] as JObject, null)), 201);
             });
-            server.Route("GET", I + "/comment/(?<id>\\d+)", c => Ok(CommentJson(c, Issue(s, c), Comment(s, c))));
-            server.Route("PUT", I + "/comment/(?<id>\\d+)", c =>
-            {
-                var comment = Comment(s, c);
-                comment["body"] = (string)c.Json["body"] ?? throw new FieldError("comment", "Comment body can not be empty!");
-                comment["updateAuthor"] = Store.UserRef(c.User);
-                comment["updated"] = s.Stamp();
-                return Ok(CommentJson(c, Issue(s, c), comment));
-            });
-            server.Route("DELETE", I + "/comment/(?<id>\\d+)", c =>
-            {
-                Issue(s, c).Comments.Remove(Comment(s, c));
-                return NoContent();
-            });
             server.Route("POST", "/rest/servicedeskapi/request/(?<key>[^/]+)/comment", c =>
             {
                 var issue = s.FindIssue(c["key"]);
@@ -71,15 +57,6 @@ namespace JiraServer
 
             // attachments
             server.Route("POST", I + "/attachments", c => AddAttachments(s, c));
-            server.Route("GET", V + "/attachment/(?<id>\\d+)", c => Ok(AttachmentJson(c, Attachment(s, c))));
-            server.Route("DELETE", V + "/attachment/(?<id>\\d+)", c =>
-            {
-                var a = Attachment(s, c);
-                s.Attachments.Remove(a);
-                var items = new List<JObject> { new JObject { ["field"] = "Attachment", ["fieldtype"] = "jira", ["from"] = a.Id.ToString(CultureInfo.InvariantCulture), ["fromString"] = a.FileName, ["to"] = null, ["toString"] = null } };
-                s.Record(s.FindIssue(a.IssueKey), c.User, items);
-                return NoContent();
-            });
             server.Route("GET", V + "/attachment/content/(?<id>\\d+)", c => Download(Attachment(s, c)));
             server.Route("GET", "/secure/attachment/(?<id>\\d+)(?:/[^/]*)?", c => Download(Attachment(s, c)));
 
@@ -94,15 +71,6 @@ namespace JiraServer
                 if (body["comment"]?["body"] != null) s.AddComment(target, (string)body["comment"]["body"], c.User, body["comment"]["visibility"] as JObject, null);
                 return new Reply(201);
             });
-            server.Route("GET", V + "/issueLink/(?<id>\\d+)", c =>
-            {
-                var link = Link(s, c);
-                return Ok(new JObject
-                {
-                    ["id"] = link.Id.ToString(CultureInfo.InvariantCulture), ["self"] = c.BaseUrl + "/rest/api/2/issueLink/" + link.Id, ["type"] = LinkTypeJson(c, link.Type),
-                    ["inwardIssue"] = Store.IssueRef(s.FindIssue(link.SourceKey)), ["outwardIssue"] = Store.IssueRef(s.FindIssue(link.TargetKey))
-                });
-            });
             server.Route("DELETE", V + "/issueLink/(?<id>\\d+)", c =>
             {
                 s.RemoveLink(Link(s, c), c.User);
@@ -116,7 +84,6 @@ namespace JiraServer
                 var links = issue.RemoteLinks.Where(l => c.Query["globalId"] == null || (string)l["globalId"] == c.Query["globalId"]);
                 return Ok(new JArray(links.Select(l => RemoteLinkJson(c, issue, l))));
             });
-            server.Route("GET", I + "/remotelink/(?<id>\\d+)", c => Ok(RemoteLinkJson(c, Issue(s, c), RemoteLink(s, c))));
             server.Route("POST", I + "/remotelink", c =>
             {
                 var issue = Issue(s, c);
@@ -130,11 +97,6 @@ namespace JiraServer
                 var items = new List<JObject> { new JObject { ["field"] = "RemoteIssueLink", ["fieldtype"] = "jira", ["from"] = null, ["fromString"] = null, ["to"] = (string)link["id"], ["toString"] = "This issue links to \"" + link["object"]["title"] + "\"" } };
                 s.Record(issue, c.User, items);
                 return Ok(new JObject { ["id"] = link["id"], ["self"] = c.BaseUrl + "/rest/api/2/issue/" + issue.Key + "/remotelink/" + link["id"] }, existing == null ? 201 : 200);
-            });
-            server.Route("DELETE", I + "/remotelink/(?<id>\\d+)", c =>
-            {
-                Issue(s, c).RemoteLinks.Remove(RemoteLink(s, c));
-                return NoContent();
             });
 
             // transitions
@@ -172,21 +134,12 @@ namespace JiraServer
             });
 
             // worklogs
-            server.Route("GET", I + "/worklog", c =>
-            {
-                var issue = Issue(s, c);
-                return Ok(new JObject { ["startAt"] = 0, ["maxResults"] = issue.Worklogs.Count, ["total"] = issue.Worklogs.Count, ["worklogs"] = new JArray(issue.Worklogs) });
-            });
             server.Route("POST", I + "/worklog", c => AddWorklog(s, c));
         }
-
-        private static JObject Comment(Store s, Call c) => Issue(s, c).Comments.FirstOrDefault(x => (string)x["id"] == c["id"]) ?? throw NotFound("Can not find a comment for the id: " + c["id"] + ".");
 
         private static Attachment Attachment(Store s, Call c) => s.Attachments.FirstOrDefault(a => a.Id.ToString(CultureInfo.InvariantCulture) == c["id"]) ?? throw NotFound("The attachment with id '" + c["id"] + "' does not exist");
 
         private static IssueLink Link(Store s, Call c) => s.Links.FirstOrDefault(l => l.Id.ToString(CultureInfo.InvariantCulture) == c["id"]) ?? throw NotFound("No issue link with id '" + c["id"] + "' exists.");
-
-        private static JObject RemoteLink(Store s, Call c) => Issue(s, c).RemoteLinks.FirstOrDefault(l => (string)l["id"] == c["id"]) ?? throw NotFound("No remote link with id '" + c["id"] + "' exists.");
 
         private static JObject RemoteLinkJson(Call c, Issue issue, JObject link)
         {

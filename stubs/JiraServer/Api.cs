@@ -42,7 +42,6 @@ namespace JiraServer
                 new JObject { ["self"] = c.BaseUrl + "/rest/api/2/issuetype/" + t["id"], ["id"] = t["id"], ["name"] = t["name"], ["subtask"] = t["subtask"], ["statuses"] = new JArray(s.Statuses.Select(st => StatusJson(c, st))) }))));
             server.Route("GET", V + "/issuetype", c => Ok(new JArray(s.IssueTypes.Select(t => IssueTypeJson(c, t)))));
             server.Route("GET", V + "/issuetype/(?<id>[^/]+)", c => Ok(IssueTypeJson(c, Store.FindByIdOrName(s.IssueTypes, c["id"]) ?? throw NotFound("No issue type with id '" + c["id"] + "' exists."))));
-            server.Route("GET", V + "/priority", c => Ok(new JArray(s.Priorities.Select(p => Named(c, p, "priority")))));
             server.Route("GET", V + "/resolution", c => Ok(new JArray(s.Resolutions.Select(r => Named(c, r, "resolution")))));
             server.Route("GET", V + "/issueLinkType", c => Ok(new JObject { ["issueLinkTypes"] = new JArray(s.LinkTypes.Select(t => LinkTypeJson(c, t))) }));
 

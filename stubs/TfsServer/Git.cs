@@ -15,7 +15,6 @@ namespace TfsServer
             Map("GET", "{project}/_apis/git/repositories", r => Reply.List(Objects("gitRepositories")
                 .Where(repo => r.Project == null || string.Equals((string)repo["project"], (string)r.Project["name"], StringComparison.OrdinalIgnoreCase))
                 .Select(repo => RepositoryJson(r, repo))));
-            Map("GET", "{project}/_apis/git/repositories/(?<repo>[^/]+)", r => RepositoryJson(r, Repository(r)));
             Map("GET", "{project}/_apis/git/repositories/(?<repo>[^/]+)/refs(?<heads>/heads)?", r =>
             {
                 var repo = Repository(r);

@@ -1,5 +1,5 @@
 // Stands in for a TFS / Azure DevOps server: what the data file describes, served read-only: the collection and its
-// projects, fields, work item types (fields, states, allowed values), area and iteration trees, relation and artifact
+// projects, fields, work item types (fields, allowed values), area and iteration trees, relation and artifact
 // link types, the connection's identity, graph users and identities.
 using System;
 using System.Collections.Generic;
@@ -22,7 +22,6 @@ namespace TfsServer
                 ["locationServiceData"] = new JObject { ["serviceOwner"] = Guid.Empty, ["defaultAccessMappingMoniker"] = "PublicAccessMapping" },
             });
             Map("GET", "/_apis/projectCollections", r => Reply.List(new[] { CollectionJson() }));
-            Map("GET", "/_apis/projectCollections/(?<id>[^/]+)", r => CollectionJson());
             Map("GET", "/_apis/projects", r =>
             {
                 var all = Objects("projects").ToList();
@@ -37,11 +36,9 @@ namespace TfsServer
 
                 return reply;
             });
-            Map("GET", "/_apis/projects/(?<id>[^/]+)", r => ProjectJson(r, FindProject(r["id"]) ?? throw new ServerError(404, $"TF200016: The following project does not exist: {r["id"]}.")));
             Map("GET", "{project}/_apis/wit/fields", r => Reply.List(Objects("fields").Select(f => FieldJson(r, f))));
             Map("GET", "{project}/_apis/wit/fields/(?<field>[^/]+)", r => FieldJson(r, FindField(r["field"]) ?? throw new ServerError(404, $"TF51535: Cannot find field {r["field"]}.")));
             Map("GET", "{project}/_apis/wit/workitemtypes", r => Reply.List(Objects("workItemTypes").Select(t => TypeJson(r, t))));
-            Map("GET", "{project}/_apis/wit/workitemtypes/(?<type>[^/]+)", r => TypeJson(r, Type(r)));
             Map("GET", "{project}/_apis/wit/workitemtypes/(?<type>[^/]+)/fields", r =>
             {
                 var type = Type(r);
@@ -58,7 +55,6 @@ namespace TfsServer
 
                 return TypeFieldJson(r, type, field, r.Query("$expand"));
             });
-            Map("GET", "{project}/_apis/wit/workitemtypes/(?<type>[^/]+)/states", r => Reply.List(((JArray)Type(r)["states"]).Select(s => new JObject { ["name"] = s, ["color"] = "b2b2b2", ["category"] = s })));
             Map("GET", "{project}/_apis/wit/classificationnodes/(?<group>areas|iterations)(?<path>/.*)?", r =>
             {
                 var project = r.Project ?? throw new ServerError(400, "A project is required.");
@@ -75,7 +71,6 @@ namespace TfsServer
                 return NodeJson(r, project, group, node, path, r.QueryInt("$depth") ?? 0);
             });
             Map("GET", "/_apis/wit/workitemrelationtypes", r => Reply.List(Objects("relationTypes").Select(t => RelationTypeJson(r, t))));
-            Map("GET", "/_apis/wit/workitemrelationtypes/(?<name>[^/]+)", r => RelationTypeJson(r, FindRelationType(r["name"]) ?? throw new ServerError(404, $"VS402316: The relation type {r["name"]} does not exist.")));
             Map("GET", "/_apis/wit/artifactlinktypes", r => Reply.List(Objects("artifactLinkTypes")));
             Map("GET", "/_apis/graph/users", r =>
             {

@@ -54,17 +54,6 @@ namespace TfsServer
                 var top = r.QueryInt("$top") ?? 200;
                 return Reply.List(Enumerable.Range(0, item.Revisions.Count).Skip(skip).Take(top).Select(index => RevisionReply(r, item, index, r.Query("$expand"))));
             });
-            Map("GET", "{project}/_apis/wit/workitems/(?<id>\\d+)/revisions/(?<rev>\\d+)", r =>
-            {
-                var item = Get(r);
-                var rev = int.Parse(r["rev"]);
-                if (rev < 1 || rev > item.Revisions.Count)
-                {
-                    throw new ServerError(404, $"TF401232: Work item {item.Id} revision {rev} does not exist.");
-                }
-
-                return RevisionReply(r, item, rev - 1, r.Query("$expand"));
-            });
             Map("GET", "{project}/_apis/wit/workitems/(?<id>\\d+)/comments", CommentsReply);
             Map("POST", "{project}/_apis/wit/workitems/(?<id>\\d+)/comments", r =>
             {

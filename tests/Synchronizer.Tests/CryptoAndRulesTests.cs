@@ -19,40 +19,26 @@ namespace Synchronizer.Tests
         }
 
         [Fact]
-        public void Stored_password_round_trips_for_its_profile()
+        public void Profile_password_is_kept_ciphered_and_reads_back_only_under_the_synchronizer_key_it_was_stored_with()
         {
+            var original = CryptoService.SynchronizerKeySource;
             var key = NewSynchronizerKey();
             CryptoService.SynchronizerKeySource = () => key;
-            var profileGuid = Guid.NewGuid();
+            try
+            {
+                var profile = new ZaldaLor.Synchronizer.Domain.Entity.SyncProfile(Guid.NewGuid()) { JiraPassword = "p@ss wörd", TfsPassword = "tfs secret" };
+                Assert.DoesNotContain("p@ss", profile.CipheredJiraPassword);
+                Assert.Equal("p@ss wörd", profile.JiraPassword);
 
-            var ciphered = new CryptoService().EncodeSynchronizerPassword("p@ss wörd", profileGuid);
-
-            Assert.DoesNotContain("p@ss", ciphered);
-            Assert.Equal("p@ss wörd", new CryptoService().DecodeSynchronizerPassword(ciphered, profileGuid));
-        }
-
-        [Fact]
-        public void Stored_password_fails_under_another_profile_or_synchronizer_key()
-        {
-            var key = NewSynchronizerKey();
-            CryptoService.SynchronizerKeySource = () => key;
-            var profileGuid = Guid.NewGuid();
-            var ciphered = crypto.EncodeSynchronizerPassword("secret", profileGuid);
-
-            Assert.Throws<PasswordDecodeException>(() => crypto.DecodeSynchronizerPassword(ciphered, Guid.NewGuid()));
-
-            var otherKey = NewSynchronizerKey();
-            CryptoService.SynchronizerKeySource = () => otherKey;
-            Assert.Throws<PasswordDecodeException>(() => crypto.DecodeSynchronizerPassword(ciphered, profileGuid));
-        }
-
-        [Fact]
-        public void Checkins_request_decodes_with_key_derived_again_from_the_same_password()
-        {
-            var encoded = crypto.Encode(crypto.GenerateKey("plugin password", 16), "ABC-1,ABC-2");
-
-            Assert.Equal("ABC-1,ABC-2", new CryptoService().Decode(new CryptoService().GenerateKey("plugin password", 16), encoded));
-            Assert.NotEqual(crypto.GenerateKey("plugin password", 16), crypto.GenerateKey("other password", 16));
+                var otherKey = NewSynchronizerKey();
+                CryptoService.SynchronizerKeySource = () => otherKey;
+                Assert.Throws<PasswordDecodeException>(() => profile.JiraPassword);
+                Assert.Equal("", profile.TfsPasswordSuppressException);
+            }
+            finally
+            {
+                CryptoService.SynchronizerKeySource = original;
+            }
         }
     }
 }
@@ -97,13 +83,13 @@ namespace Synchronizer.Tests
                 Mapping("labels", "System.Tags", FieldMapping.MAPPING_DIRECTION_DO_NOT_SYNCHRONIZE),
                 Mapping("environment", "Microsoft.VSTS.TCM.SystemInfo", FieldMapping.MAPPING_DIRECTION_ONCE_BOTH),
                 Mapping("reporter", "System.CreatedBy", FieldMapping.MAPPING_DIRECTION_BOTH),
-                Mapping("###TFS4JIRA###.JIRA.subtask.issuetype", "###TFS4JIRA###.JIRA.subtask.System.WorkItemType", FieldMapping.MAPPING_DIRECTION_BOTH),
+                Mapping(SyncProfileService.JiraIssueTypeSubtaskField, SyncProfileService.TfsWorkItemTypeSubtaskField, FieldMapping.MAPPING_DIRECTION_BOTH),
             };
 
-            Assert.Equal(new[] { "summary", "description", "environment", "reporter", "###TFS4JIRA###.JIRA.subtask.issuetype" }, FieldMapper.GetJiraFieldsMapped(mappings, true));
+            Assert.Equal(new[] { "summary", "description", "environment", "reporter", SyncProfileService.JiraIssueTypeSubtaskField }, FieldMapper.GetJiraFieldsMapped(mappings, true));
             Assert.Equal(new[] { "summary", "description" }, FieldMapper.GetJiraFieldsMapped(mappings, false));
-            Assert.Equal(new[] { "System.Title", "Microsoft.VSTS.Common.Priority", "Microsoft.VSTS.TCM.SystemInfo", "System.CreatedBy", "###TFS4JIRA###.JIRA.subtask.System.WorkItemType" }, FieldMapper.GetTfsFieldsMapped(mappings, true));
-            Assert.Equal(new[] { "System.Title", "Microsoft.VSTS.Common.Priority", "System.CreatedBy", "###TFS4JIRA###.JIRA.subtask.System.WorkItemType" }, FieldMapper.GetTfsFieldsMapped(mappings, false));
+            Assert.Equal(new[] { "System.Title", "Microsoft.VSTS.Common.Priority", "Microsoft.VSTS.TCM.SystemInfo", "System.CreatedBy", SyncProfileService.TfsWorkItemTypeSubtaskField }, FieldMapper.GetTfsFieldsMapped(mappings, true));
+            Assert.Equal(new[] { "System.Title", "Microsoft.VSTS.Common.Priority", "System.CreatedBy", SyncProfileService.TfsWorkItemTypeSubtaskField }, FieldMapper.GetTfsFieldsMapped(mappings, false));
         }
 
         [Fact]

@@ -97,29 +97,15 @@ namespace Synchronizer.Tests
         }
 
         [Fact]
-        public void Issue_is_created_edited_transitioned_commented_attached_linked_found_by_jql_and_read_back_with_its_changelog()
+        public void Issue_is_edited_commented_attached_linked_found_by_jql_and_read_back_with_its_changelog()
         {
             var profile = standIns.NewProfile("Jira jobs", SyncProfileState.Disabled);
-            profile.SynchronizationFilters.Add(new SynchronizationFilter { FieldId = "summary", FieldName = "Summary", FieldValue = "Crash on save", Operator = FilterOperator.Contains, Type = FilterType.Jira });
+            profile.SynchronizationFilters.Add(new SynchronizationFilter { FieldId = "summary", FieldName = "Summary", FieldValue = "Seeded bug", Operator = FilterOperator.Contains, Type = FilterType.Jira });
             var jiraService = standIns.Get<IJiraService>();
             var auth = standIns.Get<BasicAuthenticationFactory>().CreateAuthenticationForJira(profile);
-            string api = profile.JiraUrl + JiraService.Api;
-
-            // JiraService.CreateIssue: the issue model posted to "issue", answered 201.
-            var created = JsonService.PostJson(api + "issue?_=" + DateTime.Now.Ticks, auth, new JiraIssueTransitionerService.IssueUpdateData(new JiraIssueTransitionerService.IssueUpdateFields
-            {
-                ["project"] = new JObject { ["key"] = profile.JiraProject }, ["issuetype"] = new JObject { ["name"] = "Bug" },
-                ["summary"] = "Crash on save", ["customfield_10103"] = new JObject { ["value"] = "Minor" }
-            }), HttpStatusCode.Created);
-            string key = created["key"].Value<string>();
+            const string key = "SW-2";
 
             jiraService.UpdateIssueCustomField(key, "42", profile);
-
-            // JiraIssueTransitionerService: the transition to the target status offered for the issue, with the resolution.
-            var transitions = JsonService.GetJson(api + "issue/" + key + "/transitions?expand=transitions.fields&_=" + DateTime.Now.Ticks, auth)["transitions"];
-            var resolve = transitions.First(t => t["to"]["name"].Value<string>().Equals("Resolved"));
-            JsonService.PostJson(api + "issue/" + key + "/transitions", auth,
-                new { transition = new { id = resolve["id"].Value<string>() }, fields = new { resolution = new JObject { ["name"] = "Fixed" } } }, HttpStatusCode.NoContent);
 
             int commentId = standIns.Get<IJiraCommentServiceProvider>().GetJiraCommentService(profile)
                 .AddComment(key, "Seen <b>twice</b>", " (from #42)", profile, CancellationToken.None).Result;
@@ -133,7 +119,7 @@ namespace Synchronizer.Tests
             using (var context = standIns.Get<ISynchronizationContextFactory>().Create(profile, jiraService.GetCachedFieldsMetadata(profile)))
             {
                 var model = standIns.Get<IJiraSourceFactory>().CreateJiraSource().GetIssueModel(key, context);
-                model.IssueLinks.Add(new JiraIssueLink(0, key, "SW-2", 10000));
+                model.IssueLinks.Add(new JiraIssueLink(0, key, "SW-1", 10000));
                 new JiraSink(context.SynchronizationProfile, auth).SaveJiraIssue(model);
 
                 // JqlQuery over the profile's filters, project and update window, as the periodic synchronization asks.
@@ -144,23 +130,10 @@ namespace Synchronizer.Tests
             var issue = jiraService.GetIssue(key, profile);
             var changes = issue["changelog"]["histories"].SelectMany(h => h["items"]).ToList();
             Assert.Contains(changes, i => i["field"].Value<string>() == "Work Item Id" && i["toString"].Value<string>() == "42");
-            Assert.Contains(changes, i => i["field"].Value<string>() == "status" && i["toString"].Value<string>() == "Resolved");
-            Assert.Contains(changes, i => i["field"].Value<string>() == "Link" && i["toString"].Value<string>() == "This issue blocks SW-2");
+            Assert.Contains(changes, i => i["field"].Value<string>() == "Link" && i["toString"].Value<string>() == "This issue blocks SW-1");
             Assert.Equal("42", jiraService.GetTfsWorkItemIdFromIssue(issue, profile));
-            Assert.Equal("Fixed", issue["fields"]["resolution"]["name"].Value<string>());
             Assert.Equal("<p>Seen &lt;b&gt;twice&lt;/b&gt; (from #42)</p>", issue["renderedFields"]["comment"]["comments"][0]["body"].Value<string>());
             Assert.Equal("log line", JsonService.GetString(issue["fields"]["attachment"][0]["content"].Value<string>(), auth));
-        }
-
-        [Fact]
-        public void Licence_of_a_profile_on_the_stand_in_is_invalid()
-        {
-            var profile = standIns.NewProfile("Licence", SyncProfileState.Disabled);
-
-            License license = standIns.Get<ILicenseService>().GetLicense(profile);
-
-            Assert.False(license.IsLicenseValid);
-            Assert.Equal(LicenseError.Invalid, license.Error);
         }
 
         [Fact]

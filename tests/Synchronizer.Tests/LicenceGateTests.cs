@@ -93,7 +93,7 @@ namespace Synchronizer.Tests
 
             private sealed class AdminSession : HttpSessionStateBase
             {
-                private readonly Dictionary<string, object> values = new Dictionary<string, object> { ["tfs4jirasync.isadmin"] = true };
+                private readonly Dictionary<string, object> values = new Dictionary<string, object> { [ZaldaLor.Synchronizer.Controllers.AccountController.Tfs4JirasyncIsadmin] = true };
                 public override object this[string name] { get => values.TryGetValue(name, out var v) ? v : null; set => values[name] = value; }
             }
         }

@@ -67,7 +67,8 @@ namespace Synchronizer.Tests
 
         public OnDemandProbingJobTests()
         {
-            cloud = new CloudServices.Server(WebHostFixture.FreePort());
+            // On the address App.config gives the program, as Web.config does.
+            cloud = new CloudServices.Server(new Uri(ZaldaLor.Synchronizer.BuildInfo.OnDemandDeploymentUrl).Port);
             cloud.Start();
             var jiraPort = WebHostFixture.FreePort();
             jira = new JiraServer.Server(jiraPort, System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "jira-seed.json"));
@@ -88,8 +89,6 @@ namespace Synchronizer.Tests
         public void Worker_answers_echo_sends_the_profiles_and_creates_the_migrated_ones()
         {
             var resolver = InProcessProgram.CreateResolver();
-            // The setting Web.config gives (the outside address stays the default without it).
-            System.Configuration.ConfigurationManager.AppSettings["onDemandDeploymentUrl"] = cloud.BaseUrl;
             Assert.Equal(cloud.BaseUrl, ZaldaLor.Synchronizer.BuildInfo.OnDemandDeploymentUrl);
 
             var profiles = InProcessProgram.Get<ZaldaLor.Synchronizer.Services.ISyncProfileService>(resolver);

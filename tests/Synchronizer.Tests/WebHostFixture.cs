@@ -25,6 +25,7 @@ namespace Synchronizer.Tests
 
         private readonly List<Process> processes = new List<Process>();
         private readonly string runFolder;
+        private readonly string nginxConf;
 
         public WebHostFixture()
         {
@@ -48,7 +49,7 @@ namespace Synchronizer.Tests
             var webPort = FreePort();
             var fastCgiPort = FreePort();
             Start("fastcgi-mono-server4", $"/applications=/:{Site} /socket=tcp:127.0.0.1:{fastCgiPort}");
-            var nginxConf = Path.Combine(runFolder, "nginx.conf");
+            nginxConf = Path.Combine(runFolder, "nginx.conf");
             File.WriteAllText(nginxConf, $@"worker_processes 1;
 daemon off;
 pid {runFolder}/nginx.pid;
@@ -120,6 +121,9 @@ http {{
 
         public void Dispose()
         {
+            // Killing nginx's master would leave its worker listening: stop it as start.sh does.
+            Process.Start(new ProcessStartInfo("nginx", $"-c {nginxConf} -s quit") { UseShellExecute = false })?.WaitForExit();
+            processes.Last().WaitForExit(10000);
             foreach (var process in processes)
             {
                 try { process.Kill(); } catch (InvalidOperationException) { }

@@ -132,22 +132,6 @@ namespace Microsoft.TeamFoundation.TestManagement.WebApi
         {
         }
 
-        public TestManagementHttpClient(Uri baseUrl, VssCredentials credentials, params DelegatingHandler[] handlers) : base(baseUrl, credentials, handlers)
-        {
-        }
-
-        public TestManagementHttpClient(Uri baseUrl, VssCredentials credentials, VssHttpRequestSettings settings) : base(baseUrl, credentials, settings)
-        {
-        }
-
-        public TestManagementHttpClient(Uri baseUrl, VssCredentials credentials, VssHttpRequestSettings settings, params DelegatingHandler[] handlers) : base(baseUrl, credentials, settings, handlers)
-        {
-        }
-
-        public TestManagementHttpClient(Uri baseUrl, HttpMessageHandler pipeline, bool disposeHandler) : base(baseUrl, pipeline, disposeHandler)
-        {
-        }
-
         public async Task DeleteTestCaseAsync(string project, int testCaseId, object userState = null, CancellationToken cancellationToken = default(CancellationToken))
         {
             await SendAsync<JToken>(HttpMethod.Delete, Escape(project) + "/_apis/test/testcases/" + testCaseId, new[] { Q("api-version", "7.1-preview.1") }, null, cancellationToken).ConfigureAwait(false);
