@@ -19,16 +19,6 @@ namespace Synchronizer.Tests
             this.host = host;
         }
 
-        private static bool WaitFor(Func<bool> condition)
-        {
-            var deadline = DateTime.UtcNow.AddSeconds(20);
-            while (!condition() && DateTime.UtcNow < deadline)
-            {
-                Thread.Sleep(200);
-            }
-            return condition();
-        }
-
         private HttpStatusCode SendSupportNotification(WebSession session) =>
             session.Client.PostAsync("api/profiles/notifications/support",
                 new StringContent("{\"SupportType\":\"docs\",\"EventType\":\"opened\"}", Encoding.UTF8, "application/json")).Result.StatusCode;
@@ -44,11 +34,11 @@ namespace Synchronizer.Tests
             Assert.Equal(hits, host.Cloud.Kept("collect").Count);
 
             Assert.Contains("\"success\":true", session.PostText("Tfs/SetApplicationSettings", ("isAnalyticsOn", "true")));
-            Assert.True(WaitFor(() => host.Cloud.Kept("events").Any(e => (string)e["code"] == "analytics_consent_set" && (bool)e["consent_value"])));
+            Assert.True(WebHostFixture.WaitFor(() => host.Cloud.Kept("events").Any(e => (string)e["code"] == "analytics_consent_set" && (bool)e["consent_value"])));
             Assert.All(host.Cloud.Kept("batches"), batch => Assert.Equal("gzip", (string)batch["contentEncoding"]));
 
             Assert.True(SendSupportNotification(session) < HttpStatusCode.BadRequest);
-            Assert.True(WaitFor(() => host.Cloud.Kept("collect").Count > hits));
+            Assert.True(WebHostFixture.WaitFor(() => host.Cloud.Kept("collect").Count > hits));
         }
     }
 }

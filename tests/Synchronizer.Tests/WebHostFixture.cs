@@ -146,6 +146,17 @@ http {{
             processes.Add(process);
         }
 
+        /// <summary>Whether the condition holds within the given seconds (asked every 200 ms).</summary>
+        internal static bool WaitFor(Func<bool> condition, int seconds = 20)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition() && DateTime.UtcNow < deadline)
+            {
+                Thread.Sleep(200);
+            }
+            return condition();
+        }
+
         /// <summary>A loopback port free at the time of asking.</summary>
         internal static int FreePort()
         {

@@ -22,6 +22,14 @@ namespace Synchronizer.Tests
             this.host = host;
         }
 
+        /// <summary>A REST API client with the signed-in user's token.</summary>
+        private HttpClient ApiClient(WebSession session)
+        {
+            var api = new HttpClient { BaseAddress = new Uri(host.BaseUrl) };
+            api.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", session.GetText("Account/ApiToken"));
+            return api;
+        }
+
         [Fact]
         public void Home_offers_the_log_tools_only_when_signed_in_and_about_names_the_version()
         {
@@ -80,16 +88,10 @@ namespace Synchronizer.Tests
                 Assert.Equal("{\"success\":true}", session.PostText("Settings/SendTestMail"));
                 Assert.Contains("This is a test email sent by Synchronizer", smtp.Mails.Single().Data);
 
-                var api = new HttpClient { BaseAddress = new Uri(host.BaseUrl) };
-                api.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", session.GetText("Account/ApiToken"));
+                var api = ApiClient(session);
                 var error = new Random().Next(1000, 9999);
                 api.GetAsync($"api/test/throw/{error}").Wait();
-                var deadline = DateTime.UtcNow.AddSeconds(100);
-                while (!smtp.Mails.Any(mail => mail.Data.Contains($"Test error #{error}")) && DateTime.UtcNow < deadline)
-                {
-                    System.Threading.Thread.Sleep(1000);
-                }
-                Assert.Contains(smtp.Mails, mail => mail.Data.Contains($"Test error #{error}"));
+                Assert.True(WebHostFixture.WaitFor(() => smtp.Mails.Any(mail => mail.Data.Contains($"Test error #{error}")), 100));
 
                 var rows = JObject.Parse(session.GetText("LoggingEvents/GetLoggingEvents"))["rows"].Select(r => (string)r["Id"]).ToList();
                 Assert.True(rows.Count >= 2);
@@ -155,8 +157,7 @@ namespace Synchronizer.Tests
         public void Api_error_is_answered_by_the_global_handler_and_logged_once_by_the_filter()
         {
             var session = host.SignIn();
-            var api = new HttpClient { BaseAddress = new Uri(host.BaseUrl) };
-            api.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", session.GetText("Account/ApiToken"));
+            var api = ApiClient(session);
 
             var id = new Random().Next(1000, 9999);
             var answer = api.GetAsync($"api/test/throw/{id}").Result;
