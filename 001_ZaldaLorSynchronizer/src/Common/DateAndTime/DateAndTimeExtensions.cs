@@ -9,10 +9,10 @@ namespace ZaldaLor.Synchronizer.Common.DateAndTime
     public static class DateAndTimeExtensions
     {
         /// <summary>
-        /// An unspecified-kind DateTime converts using the local offset, so the epoch is the local
+        /// A UTC-kind DateTime converts with a zero offset, so the epoch is the UTC
         /// midnight of 1970-01-01.
         /// </summary>
-        private static readonly DateTimeOffset UnixEpoch = new DateTime(year: 1970, month: 1, day: 1);
+        private static readonly DateTimeOffset UnixEpoch = new DateTime(year: 1970, month: 1, day: 1, hour: 0, minute: 0, second: 0, kind: DateTimeKind.Utc);
 
         public static int GetEpoch(this ISystemClock clock)
         {
