@@ -80,12 +80,20 @@ namespace ZaldaLor.Synchronizer.Client
         }
 
         /// <summary>
-        /// Sends even when analytics are off, yet it still uses the common parameters that carry
-        /// the synchronizer GUID as cid.
+        /// Sends even when analytics are off, using the anonymous parameters instead of the
+        /// synchronizer GUID as cid.
         /// </summary>
         public Task SendSynchronousAnonymousEvent(string category, string action, string label = null, int? value = null)
         {
-            return Send(PreparePostData(category.ToLowerSafe(), action.ToLowerSafe(), label.ToLowerSafe(), value));
+            return SendAnonymous(PreparePostData(category.ToLowerSafe(), action.ToLowerSafe(), label.ToLowerSafe(), value));
+        }
+
+        private async Task SendAnonymous(Dictionary<string, string> data)
+        {
+            var client = httpClientFactory.Create(ApplicationProperties.GoogleAnalyticsUrl, NullAuth.None);
+
+            var httpContent = PreparePostDataString(data, GetAnonymousCommonAnalyticsParams);
+            await client.PostAsync(string.Empty, httpContent);
         }
 
         private static Dictionary<string, string> PreparePostData(string category, string action, string label = null, int? value = null)
