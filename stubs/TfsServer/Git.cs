@@ -64,7 +64,7 @@ namespace TfsServer
         /// <summary>A date of the query string; a '+' of a time zone offset arrives decoded as a space.</summary>
         private static DateTime? ParseQueryDate(string text)
         {
-            return string.IsNullOrEmpty(text) ? (DateTime?)null : DateTime.Parse(text.Replace(' ', '+'), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
+            return string.IsNullOrEmpty(text) ? (DateTime?)null : DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
         }
 
         private string RepositoryUrl(Request r, JObject repo)

@@ -58,7 +58,7 @@ namespace ZaldaLor.Synchronizer.Client
             // A missing date bound becomes an empty query value. The default limit sends
             // int.MaxValue as $top.
             var url = tfsRepository.Url.TrimEndingSlash() + tfsRepository.GitRepoCollection + "/_apis/git" 
-                + $"/repositories/{gitRepoId}/pushes?fromdate={fromDate}&todate={toDate}&$top={pushesLimit}";
+                + $"/repositories/{gitRepoId}/pushes?fromdate={Uri.EscapeDataString(fromDate)}&todate={Uri.EscapeDataString(toDate)}&$top={pushesLimit}";
 
             Log.DebugFormat("Fetching pushes fromDate: {0}, toDate: {1}, pushesLimit: {2}", fromDate, toDate, pushesLimit);
 
