@@ -86,12 +86,17 @@ namespace ZaldaLor.Synchronizer.Connectors.Tfs.Rest.Models
             var commentsFromApi = commentsFromApiTask.Result;
             var commentsFromClient = commentsFromClientTask.Result;
 
-            // ToDictionary throws if two API comments share the same creation time.
-            var commentsFromApiDictionary = commentsFromApi.ToDictionary(comment => comment.CreatedAt);
+            // API comments that share a creation time are kept in order and matched one by one.
+            var commentsFromApiDictionary = commentsFromApi.GroupBy(comment => comment.CreatedAt)
+                .ToDictionary(group => group.Key, group => new Queue<TfsComment>(group));
 
             foreach (var comment in commentsFromClient)
             {
-                commentsFromApiDictionary.TryGetValue(comment.CreatedAt, out var commentFromApi);
+                TfsComment commentFromApi = null;
+                if (commentsFromApiDictionary.TryGetValue(comment.CreatedAt, out var matchingComments) && matchingComments.Count > 0)
+                {
+                    commentFromApi = matchingComments.Dequeue();
+                }
                 // A client comment without an API match with the same creation time is left out of
                 // the collection.
                 if (commentFromApi == null)
