@@ -106,7 +106,7 @@ namespace ZaldaLor.Synchronizer.Connectors.Tfs.Rest.Models
                 throw new KeyNotFoundException("Field " + fieldName + " was not found among WorkItem fields");
             }
 
-            if (!this.fields.TryGetValue(fieldName, out var fieldValue))
+            if (!this.fields.TryGetValue(this.workItemTypeFields[fieldName].ReferenceName, out var fieldValue))
             {
                 return string.Empty;
             }
@@ -125,7 +125,7 @@ namespace ZaldaLor.Synchronizer.Connectors.Tfs.Rest.Models
                 throw new KeyNotFoundException($"Field {fieldName} was not found among WorkItem fields");
             }
 
-            this.fields[fieldName] = value;
+            this.fields[this.workItemTypeFields[fieldName].ReferenceName] = value;
         }
 
         /// <summary>
