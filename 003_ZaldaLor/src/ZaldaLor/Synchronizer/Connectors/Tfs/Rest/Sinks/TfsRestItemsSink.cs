@@ -177,9 +177,9 @@ namespace ZaldaLor.Synchronizer.Connectors.Tfs.Rest.Sinks
         }
 
         /// <summary>
-        /// Failures are only logged, not rethrown, so callers carry on with the old revision. Only
+        /// Failures are logged and rethrown, so callers do not carry on with the old revision. Only
         /// a TfsRestItem can be passed; the cast for the revision fails otherwise and is logged
-        /// too.
+        /// and rethrown too.
         /// </summary>
         private async Task UpdateWorkItem(IItem item, CancellationToken cancellationToken, JsonPatchDocument patch)
         {
@@ -197,6 +197,7 @@ namespace ZaldaLor.Synchronizer.Connectors.Tfs.Rest.Sinks
             catch (Exception ex)
             {
                 Log.Error($"Error updating work item #{item.Id}", ex);
+                throw;
             }
         }
     }
