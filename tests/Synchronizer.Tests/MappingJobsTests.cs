@@ -37,7 +37,7 @@ namespace Synchronizer.Tests
                 ("jiraurl", host.JiraUrl), ("jirauser", "admin"), ("jirapassword", "admin"), ("jiraproject", "SW"),
                 ("jiratfscfid", "customfield_10108"), ("jiraondemand", "false"),
                 ("tfsurl", host.Tfs.TfsUrl), ("tfsuser", "ada@example.com"), ("tfsdomain", ""), ("tfspassword", "personal-access-token"),
-                ("tfscollectionid", "DefaultCollection"), ("tfsproject", TfsStandInFixture.AlphaProjectId), ("tfsjiracfname", "Custom.JiraKey"),
+                ("tfscollectionid", TfsStandInFixture.CollectionId), ("tfsproject", TfsStandInFixture.AlphaProjectId), ("tfsjiracfname", "Custom.JiraKey"),
                 ("hostedtfs", "true"), ("enabled", "false")));
             Assert.True((bool)answer["success"], (string)answer["msg"]);
             return (string)answer["guid"];

@@ -43,12 +43,13 @@ using ZaldaLor.Synchronizer.Connectors.Generic.Models;
         }
 
         /// <summary>
-        /// When nothing matches, the result is a default pair with null key and value, not a null
-        /// nullable.
+        /// When nothing matches, the result is null.
         /// </summary>
         public KeyValuePair<string, string>? GetProjectCollection(SyncProfile syncProfile) =>
-            FetchTeamProjectCollections().FirstOrDefault(teamProjectCollection => teamProjectCollection.Key
-                .Equals(syncProfile.TfsCollection));
+            FetchTeamProjectCollections().Where(teamProjectCollection => teamProjectCollection.Key
+                .Equals(syncProfile.TfsCollection))
+                .Select(teamProjectCollection => (KeyValuePair<string, string>?)teamProjectCollection)
+                .FirstOrDefault();
         
         /// <summary>
         /// Takes the id of the first collection returned; an empty list gives null. With several
