@@ -55,9 +55,8 @@ public TfsRestUsersSynchronizationSource(TfsCredentials tfsCredentials, ITfsRest
 
         public TfsUserIdentity LoadTfsIdentityFromEmail(string emailAddress)
         {
-            // Exact, case-sensitive comparison; a user with a null MailAddress makes Equals throw
-            // rather than being skipped.
-            Option<GraphUser> maybeGraphUser = this.graphUsers.Value.Find(user => user.MailAddress.Equals(emailAddress));
+            // Exact, case-sensitive comparison; a user with a null MailAddress is skipped.
+            Option<GraphUser> maybeGraphUser = this.graphUsers.Value.Find(user => user.MailAddress != null && user.MailAddress.Equals(emailAddress));
             return maybeGraphUser.Match<TfsUserIdentity>(
                 Some: user => new TfsUserIdentity(user, true),
                 None: () => throw new IdentityNotFoundException($"Could not find TFS user matching Jira email address of {emailAddress}"));
