@@ -126,9 +126,14 @@ namespace ZaldaLor.Synchronizer.Connectors.Tfs.Soap.Sinks
         {
             Log.Debug($"Deleting TFS work item #{itemId}");
 
-            // Count forces the returned sequence to be enumerated, and the cache is then refreshed
+            // ToList forces the returned sequence to be enumerated, and the cache is then refreshed
             // and synced so later reads no longer see the item.
-            workItemStore.DestroyWorkItems(new[] {itemId}).Count();
+            var destroyErrors = workItemStore.DestroyWorkItems(new[] {itemId}).ToList();
+            if (destroyErrors.Any())
+            {
+                throw new SynchronizationException(
+                    $"Cannot delete TFS work item #{itemId}: {string.Join("; ", destroyErrors.Select(e => e.Exception?.Message))}");
+            }
             workItemStore.RefreshCache();
             workItemStore.SyncToCache();
 
