@@ -150,11 +150,11 @@ namespace ZaldaLor.Synchronizer.Connectors.Tfs.Rest.Sources
         }
 
         /// <summary>
-        /// The query text is placed into the link as given, without URL encoding.
+        /// The query text is URL encoded into the link.
         /// </summary>
         private string GetWiqlResultsUrl(SyncProfile profile, string wiqlQuery)
         {
-            return $"{profile.TfsUrl}/{profile.TfsProject}/_queries/query/?wiql={wiqlQuery}";
+            return $"{profile.TfsUrl}/{profile.TfsProject}/_queries/query/?wiql={Uri.EscapeDataString(wiqlQuery)}";
         }
     }
 }

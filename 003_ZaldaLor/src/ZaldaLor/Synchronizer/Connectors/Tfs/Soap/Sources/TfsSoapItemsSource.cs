@@ -81,9 +81,9 @@ namespace ZaldaLor.Synchronizer.Connectors.Tfs.Soap.Sources
         private string GetWiqlResultsUrl(Domain.Entity.SyncProfile profile, string wiqlQuery)
         {
             var collection = tfsSoapProjectCollectionSource.GetProjectCollectionObject(profile.TfsCollection);
-            var collectionName = collection.Name;
-            // The query text is appended without URL encoding.
-            return collectionName + "/" + this.ProjectName + "/_queries/query/?wiql=" + wiqlQuery;
+            var collectionName = collection.Uri.AbsoluteUri.TrimEnd('/');
+            // The project name and query text are URL encoded.
+            return collectionName + "/" + Uri.EscapeDataString(this.ProjectName) + "/_queries/query/?wiql=" + Uri.EscapeDataString(wiqlQuery);
         }
 
         private IEnumerable<WorkItem> GetItemsByQuery(string wiql, int? pageSize = null)
