@@ -57,9 +57,10 @@ namespace Synchronizer.Tests
             var guid = (string)added["guid"];
             Assert.False((bool)JObject.Parse(session.PostText("Checkins/AddNewConfig", ("jiraurl", jiraUrl), ("password", "x")))["success"]);
 
-            var test = JObject.Parse(new WebSession(host.BaseUrl).PostText("Checkins/TestNewTfsProfile", Repository(jiraUrl)));
+            var test = JObject.Parse(session.PostText("Checkins/TestNewTfsProfile", Repository(jiraUrl)));
             Assert.True((bool)test["success"], test.ToString());
             Assert.Equal(4, (int)test["info"]["max"]);
+            Assert.DoesNotContain("\"success\"", new WebSession(host.BaseUrl).PostText("Checkins/TestNewTfsProfile", Repository(jiraUrl)));
 
             var repo = JObject.Parse(session.PostText("Checkins/AddNewTfsProfile", Repository(jiraUrl, ("guid", guid))));
             Assert.True((bool)repo["success"], repo.ToString());

@@ -294,6 +294,7 @@ namespace ZaldaLor.Synchronizer.Controllers {
             }
         }
 
+        [CustomAuthorize]
         public JsonResult TestNewTfsProfile()
         {
             try
