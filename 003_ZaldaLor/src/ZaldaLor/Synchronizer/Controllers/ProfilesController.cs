@@ -93,6 +93,7 @@ namespace ZaldaLor.Synchronizer.Controllers {
 		{
 			var form = Request.Form;
 			var unvalidatedForm = Request.Unvalidated.Form;
+			var storedJiraUrl = synchronizationProfile.JiraUrl;
 
 			if( form[ "JiraUrl" ] != null )
 				synchronizationProfile.JiraUrl = form[ "JiraUrl" ];
@@ -102,6 +103,8 @@ namespace ZaldaLor.Synchronizer.Controllers {
 
 			if (!string.IsNullOrEmpty(unvalidatedForm["JiraPassword"]))
 				synchronizationProfile.JiraPassword = unvalidatedForm[ "JiraPassword" ];
+			else if( synchronizationProfile.JiraUrl != storedJiraUrl )
+				synchronizationProfile.JiraPassword = string.Empty;
 
 			if( form[ "JiraProject" ] != null )
 				synchronizationProfile.JiraProject = form[ "JiraProject" ];
@@ -119,7 +122,7 @@ namespace ZaldaLor.Synchronizer.Controllers {
 				form[ "TfsUrl" ] ?? synchronizationProfile.TfsUrl,
 				form[ "TfsUser" ] ?? synchronizationProfile.TfsUser,
 				form[ "TfsDomain" ] ?? synchronizationProfile.TfsDomain,
-				string.IsNullOrEmpty ( unvalidatedForm[ "TfsPassword" ] ) ? synchronizationProfile.TfsPassword : unvalidatedForm[ "TfsPassword" ],
+				string.IsNullOrEmpty ( unvalidatedForm[ "TfsPassword" ] ) ? ( ( form[ "TfsUrl" ] ?? synchronizationProfile.TfsUrl ) == synchronizationProfile.TfsUrl ? synchronizationProfile.TfsPassword : string.Empty ) : unvalidatedForm[ "TfsPassword" ],
 				form[ "TfsCollection" ] ?? synchronizationProfile.TfsCollection
 			);
 		}
