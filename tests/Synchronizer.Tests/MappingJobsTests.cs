@@ -97,6 +97,7 @@ namespace Synchronizer.Tests
             Assert.True((bool)afterDefault.Single(v => (string)v["jira"] == "High")["isFromDefault"]);
             Post(session, "UnmapValues", guid, ("mappingid", priority), ("id", high));
             Assert.Equal("Highest", (string)Post(session, "GetMappedValues", guid, ("mappingid", priority))["result"]["mappings"].Single()["jira"]);
+            Assert.DoesNotContain("Highest", new WebSession(host.BaseUrl).PostText("Tfs/GetMappedValues", ("guid", guid), ("mappingid", priority)));
 
             Post(session, "SetFieldDefault", guid, ("mappingid", priority), ("what", "tfs"), ("value", "Medium"));
             Post(session, "SetMappingDirection", guid, ("mappingid", priority), ("direction", "1"));
@@ -196,11 +197,13 @@ namespace Synchronizer.Tests
                 Assert.False((bool)Post(session, "SetActiveDirectoryConfiguration", guid, ("host", adHost), ("type", "userPrincipalName"), ("user", @"CORP\admin"), ("password", "wrong"), ("enabled", "true"))["success"]);
                 Assert.False((bool)Post(session, "GetActiveDirectoryConfiguration", guid)["result"]["enabled"]);
                 Assert.True((bool)Post(session, "SetActiveDirectoryConfiguration", guid, ("host", adHost), ("type", "userPrincipalName"), ("user", @"CORP\admin"), ("password", "admin"), ("enabled", "true"))["success"]);
+                Assert.True((bool)Post(session, "TestActiveDirectoryConfiguration", guid, ("host", adHost), ("type", "sAMAccountName"), ("user", @"CORP\admin"), ("password", ""))["success"]);
             }
             var configuration = Post(session, "GetActiveDirectoryConfiguration", guid)["result"];
             Assert.True((bool)configuration["enabled"]);
             Assert.Equal("userPrincipalName", (string)configuration["type"]);
             Assert.Equal(@"CORP\admin", (string)configuration["login"]);
+            Assert.Equal("", (string)configuration["password"]);
         }
 
         [Fact]

@@ -675,7 +675,7 @@ namespace ZaldaLor.Synchronizer.Controllers
                     type = profile.CustomAdIdentityType,
                     host = profile.CustomAdHost,
                     login = profile.CustomAdLogin,
-                    password = profile.CustomAdPassword
+                    password = string.Empty
                 });
         }
 
@@ -691,7 +691,7 @@ namespace ZaldaLor.Synchronizer.Controllers
                         ActiveDirectoryServer = Request.Form["host"],
                         AttributeName = Request.Form["type"],
                         Username = Request.Form["user"],
-                        Password = Request.Unvalidated.Form["password"],
+                        Password = string.IsNullOrEmpty(Request.Unvalidated.Form["password"]) ? profile.CustomAdPassword : Request.Unvalidated.Form["password"],
                         UseCustomUserNameAttribute = (string.Equals("true", Request.Form["enabled"]))
                     };
 
@@ -714,7 +714,7 @@ namespace ZaldaLor.Synchronizer.Controllers
                     {
                         ActiveDirectoryServer = Request.Form["host"],
                         Username = Request.Form["user"],
-                        Password = Request.Unvalidated.Form["password"],
+                        Password = string.IsNullOrEmpty(Request.Unvalidated.Form["password"]) ? profile.CustomAdPassword : Request.Unvalidated.Form["password"],
                         AttributeName = Request.Form["type"]
                     };
 
@@ -1151,6 +1151,7 @@ namespace ZaldaLor.Synchronizer.Controllers
             );
         }
 
+        [CustomAuthorizeForJson]
         [ValidateInput(false)]
         public JsonResult GetMappedValues()
         {
