@@ -547,6 +547,7 @@ namespace ZaldaLor.Synchronizer.Domain.Entity
             this.HierarchySyncIsOn = that.HierarchySyncIsOn;
             this.HierarchyUseEpicLinks = that.HierarchyUseEpicLinks;
             this.HierarchyJiraLinkType = that.HierarchyJiraLinkType;
+            this.HierarchyJiraLinkIsInverted = that.HierarchyJiraLinkIsInverted;
             // Assigned by reference, so both profiles point at the same configuration entity.
             this.UserMappingsConfiguration = that.UserMappingsConfiguration;
 
