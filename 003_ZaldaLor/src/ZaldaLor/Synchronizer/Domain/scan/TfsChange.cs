@@ -76,7 +76,7 @@ namespace ZaldaLor.Synchronizer.Domain.scan
             // Version 2010 servers use the old aspx pages, addressed by item id and changeset
             // number.
             if (Equals(TfsChangeSet.TfsRepository.Version, "2010"))
-                return viewerUrl + "/view.aspx?item=" + ItemId.ToString();
+                return viewerUrl + "/view.aspx?item=" + ItemId.ToString() + "&cs=" + TfsChangeSet.TfsId.ToString();
 
             return GetUrl(viewerUrl, "contents");
         }
