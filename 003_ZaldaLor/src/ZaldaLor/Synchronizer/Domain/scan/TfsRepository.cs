@@ -161,8 +161,6 @@ namespace ZaldaLor.Synchronizer.Domain.scan
             Folder = repository.Folder;
             Collection = repository.Collection;
             TfsProject = repository.TfsProject;
-            OldestScannedItemUtc = repository.OldestScannedItemUtc;
-            LatestScannedItemUtc = repository.LatestScannedItemUtc;
             GitRepo = repository.GitRepo;
             GitRepoId = repository.GitRepoId;
             GitProject = repository.GitProject;
