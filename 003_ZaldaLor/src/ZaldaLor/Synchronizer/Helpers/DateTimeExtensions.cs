@@ -20,7 +20,7 @@ namespace ZaldaLor.Synchronizer.Helpers {
 		public static bool IsSqlCompactDefault(this DateTime date)
         {
             // Compares in UTC, so a local time equal to the default instant also matches.
-            return DateTimeUtils.GetSqlCompactDefault() == date.ToUniversalTime();
+            return DateTimeUtils.GetSqlCompactDefault() == (date.Kind == DateTimeKind.Unspecified ? date : date.ToUniversalTime());
         }
 
         public static string GetDateAsString(this DateTime date, string format)
