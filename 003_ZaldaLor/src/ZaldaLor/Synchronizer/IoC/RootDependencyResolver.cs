@@ -601,7 +601,7 @@ namespace ZaldaLor.Synchronizer.IoC
     /// </summary>
     public IDependencyScope BeginScope()
     {
-      return (IDependencyScope) new ScopedDependencyResolver(Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.CreateScope(this.serviceProvider).ServiceProvider);
+      return (IDependencyScope) new ScopedDependencyResolver(Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.CreateScope(this.serviceProvider));
     }
 
     public void Dispose()

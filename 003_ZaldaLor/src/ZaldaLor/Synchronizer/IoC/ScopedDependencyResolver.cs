@@ -10,6 +10,12 @@ namespace ZaldaLor.Synchronizer.IoC
     internal class ScopedDependencyResolver : IDependencyResolver
     {
         private readonly IServiceProvider serviceProvider;
+        private readonly IServiceScope scope;
+
+        internal ScopedDependencyResolver(IServiceScope scope) : this(scope.ServiceProvider)
+        {
+            this.scope = scope;
+        }
 
         public ScopedDependencyResolver(IServiceProvider serviceProvider)
         {
@@ -22,11 +28,11 @@ namespace ZaldaLor.Synchronizer.IoC
         /// Each scope wraps a fresh child provider, so scoped services live until that scope is
         /// disposed.
         /// </summary>
-        public IDependencyScope BeginScope() => new ScopedDependencyResolver(serviceProvider.CreateScope().ServiceProvider);
+        public IDependencyScope BeginScope() => new ScopedDependencyResolver(serviceProvider.CreateScope());
         /// <summary>
-        /// Empty because the provider's scope itself is never disposed here; scope lifetime is
-        /// handled outside this class.
+        /// Disposes the child scope this instance owns; the root instance owns no scope, and the
+        /// root provider's lifetime is handled outside this class.
         /// </summary>
-        public void Dispose() { }
+        public void Dispose() => scope?.Dispose();
     }
 }
