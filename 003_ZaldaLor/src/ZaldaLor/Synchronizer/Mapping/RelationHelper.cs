@@ -55,6 +55,11 @@ namespace ZaldaLor.Synchronizer.Mapping
 
             // The match is case-insensitive on both URL and link type, and the result is the
             // position in the work item's relation list, or null when no relation matches.
+            if (workItem.Relations == null)
+            {
+                return null;
+            }
+
             return workItem.Relations
                 .Where(relation => relation.Url.Equals(linkItemUrl, StringComparison.OrdinalIgnoreCase))
                 .Select(relation => new
