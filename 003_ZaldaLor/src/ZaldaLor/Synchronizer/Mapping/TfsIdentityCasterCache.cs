@@ -27,12 +27,12 @@ namespace ZaldaLor.Synchronizer.Mapping
                     Log.Debug("GetOrLoadFromEmailAddress: Email address \"" +
                               emailAddress +
                               "\" not found in \"By EmailAddress\" cache, loading from TFS/AD");
-                    // Unlike the other loaders this result is not checked for null, so a null
-                    // identity throws when UniqueName is read and nothing is cached for the email.
+                    // Like the other loaders, a null identity is cached as an empty entry, so the
+                    // same email is not fetched again until the cache is pruned.
                     var userIdentity = byEmailLoader();
                     // The entry stores the unique name in the login slot, and it goes only into
                     // the email index, so LoadLoginNameFromIdentity cannot find it.
-                    var e = new Entry(userIdentity, userIdentity.UniqueName);
+                    var e = new Entry(userIdentity, userIdentity != null ? userIdentity.UniqueName : null);
                     c.byEmail[emailAddress] = e;
                 }
                 else
