@@ -45,11 +45,11 @@ namespace ZaldaLor.Synchronizer.Mapping.Transformers.Users {
         public abstract V Transform(S sourceValue);
 
         protected V ProcessSpecialValue(string userAsStringValue, string sourceUser){
-            if ("-empty-".Equals(userAsStringValue)){
+            if (string.IsNullOrEmpty(userAsStringValue) || "-empty-".Equals(userAsStringValue)){
                 return PrepareEmptyUser();
             }
 
-            // Any special value other than "-empty-", including an empty result, raises an error
+            // Any special value other than "-empty-" or an empty result raises an error
             // rather than writing a value.
             throw new MappingException(string.Format(DEFAULT_VALUE_RAISE_ERROR, sourceUser));
         }

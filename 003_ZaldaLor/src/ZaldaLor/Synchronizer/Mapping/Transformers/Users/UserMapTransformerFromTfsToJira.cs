@@ -97,7 +97,7 @@ namespace ZaldaLor.Synchronizer.Mapping.Transformers.Users {
         private JToken ProcessSpecialValue(string userAsStringValue, object tfsValue){
             // The error message shows IdentityRef values in the same "Name <unique>" form used for
             // the lookup.
-            var sourceUser = tfsValue is IdentityRef ? ((IdentityRef)tfsValue).DisplayName + " <" + ((IdentityRef)tfsValue).UniqueName + ">" : tfsValue.ToString();
+            var sourceUser = tfsValue is IdentityRef ? ((IdentityRef)tfsValue).DisplayName + " <" + ((IdentityRef)tfsValue).UniqueName + ">" : tfsValue?.ToString();
             return base.ProcessSpecialValue(userAsStringValue, sourceUser);
         }
         private static bool IsUserStoredInMappingWithoutUniqueName(Option<UserMapping> foundUserMapping) =>
