@@ -75,7 +75,7 @@ namespace ZaldaLor.Synchronizer.Mapping
                 ValueMapping defaultMatchingValue = matchingValueMappings.Find(valueMapping => valueMapping.IsDefault);
                 // This logs the first match, which need not be the default one that is returned.
                 Log.Debug("Found default mapping for Jira: '" + matchingValueMappings[0].JiraValue + "', TFS: '" + matchingValueMappings[0].TfsValue + "'.");
-                return defaultMatchingValue.Yield();
+                return defaultMatchingValue != null ? defaultMatchingValue.Yield() : Enumerable.Empty<ValueMapping>();
             }
 
             // With several matches, none matching the current value and defaults not requested,
