@@ -8,6 +8,7 @@ using ZaldaLor.Synchronizer.Connectors.Tfs.Rest.Models.Links;
 using ZaldaLor.Synchronizer.Extensions;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.RemoteLinks;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -96,13 +97,19 @@ namespace ZaldaLor.Synchronizer.Mapping
                     this.AddLink(relation.LinkTypeReferenceName, relation.DestinationItemUrl);
                 }
 
+                var indexesToRemove = new List<int>();
                 foreach (IItemsLink removedItemLink in item.ItemsLinkCollection.RemovedItemLinks)
                 {
                     var elementIndex = await this.relationHelper.GetRelationIndex(item.Id, removedItemLink, cancellationToken);
                     if (elementIndex.HasValue)
                     {
-                        this.RemoveLink(elementIndex.Value);
+                        indexesToRemove.Add(elementIndex.Value);
                     }
+                }
+
+                foreach (int indexToRemove in indexesToRemove.Distinct().OrderByDescending(index => index))
+                {
+                    this.RemoveLink(indexToRemove);
                 }
             }
 
