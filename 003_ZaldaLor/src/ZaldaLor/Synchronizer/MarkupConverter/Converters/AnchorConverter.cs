@@ -118,7 +118,7 @@ namespace ZaldaLor.Synchronizer.MarkupConverter.Converters
 					var first_img = node.SelectNodes("img")?.First();
 					if (first_img != null && first_img.GetAttributeValue("src", "").Contains("secure/") && title != "")
 					{
-						return "!" + title.Trim() + "|thumbnail!";
+						return "!" + title.Trim().Trim('"') + "|thumbnail!";
 					}
 					return "[^" + name + "]";
 				}
