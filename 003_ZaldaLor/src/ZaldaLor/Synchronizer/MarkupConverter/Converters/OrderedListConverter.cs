@@ -37,12 +37,28 @@ namespace ZaldaLor.Synchronizer.MarkupConverter.Converters
                 // the nested list one level deeper.
                 if (child.IsNodeListAndSynchronizedFromJiraRenderedValue(TAG_NAME))
                 {
-                    if (child.ChildNodes[0].Name != TAG_NAME)
+                    var inlineContent = new StringBuilder();
+                    foreach (var itemChild in child.ChildNodes)
                     {
-                        sb.AppendWithNewLineCharacter(markdownOlSignPrefix + " " + Treat(child.ChildNodes[0]));
+                        if (itemChild.Name != TAG_NAME)
+                        {
+                            inlineContent.Append(Treat(itemChild));
+                            continue;
+                        }
+
+                        if (!string.IsNullOrWhiteSpace(inlineContent.ToString()))
+                        {
+                            sb.AppendWithNewLineCharacter(markdownOlSignPrefix + " " + inlineContent);
+                        }
+                        inlineContent.Clear();
+
+                        ConvertOl(itemChild, markdownOlSignPrefix, sb);
                     }
 
-                    ConvertOl(child.ChildNodes.Find(childNode => childNode.Name == TAG_NAME).First(), markdownOlSignPrefix, sb);
+                    if (!string.IsNullOrWhiteSpace(inlineContent.ToString()))
+                    {
+                        sb.AppendWithNewLineCharacter(markdownOlSignPrefix + " " + inlineContent);
+                    }
                 }
                 else if (child.Name != TAG_NAME)
                 {

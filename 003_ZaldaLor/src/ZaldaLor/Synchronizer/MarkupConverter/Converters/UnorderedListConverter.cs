@@ -40,14 +40,30 @@ namespace ZaldaLor.Synchronizer.MarkupConverter.Converters
             {
                 if (childNode.IsNodeListAndSynchronizedFromJiraRenderedValue(TAG_NAME))
                 {
-                    // The item's text line is written only when its first child is non-empty and
-                    // is not itself a nested ul.
-                    if (!childNode.ChildNodes[0].HasEmptyInnerHtml() && childNode.ChildNodes[0].Name != TAG_NAME)
+                    // The item's inline children make one text line, written when not blank, and
+                    // each nested ul among them is converted one level deeper.
+                    var inlineContent = new System.Text.StringBuilder();
+                    foreach (var itemChild in childNode.ChildNodes)
                     {
-                        sb.AppendWithNewLineCharacter($"{markdownUlSignPrefix} {Treat(childNode.ChildNodes[0])}");
+                        if (itemChild.Name != TAG_NAME)
+                        {
+                            inlineContent.Append(Treat(itemChild));
+                            continue;
+                        }
+
+                        if (!string.IsNullOrWhiteSpace(inlineContent.ToString()))
+                        {
+                            sb.AppendWithNewLineCharacter($"{markdownUlSignPrefix} {inlineContent}");
+                        }
+                        inlineContent.Clear();
+
+                        ConvertUl(itemChild, markdownUlSignPrefix, sb);
                     }
-                    // The nested ul found among the item's children is converted one level deeper.
-                    ConvertUl(childNode.ChildNodes.Find(child => child.Name == TAG_NAME).First(), markdownUlSignPrefix, sb);
+
+                    if (!string.IsNullOrWhiteSpace(inlineContent.ToString()))
+                    {
+                        sb.AppendWithNewLineCharacter($"{markdownUlSignPrefix} {inlineContent}");
+                    }
                     continue;
                 }
                 
