@@ -273,7 +273,7 @@ namespace ZaldaLor.Synchronizer.Security.MembershipProviders
             {
                 if (users == null)
                 {
-                    users = new Dictionary<string, User>(16, StringComparer.InvariantCultureIgnoreCase);
+                    var loaded = new Dictionary<string, User>(16, StringComparer.InvariantCultureIgnoreCase);
 
                     var doc = new XmlDocument { XmlResolver = null };
                     doc.Load(XmlFileName);
@@ -287,8 +287,10 @@ namespace ZaldaLor.Synchronizer.Security.MembershipProviders
                                         Password = user["Password"].InnerText            
                                     };
 
-                        users.Add(u.Username, u);
+                        loaded.Add(u.Username, u);
                     }
+
+                    users = loaded;
                 }
             }
         }
