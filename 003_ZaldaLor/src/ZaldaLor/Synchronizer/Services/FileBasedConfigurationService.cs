@@ -14,10 +14,12 @@ namespace ZaldaLor.Synchronizer.Services
         private readonly string webConfigLocation;
 
         /// <summary>
-        /// One cached answer for the instance, held for every file name after the first read or
-        /// change.
+        /// One cached answer for the instance, held for the file name last read or
+        /// changed.
         /// </summary>
         private bool? cachedValue;
+
+        private string cachedFileName;
 
         public FileBasedConfigurationService(string webConfigLocation) {
             this.webConfigLocation = webConfigLocation ?? throw new ArgumentNullException(nameof(webConfigLocation));
@@ -26,9 +28,10 @@ namespace ZaldaLor.Synchronizer.Services
         public bool IsSettingOn(string fileName) {
             // Once cached, the file system is not checked again, so a marker file changed by hand
             // is not seen.
-            if (cachedValue != null) return cachedValue.GetValueOrDefault();
+            if (cachedValue != null && cachedFileName == fileName) return cachedValue.GetValueOrDefault();
 
             bool value = File.Exists(webConfigLocation + "\\" + fileName);
+            cachedFileName = fileName;
             cachedValue = value;
             return value;
         }
@@ -36,6 +39,7 @@ namespace ZaldaLor.Synchronizer.Services
         public void ChangeSetting(string fileName, bool value) {
             // The cache is set before the file is touched, so it holds the new value even if the
             // file call throws.
+            cachedFileName = fileName;
             cachedValue = value;
             if (value)
                 File.Create(webConfigLocation + "\\" + fileName).Dispose();
