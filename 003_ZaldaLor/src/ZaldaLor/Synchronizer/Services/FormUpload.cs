@@ -49,6 +49,7 @@ namespace ZaldaLor.Synchronizer.Services
                             pos += length;
                         }
                         fs.Close();
+                        formDataStream.Write(Encoding.UTF8.GetBytes("\r\n"), 0, 2);
                     }
                     else
                     {
@@ -59,8 +60,8 @@ namespace ZaldaLor.Synchronizer.Services
                     }
                 }
 
-                // Add the end of the request. Start with a newline
-                string footer = "\r\n--" + formDataBoundary + "--\r\n";
+                // Add the end of the request. Each part already ends with a newline
+                string footer = "--" + formDataBoundary + "--\r\n";
                 byte[] footerBytes = Encoding.UTF8.GetBytes(footer);
                 formDataStream.Write(footerBytes, 0, footerBytes.Length);
 
