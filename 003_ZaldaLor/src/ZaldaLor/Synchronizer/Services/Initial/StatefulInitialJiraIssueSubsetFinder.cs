@@ -45,11 +45,11 @@ namespace ZaldaLor.Synchronizer.Services.Initial
             // The size of the last batch is whatever remains. Example: a total of 23 with 20
             // processed gives 3. It is zero once processing reaches the total, which gives an
             // empty batch.
-            var nextBatchSize = Math.Min(
+            var nextBatchSize = Math.Max(0, Math.Min(
                 syncProfile.InitialSyncIssuesTotal - syncProfile.InitialSyncIssuesProcessed,
-                BATCH_SIZE);
+                BATCH_SIZE));
             var nextBatch = initialSyncIssueKeys[syncProfile.Guid]
-                .GetRange(syncProfile.InitialSyncIssuesProcessed, nextBatchSize)
+                .GetRange(Math.Min(syncProfile.InitialSyncIssuesProcessed, initialSyncIssueKeys[syncProfile.Guid].Count), nextBatchSize)
                 .Select(key => jiraService.GetIssue(key, syncProfile)).ToList();
 
             return nextBatch;
