@@ -43,6 +43,7 @@ namespace ZaldaLor.Synchronizer.Services {
         /// a pending stop is handled.
         /// </summary>
         private readonly Dictionary<string, CancellationTokenSource> _initialSyncCancellationTokenSources = new Dictionary<string, CancellationTokenSource>();
+        private readonly object _initialSyncLock = new object();
         private const string INITIAL_SYNC_ERROR_LIMIT_CONFIGURATION_KEY = "InitialSyncErrorLimit";
 
         public InitialSynchronizationService(
@@ -70,11 +71,19 @@ namespace ZaldaLor.Synchronizer.Services {
             var syncProfileGuidAsString = context.SyncProfile.Guid.ToString();
             // Stop requests are handled before the license check, so a stopped profile reports a
             // stop event even if its license has since become invalid.
-            if (_initialSyncProfilesToStop.Contains(syncProfileGuidAsString))
+            bool stopRequested;
+            lock (_initialSyncLock)
+            {
+                stopRequested = _initialSyncProfilesToStop.Contains(syncProfileGuidAsString);
+            }
+            if (stopRequested)
             {
                 Log.Debug("Attempting to stop initial sync");
                 context.SyncProfile.StopInitialSync();
-                _initialSyncProfilesToStop.Remove(syncProfileGuidAsString);
+                lock (_initialSyncLock)
+                {
+                    _initialSyncProfilesToStop.Remove(syncProfileGuidAsString);
+                }
                 // Removes the per-profile source so a later restart gets a fresh, uncancelled one.
                 DisposeCancellationTokenSourceForProfile(syncProfileGuidAsString);
                 profileService.Save(context.SyncProfile);
@@ -250,15 +259,18 @@ namespace ZaldaLor.Synchronizer.Services {
         /// </summary>
         public void StopInitialSync(string guid, string profileName)
         {
-            if (!_initialSyncProfilesToStop.Contains(guid))
+            lock (_initialSyncLock)
             {
-                _initialSyncProfilesToStop.Add(guid);
-                Log.Debug($"User requested stop of Initial Synchronization for profile '{profileName}'");
-            }
-            if (_initialSyncCancellationTokenSources.TryGetValue(guid, out CancellationTokenSource cts))
-            {
-                Log.Debug($"Triggering cancellation token for profile '{profileName}'");
-                cts.Cancel();
+                if (!_initialSyncProfilesToStop.Contains(guid))
+                {
+                    _initialSyncProfilesToStop.Add(guid);
+                    Log.Debug($"User requested stop of Initial Synchronization for profile '{profileName}'");
+                }
+                if (_initialSyncCancellationTokenSources.TryGetValue(guid, out CancellationTokenSource cts))
+                {
+                    Log.Debug($"Triggering cancellation token for profile '{profileName}'");
+                    cts.Cancel();
+                }
             }
         }
 
@@ -283,18 +295,24 @@ namespace ZaldaLor.Synchronizer.Services {
             // The per-profile source is created once and reused across cycles, so a stop request
             // cancels whichever cycle is running now; the returned linked source is per cycle and
             // disposed by the caller, while the stored one lives until the stop path or Dispose.
-            var cts = _initialSyncCancellationTokenSources.GetOrInsertNew(profileGuidAsString);
-            var profileCancellationToken = cts.Token;
-            // Either the caller's token or a user stop for this profile cancels the cycle.
-            return CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, profileCancellationToken);
+            lock (_initialSyncLock)
+            {
+                var cts = _initialSyncCancellationTokenSources.GetOrInsertNew(profileGuidAsString);
+                var profileCancellationToken = cts.Token;
+                // Either the caller's token or a user stop for this profile cancels the cycle.
+                return CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, profileCancellationToken);
+            }
         }
 
         private void DisposeCancellationTokenSourceForProfile(string guid)
         {
-            if (_initialSyncCancellationTokenSources.TryGetValue(guid, out CancellationTokenSource cts))
+            lock (_initialSyncLock)
             {
-                _initialSyncCancellationTokenSources.Remove(guid);
-                cts.Dispose();
+                if (_initialSyncCancellationTokenSources.TryGetValue(guid, out CancellationTokenSource cts))
+                {
+                    _initialSyncCancellationTokenSources.Remove(guid);
+                    cts.Dispose();
+                }
             }
         }
     }
