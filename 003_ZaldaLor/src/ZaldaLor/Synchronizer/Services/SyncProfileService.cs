@@ -1405,9 +1405,9 @@ namespace ZaldaLor.Synchronizer.Services
                 if (issue != null)
                 {
                     var workItemIdJsonValue = issue["fields"][context.SynchronizationProfile.JiraTfsCustomFieldId];
-                    // The id is read only when the token has child values. A scalar token has no
-                    // child values, so a plain number stored in the field is not read here.
-                    if (workItemIdJsonValue != null && workItemIdJsonValue.HasValues)
+                    // The id is read only when the field holds a scalar value; an empty field
+                    // leaves the partner unknown.
+                    if (workItemIdJsonValue is JValue && !string.IsNullOrEmpty(workItemIdJsonValue.Value<string>()))
                     {
                         workItemId = workItemIdJsonValue.Value<int>(); 
                     }
