@@ -151,9 +151,8 @@ namespace ZaldaLor.Synchronizer.Services
             HashSet<string> targetWorkItemIds = new HashSet<string>(
                 _workItemsMarkedForForcedSynchronizationIds.GetOrInsertNew(context.SyncProfile.Guid));
             targetWorkItemIds.UnionWith(_alreadyChangedWorkItemIds.GetOrInsertNew(context.SyncProfile.Guid));
-            // This clears the already-changed ids for every profile, not only this one, so ids
-            // noted for other profiles are lost.
-            _alreadyChangedWorkItemIds.Clear();
+            // Only this profile's already-changed ids are dropped; other profiles keep theirs.
+            _alreadyChangedWorkItemIds.Remove(context.SyncProfile.Guid);
 
             var tfsSource = context.TfsConnector.GetItemsSource();
 
