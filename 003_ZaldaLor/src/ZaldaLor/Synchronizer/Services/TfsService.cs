@@ -370,7 +370,10 @@ namespace ZaldaLor.Synchronizer.Services
             // mode that adds a comment built from the empty key rather than removing the old one.
             ClearJiraIssueNumberInWorkItem(workItem, context.SyncProfile);
 
-            ValidateAndSaveWorkItem(workItem, context, cancellationToken);
+            if (!ValidateAndSaveWorkItem(workItem, context, cancellationToken))
+            {
+                throw new Exception($"Could not unlink TFS work item #{workItemId} because it was modified on the TFS server");
+            }
 
             Log.Info($"Unlinked TFS work item #{workItemId} that was previously linked with Jira issue {jiraIssueKey.ValueUnsafe()}");
         }
