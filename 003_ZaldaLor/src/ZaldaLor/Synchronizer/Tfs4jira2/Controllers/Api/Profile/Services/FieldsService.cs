@@ -46,6 +46,10 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Services
                     syncProfileService.SetFieldMappingAsDefault(syncProfile, fieldMapping.Id);
                 }
                 SetUpModeAndDirection(syncProfile, fieldMapping, field);
+                if (field.MappingConfiguration == null)
+                {
+                    continue;
+                }
                 field.MappingConfiguration.Mapping.ForEach(valueMappingDto =>
                 {
                     syncProfileService.AddValueMappingToMapping(syncProfile, fieldMapping, valueMappingDto.JiraValue, valueMappingDto.TfsValue, false);
