@@ -289,7 +289,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Services
             // the same string, so both must stay equal.
             var statusMapping = syncProfileService.AddMapping(syncProfile, "###TFS4JIRA###.JIRA.Status", "System.State", cancellationToken);
             SetUpModeAndDirection(syncProfile, statusMapping, statusesMapping);
-            statusesMapping.MappingConfiguration.Mapping.ForEach(mapping =>
+            statusesMapping.MappingConfiguration?.Mapping.ForEach(mapping =>
             {
                 var valueMapping = syncProfileService.AddValueMappingToMapping(syncProfile, statusMapping, mapping.JiraValue, mapping.TfsValue, true);
                 // Each entry marked primary is set as the default value mapping; if several are
@@ -303,13 +303,13 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Services
             // The Jira-side default goes into the TFS default slot and the TFS-side default into
             // the Jira slot; the crossing is as the calls are written, so keep the pairing when
             // editing.
-            var jiraDefaultValue = statusesMapping.MappingConfiguration.JiraDefaultActionOrValue.GetInternalModelCastedActionOrValue();
+            var jiraDefaultValue = statusesMapping.MappingConfiguration?.JiraDefaultActionOrValue.GetInternalModelCastedActionOrValue();
             if (jiraDefaultValue != null)
             {
                 syncProfileService.SetMappingTfsDefault(syncProfile, statusMapping, jiraDefaultValue);
             }
 
-            var tfsDefault = statusesMapping.MappingConfiguration.TfsDefaultActionOrValue.GetInternalModelCastedActionOrValue();
+            var tfsDefault = statusesMapping.MappingConfiguration?.TfsDefaultActionOrValue.GetInternalModelCastedActionOrValue();
             if (tfsDefault != null)
             {
                 syncProfileService.SetMappingJiraDefault(syncProfile, statusMapping, tfsDefault);
@@ -369,7 +369,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Services
             // will never be removed.
             var subtasksMapping = syncProfileService.AddMapping(syncProfile, "###TFS4JIRA###.JIRA.subtask.issuetype", "###TFS4JIRA###.JIRA.subtask.System.WorkItemType", cancellationToken);
             SetUpModeAndDirection(syncProfile, subtasksMapping, subtasksMappingDto);
-            subtasksMappingDto.MappingConfiguration.Mapping.ForEach(mapping =>
+            subtasksMappingDto.MappingConfiguration?.Mapping.ForEach(mapping =>
                 syncProfileService.AddValueMappingToMapping(
                     syncProfile,
                     subtasksMapping,
@@ -377,13 +377,13 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Services
                     mapping.TfsValue,
                     false));
 
-            var jiraDefaultValue = subtasksMappingDto.MappingConfiguration.JiraDefaultActionOrValue.GetInternalModelCastedActionOrValue();
+            var jiraDefaultValue = subtasksMappingDto.MappingConfiguration?.JiraDefaultActionOrValue.GetInternalModelCastedActionOrValue();
             if (jiraDefaultValue != null)
             {
                 syncProfileService.SetMappingTfsDefault(syncProfile, subtasksMapping, jiraDefaultValue);
             }
 
-            var tfsDefaultValue = subtasksMappingDto.MappingConfiguration.TfsDefaultActionOrValue.GetInternalModelCastedActionOrValue();
+            var tfsDefaultValue = subtasksMappingDto.MappingConfiguration?.TfsDefaultActionOrValue.GetInternalModelCastedActionOrValue();
             if (tfsDefaultValue != null)
             {
                 syncProfileService.SetMappingJiraDefault(syncProfile, subtasksMapping, tfsDefaultValue);
