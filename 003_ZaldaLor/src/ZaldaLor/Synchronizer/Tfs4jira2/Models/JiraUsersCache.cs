@@ -45,7 +45,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Models
         }
 
         /// <summary>
-        /// Lookups read the dictionary without collectionsAccessLock. A null argument throws, and a
+        /// Lookups read the dictionary under collectionsAccessLock. A null argument throws, and a
         /// missing user gives None.
         /// </summary>
         public Option<JiraUserInfo> FindByAccountId(string accountId)
@@ -53,7 +53,10 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Models
             if (accountId == null)
                 throw new ArgumentNullException("accountId argumment cannot be null");
 
-            return usersByAccountId.GetValueOrDefault(accountId)?.Value;
+            lock (collectionsAccessLock)
+            {
+                return usersByAccountId.GetValueOrDefault(accountId)?.Value;
+            }
         }
 
         public Option<JiraUserInfo> FindByUsername(string username)
@@ -61,7 +64,10 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Models
             if (username == null)
                 throw new ArgumentNullException("username argumment cannot be null");
 
-            return usersByUsername.GetValueOrDefault(username)?.Value;
+            lock (collectionsAccessLock)
+            {
+                return usersByUsername.GetValueOrDefault(username)?.Value;
+            }
         }
 
         public Option<JiraUserInfo> FindByEmail(string email)
@@ -69,7 +75,10 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Models
             if (email == null)
                 throw new ArgumentNullException("email argumment cannot be null");
 
-            return usersByEmail.GetValueOrDefault(email)?.Value;
+            lock (collectionsAccessLock)
+            {
+                return usersByEmail.GetValueOrDefault(email)?.Value;
+            }
         }
 
         public void AddOrUpdate(JiraUserInfo jiraUserInfo)
