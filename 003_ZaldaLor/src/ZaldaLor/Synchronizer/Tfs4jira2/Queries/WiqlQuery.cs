@@ -32,6 +32,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Queries
         {
             this.syncProfile = syncProfile;
             this.projectName = projectName;
+            this.olderThan = DateTime.MaxValue;
         }
 
         /// <summary>
