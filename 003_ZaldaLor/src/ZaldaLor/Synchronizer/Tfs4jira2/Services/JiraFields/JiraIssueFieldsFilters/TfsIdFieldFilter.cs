@@ -17,7 +17,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services.JiraFields.JiraIssueFieldsFil
             get
             {
                 return field => 
-                    !field.Name.Equals(syncProfileJiraTfsCustomFieldId, StringComparison.InvariantCulture);
+                    !field.Id.Equals(syncProfileJiraTfsCustomFieldId, StringComparison.InvariantCulture);
             }
         }
     }
