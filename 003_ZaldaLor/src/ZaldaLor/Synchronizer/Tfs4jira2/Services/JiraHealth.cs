@@ -91,19 +91,22 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services
                 return result;
             }
 
-            // The cast holds because a non-failed connection result always comes with the response
-            // that GetResponseWhateverItIs returned, which is an HttpWebResponse.
-            var statusCodeResult = CheckResponseStatusCode((HttpWebResponse)webResponse);
-            result.AddRange(statusCodeResult);
-            if(statusCodeResult.HasFailed())
+            using (webResponse)
             {
+                // The cast holds because a non-failed connection result always comes with the response
+                // that GetResponseWhateverItIs returned, which is an HttpWebResponse.
+                var statusCodeResult = CheckResponseStatusCode((HttpWebResponse)webResponse);
+                result.AddRange(statusCodeResult);
+                if(statusCodeResult.HasFailed())
+                {
+                    return result;
+                }
+
+                var jiraVersionResult = CheckJiraVersion(webResponse);
+                result.AddRange(jiraVersionResult);
+
                 return result;
             }
-
-            var jiraVersionResult = CheckJiraVersion(webResponse);
-            result.AddRange(jiraVersionResult);
-
-            return result;
         }
 
         /// <summary>
