@@ -102,12 +102,12 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services.JiraMigration
             // Guid.Parse throws on a malformed GUID, which ends up as a failed acknowledgement.
             var originalProfile = syncProfileService.Get(Guid.Parse(profileConfigurationResponse.Guid));
 
-            // A missing original profile is only logged, and the caller still acknowledges it as
-            // migrated.
+            // A missing original profile is logged and thrown, so the caller acknowledges it as
+            // failed.
             if (originalProfile == null)
             {
                 Log.Error($"Could not find sync profile with guid '{profileConfigurationResponse.Guid}'.");
-                return;
+                throw new InvalidOperationException($"Could not find sync profile with guid '{profileConfigurationResponse.Guid}'.");
             }
 
             // The cloud configuration is joined with the local Jira email, token and the original
