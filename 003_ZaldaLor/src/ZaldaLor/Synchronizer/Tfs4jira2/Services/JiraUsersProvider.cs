@@ -104,11 +104,14 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services
         {
             var cacheGrouping = GetCacheGroupingString(synchronizationProfile);
 
-            // The check and the insert on this dictionary happen outside any lock.
-            if (!jiraUsersCaches.ContainsKey(cacheGrouping))
-                jiraUsersCaches[cacheGrouping] = new JiraUsersCache();
+            // The check and the insert on this dictionary happen under a lock on the map.
+            lock (jiraUsersCaches)
+            {
+                if (!jiraUsersCaches.ContainsKey(cacheGrouping))
+                    jiraUsersCaches[cacheGrouping] = new JiraUsersCache();
 
-            return jiraUsersCaches[cacheGrouping];
+                return jiraUsersCaches[cacheGrouping];
+            }
         }
 
         private string GetCacheGroupingString(SynchronizationProfile synchronizationProfile)
