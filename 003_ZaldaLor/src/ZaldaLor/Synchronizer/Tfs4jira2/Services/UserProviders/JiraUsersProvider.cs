@@ -203,12 +203,15 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services.UserProviders
         private JiraUsersCache GetUsersCacheForProfile(SynchronizationProfile synchronizationProfile)
         {
             string cacheGrouping = GetCacheGroupingString(synchronizationProfile);
-            if (!jiraUsersCaches.ContainsKey(cacheGrouping))
+            lock (jiraUsersCaches)
             {
-                jiraUsersCaches[cacheGrouping] = new JiraUsersCache();
-            }
+                if (!jiraUsersCaches.ContainsKey(cacheGrouping))
+                {
+                    jiraUsersCaches[cacheGrouping] = new JiraUsersCache();
+                }
 
-            return jiraUsersCaches[cacheGrouping];
+                return jiraUsersCaches[cacheGrouping];
+            }
         }
 
         private string GetCacheGroupingString(SynchronizationProfile synchronizationProfile)
