@@ -58,11 +58,16 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Embedd
 			Match capture2 = Regex.Match(urlDecoded, @"(\/rest\/api\/\d\/attachment\/content\/.+?)|(http.*?\/attachment\/content\/.+?)");
 
 			// Content-style URLs end in an attachment id, so the name is read from the issue's
-			// attachment list. First throws if no attachment has that id.
+			// attachment list. If no attachment has that id, no attachment is returned.
 			if (!capture.Success && capture2.Success)
 			{
 				string fileId = url.Split('/').Last();
-				fileName = jiraIssue.Attachments.First(attachment => attachment.Id.ToString() == fileId).Name;
+				var jiraAttachment = jiraIssue.Attachments.FirstOrDefault(attachment => attachment.Id.ToString() == fileId);
+				if (jiraAttachment == null)
+				{
+					return new AttachmentRetrieveResult(null, fileId);
+				}
+				fileName = jiraAttachment.Name;
 			}
 			else
 			{
