@@ -8,11 +8,11 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Embedd
 	{
 		public IEnumerable<TfsEmbeddedImageCapture> DiscoverInTfs(string markDown)
 		{
-			// Each match spans from '!' to the next '|' or '!'. Because ".*" before the path is
-			// greedy, text before the URL on the same line can be included.
-			MatchCollection restJiraUrl = Regex.Matches(markDown, @"!.*wit\/attachments.*?(\||!)", RegexOptions.IgnoreCase);
+			// Each match spans from '!' to the next '|' or '!'. The part before the path may not
+			// contain '!', '|' or whitespace, so text before the URL on the same line is not included.
+			MatchCollection restJiraUrl = Regex.Matches(markDown, @"![^!|\s]*wit\/attachments.*?(\||!)", RegexOptions.IgnoreCase);
 			// Unlike the REST pattern, this one is case-sensitive.
-			MatchCollection soapJiraUrl = Regex.Matches(markDown, @"!.*WorkItemTracking\/v1\.0\/AttachFileHandler\.ashx.*?(\||!)");
+			MatchCollection soapJiraUrl = Regex.Matches(markDown, @"![^!|\s]*WorkItemTracking\/v1\.0\/AttachFileHandler\.ashx.*?(\||!)");
 			// All REST captures are yielded before all SOAP captures, whatever their order in the
 			// text.
 			foreach (Match capture in restJiraUrl)
