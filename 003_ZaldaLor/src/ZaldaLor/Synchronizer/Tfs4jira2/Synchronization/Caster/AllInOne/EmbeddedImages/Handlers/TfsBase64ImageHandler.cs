@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.RegularExpressions;
 using LanguageExt;
 using LanguageExt.UnsafeValueAccess;
@@ -46,10 +48,8 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Embedd
             var content = match.Groups[3];
 
             // The name comes from the content hash, so identical image data gets the same name
-            // within one process and a second upload is skipped by the name check below.
-            // string.GetHashCode is not stable across processes on .NET Framework, so names can
-            // differ between runs.
-            var fileName = $"{content.ToString().GetHashCode():X}.{extension}";
+            // in every run and a second upload is skipped by the name check below.
+            var fileName = $"{StableHash(content.ToString()):X}.{extension}";
 
             return Option<Base64FileInfo>.Some(new Base64FileInfo
             {
@@ -57,6 +57,14 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Embedd
                 Extension = extension.ToString(),
                 FileName = fileName
             });
+        }
+
+        private static int StableHash(string value)
+        {
+            using (var sha = SHA256.Create())
+            {
+                return BitConverter.ToInt32(sha.ComputeHash(Encoding.UTF8.GetBytes(value)), 0);
+            }
         }
 
         public static IEnumerable<Option<Base64FileInfo>> GetBase64FilesInfo(string value)
