@@ -16,9 +16,9 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Embedd
 		{
 			currentValue = att switch
 			{
-				TfsSoapAttachment _ => System.Text.RegularExpressions.Regex.Replace(currentValue, @"http.*?" + jiraUrl,
+				TfsSoapAttachment _ => System.Text.RegularExpressions.Regex.Replace(currentValue, @"http[^\s""'<>]*?" + System.Text.RegularExpressions.Regex.Escape(jiraUrl),
 					$"{att.Url}&syncedByTfs4Jira=true"),
-				TfsRestAttachment _ => System.Text.RegularExpressions.Regex.Replace(currentValue, "http.*?" + jiraUrl,
+				TfsRestAttachment _ => System.Text.RegularExpressions.Regex.Replace(currentValue, "http[^\\s\"'<>]*?" + System.Text.RegularExpressions.Regex.Escape(jiraUrl),
 					$"{att.Url}?fileName={fileName}&syncedByTfs4Jira=true"),
 				_ => currentValue
 			};
