@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using ZaldaLor.Synchronizer.Domain.Entity;
@@ -26,7 +27,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Jira
                 return GetEmptyJiraValue();
             }
 
-            return new JValue(DateTime.Parse(value.Value[0]).ToString(JiraDateFormat));
+            return new JValue(DateTime.Parse(value.Value[0], null, DateTimeStyles.RoundtripKind).ToString(JiraDateFormat));
         }
 
         private JToken GetEmptyJiraValue()
