@@ -76,9 +76,9 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Tfs
         private static List<string> SimpleValuesList(FieldMapping mapping, string tfsValueAsString)
         {
             // Spaces are stripped from the separator and any whitespace after it is consumed, so
-            // "a; b" with "; " yields "a" and "b". The separator is used as a regex pattern, and
+            // "a; b" with "; " yields "a" and "b". The separator is matched literally, and
             // it must not be null here.
-            return Regex.Split(tfsValueAsString, mapping.TfsListSeparator.Replace(" ", "") + "\\s*").ToList();
+            return Regex.Split(tfsValueAsString, Regex.Escape(mapping.TfsListSeparator.Replace(" ", "")) + "\\s*").ToList();
         }
 
         private static List<string> TagsList(string tfsValueAsString)
