@@ -179,7 +179,8 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Initial
 
         /// <summary>
         /// If the item on the winning side fails the profile filter, the direction flips to the
-        /// other side, without checking whether that side passes its own filter.
+        /// other side when the profile syncs that way (else Unknown), without checking whether that
+        /// side passes its own filter.
         /// </summary>
         private SynchronizationDirection GetSynchronizationDirectionBasingOnFilters(SynchronizationDirection direction, JToken issue, IItem workItem,
             SyncProfile syncProfile)
@@ -192,14 +193,14 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Initial
                         .Any())
                     {
                         //if issue is not valid - try to synchronize Tfs -> Jira
-                        return SynchronizationDirection.TfsToJira;
+                        return (syncProfile.SyncDirection & SyncDirection.TfsToJira) == 0 ? SynchronizationDirection.Unknown : SynchronizationDirection.TfsToJira;
                     }
                     return SynchronizationDirection.JiraToTfs;
                 case SynchronizationDirection.TfsToJira:
                     if (!filterService.FilterWorkItems(syncProfile, new List<IItem> { workItem }).Any())
                     {
                         //if work item is not valid - try to synchronize Jira -> Tfs
-                        return SynchronizationDirection.JiraToTfs;
+                        return (syncProfile.SyncDirection & SyncDirection.JiraToTfs) == 0 ? SynchronizationDirection.Unknown : SynchronizationDirection.JiraToTfs;
                     }
                     return SynchronizationDirection.TfsToJira;
                 default:
