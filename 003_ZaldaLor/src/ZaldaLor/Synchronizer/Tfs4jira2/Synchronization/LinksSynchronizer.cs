@@ -64,6 +64,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization {
             this.jiraLinksSynchronizer = jiraLinksSynchronizer;
             this.tfsLinksSynchronizer = tfsLinksSynchronizer;
             jiraLinksFilter = new JiraLinksFilter(new SynchronizationProfile(syncProfile));
+            this.itemsLinkEnricher = new ItemsLinkEnricher(jiraSource, new JiraSynchronizedWorkItemCaster(new SynchronizationProfile(syncProfile)), new TfsSynchronizedIssueCaster());
             this.tfsLinksFilter = tfsLinksFilter;
         }
 
