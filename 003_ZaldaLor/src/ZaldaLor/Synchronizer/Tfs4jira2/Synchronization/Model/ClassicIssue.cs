@@ -43,10 +43,13 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Model
 
             Log.Debug($"Setting Jira issue's {Key} parent to: {newParentKey}");
 
-            // Parent links are always removed, but the epic-link field is cleared only when a new
-            // epic parent is written. Setting a non-epic parent or None can leave the old epic
-            // link in place.
+            // Parent links are always removed, and the epic-link field is cleared whenever the
+            // profile uses epic links, so no old epic link stays in place.
             RemoveAllParentLinks();
+            if (Context.SynchronizationProfile.HierarchyUseEpicLinks)
+            {
+                ClearEpicLinkField();
+            }
 
             parentIssueModel.IfSome(parentModel =>
             {
