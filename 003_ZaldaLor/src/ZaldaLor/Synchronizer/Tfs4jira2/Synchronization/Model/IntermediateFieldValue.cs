@@ -92,7 +92,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Model
             // A null raw value on the other side is treated as "", so one built with "" equals one
             // built with null.
             string otherRawValue = other.RawValue ?? "";
-            if (Value.SequenceEqual(other.Value) && RawValue.Equals(otherRawValue))
+            if (Value != null && Value.SequenceEqual(other.Value) && (RawValue ?? "").Equals(otherRawValue))
             {
                 return HasRawValue.Equals(other.HasRawValue);
             }
@@ -100,11 +100,13 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Model
         }
 
         /// <summary>
-        /// Value is a List, so its hash code comes from the reference; two equal values with
-        /// different list instances can still hash differently.
+        /// Value is a List, so its hash code is built from its elements; two equal values with
+        /// different list instances hash the same.
         /// </summary>
-        public override int GetHashCode() => Value.GetHashCode() ^ RawValue.GetHashCode() ^ HasRawValue.GetHashCode();
+        public override int GetHashCode() => Value == null
+            ? (TfsUserIdentity?.GetHashCode() ?? 0)
+            : unchecked(Value.Aggregate(17, (h, s) => h * 31 + (s?.GetHashCode() ?? 0)) ^ (RawValue ?? "").GetHashCode() ^ HasRawValue.GetHashCode());
 
-        public bool IsWorkItemIdDefined() => TfsWorkItemId != WORKITEM_ID_NOT_DEFINED;
+        public bool IsWorkItemIdDefined() => TfsWorkItemId != null && TfsWorkItemId != WORKITEM_ID_NOT_DEFINED;
     }
 }
