@@ -58,6 +58,11 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Model
                 }
                 else
                 {
+                    if (Context.SynchronizationProfile.HierarchyUseEpicLinks)
+                    {
+                        ClearEpicLinkField();
+                    }
+
                     AddParentLink(parentModel.Key);
                 }
             });
