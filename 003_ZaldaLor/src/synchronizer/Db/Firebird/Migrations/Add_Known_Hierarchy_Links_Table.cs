@@ -31,7 +31,7 @@ namespace synchronizer.Db.Firebird.Migrations
         {
             // The foreign key goes first, then its index, then the table, since the table can't be
             // dropped while those still point at it.
-            DropForeignKey("dbo.KnownHierarchyLinks", "SyncProfileGuid", "dbo.SyncProfiles");
+            DropForeignKey("dbo.KnownHierarchyLinks", "FK_KnownHierarchyLinks_SyncP");
             DropIndex("dbo.KnownHierarchyLinks", "IX_FK_KHL_SyncProfileGuid");
             DropIndex("dbo.KnownHierarchyLinks", "IX_KnownHierarchyLink_Tfs");
             DropIndex("dbo.KnownHierarchyLinks", "IX_KnownHierarchyLink_Jira");
