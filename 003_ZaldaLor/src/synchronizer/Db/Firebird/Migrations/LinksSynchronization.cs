@@ -63,14 +63,14 @@ namespace synchronizer.Db.Firebird.Migrations
             // Foreign keys go first so that the indexes and tables they depend on can be dropped;
             // tables then go child before parent, with the mappings going before the configs they
             // reference.
-            DropForeignKey("dbo.KnownItemsLinks", "SyncProfileGuid", "dbo.SyncProfiles");
-            DropForeignKey("dbo.ItemsLinkingConfigs", "SyncProfile_Guid", "dbo.SyncProfiles");
-            DropForeignKey("dbo.ItemsLinkTypesMappings", "ItemsLinkingConfig_Id", "dbo.ItemsLinkingConfigs");
+            DropForeignKey("dbo.KnownItemsLinks", "FK_KnownLnks_SyncP");
+            DropForeignKey("dbo.ItemsLinkingConfigs", "FK_ItmLnkCfg_SyncP");
+            DropForeignKey("dbo.ItemsLinkTypesMappings", "FK_LnkMapp_ItmLnkCfg");
             DropIndex("dbo.KnownItemsLinks", "IX_FK_SyncProfileGuid");
             DropIndex("dbo.KnownItemsLinks", "IX_KnownItemsLink_TFS");
             DropIndex("dbo.KnownItemsLinks", "IX_KnownItemsLink_Jira");
-            DropIndex("dbo.ItemsLinkTypesMappings", new[] { "ItemsLinkingConfig_Id" });
-            DropIndex("dbo.ItemsLinkingConfigs", new[] { "SyncProfile_Guid" });
+            DropIndex("dbo.ItemsLinkTypesMappings", "IX_LnkMapp_ItmLnkCfg");
+            DropIndex("dbo.ItemsLinkingConfigs", "IX_ItmLnkCfg_SyncP");
             DropTable("dbo.KnownItemsLinks");
             DropTable("dbo.ItemsLinkTypesMappings");
             DropTable("dbo.ItemsLinkingConfigs");
