@@ -371,7 +371,7 @@ namespace ZaldaLor.Synchronizer.Services
             using (var context2 = DbContextProvider.GetContext())
             {
                 synchronization = SynchronizationsQueries.LastSynchronization(context2.Synchronizations, context.SyncProfile, issueKey, workItemId);
-                error = SynchroniationErrorsQueries.LastSynchronizationError(context2.SynchronizationErrors, context.SyncProfile, issueKey, workItemId);
+                error = SynchronizationErrorsQueries.LastSynchronizationError(context2.SynchronizationErrors, context.SyncProfile, issueKey, workItemId);
             }
 
             Log.Debug("issueLastUpdateDate = " + issueLastUpdateDate.ToFullPrecisionString());

@@ -4,7 +4,7 @@ using System.ComponentModel.DataAnnotations.Schema;
 
 namespace ZaldaLor.Synchronizer.Domain.Entity
 {
-    public static class SynchroniationErrorsQueries
+    public static class SynchronizationErrorsQueries
     {
         /// <summary>
         /// Returns the first error row matching profile, issue key and work item id, or null if

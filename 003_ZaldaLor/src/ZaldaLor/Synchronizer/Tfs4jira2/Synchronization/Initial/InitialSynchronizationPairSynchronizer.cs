@@ -270,7 +270,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Initial
             using (var dbContext = DbContextProvider.GetContext())
             {
                 lastSynchronization = SynchronizationsQueries.LastSynchronization(dbContext.Synchronizations, syncProfile, jiraKey, tfsId);
-                lastSynchronizationError = SynchroniationErrorsQueries.LastSynchronizationError(dbContext.SynchronizationErrors, syncProfile, jiraKey, tfsId);
+                lastSynchronizationError = SynchronizationErrorsQueries.LastSynchronizationError(dbContext.SynchronizationErrors, syncProfile, jiraKey, tfsId);
             }
             Log.Debug("issueLastUpdateDate = " + issueLastUpdateDate.ToFullPrecisionString());
             Log.Debug("workItem.ChangedDate = " + workItem.ChangedDate.ToFullPrecisionString());
