@@ -5,7 +5,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 root=$(pwd)
 port=${1:-8080}
-site=$root/003_ZaldaLor/src/ZaldaLor/Synchronizer
+site=$root/ZaldaLor/src/ZaldaLor/Synchronizer
 run=$(mktemp -d /tmp/zaldalor-run.XXXXXX)
 export MONO_IOMAP=all
 [ -f "$site/bin/ZaldaLor.Synchronizer.dll" ] || dotnet build ZaldaLor.sln -v q -clp:NoSummary

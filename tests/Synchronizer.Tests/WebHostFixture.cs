@@ -21,7 +21,7 @@ namespace Synchronizer.Tests
     public sealed class WebHostFixture : IDisposable
     {
         private static readonly string WebRoot = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-            "../../../../003_ZaldaLor/src/ZaldaLor/Synchronizer"));
+            "../../../../ZaldaLor/src/ZaldaLor/Synchronizer"));
 
         private readonly List<Process> processes = new List<Process>();
         private readonly string runFolder;
