@@ -316,13 +316,13 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Initial
 
             // SyncDirection is a bit mask: bit value 2 enables Jira to TFS and 1 enables TFS to
             // Jira, so 3 enables both and 0 neither.
-            if ((direction == SynchronizationDirection.JiraToTfs) && ((syncProfile.SyncDirection & 2) == 0))
+            if ((direction == SynchronizationDirection.JiraToTfs) && ((syncProfile.SyncDirection & SyncDirection.JiraToTfs) == 0))
             {
                 direction = SynchronizationDirection.Unknown;
                 Log.Debug("Jira -> TFS direction was chosen for Jira issue " + jiraKey + " and TFS work item #" + tfsId + ", but Jira -> TFS synchronization is not enabled for the profile");
             }
 
-            if ((direction == SynchronizationDirection.TfsToJira) && ((syncProfile.SyncDirection & 1) == 0))
+            if ((direction == SynchronizationDirection.TfsToJira) && ((syncProfile.SyncDirection & SyncDirection.TfsToJira) == 0))
             {
                 direction = SynchronizationDirection.Unknown;
                 Log.Debug("TFS -> Jira direction was chosen for Jira issue " + jiraKey + " and TFS work item #" + tfsId + ", but TFS -> Jira synchronization is not enabled for the profile");

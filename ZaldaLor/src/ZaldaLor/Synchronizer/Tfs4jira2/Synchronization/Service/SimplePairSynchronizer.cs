@@ -131,7 +131,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Service
             List<Tuple<string, int>> remoteLinks;
             // Bit 0 of SubtaskSyncDirection selects the second argument: when it is clear, true is
             // passed. The issue key of the new Jira issue is returned.
-            var issueKey = jiraService.CreateJiraIssueFromTfs(workItem, (context.SyncProfile.SubtaskSyncDirection & 1) == 0, out remoteLinks, context, cancellationToken);
+            var issueKey = jiraService.CreateJiraIssueFromTfs(workItem, (context.SyncProfile.SubtaskSyncDirection & SubtaskSyncDirection.TfsToJira) == 0, out remoteLinks, context, cancellationToken);
             var issue = jiraService.GetIssue(issueKey, context.SyncProfile);
 
             var itemsSource = context.TfsConnector.GetItemsSource();

@@ -20,7 +20,7 @@ public class DisabledSubtasks
     {
         // Bit value 2 of SubtaskSyncDirection gates the Jira-to-TFS direction for subtasks; when
         // the issue is a subtask and that bit is clear, it is skipped and logged at Info.
-        if (issue["fields"]["issuetype"]["subtask"].Value<bool>() && (syncProfile.SubtaskSyncDirection & 2) == 0)
+        if (issue["fields"]["issuetype"]["subtask"].Value<bool>() && (syncProfile.SubtaskSyncDirection & Domain.Entity.SubtaskSyncDirection.JiraToTfs) == 0)
         {
             Log.Info($"Issue {issue["key"]} was skipped because this issue is a subtask and subtask synchronization from Jira to TFS is not enabled.");
             return false;

@@ -90,7 +90,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Services
         {
             // Without a mapping configuration the mode falls back to 2 and map-only-on-creation to
             // false.
-            var mode = fieldMappingDto.MappingConfiguration?.MappingMode ?? 2;
+            var mode = fieldMappingDto.MappingConfiguration?.MappingMode ?? FieldMapping.DEFAULT_MAPPING_MODE;
             this.syncProfileService.SetMappingMode(syncProfile, fieldMapping, mode);
             var mappingDto = synchronizationDirectionMapper.MapSynchronizationDirectionDtoToInternalModel(fieldMappingDto.Direction, fieldMappingDto.MappingConfiguration?.MapOnlyOnCreation ?? false);
             this.syncProfileService.SetMappingDirection(syncProfile,

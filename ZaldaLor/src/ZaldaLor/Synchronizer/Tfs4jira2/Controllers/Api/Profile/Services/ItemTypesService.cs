@@ -65,7 +65,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Services
 
         private void SetUpModeAndDirection(SyncProfile syncProfile, FieldMapping itemTypesMapping, ItemTypesMapping itemTypesMappingDto)
         {
-            var mode = itemTypesMappingDto.MappingConfiguration?.MappingMode ?? 2;
+            var mode = itemTypesMappingDto.MappingConfiguration?.MappingMode ?? FieldMapping.DEFAULT_MAPPING_MODE;
             this.syncProfileService.SetMappingMode(syncProfile,
                 itemTypesMapping,
                 mode);

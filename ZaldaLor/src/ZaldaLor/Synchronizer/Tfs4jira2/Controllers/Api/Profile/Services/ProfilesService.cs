@@ -334,7 +334,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Services
         {
             // When no mapping configuration is given, mode 2 is used and the map-only-on-creation
             // flag defaults to false.
-            var mode = statusesMappingDto.MappingConfiguration?.MappingMode ?? 2;
+            var mode = statusesMappingDto.MappingConfiguration?.MappingMode ?? FieldMapping.DEFAULT_MAPPING_MODE;
             syncProfileService.SetMappingMode(syncProfile, statusesMapping, mode);
             syncProfileService.SetMappingDirection(syncProfile, statusesMapping,
                 synchronizationDirectionMapper.MapSynchronizationDirectionDtoToInternalModel(
@@ -420,7 +420,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Services
 
         private void SetUpModeAndDirection(SyncProfile syncProfile, FieldMapping subtasksMapping, SubtaskMapping subtasksMappingDto)
         {
-            var mode = subtasksMappingDto.MappingConfiguration?.MappingMode ?? 2;
+            var mode = subtasksMappingDto.MappingConfiguration?.MappingMode ?? FieldMapping.DEFAULT_MAPPING_MODE;
             syncProfileService.SetMappingMode(syncProfile, subtasksMapping, mode);
             syncProfileService.SetMappingDirection(syncProfile, subtasksMapping,
                 synchronizationDirectionMapper.MapSynchronizationDirectionDtoToInternalModel(subtasksMappingDto.Direction, false));

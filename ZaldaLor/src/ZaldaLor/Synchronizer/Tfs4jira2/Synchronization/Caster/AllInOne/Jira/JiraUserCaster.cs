@@ -55,7 +55,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Jira
 			{
 				// Mode 1 resolves a TFS identity: by e-mail when the profile is on-demand Jira,
 				// otherwise by login name.
-				case 1:
+				case FieldMapping.MAPPING_MODE_CONVERT_TYPES:
 					var source = context.TfsConnector.GetUsersSource();
 					List<string> rawJiraUser;
 					TfsUserIdentity emailUserIdentity;
@@ -77,7 +77,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Jira
 					return new IntermediateFieldValue(emailUserIdentity);
 				// Mode 5 carries only the display name as a string; a value with no child tokens
 				// gives null.
-				case 5:
+				case FieldMapping.MAPPING_MODE_COPY_USER_DISPLAY_NAME:
 					var jiraDisplayName = jiraValue.Value.HasValues ? jiraValue.Value["displayName"]?.Value<string>() : null;
 					return new IntermediateFieldValue(jiraDisplayName);
 				default:
@@ -96,7 +96,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Jira
 		{
 			switch(mapping.MappingMode)
 			{
-				case 1:
+				case FieldMapping.MAPPING_MODE_CONVERT_TYPES:
 					if (syncProfile.OnDemandJira)
 					{
 						return IntermediateValueToJiraCloud(syncProfile, value, fieldMeta);
@@ -106,7 +106,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Jira
 						var result = IntermediateValueToJiraServer(syncProfile, value, fieldMeta);
 						return result;
 					}
-				case 5:
+				case FieldMapping.MAPPING_MODE_COPY_USER_DISPLAY_NAME:
 					throw new NotImplementedException("Setting user in Jira by DisplayName is not available");
 				default:
 					return ConvertUserStringToJiraValue(value.RawValue, fieldMeta);

@@ -139,7 +139,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Tfs
         /// </summary>
         private TfsCaster GetTfsCaster(SynchronizationContext context, Domain.Entity.FieldMapping mapping, Domain.Entity.JiraFieldMeta fieldMeta)
         {
-            if (mapping.MappingMode == 1 && fieldMeta.UserNameField)
+            if (mapping.MappingMode == Domain.Entity.FieldMapping.MAPPING_MODE_CONVERT_TYPES && fieldMeta.UserNameField)
             {
                 return new TfsUserCaster(context, tfsIdentityCaster);
             }

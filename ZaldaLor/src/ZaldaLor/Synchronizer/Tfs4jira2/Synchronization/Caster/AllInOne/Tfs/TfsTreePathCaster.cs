@@ -35,11 +35,11 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Tfs
             var tfsTreePath = tfsValue.ToString();
             var isFirstLevelValue = tfsTreePath.Split('\\').Length.Equals(1);
             // In mode 4 a single-segment path is the root, so it maps to empty.
-            if (tfsTreePath.Length == 0 || (isFirstLevelValue && mapping.MappingMode == 4))
+            if (tfsTreePath.Length == 0 || (isFirstLevelValue && mapping.MappingMode == FieldMapping.MAPPING_MODE_COPY_LAST_PATH_PART))
             {
                 return new IntermediateFieldValue();
             }
-            if (mapping.MappingMode == 4)
+            if (mapping.MappingMode == FieldMapping.MAPPING_MODE_COPY_LAST_PATH_PART)
             {
                 return new IntermediateFieldValue(tfsTreePath.Split('\\').Last());
             }
@@ -53,7 +53,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Tfs
             {
                 return "";
             }
-            if (mapping.MappingMode != 4)
+            if (mapping.MappingMode != FieldMapping.MAPPING_MODE_COPY_LAST_PATH_PART)
             {
                 return value.Value[0];
             }
