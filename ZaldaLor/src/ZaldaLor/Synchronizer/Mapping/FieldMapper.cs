@@ -26,7 +26,7 @@ namespace ZaldaLor.Synchronizer.Mapping
         /// </summary>
         public static bool ShouldBeUsedForJiraIssue(FieldMapping fieldMapping, bool forCreate)
         {
-            // fields without direction specification (missing flags) do not get updated - TFSJIRA-6083
+            // fields without direction specification (missing flags) do not get updated
             if (((int)fieldMapping.MappingDirection & (int)MappingDirection.TFS_To_JIRA) == 0)
             {
                 return false;

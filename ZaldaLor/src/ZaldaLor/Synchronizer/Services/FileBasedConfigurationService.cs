@@ -3,10 +3,7 @@ using System.IO;
 
 namespace ZaldaLor.Synchronizer.Services
 {
-    /// <remarks>
-    /// To be remove with TFS-2809
-    /// </remarks>
-    [Obsolete("To be remove with TFS-2809")]
+    [Obsolete("To be removed")]
     public class FileBasedConfigurationService : IFileBasedConfigurationService {
         /// <summary>
         /// Folder that holds the marker files; a setting is on when its file exists there.

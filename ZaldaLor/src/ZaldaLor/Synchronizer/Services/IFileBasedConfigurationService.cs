@@ -2,10 +2,7 @@ using System;
 
 namespace ZaldaLor.Synchronizer.Services
 {
-    /// <remarks>
-    ///     To be remove with TFS-2809
-    /// </remarks>
-    [Obsolete("To be remove with TFS-2809")]
+    [Obsolete("To be removed")]
     public interface IFileBasedConfigurationService
     {
         /// <summary>

@@ -137,7 +137,7 @@ namespace ZaldaLor.Synchronizer.Services.Initial
             }
 
             var jiraFieldsMeta = jiraService.GetCachedFieldsMetadata(context.SyncProfile, ensureFieldForMappingIncluded: null);
-            var initialSyncIssueSkipper = new SkippedIssuesAdaptorTillInitialSyncIsRefactored(
+            var initialSyncIssueSkipper = new SkippedIssuesAdaptor(
                 new SkipIssues(jiraService, fieldMapperToTfs));
             var filteredIssuesToSynchronize = filterService.FilterIssues(
                     context.SyncProfile,
@@ -349,7 +349,7 @@ namespace ZaldaLor.Synchronizer.Services.Initial
             }
 
             var jiraFieldsMeta = jiraService.GetCachedFieldsMetadata(context.SyncProfile, ensureFieldForMappingIncluded: null);
-            var initialSyncIssueSkipper = new SkippedIssuesAdaptorTillInitialSyncIsRefactored(
+            var initialSyncIssueSkipper = new SkippedIssuesAdaptor(
                 new SkipIssues(jiraService, fieldMapperToTfs));
             var issuesToSynchronize = filterService.FilterIssues(
                     context.SyncProfile,

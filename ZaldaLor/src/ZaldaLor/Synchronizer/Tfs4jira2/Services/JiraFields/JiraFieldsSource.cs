@@ -39,7 +39,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services.JiraFields
             {
                 // Status and Resolution are not fields as per REST API docs
                 // https://developer.atlassian.com/jiradev/jira-apis/jira-rest-apis/jira-rest-api-tutorials/jira-rest-api-example-create-issue#JIRARESTAPIExample-CreateIssue-Gettingcreatemetadataforprojectsandissuetypes
-                // but to avoid TFS-14176 issue we allow them to be set.
+                // but they are allowed here so that they can still be set.
                 result.Add(new KeyValuePair<string, string>("###TFS4JIRA###.JIRA.Status", "Status"));
                 result.Add(new KeyValuePair<string, string>("###TFS4JIRA###.JIRA.Resolution", "Resolution"));
             }

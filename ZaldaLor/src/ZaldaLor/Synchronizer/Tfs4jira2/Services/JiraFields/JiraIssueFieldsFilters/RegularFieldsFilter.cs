@@ -24,7 +24,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services.JiraFields.JiraIssueFieldsFil
 
             if ("com.pyxis.greenhopper.jira:gh-epic-link".Equals(custom, StringComparison.OrdinalIgnoreCase))
             {
-                return false; // TFS-17737: jira parent field ('Epic' link or 'Parent' link, depending on jira version) is always explicitly excluded. It should not be mapped to the issue's fields.
+                return false; // jira parent field ('Epic' link or 'Parent' link, depending on jira version) is always explicitly excluded. It should not be mapped to the issue's fields.
             }
 
             return field.Operations.Contains("set");

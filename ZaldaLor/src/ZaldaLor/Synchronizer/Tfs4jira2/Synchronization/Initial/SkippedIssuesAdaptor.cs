@@ -9,11 +9,11 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Initial
     /// Thin pass-through that lets the initial sync use SkipIssues without depending on it
     /// directly.
     /// </summary>
-    public class SkippedIssuesAdaptorTillInitialSyncIsRefactored
+    public class SkippedIssuesAdaptor
     {
         private readonly SkipIssues skipIssues;
         
-        public SkippedIssuesAdaptorTillInitialSyncIsRefactored(SkipIssues skipIssues)
+        public SkippedIssuesAdaptor(SkipIssues skipIssues)
         {
             this.skipIssues = skipIssues;
         }
