@@ -53,7 +53,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services
 		{
 			var synchronizerGuid = applicationSettingsService.SynchronizerGuid;
 
-			var encryptedJiraEmaill = applicationSettingsService.GetSetting(AppSettingsJiraEmail);
+			var jiraEmail = applicationSettingsService.GetSetting(AppSettingsJiraEmail);
 			var encryptedJiraToken = applicationSettingsService.GetSetting(AppSettingsJiraToken);
 			var encryptedMigrationToken = applicationSettingsService.GetSetting(AppSettingsMigrationToken);
 			// Only the exact text "True", which bool.ToString writes on save, turns the flag on; a
@@ -62,7 +62,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services
 
 			return new MigrationSettings
 			{
-				JiraEmail = encryptedJiraEmaill,
+				JiraEmail = jiraEmail,
 				JiraToken = cryptoService.DecodeSynchronizerPassword(encryptedJiraToken, synchronizerGuid),
 				MigrationToken = cryptoService.DecodeSynchronizerPassword(encryptedMigrationToken, synchronizerGuid),
 				EnableMigratedProfiles = enableMigratedProfiles
@@ -97,7 +97,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services
 				throw new Exception("Migration token is invalid or has expired. Generate a new token in Jira cloud - TFS4JIRA settings", e);
 			}
 
-			string encryptedJiraEmail = migrationSettings.JiraEmail;
+			string jiraEmail = migrationSettings.JiraEmail;
 			// Tokens are encoded with the synchronizer GUID, matching the decoding in
 			// GetMigrationSettings; the email is saved unencoded.
 			string encryptedJiraToken = cryptoService.EncodeSynchronizerPassword(migrationSettings.JiraToken, synchronizerGuid);
@@ -108,7 +108,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services
 			try
 			{
 				Log.Debug("Saving migration application settings to the database");
-				applicationSettingsService.SetSettings(new KeyValuePair<string, string>(AppSettingsJiraEmail, encryptedJiraEmail),
+				applicationSettingsService.SetSettings(new KeyValuePair<string, string>(AppSettingsJiraEmail, jiraEmail),
 					new KeyValuePair<string, string>(AppSettingsJiraToken, encryptedJiraToken),
 					new KeyValuePair<string, string>(AppSettingsMigrationToken, encryptedMigrationToken),
 					new KeyValuePair<string, string>(AppSettingsEnableMigratedProfiles, enableMigratedProfiles));

@@ -144,12 +144,12 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization
             var jiraSynchronizedWorkItemCaster = new JiraSynchronizedWorkItemCaster(synchronizationContext.SynchronizationProfile);
             var tfsSynchronizedIssueCaster = new TfsSynchronizedIssueCaster();
             var itemsLinkEnricher = new ItemsLinkEnricher(jiraSource, jiraSynchronizedWorkItemCaster, tfsSynchronizedIssueCaster);
-            var knowItemsLinksService = new KnownItemsLinksService(new KnownItemsLinksFacade());
-            var itemsLinksMerger = new ItemsLinksMergerer(knowItemsLinksService, synchronizationContext.SynchronizationProfile, itemsLinkEnricher);
+            var knownItemsLinksService = new KnownItemsLinksService(new KnownItemsLinksFacade());
+            var itemsLinksMerger = new ItemsLinksMergerer(knownItemsLinksService, synchronizationContext.SynchronizationProfile, itemsLinkEnricher);
             var jiraLinksCaster = new JiraLinksCaster(synchronizationContext.SynchronizationProfile);
             var tfsLinksCaster = new TfsLinksCaster(synchronizationContext.SynchronizationProfile);
-            var jiraLinksSynchronizer = new JiraLinksSynchronizer(jiraSink, knowItemsLinksService, jiraLinksCaster, synchronizationContext.SynchronizationProfile);
-            var tfsLinksSynchronizer = new TfsLinksSynchronizer(knowItemsLinksService, tfsLinksCaster, synchronizationContext.SynchronizationProfile);
+            var jiraLinksSynchronizer = new JiraLinksSynchronizer(jiraSink, knownItemsLinksService, jiraLinksCaster, synchronizationContext.SynchronizationProfile);
+            var tfsLinksSynchronizer = new TfsLinksSynchronizer(knownItemsLinksService, tfsLinksCaster, synchronizationContext.SynchronizationProfile);
             var jiraLinksFilter = new JiraLinksFilter(synchronizationContext.SynchronizationProfile);
             var tfsLinksFilter = new TfsLinksFilter();
             return new LinksSynchronization(jiraSource, itemsLinksMerger, jiraLinksSynchronizer, tfsLinksSynchronizer, jiraLinksFilter, tfsLinksFilter, tfsLinksCaster, jiraLinksCaster, itemsLinkEnricher);
@@ -162,9 +162,9 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization
         {
             var jiraSynchronizedWorkItemCaster = new JiraSynchronizedWorkItemCaster(synchronizationProfile);
             var tfsSynchronizedIssueCaster = new TfsSynchronizedIssueCaster();
-            var knowItemsLinksService = new KnownHierarchyLinksService();
-            var jiraToTfsHierarchySynchronizer = new JiraToTfsHierarchySynchronizer(jiraSource, tfsSink, jiraSynchronizedWorkItemCaster, knowItemsLinksService);
-            var tfsToJiraHierarchySynchronizer = new TfsToJiraHierarchySynchronizer(jiraSource, tfsSource, jiraSink, tfsSynchronizedIssueCaster, knowItemsLinksService);
+            var knownHierarchyLinksService = new KnownHierarchyLinksService();
+            var jiraToTfsHierarchySynchronizer = new JiraToTfsHierarchySynchronizer(jiraSource, tfsSink, jiraSynchronizedWorkItemCaster, knownHierarchyLinksService);
+            var tfsToJiraHierarchySynchronizer = new TfsToJiraHierarchySynchronizer(jiraSource, tfsSource, jiraSink, tfsSynchronizedIssueCaster, knownHierarchyLinksService);
             return new HierarchySynchronizer(jiraToTfsHierarchySynchronizer, tfsToJiraHierarchySynchronizer);
         }
 

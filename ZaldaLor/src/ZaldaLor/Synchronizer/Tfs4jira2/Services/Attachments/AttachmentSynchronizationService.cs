@@ -138,11 +138,11 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services.Attachments
             // Join and Where are lazy, so this is evaluated only when SavePairing enumerates it.
             // That happens after CreateAttachmentsAsync, so attachments created in this run can be
             // matched and paired.
-            var pairPmatchingProps = FindAttachmentsInTfsToPair(jiraAttachments, workItem.AttachmentCollection, attachmentPairs);
+            var pairsMatchedByFileProps = FindAttachmentsInTfsToPair(jiraAttachments, workItem.AttachmentCollection, attachmentPairs);
 
             // Union drops pairs that compare equal under AttachmentPair's equality, so pairs
             // stored earlier are not saved twice.
-            await attachmentsPairingService.SavePairing(issue.Key, attachmentPairs.Union(pairPmatchingProps), context.SynchronizationProfile, cancellationToken);
+            await attachmentsPairingService.SavePairing(issue.Key, attachmentPairs.Union(pairsMatchedByFileProps), context.SynchronizationProfile, cancellationToken);
             Log.Debug("    synced " + count + " attachments");
 
             return new AttachmentSyncResult(count, attachmentsSizes);
@@ -232,7 +232,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services.Attachments
 
             // Matches are gathered into a list before uploading so that pairs for newly uploaded
             // files can be appended and saved together.
-            var pairPropsMatchingedByFileProps = FindAttachmentsInJiraToPair(issue.Attachments, workItem.AttachmentCollection, attachmentPairs).ToList();
+            var pairsMatchedByFileProps = FindAttachmentsInJiraToPair(issue.Attachments, workItem.AttachmentCollection, attachmentPairs).ToList();
 
             foreach (var attachment in FindAttachmentsMissingInJira(issue.Attachments, workItem.AttachmentCollection, attachmentPairs))
             {
@@ -241,13 +241,13 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services.Attachments
                 // next run.
                 if (TryPostAttachmentToJira(issue.Key, attachment, syncProfile, out jiraAttachmentId))
                 {
-                    pairPropsMatchingedByFileProps.Add(new AttachmentPair(jiraAttachmentId, attachment.Id));
+                    pairsMatchedByFileProps.Add(new AttachmentPair(jiraAttachmentId, attachment.Id));
                     attachmentsCount += 1;
                     attachmentsSizes.Add(attachment.SizeInBytes);
                 }
             }
 
-            await attachmentsPairingService.SavePairing(issue.Key, attachmentPairs.Union(pairPropsMatchingedByFileProps), syncProfile, cancellationToken).ConfigureAwait(false);
+            await attachmentsPairingService.SavePairing(issue.Key, attachmentPairs.Union(pairsMatchedByFileProps), syncProfile, cancellationToken).ConfigureAwait(false);
             return new AttachmentSyncResult(attachmentsCount, attachmentsSizes);
         }
 

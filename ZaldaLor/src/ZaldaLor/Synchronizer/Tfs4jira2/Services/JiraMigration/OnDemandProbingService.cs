@@ -67,11 +67,11 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services.JiraMigration
             try
             {
                 Log.Debug("Call for action for OnDemand started");
-                var commandType = await onDemandCommandSource.GetCommandForSynchronizer(auth, cancellationToken).ConfigureAwait(false);
-                migrationId = commandType.MigrationId;
-                if (commands.ContainsKey(commandType.CommandType))
+                var command = await onDemandCommandSource.GetCommandForSynchronizer(auth, cancellationToken).ConfigureAwait(false);
+                migrationId = command.MigrationId;
+                if (commands.ContainsKey(command.CommandType))
                 {
-                    await commands[commandType.CommandType].ProcessCommand(commandType.MigrationId, auth, cancellationToken).ConfigureAwait(false);
+                    await commands[command.CommandType].ProcessCommand(command.MigrationId, auth, cancellationToken).ConfigureAwait(false);
                 }
                 else
                 {

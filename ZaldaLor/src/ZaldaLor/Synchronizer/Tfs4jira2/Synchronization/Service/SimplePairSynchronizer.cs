@@ -77,7 +77,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Service
             Log.Debug($"Processing Jira issue / TFS work item pair: {issueKey}, #{id} (force={pair.IsMarkedForForcedSynchronization}, direction={direction.ToString()})");
 
             // Filled by the Jira to Azure DevOps update but not read afterwards in this method.
-            var remoteLinks = new List<Tuple<string, int>>();
+            var createdSubPairs = new List<Tuple<string, int>>();
 
             try
             {
@@ -91,7 +91,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Service
                 {
                     Log.Debug($"Synchronizing Jira -> TFS");
 
-                    await tfsService.UpdateWorkItemAsync(issue, context, remoteLinks, cancellationToken).ConfigureAwait(false);
+                    await tfsService.UpdateWorkItemAsync(issue, context, createdSubPairs, cancellationToken).ConfigureAwait(false);
                 }
                 else if (direction == SynchronizationDirection.TfsToJira)
                 {
@@ -128,10 +128,10 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Service
         {
             Log.Debug("Processing not linked TFS work item: " + workItem.Id);
 
-            List<Tuple<string, int>> remoteLinks;
+            List<Tuple<string, int>> createdSubPairs;
             // Bit 0 of SubtaskSyncDirection selects the second argument: when it is clear, true is
             // passed. The issue key of the new Jira issue is returned.
-            var issueKey = jiraService.CreateJiraIssueFromTfs(workItem, (context.SyncProfile.SubtaskSyncDirection & SubtaskSyncDirection.TfsToJira) == 0, out remoteLinks, context, cancellationToken);
+            var issueKey = jiraService.CreateJiraIssueFromTfs(workItem, (context.SyncProfile.SubtaskSyncDirection & SubtaskSyncDirection.TfsToJira) == 0, out createdSubPairs, context, cancellationToken);
             var issue = jiraService.GetIssue(issueKey, context.SyncProfile);
 
             var itemsSource = context.TfsConnector.GetItemsSource();
@@ -150,7 +150,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Service
         {
             Log.Debug("Processing not linked Jira issue: " + issueKey);
 
-            var remoteLinks = new List<Tuple<string, int>>();
+            var createdSubPairs = new List<Tuple<string, int>>();
             var issue = jiraService.GetIssue(issueKey, context.SyncProfile);
 
             // The service may return null for a missing issue; this turns that into a clear error
@@ -160,7 +160,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Service
                 throw new InvalidOperationException("Jira issue " + issueKey + " linked with no TFS work item not found");
             }
 
-            var workItem = tfsService.CreateTfsWorkItemFromIssue(issue, context, ref remoteLinks, cancellationToken);
+            var workItem = tfsService.CreateTfsWorkItemFromIssue(issue, context, ref createdSubPairs, cancellationToken);
             // Reloaded because creating the work item updates the issue.
             issue = jiraService.GetIssue(issueKey, context.SyncProfile);
 

@@ -50,12 +50,12 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Sources
 
             // True when the field exists; despite the variable name, false means the field is
             // missing.
-            var fieldNotExistOnScreen = issueTypeMeta.JiraIssueFieldCreateMetas.Any(meta => meta.Id == fieldId);
-            if (!fieldNotExistOnScreen)
+            var fieldExistsOnScreen = issueTypeMeta.JiraIssueFieldCreateMetas.Any(meta => meta.Id == fieldId);
+            if (!fieldExistsOnScreen)
             {
                 Log.Warn($"Jira '{issueType}' issue type does not contain field '{fieldId}'. Field '{fieldId}' may not be associated with the appropriate screen in Jira.");
             }
-            return fieldNotExistOnScreen;
+            return fieldExistsOnScreen;
         }
 
         private JiraCreateMeta GetCreateMeta(SyncProfile syncProfile)

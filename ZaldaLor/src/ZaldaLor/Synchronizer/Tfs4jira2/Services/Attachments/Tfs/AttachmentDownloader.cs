@@ -44,15 +44,15 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services.Attachments.Tfs
             ValidateFileName(fileName);
             // Any existing file with the same name is deleted first, so two attachments with the
             // same name must not be downloaded concurrently.
-            var temporaryDirectory = CreateTemporaryDirectoryForAttachment(fileName);
+            var filePath = CreateTemporaryDirectoryForAttachment(fileName);
             var authentication = GetAuthentication(platform, syncProfile);
 
             using var webClient = new WebClientWithGzipAndDeflateDecompression();
             authentication.AddTo(webClient);
-            Log.DebugFormat("Download file '" + temporaryDirectory + "' from url '" + url + "'");
-            webClient.DownloadFile(url, temporaryDirectory);
+            Log.DebugFormat("Download file '" + filePath + "' from url '" + url + "'");
+            webClient.DownloadFile(url, filePath);
 
-            return temporaryDirectory;
+            return filePath;
         }
 
         /// <summary>

@@ -115,12 +115,12 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.FieldMappings
             // selectable Jira fields.
             ISet<string> jiraFieldsToSkip = new System.Collections.Generic.HashSet<string> { "###TFS4JIRA###.JIRA.Status", "issuetype", "###TFS4JIRA###.JIRA.subtask.issuetype" };
             // Built once so every mapping in the list is checked against the same profile view.
-            SynchronizationProfile profileTransation = new SynchronizationProfile(profile);
+            SynchronizationProfile synchronizationProfile = new SynchronizationProfile(profile);
             return new FieldMappingListResponse
             {
-                Mappings = GetFieldMappingList(jiraFieldsToSkip, profileTransation),
+                Mappings = GetFieldMappingList(jiraFieldsToSkip, synchronizationProfile),
                 JiraFieldsNames = GetJiraFieldKeyNamePairs(jiraFieldsToSkip, profile),
-                TfsFieldsNames = GetTfsFieldKeyNamePairs(profileTransation, cancellationToken)
+                TfsFieldsNames = GetTfsFieldKeyNamePairs(synchronizationProfile, cancellationToken)
             };
         }
 

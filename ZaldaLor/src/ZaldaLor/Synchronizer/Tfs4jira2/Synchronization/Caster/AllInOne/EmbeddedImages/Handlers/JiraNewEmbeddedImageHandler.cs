@@ -39,20 +39,20 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Embedd
 		{
 			string fileName = HttpUtility.UrlDecode(urlEncodedFileName);
 
-			string urlPrefix;
+			string attachmentUrl;
 			// A link already absolute on the profile's Jira host is used as is. Anything else is
 			// treated as relative and prefixed with the base URL.
 			if (jiraUrl.Contains(context.SynchronizationProfile.JiraUrl)
 			    && IsOnJiraServer(jiraUrl, context.SynchronizationProfile.JiraUrl))
 			{
-				urlPrefix = jiraUrl;
+				attachmentUrl = jiraUrl;
 			}
 			else
 			{
-				urlPrefix = context.SynchronizationProfile.JiraUrl + jiraUrl;
+				attachmentUrl = context.SynchronizationProfile.JiraUrl + jiraUrl;
 			}
 
-			string filePath = attachmentDownloader.SaveTfsAttachmentContents(urlPrefix, fileName, context.SynchronizationProfile, Platform.Jira);
+			string filePath = attachmentDownloader.SaveTfsAttachmentContents(attachmentUrl, fileName, context.SynchronizationProfile, Platform.Jira);
 			tfsAttachmentUploader.PostAttachmentToTfs(workItem, filePath, context, CancellationToken.None, true);
 			
 			// Relies on the upload having added an attachment under the decoded file name; First
