@@ -44,8 +44,8 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Migrations.UserMappings
             // Missing values become empty strings, never null. The user name is overwritten with
             // the value the tracker returns.
             userMapping.JiraAccountId = jiraUserInfo.AccountId.Match(accountId => accountId, () => String.Empty);
-            userMapping.JiraDisplayName = jiraUserInfo.DisplayName.Match(accountId => accountId, () => String.Empty);
-            userMapping.JiraUsername = jiraUserInfo.UserName.Match(accountId => accountId, () => String.Empty);
+            userMapping.JiraDisplayName = jiraUserInfo.DisplayName.Match(displayName => displayName, () => String.Empty);
+            userMapping.JiraUsername = jiraUserInfo.UserName.Match(username => username, () => String.Empty);
         }
 
         public void PropagateJustJiraUsername(UserMapping userMapping)

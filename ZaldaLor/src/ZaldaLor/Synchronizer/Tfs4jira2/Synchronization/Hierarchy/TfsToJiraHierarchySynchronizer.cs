@@ -102,7 +102,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Hierarchy
 
 	        //find parent issue key
 	        var parentIssueKey = parentWorkItemId
-		        .Bind(parentKey => GetSynchronizedIssueKeyForWorkItem(parentKey, context.SynchronizationProfile, cancellationToken).SynchronouslyGetResult());
+		        .Bind(workItemId => GetSynchronizedIssueKeyForWorkItem(workItemId, context.SynchronizationProfile, cancellationToken).SynchronouslyGetResult());
 
 	        // Fetched before the comparison because every branch that records a link needs the
 	        // parent issue's key from this model.

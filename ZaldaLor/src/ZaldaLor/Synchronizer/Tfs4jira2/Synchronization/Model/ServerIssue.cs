@@ -79,20 +79,20 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Model
         public JToken GetCommentsAsJToken()
         {
             var comments = IssueSourceJToken["fields"]["comment"]["comments"] as JArray;
-            var commentsCustom = IssueSourceJToken["renderedFields"]["comment"]["comments"] as JArray;
-            if (comments == null || commentsCustom == null)
+            var renderedComments = IssueSourceJToken["renderedFields"]["comment"]["comments"] as JArray;
+            if (comments == null || renderedComments == null)
             {
                 throw new SynchronizationException($"Could not get comments from issue {Key} JToken");
             }
 
             // Assumes that rendered and raw comments line up index by index. A shorter raw array
             // throws.
-            for (int i = 0; i < commentsCustom.Count; i++)
+            for (int i = 0; i < renderedComments.Count; i++)
             {
-                commentsCustom[i]["createdDateTimeIso"] = comments[i]["created"];
+                renderedComments[i]["createdDateTimeIso"] = comments[i]["created"];
             }
 
-            return commentsCustom;
+            return renderedComments;
         }
 
         protected override Option<string> GetParent(JToken issueJToken)

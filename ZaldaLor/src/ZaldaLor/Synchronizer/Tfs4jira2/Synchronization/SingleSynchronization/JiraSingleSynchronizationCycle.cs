@@ -61,19 +61,19 @@ public class JiraSingleSynchronizationCycle
     {
         // Each stage is lazy; CatchExceptions turns per-item exceptions into Either values, so one
         // failing issue does not stop the others.
-        int value = ZaldaLor.Synchronizer.Tfs4jira2.Extensions.SkipExceptions.CatchExceptions(
+        int synchronizedCount = ZaldaLor.Synchronizer.Tfs4jira2.Extensions.SkipExceptions.CatchExceptions(
                 (await jiraService.GetAllIssuesToSyncAsync(context.SyncProfile.LastSuccessfulScan, context, cancellationToken).ConfigureAwait(continueOnCapturedContext: false))
-                    .Filter((System.Func<Newtonsoft.Json.Linq.JToken, bool>)((Newtonsoft.Json.Linq.JToken issue) => skipIssues.ShouldKeep(issue, context, cancellationToken)))
-                    .Filter((System.Func<Newtonsoft.Json.Linq.JToken, bool>)((Newtonsoft.Json.Linq.JToken issue) => issueCustomField.VerifyCustomField(issue)))
+                    .Filter(issue => skipIssues.ShouldKeep(issue, context, cancellationToken))
+                    .Filter(issue => issueCustomField.VerifyCustomField(issue))
                     .Select((Newtonsoft.Json.Linq.JToken issue) => new ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.IssueWorkItemPair(context, issue, jiraService, analytics, isMarkedForForcedSynchronization: false, cancellationToken))
-                    .Append((IEnumerable<ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.IssueWorkItemPair>)forcedSynchronization.GetIssuesMarkedForForcedSynchronization(cancellationToken))
-                    .Filter((System.Func<ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.IssueWorkItemPair, bool>)((ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.IssueWorkItemPair pair) => duplicateIssues.NotADuplicate(pair.Issue)))
-                    .Filter((System.Func<ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.IssueWorkItemPair, bool>)((ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.IssueWorkItemPair pair) => issueFilter.NotInFilter(pair.Issue)))
-                    .Filter((System.Func<ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.IssueWorkItemPair, bool>)((ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.IssueWorkItemPair pair) => disabledSubtasks.NotASubtaskForDisabledSubtaskSync(pair.Issue)))
-                    .Filter((System.Func<ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.IssueWorkItemPair, bool>)((ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.IssueWorkItemPair pair) => enabledSubtasks.ParentInSyncedProjectForSubtasks(pair.Issue, context, cancellationToken)))
-                    .Filter((System.Func<ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.IssueWorkItemPair, bool>)((ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.IssueWorkItemPair pair) => issueWorkItemRelation.IssueWorkItemLinkIsCorrect(pair)))
-                    .Filter((System.Func<ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.IssueWorkItemPair, bool>)((ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.IssueWorkItemPair pair) => referencedWorkItem.WorkItemInSyncedProject(pair)))
-                    .Filter((System.Func<ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.IssueWorkItemPair, bool>)((ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.IssueWorkItemPair pair) => issueDirectionOfSynchronization.NewerInJira(pair, context)))
+                    .Append(forcedSynchronization.GetIssuesMarkedForForcedSynchronization(cancellationToken))
+                    .Filter(pair => duplicateIssues.NotADuplicate(pair.Issue))
+                    .Filter(pair => issueFilter.NotInFilter(pair.Issue))
+                    .Filter(pair => disabledSubtasks.NotASubtaskForDisabledSubtaskSync(pair.Issue))
+                    .Filter(pair => enabledSubtasks.ParentInSyncedProjectForSubtasks(pair.Issue, context, cancellationToken))
+                    .Filter(pair => issueWorkItemRelation.IssueWorkItemLinkIsCorrect(pair))
+                    .Filter(pair => referencedWorkItem.WorkItemInSyncedProject(pair))
+                    .Filter(pair => issueDirectionOfSynchronization.NewerInJira(pair, context))
                     .Select(async (ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.IssueWorkItemPair pair) => await pair.SynchronizeToTfsAsync(simplePairSynchronizer, context, cancellationToken).ConfigureAwait(continueOnCapturedContext: false))
                     .Select((Task<ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.IssueWorkItemPair> pair) => pair.GetAwaiter().GetResult()))
             .Select((LanguageExt.Either<System.Exception, ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.IssueWorkItemPair> either) => either.Match(delegate(ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.IssueWorkItemPair syncPair)
@@ -85,6 +85,6 @@ public class JiraSingleSynchronizationCycle
                 synchronizationLog.SaveSyncError(ex);
             }))
             .Count();
-        Log.Debug($"Synchronized {value} issues to workitems.");
+        Log.Debug($"Synchronized {synchronizedCount} issues to workitems.");
     }
 }

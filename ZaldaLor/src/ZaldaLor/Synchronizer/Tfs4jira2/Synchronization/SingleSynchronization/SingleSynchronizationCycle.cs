@@ -63,7 +63,7 @@ public class SingleSynchronizationCycle
     private void SynchronizeWorkItems(SynchronizationContext context, CancellationToken cancellationToken)
     {
         var workItems = context.TfsConnector.GetItemsSource().GetWorkItemsToSync(cancellationToken);
-        int value = filterService.FilterWorkItems(context.SyncProfile, synchronizationService.RemoveWorkitemsToSkip(workItems, context, cancellationToken))
+        int synchronizedCount = filterService.FilterWorkItems(context.SyncProfile, synchronizationService.RemoveWorkitemsToSkip(workItems, context, cancellationToken))
             .Filter(workItem => tfsSubtaskFilter.ShouldKeep(workItem, context, cancellationToken))
             .Select(workItem => new IssueWorkItemPair(context, workItem, jiraService, analytics, isMarkedForForcedSynchronization: false, cancellationToken))
             .Append(forcedSynchronization.GetWorkItemsMarkedForForcedSynchronization(cancellationToken))
@@ -78,7 +78,7 @@ public class SingleSynchronizationCycle
                 syncPair => synchronizationLog.SaveSynchronizationSuccess(context.SyncProfile, syncPair.Issue, syncPair.TfsWorkItem),
                 ex => synchronizationLog.SaveSyncError(ex)))
             .Count();
-        Log.Debug($"Synchronized {value} workitems to issues.");
+        Log.Debug($"Synchronized {synchronizedCount} workitems to issues.");
     }
 
     /// <summary>

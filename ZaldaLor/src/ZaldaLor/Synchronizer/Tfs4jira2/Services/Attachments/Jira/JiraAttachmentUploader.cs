@@ -49,7 +49,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services.Attachments.Jira
 
                 // The X-Atlassian-Token "nocheck" header is required by Jira for multipart
                 // attachment uploads, otherwise the request is rejected by its XSRF check.
-                Action<HttpWebRequest> headers = r =>
+                Action<HttpWebRequest> configureRequest = r =>
                 {
                     BasicAuth.Create(syncProfile.JiraUser, syncProfile.JiraPassword).AddTo(r);
                     r.Headers["X-Atlassian-Token"] = "nocheck";
@@ -58,7 +58,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services.Attachments.Jira
                 var formItems = new Dictionary<string,string>();
                 formItems.Add("file", "file://" + filePath);
 
-                using (var response = FormUpload.multipartFormDataPost(URL, headers, formItems))
+                using (var response = FormUpload.multipartFormDataPost(URL, configureRequest, formItems))
                 {
                     // Only 200 counts as success; any other status is turned into an exception and
                     // ends in the warning log.

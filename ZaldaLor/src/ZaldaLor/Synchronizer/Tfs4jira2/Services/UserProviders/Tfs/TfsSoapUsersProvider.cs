@@ -63,7 +63,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services.UserProviders.Tfs
                 .Where(identity => !identity.IsContainer)
                 .ToArray()
                 .GroupBy(identity => identity.DisplayName)
-                .SelectMany(identity => identity, TransformIdentityToUserToMap);
+                .SelectMany(group => group, TransformIdentityToUserToMap);
         }
 
         private string ResolveProjectCollectionGroupName(string tfsCollection)

@@ -92,10 +92,10 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Services
             // false.
             var mode = fieldMappingDto.MappingConfiguration?.MappingMode ?? FieldMapping.DEFAULT_MAPPING_MODE;
             this.syncProfileService.SetMappingMode(syncProfile, fieldMapping, mode);
-            var mappingDto = synchronizationDirectionMapper.MapSynchronizationDirectionDtoToInternalModel(fieldMappingDto.Direction, fieldMappingDto.MappingConfiguration?.MapOnlyOnCreation ?? false);
+            var mappingDirection = synchronizationDirectionMapper.MapSynchronizationDirectionDtoToInternalModel(fieldMappingDto.Direction, fieldMappingDto.MappingConfiguration?.MapOnlyOnCreation ?? false);
             this.syncProfileService.SetMappingDirection(syncProfile,
                 fieldMapping,
-                mappingDto);
+                mappingDirection);
         }
     }
 }

@@ -43,16 +43,16 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Tfs
                 return new IntermediateFieldValue();
             }
 
-            string stepsInMarkup = tfsValue.ToString();
+            string stepsXml = tfsValue.ToString();
             // An empty steps value still produces an empty table, so the Jira side keeps the table
             // layout that the reverse conversion checks for.
-            if (stepsInMarkup.Length == 0)
+            if (stepsXml.Length == 0)
             {
                 var markupFromStepsTable = stepsConverter.ConvertToEmptyStepsTable();
                 return new IntermediateFieldValue(new List<string> { markupFromStepsTable }, markupFromStepsTable, -1);
             }
 
-            string markup = stepsConverter.Convert(stepsInMarkup);
+            string markup = stepsConverter.Convert(stepsXml);
             return new IntermediateFieldValue(new List<string> { markup }, markup, -1);
         }
 

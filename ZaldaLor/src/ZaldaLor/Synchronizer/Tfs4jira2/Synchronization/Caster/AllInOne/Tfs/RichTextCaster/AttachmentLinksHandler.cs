@@ -34,40 +34,40 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Tfs.Ri
         private void ReplaceAttributesForTag(HtmlDocument document, string tagName, string attributeName)
         {
             // SelectNodes returns null rather than an empty collection when no node matches.
-            HtmlNodeCollection imgs = document.DocumentNode.SelectNodes("//" + tagName);
-            if (imgs == null)
+            HtmlNodeCollection nodes = document.DocumentNode.SelectNodes("//" + tagName);
+            if (nodes == null)
             {
                 return;
             }
 
-            foreach (var img in imgs)
+            foreach (var node in nodes)
             {
-                ReplaceAttributeValue(img, attributeName);
+                ReplaceAttributeValue(node, attributeName);
             }
         }
 
-        private void ReplaceAttributeValue(HtmlNode imgNode, string attributeName)
+        private void ReplaceAttributeValue(HtmlNode node, string attributeName)
         {
-            var urlAttribute = imgNode.Attributes[attributeName];
+            var urlAttribute = node.Attributes[attributeName];
             // The URL is decoded before matching so encoded names compare equal to attachment
             // names. A missing attribute decodes to null and is skipped.
-            string anotherUrl = HttpUtility.UrlDecode(urlAttribute?.Value);
+            string decodedUrl = HttpUtility.UrlDecode(urlAttribute?.Value);
 
-            if (anotherUrl == null)
+            if (decodedUrl == null)
             {
                 return;
             }
 
             // Group 2 is the file name after the "<digits>/<digits>_" prefix, for example
             // "/secure/attachment/12/34_a b.png" gives "a b.png".
-            var regex = Regex.Match(anotherUrl, @"(\/secure\/attachment\/[\d]+\/[\d]+_)([^""]+)");
+            var match = Regex.Match(decodedUrl, @"(\/secure\/attachment\/[\d]+\/[\d]+_)([^""]+)");
 
-            if (!regex.Success)
+            if (!match.Success)
             {
                 return;
             }
 
-            string attachmentName = regex.Groups[2].ToString();
+            string attachmentName = match.Groups[2].ToString();
 
             // When no attachment matches, the original URL is kept.
             GetTfsAttachmentUriByName(attachmentName).IfSome(uri => urlAttribute.Value = uri.ToString());
