@@ -14,12 +14,12 @@ public class DuplicateIssues
     {
         // First occurrence wins: the key is recorded only after the check, so a repeat returns
         // false without side effects.
-        string value = issue["key"].Value<string>();
-        if (proccessedIssueKeys.Contains(value))
+        string issueKey = issue["key"].Value<string>();
+        if (proccessedIssueKeys.Contains(issueKey))
         {
             return false;
         }
-        proccessedIssueKeys.Add(value);
+        proccessedIssueKeys.Add(issueKey);
         return true;
     }
 }

@@ -21,9 +21,9 @@ public class IssueCustomField
         // "no linked work item".
         if (issue["fields"][syncProfile.JiraTfsCustomFieldId] == null)
         {
-            string text = $"Jira Issue {issue["key"].Value<string>()} of type {issue["fields"]["issuetype"]["name"]}, ";
-            string text2 = text + "has no tfs id custom field :" + syncProfile.JiraTfsCustomFieldId + " for related work item id.";
-            throw new JiraIssueSynchronizationException(issue, new ZaldaLor.Synchronizer.Exceptions.SynchronizationException(text2, ZaldaLor.Synchronizer.Domain.Entity.SynchronizationDirection.JiraToTfs));
+            string messagePrefix = $"Jira Issue {issue["key"].Value<string>()} of type {issue["fields"]["issuetype"]["name"]}, ";
+            string message = messagePrefix + "has no tfs id custom field :" + syncProfile.JiraTfsCustomFieldId + " for related work item id.";
+            throw new JiraIssueSynchronizationException(issue, new ZaldaLor.Synchronizer.Exceptions.SynchronizationException(message, ZaldaLor.Synchronizer.Domain.Entity.SynchronizationDirection.JiraToTfs));
         }
         return true;
     }

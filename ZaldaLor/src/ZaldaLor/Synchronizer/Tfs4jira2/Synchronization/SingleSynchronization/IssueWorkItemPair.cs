@@ -68,10 +68,10 @@ public class IssueWorkItemPair
             string issueKey = issue["key"].Value<string>();
             // ToString on a JSON null token yields an empty string, which Construct treats as "no
             // work item yet".
-            Newtonsoft.Json.Linq.JToken obj = issue["fields"][context.SyncProfile.JiraTfsCustomFieldId];
-            // A missing field makes obj null and this throws NullReferenceException;
+            Newtonsoft.Json.Linq.JToken workItemIdToken = issue["fields"][context.SyncProfile.JiraTfsCustomFieldId];
+            // A missing field makes workItemIdToken null and this throws NullReferenceException;
             // VerifyCustomField runs earlier in the cycle to exclude that case.
-            string workItemId = obj.ToString();
+            string workItemId = workItemIdToken.ToString();
             Construct(issueKey, workItemId, isMarkedForForcedSynchronization, jiraService, context, cancellationToken);
         }
         catch (ZaldaLor.Synchronizer.Exceptions.SynchronizationException inner)

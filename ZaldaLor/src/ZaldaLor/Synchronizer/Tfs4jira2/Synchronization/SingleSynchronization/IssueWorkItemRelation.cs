@@ -22,16 +22,16 @@ public class IssueWorkItemRelation
         {
             return true;
         }
-        LanguageExt.Option<string> option = TfsSynchronizedIssueCaster.GetJiraIssueKeyFromWorkItem(pair.TfsWorkItem, syncProfile);
-        if (option.IsNone)
+        LanguageExt.Option<string> issueKeyFromWorkItem = TfsSynchronizedIssueCaster.GetJiraIssueKeyFromWorkItem(pair.TfsWorkItem, syncProfile);
+        if (issueKeyFromWorkItem.IsNone)
         {
             return true;
         }
         // A work item pointing back to a different key means two issues claim one work item, for
         // example after an issue was cloned, so syncing would overwrite the wrong item.
-        if (!pair.IssueKey.Equals(option.ValueUnsafe()))
+        if (!pair.IssueKey.Equals(issueKeyFromWorkItem.ValueUnsafe()))
         {
-            throw new ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.SyncPairSynchronizationException(pair, new ZaldaLor.Synchronizer.Exceptions.SynchronizationException("Issue " + pair.IssueKey + " points to " + pair.WorkItemId + ", but the workitem points to " + option.ValueUnsafe() + "!!! Foul play suspected. Was the issue cloned?", ZaldaLor.Synchronizer.Domain.Entity.SynchronizationDirection.JiraToTfs));
+            throw new ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.SingleSynchronization.SyncPairSynchronizationException(pair, new ZaldaLor.Synchronizer.Exceptions.SynchronizationException("Issue " + pair.IssueKey + " points to " + pair.WorkItemId + ", but the workitem points to " + issueKeyFromWorkItem.ValueUnsafe() + "!!! Foul play suspected. Was the issue cloned?", ZaldaLor.Synchronizer.Domain.Entity.SynchronizationDirection.JiraToTfs));
         }
         return true;
     }
