@@ -2,7 +2,6 @@ using System.IO;
 using System.Net.Http;
 using System.Security.Cryptography;
 using SynchronizationProfile = ZaldaLor.Synchronizer.Domain.SynchronizationProfile;
-using JiraAttUploadResult = Newtonsoft.Json.Linq.JToken;
 
 namespace ZaldaLor.Synchronizer.Tfs4jira2.Services.Attachments.Jira
 {
