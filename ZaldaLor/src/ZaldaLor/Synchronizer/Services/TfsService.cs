@@ -181,8 +181,7 @@ namespace ZaldaLor.Synchronizer.Services
                         // carries the display name. If no type matches, an empty string is passed.
                         var workItemTypes = context.TfsConnector.GetWorkItemTypesSource().GetWorkItemTypes(cancellationToken).SynchronouslyGetResult();
                         var workitemType = workItemTypes.FirstOrDefault(itemType => itemType.Name.Equals(workItem.TypeName))?.ReferenceName ?? string.Empty;
-                        var foling = context.TfsConnector.GetItemsSink().DeleteAsync(workItem.Id, workitemType, cancellationToken);
-                        foling.SynchronouslyGetResult();
+                        context.TfsConnector.GetItemsSink().DeleteAsync(workItem.Id, workitemType, cancellationToken).SynchronouslyGetResult();
                     }
                     catch (Exception e)
                     {

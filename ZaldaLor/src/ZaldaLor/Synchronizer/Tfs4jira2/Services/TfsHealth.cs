@@ -181,7 +181,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Services
             // HEAD keeps the probe light because only status and headers are read. Redirects stay
             // off so the headers come from the configured URL itself, not a redirect target; this
             // is what lets the root-path check tell a wrong path apart.
-            HttpWebRequest httpWebRequest = (HttpWebRequest) WebRequest.CreateHttp(url);
+            HttpWebRequest httpWebRequest = WebRequest.CreateHttp(url);
             httpWebRequest.Method = "HEAD";
             httpWebRequest.Timeout = ConnectionsTimeoutInMiliseconds;
             httpWebRequest.AllowAutoRedirect = false;

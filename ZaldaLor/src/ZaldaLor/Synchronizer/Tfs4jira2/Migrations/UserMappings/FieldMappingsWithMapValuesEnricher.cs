@@ -48,7 +48,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Migrations.UserMappings
             var jiraUserFieldMappings = syncProfile.FieldMappings
                 .Filter(fieldMapping => fieldMapping.IsJiraFieldUserField)
                 .Filter(fieldMapping => !tfsFieldMetaSource.IsTfsUserNameField(fieldMapping, System.Threading.CancellationToken.None))
-                .Filter(fieldMapping => fieldMapping.MappingMode == (int) MappingMode.MapValue);
+                .Filter(fieldMapping => fieldMapping.MappingMode == MappingMode.MapValue);
 
             // ToList materializes the value mappings before any database writes happen.
             jiraUserFieldMappings

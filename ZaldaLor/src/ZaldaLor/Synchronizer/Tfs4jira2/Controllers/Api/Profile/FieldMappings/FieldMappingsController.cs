@@ -106,7 +106,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.FieldMappings
             }
 
             // True when any field, hidden ones included, is mapped in user mode.
-            return Ok(syncProfile.FieldMappings.Any(mapping => mapping.MappingMode == (int) FieldMappingMode.User));
+            return Ok(syncProfile.FieldMappings.Any(mapping => mapping.MappingMode == FieldMappingMode.User));
         }
 
         private FieldMappingListResponse ListFieldMappings(SyncProfile profile, CancellationToken cancellationToken)
@@ -166,12 +166,12 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.FieldMappings
 
         private bool IsValueMappingAndNoMappingDefined(FieldMapping fieldMapping)
         {
-            return (int)FieldMappingMode.Value == fieldMapping.MappingMode && fieldMapping.ValueMappings.Count == 0;
+            return FieldMappingMode.Value == fieldMapping.MappingMode && fieldMapping.ValueMappings.Count == 0;
         }
 
         private bool IsUserMapping(FieldMapping fieldMapping)
         {
-            return (int)FieldMappingMode.User == fieldMapping.MappingMode;
+            return FieldMappingMode.User == fieldMapping.MappingMode;
         }
 
         /// <summary>

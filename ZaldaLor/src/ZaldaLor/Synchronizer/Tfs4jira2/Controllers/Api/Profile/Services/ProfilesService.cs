@@ -524,7 +524,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Controllers.Api.Profile.Services
                     userMapping.JiraUsername = mapping.JiraUser;
                 }
 
-                userMapRepository.Save(Convert.ToInt32(userMappingsConfiguration.Id), userMapping);
+                userMapRepository.Save(userMappingsConfiguration.Id, userMapping);
             });
         }
     }

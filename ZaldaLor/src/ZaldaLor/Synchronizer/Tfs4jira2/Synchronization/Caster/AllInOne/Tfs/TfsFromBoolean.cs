@@ -16,7 +16,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Tfs
             }
             var boolValue = (bool)tfsValue ? "True" : "False";
             // The text is stored both as the single list entry and as the raw value.
-            return new IntermediateFieldValue(new List<string> { boolValue }, boolValue, -1);
+            return new IntermediateFieldValue(new List<string> { boolValue }, boolValue);
         }
     }
 }

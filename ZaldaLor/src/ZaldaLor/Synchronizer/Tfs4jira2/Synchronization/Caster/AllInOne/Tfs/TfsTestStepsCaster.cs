@@ -49,11 +49,11 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Tfs
             if (stepsXml.Length == 0)
             {
                 var markupFromStepsTable = stepsConverter.ConvertToEmptyStepsTable();
-                return new IntermediateFieldValue(new List<string> { markupFromStepsTable }, markupFromStepsTable, -1);
+                return new IntermediateFieldValue(new List<string> { markupFromStepsTable }, markupFromStepsTable);
             }
 
             string markup = stepsConverter.Convert(stepsXml);
-            return new IntermediateFieldValue(new List<string> { markup }, markup, -1);
+            return new IntermediateFieldValue(new List<string> { markup }, markup);
         }
 
         public object IntermediateValueToTfsValue(IntermediateFieldValue value, System.Threading.CancellationToken cancellationToken)
