@@ -44,19 +44,19 @@ namespace ZaldaLor.Synchronizer.Analytics
             var analyticsEventContentFactory = new AnalyticsEventCompressedContentFactory(new AnalyticsEventSerializer());
             var analyticsClientSender = new AnalyticsClientSender(httpClientFactory, analyticsEventContentFactory);
             // Feature switches read from environment variables.
-            var performanceFeatureToken = new EnvironmentVariableFeatureManager("SYNCHRONIZER_PERFORMANCE_TEST");
+            var performanceTestFeature = new EnvironmentVariableFeatureManager("SYNCHRONIZER_PERFORMANCE_TEST");
             var selfReportPerformanceTiming = new EnvironmentVariableFeatureManager("ITEM_SYNC_TIMING");
 
             // In performance-test mode every event goes to the log and nothing is posted, and the
-            // returned worker is NullWorker.Lazybones instead of a sending worker.
-            if (performanceFeatureToken.IsEnabled)
+            // returned worker is NullWorker.Instance instead of a sending worker.
+            if (performanceTestFeature.IsEnabled)
             {
                 var performanceDispatcher = new PerformanceDispatcher();
                 return (new Analytics(new AnalyticsEventFactory(instanceInfoProvider, clock),
                                              performanceDispatcher,
                                              performanceDispatcher,
-                                             performanceFeatureToken.Token, selfReportPerformanceTiming.Token), 
-                        NullWorker.Lazybones);
+                                             performanceTestFeature.Token, selfReportPerformanceTiming.Token), 
+                        NullWorker.Instance);
             }
 
             var eventDispatcherSettings = AnalyticsEventDispatcherSettings.Default;

@@ -60,9 +60,9 @@ namespace ZaldaLor.Synchronizer.Common.Cache
         public void Dispose()
         {
             // Entries are not removed, so the cache should not be used after Dispose.
-            foreach (var value in cache.Values)
+            foreach (var cacheItem in cache.Values)
             {
-                value.Value.Dispose();
+                cacheItem.Value.Dispose();
             }
         }
     }

@@ -46,10 +46,10 @@ namespace ZaldaLor.Synchronizer.Common.Http
             try
             {
                 // The implicit conversion lets the URI be hashed together with the authentication.
-                var x = (HashableUriWrapper)baseAddress;
+                var hashableBaseAddress = (HashableUriWrapper)baseAddress;
                 // The key combines the URI text and the authentication's hash string, so different
                 // credentials get separate clients.
-                string hash = hashService.CalculateHash(x, authentication);
+                string hash = hashService.CalculateHash(hashableBaseAddress, authentication);
 
                 if (memoryCache.TryGetValue(hash, out var httpClient))
                 {

@@ -20,6 +20,6 @@ namespace ZaldaLor.Synchronizer.Common.Workers
         /// <summary>
         /// Shared singleton; the constructor is private, so this is the only instance.
         /// </summary>
-        public static IWorker Lazybones { get; } = new NullWorker();
+        public static IWorker Instance { get; } = new NullWorker();
     }
 }
