@@ -66,8 +66,7 @@ namespace ZaldaLor.Synchronizer.Client
 				return contentAsString;
 			}
 
-			var readAsStringAsync = await this.content.ReadAsStringAsync().ConfigureAwait(false);
-			return this.contentAsString = readAsStringAsync;
+			return this.contentAsString = await this.content.ReadAsStringAsync().ConfigureAwait(false);
 		}
 	}
 }

@@ -883,7 +883,7 @@ namespace ZaldaLor.Synchronizer.Controllers
             return OperateOnProfile(null, delegate (SyncProfile profile)
             {
                 IEnumerable<ITfsWorkItemLinkType> workItemLinks = tfsLinkTypesViewSourceFactory
-                    .GetLinkTypesSourceSource(new SynchronizationProfile(profile))
+                    .GetLinkTypesViewSource(new SynchronizationProfile(profile))
                     .GetLinkTypesForSubtasks(cancellationToken);
 
                 List<object> mappingsAsJsonable = new List<object>();

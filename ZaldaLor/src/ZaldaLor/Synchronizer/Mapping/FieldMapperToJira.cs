@@ -90,8 +90,7 @@ namespace ZaldaLor.Synchronizer.Mapping
         public JToken GetJiraFieldValue(SynchronizationContext context, List<FieldMapping> fieldMappings, Dictionary<string, JiraFieldMeta> fieldsMeta, string fieldName, object value, JiraValue currentJiraValue, FieldMapperToJiraDefaultBehavior mappingBehavior = FieldMapperToJiraDefaultBehavior.Unspecified)
         {
             var mapping = GetFieldMappingForJiraName(fieldMappings, fieldName);
-            var x = GetJiraMappedValueFor(context, mapping, fieldsMeta[fieldName], value, currentJiraValue, mappingBehavior);
-            return x;
+            return GetJiraMappedValueFor(context, mapping, fieldsMeta[fieldName], value, currentJiraValue, mappingBehavior);
         }
 
         public IEnumerable<JToken> GetAllJiraFieldValues(SynchronizationContext context, IEnumerable<FieldMapping> fieldMappings, Dictionary<string, JiraFieldMeta> fieldsMeta, string fieldName, object value, JiraValue currentJiraValue)
@@ -112,8 +111,8 @@ namespace ZaldaLor.Synchronizer.Mapping
                 // the default one.
                 return GetJiraMappedValuesForTfsFieldFromValueMap(context, mapping, jiraFieldMeta, tfsValue, currentJiraValue, FieldMapperToJiraDefaultBehavior.Unspecified, onlyDefault: false);
             }
-            var x = GetJiraMappedValueFor(context, mapping, jiraFieldMeta, tfsValue, currentJiraValue);
-            return x != null ? x.Yield() : Enumerable.Empty<JToken>();
+            var mappedValue = GetJiraMappedValueFor(context, mapping, jiraFieldMeta, tfsValue, currentJiraValue);
+            return mappedValue != null ? mappedValue.Yield() : Enumerable.Empty<JToken>();
         }
 
         private JToken GetJiraMappedValueFor(SynchronizationContext context, FieldMapping mapping, JiraFieldMeta jiraFieldMeta, object tfsValue, JiraValue currentJiraValue, FieldMapperToJiraDefaultBehavior mappingBehavior = FieldMapperToJiraDefaultBehavior.Unspecified)

@@ -62,8 +62,8 @@ namespace ZaldaLor.Synchronizer.Mapping
             // yields null the backup value is used instead.
             if (profile.UseCustomAdUserProperty)
             {
-                string loginSATTFS = Cache.LoadLoginNameFromIdentity(profile.TfsCollection, tfsUserIdentity);
-                return loginSATTFS ?? (backupValue?.Count > 0 ? backupValue[0] : null);
+                string loginName = Cache.LoadLoginNameFromIdentity(profile.TfsCollection, tfsUserIdentity);
+                return loginName ?? (backupValue?.Count > 0 ? backupValue[0] : null);
             }
             return TfsIdentityCasterCache.withoutDomain(tfsUserIdentity.UniqueName);
         }
@@ -297,8 +297,8 @@ namespace ZaldaLor.Synchronizer.Mapping
         private Guid? GetInstanceId(SyncProfile syncProfile)
         {
             TfsCredentials credentials = new TfsCredentials(syncProfile.HostedTfs, syncProfile.TfsUrl, syncProfile.TfsUser, syncProfile.TfsDomain, syncProfile.TfsPassword, syncProfile.TfsCollection);
-            var collectionance = tfsProjectCollectionSourceFactory.CreateProjectCollectionSource(credentials);
-            return collectionance.GetProjectCollectionInstanceId();
+            var projectCollectionSource = tfsProjectCollectionSourceFactory.CreateProjectCollectionSource(credentials);
+            return projectCollectionSource.GetProjectCollectionInstanceId();
         }
         #endregion Utility methods
     }

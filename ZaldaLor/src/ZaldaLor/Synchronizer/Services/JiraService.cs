@@ -169,7 +169,7 @@ namespace ZaldaLor.Synchronizer.Services
             // "total" is the server's count of all matches for the query, not just this page. It
             // is compared with the accumulated list, not with the page size.
             int total = int.Parse(searchResult["total"].ToString());
-            IEnumerable<JToken> issues = ((IEnumerable<JToken>)searchResult["issues"]).Select(foo => foo.Value<JToken>());
+            IEnumerable<JToken> issues = ((IEnumerable<JToken>)searchResult["issues"]).Select(issue => issue.Value<JToken>());
             issuesToSync.AddRange(issues);
             // Returns true while more pages remain. The caller uses this result as its only stop
             // condition.

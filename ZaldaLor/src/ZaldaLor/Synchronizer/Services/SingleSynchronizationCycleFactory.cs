@@ -26,8 +26,8 @@ namespace ZaldaLor.Synchronizer.Services {
         private readonly ICommentSynchronizationService commentsSynchronizer;
         private readonly ISynchronizationFactory synchronizationFactory;
         private readonly ISubtaskSynchronizationService subtaskSynchronizer;
-        private readonly FieldMapperToTfs fieldMapperToJira;
-        private readonly FieldMapperToJira fieldMapperToTfs;
+        private readonly FieldMapperToTfs fieldMapperToTfs;
+        private readonly FieldMapperToJira fieldMapperToJira;
         private readonly ITfsLinksFilter tfsLinksFilter;
         private readonly IJiraSourceFactory jiraSourceFactory;
         private readonly IAnalytics analytics;
@@ -48,8 +48,8 @@ namespace ZaldaLor.Synchronizer.Services {
             ICommentSynchronizationService commentsSynchronizer,
             ISynchronizationFactory synchronizationFactory,
             ISubtaskSynchronizationService subtaskSynchronizer,
-            FieldMapperToTfs fieldMapperToJira,
-            FieldMapperToJira fieldMapperToTfs,
+            FieldMapperToTfs fieldMapperToTfs,
+            FieldMapperToJira fieldMapperToJira,
             IJiraSourceFactory jiraSourceFactory,
             ITfsLinksFilter tfsLinksFilter,
             IAnalytics analytics, 
@@ -65,8 +65,8 @@ namespace ZaldaLor.Synchronizer.Services {
             this.commentsSynchronizer = commentsSynchronizer ?? throw new ArgumentNullException(nameof(commentsSynchronizer));
             this.synchronizationFactory = synchronizationFactory ?? throw new ArgumentNullException(nameof(synchronizationFactory));
             this.subtaskSynchronizer = subtaskSynchronizer ?? throw new ArgumentNullException(nameof(subtaskSynchronizer));
-            this.fieldMapperToTfs = fieldMapperToTfs ?? throw new ArgumentNullException(nameof(fieldMapperToTfs));
             this.fieldMapperToJira = fieldMapperToJira ?? throw new ArgumentNullException(nameof(fieldMapperToJira));
+            this.fieldMapperToTfs = fieldMapperToTfs ?? throw new ArgumentNullException(nameof(fieldMapperToTfs));
             this.jiraSourceFactory = jiraSourceFactory ?? throw new ArgumentNullException(nameof(jiraSourceFactory));
             this.tfsLinksFilter = tfsLinksFilter ?? throw new ArgumentNullException(nameof(tfsLinksFilter));
             this.analytics = analytics ?? throw new ArgumentNullException(nameof(analytics));
@@ -94,8 +94,8 @@ namespace ZaldaLor.Synchronizer.Services {
                 commentsSynchronizer, 
                 synchronizationFactory, 
                 subtaskSynchronizer, 
-                fieldMapperToJira, 
                 fieldMapperToTfs, 
+                fieldMapperToJira, 
                 jiraSourceFactory, 
                 tfsLinksFilter, 
                 analytics,

@@ -571,11 +571,11 @@ namespace ZaldaLor.Synchronizer.Services
 
         public string GetTfsBuildServerVersion(TfsRepository repo, string collectionKey)
         {
-            Microsoft.TeamFoundation.Build.Client.IBuildServer connector = GetProjectCollectionObject(repo.TfsCredentials, collectionKey)
+            Microsoft.TeamFoundation.Build.Client.IBuildServer buildServer = GetProjectCollectionObject(repo.TfsCredentials, collectionKey)
                 .GetService(typeof(Microsoft.TeamFoundation.Build.Client.IBuildServer))
                 as Microsoft.TeamFoundation.Build.Client.IBuildServer;
 
-            return TfsRepository.FromTfsBuildServerVersion(connector.BuildServerVersion);
+            return TfsRepository.FromTfsBuildServerVersion(buildServer.BuildServerVersion);
         }
 
         public IEnumerable<ChangesetWrapper> GetChangesetsWithinVersionsRange(TfsRepository repo, string collectionKey, int versionFrom, int versionTo)

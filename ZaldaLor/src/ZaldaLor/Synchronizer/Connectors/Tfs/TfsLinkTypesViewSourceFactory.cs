@@ -26,7 +26,7 @@ namespace ZaldaLor.Synchronizer.Connectors.Tfs
             this.tfsRestConnectionFactory = tfsRestConnectionFactory ?? throw new ArgumentNullException(nameof(tfsRestConnectionFactory));
         }
 
-        public ITfsLinkTypesViewSource GetLinkTypesSourceSource(SynchronizationProfile synchronizationProfile)
+        public ITfsLinkTypesViewSource GetLinkTypesViewSource(SynchronizationProfile synchronizationProfile)
         {
             if (synchronizationProfile.TfsIsCloud)
             {

@@ -33,10 +33,10 @@ namespace ZaldaLor.Synchronizer.Connectors.Tfs
                 return new TfsRestProjectsSource(tfsCredentials, tfsRestConnectionFactory);
             }
 
-            var tfsSettings = tfsSoapConnectionFactory.Create(tfsCredentials);
+            var configurationServer = tfsSoapConnectionFactory.Create(tfsCredentials);
             // The SOAP projects source is scoped by the collection identifier taken from the
             // credentials.
-            return new TfsSoapProjectsSource(tfsCredentials.CollectionGuid, tfsSettings);
+            return new TfsSoapProjectsSource(tfsCredentials.CollectionGuid, configurationServer);
         }
     }
 }

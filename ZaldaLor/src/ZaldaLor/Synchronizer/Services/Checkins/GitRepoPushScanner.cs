@@ -47,31 +47,31 @@ namespace ZaldaLor.Synchronizer.Services.Checkins
                 {
                     // Commits from the forward scan are marked true and those from the backward
                     // scan are marked false.
-                    var tfsGitInfoResult = tfsGitScanningService.ScanCommitsUpFromDate(tfsRepository, id, latestScanned);
+                    var upwardScanResult = tfsGitScanningService.ScanCommitsUpFromDate(tfsRepository, id, latestScanned);
 
-                    context.GitCommitIndexItems.AddRange(tfsGitInfoResult.Commits.Select(commit =>
+                    context.GitCommitIndexItems.AddRange(upwardScanResult.Commits.Select(commit =>
                     {
                         Log.Debug("adding commit into indexItems: " + commit.CommitId);
                         return new GitCommitIndexItem(tfsRepository, id, commit.CommitId, true);
                     }));
                     // Moves the latest bound only forward, so a scan that returns older or no
                     // pushes cannot shrink the range.
-                    if (IsLastScannedLatestNewerThanCurrent(tfsRepository, tfsGitInfoResult))
+                    if (IsLastScannedLatestNewerThanCurrent(tfsRepository, upwardScanResult))
                     {
-                        tfsRepository.LatestScannedItemUtc = tfsGitInfoResult.LatestRetrievedPushDateTime.Value;
+                        tfsRepository.LatestScannedItemUtc = upwardScanResult.LatestRetrievedPushDateTime.Value;
                         Log.Debug("Saving LatestScannedItemUtc date: " + tfsRepository.LatestScannedItemUtc.ToString("O"));
                     }
 
-                    var tfsGitInfoResult1 = tfsGitScanningService.ScanCommitsDownFromDate(tfsRepository, id, oldestScanned, gitStartDate);
+                    var downwardScanResult = tfsGitScanningService.ScanCommitsDownFromDate(tfsRepository, id, oldestScanned, gitStartDate);
 
-                    context.GitCommitIndexItems.AddRange(tfsGitInfoResult1.Commits.Filter(ShouldAddCommit(verifyDateOfCommit, gitStartDate)).Select(commit =>
+                    context.GitCommitIndexItems.AddRange(downwardScanResult.Commits.Filter(ShouldAddCommit(verifyDateOfCommit, gitStartDate)).Select(commit =>
                     {
                         Log.Debug("adding commit into indexItems: " + commit.CommitId);
                         return new GitCommitIndexItem(tfsRepository, id, commit.CommitId, false);
                     }));
-                    if (IsLastScannedOldestOlderThanCurrent(tfsRepository, tfsGitInfoResult1))
+                    if (IsLastScannedOldestOlderThanCurrent(tfsRepository, downwardScanResult))
                     {
-                        tfsRepository.OldestScannedItemUtc = tfsGitInfoResult1.OldestRetrievedPushDateTime.Value;
+                        tfsRepository.OldestScannedItemUtc = downwardScanResult.OldestRetrievedPushDateTime.Value;
                         Log.Debug("Saving OldestScannedItemUtc date: " + tfsRepository.OldestScannedItemUtc.ToString("O"));
                     }
                 }

@@ -88,7 +88,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Configuration.Services
                 .GetAvailableItemsLinkTypes(synchronizationProfile);
 
             var availableTfsItemsLinkTypes = _tfsLinkTypesViewSourceFactory
-                .GetLinkTypesSourceSource(synchronizationProfile)
+                .GetLinkTypesViewSource(synchronizationProfile)
                 .GetAvailableItemsLinkTypes(cancellationToken)
                 .ToList();
 

@@ -47,15 +47,15 @@ namespace ZaldaLor.Synchronizer.Connectors.Tfs.Rest.Sources.AllowedValuesSources
         public IEnumerable<ValueWithLabel> GetAllowedValues(string projectId, string fieldName, Domain.SynchronizationProfile synchronizationProfile, CancellationToken cancellationToken)
         {
             // Materialized so the emptiness check does not trigger a second round of server calls.
-            var wifs = GetFieldInstances(projectId, fieldName, cancellationToken).ToList();
-            if (!wifs.Any())
+            var fieldInstances = GetFieldInstances(projectId, fieldName, cancellationToken).ToList();
+            if (!fieldInstances.Any())
             {
                 // No instances means no work item type was queried, because mapped types and the
                 // default type were all absent.
                 throw new FieldDefinitionNotExistException("Field definition for field " + fieldName + " was not found");
             }
 
-            return GetAllowedValuesFromFieldInstances(wifs);
+            return GetAllowedValuesFromFieldInstances(fieldInstances);
         }
         private IEnumerable<WorkItemTypeFieldInstance> GetFieldInstances(string projectId, string fieldName, CancellationToken cancellationToken)
         {
@@ -74,8 +74,8 @@ namespace ZaldaLor.Synchronizer.Connectors.Tfs.Rest.Sources.AllowedValuesSources
             {
                 // Blocks on one request per type; a field missing on any type makes the call throw
                 // and aborts the whole list.
-                var result1 = tfsClient.GetWorkItemTypeFieldAsync(projectId, mappedTypeString, fieldName, expand: WorkItemTypeFieldsExpandLevel.AllowedValues, null, cancellationToken).ConfigureAwait(false).GetAwaiter().GetResult();
-                result.Add(result1);
+                var fieldInstance = tfsClient.GetWorkItemTypeFieldAsync(projectId, mappedTypeString, fieldName, expand: WorkItemTypeFieldsExpandLevel.AllowedValues, null, cancellationToken).ConfigureAwait(false).GetAwaiter().GetResult();
+                result.Add(fieldInstance);
             }
             return result;
         }
