@@ -534,7 +534,7 @@ namespace ZaldaLor.Synchronizer.Controllers
 
                 profile.Verify();
 
-                profile.SyncDirection = 3;
+                profile.SyncDirection = SyncProfile.SYNC_DIRECTION_BOTH;
                 profile.AttachmentMappingMode = 3;
                 _tfsService.TestTfsConnection(profile.HostedTfs, profile.TfsUrl, profile.TfsUser, profile.TfsDomain, profile.TfsPassword);
                 _syncProfileService.Add(profile);
@@ -1458,7 +1458,7 @@ namespace ZaldaLor.Synchronizer.Controllers
                     tfs = mapping.TfsField,
                     id = mapping.Id,
                     direction = mapping.MappingDirection,
-                    select_options = mapping.MappingMode == 2 && mapping.ValueMappings.Count == 0
+                    select_options = mapping.MappingMode == FieldMapping.MAPPING_MODE_VALUEMAP && mapping.ValueMappings.Count == 0
                 });
             }
 

@@ -203,7 +203,7 @@ namespace ZaldaLor.Synchronizer.Domain
 
         private static void VerifyMappingModeIsSetToMapValues(FieldMapping fieldMappingForSubtasks)
         {
-            if (fieldMappingForSubtasks.MappingMode != 2)  // 2 means "Map values"
+            if (fieldMappingForSubtasks.MappingMode != FieldMapping.MAPPING_MODE_VALUEMAP)
             {
                 throw new MappingException(
                     "Subtask mapping mode is set to \"Copy value\", please change it to \"Map values\"",
@@ -231,12 +231,12 @@ namespace ZaldaLor.Synchronizer.Domain
         /// </summary>
         public bool ShouldSynchronizeToJira()
         {
-            return (syncProfile.SyncDirection & 1) != 0;
+            return (syncProfile.SyncDirection & Services.SyncDirection.TfsToJira) != 0;
         }
 
         public bool ShouldSynchronizeToTfs()
         {
-            return (syncProfile.SyncDirection & 2) != 0;
+            return (syncProfile.SyncDirection & Services.SyncDirection.JiraToTfs) != 0;
         }
         
         /// <summary>
@@ -258,12 +258,12 @@ namespace ZaldaLor.Synchronizer.Domain
         /// </summary>
         public bool ShouldSynchronizeAttachmentsToJira()
         {
-            return (syncProfile.AttachmentMappingMode & 1) != 0;
+            return (syncProfile.AttachmentMappingMode & Services.SyncDirection.TfsToJira) != 0;
         }
 
         public bool ShouldSynchronizeAttachmentsToTfs()
         {
-            return (syncProfile.AttachmentMappingMode & 2) != 0;
+            return (syncProfile.AttachmentMappingMode & Services.SyncDirection.JiraToTfs) != 0;
         }
 
         /// <summary>

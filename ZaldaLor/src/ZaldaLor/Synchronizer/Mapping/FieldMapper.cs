@@ -27,7 +27,7 @@ namespace ZaldaLor.Synchronizer.Mapping
         public static bool ShouldBeUsedForJiraIssue(FieldMapping fieldMapping, bool forCreate)
         {
             // fields without direction specification (missing flags) do not get updated
-            if (((int)fieldMapping.MappingDirection & (int)MappingDirection.TFS_To_JIRA) == 0)
+            if ((fieldMapping.MappingDirection & MappingDirection.TFS_To_JIRA) == 0)
             {
                 return false;
             }
@@ -39,7 +39,7 @@ namespace ZaldaLor.Synchronizer.Mapping
             }
 
             // Are unidirectional fields (creation only)
-            if (((int)fieldMapping.MappingDirection & 4) != 0)
+            if ((fieldMapping.MappingDirection & FieldMapping.MAPPING_DIRECTION_FOR_CREATE_ONLY) != 0)
             {
                 return false;
             }
@@ -73,13 +73,13 @@ namespace ZaldaLor.Synchronizer.Mapping
         public static bool ShouldBeUsedForTFSWorkItem(FieldMapping fieldMapping, bool forCreate)
         {
             // creation-only fields
-            if (!forCreate && (((int)fieldMapping.MappingDirection & 4) != 0))
+            if (!forCreate && ((fieldMapping.MappingDirection & FieldMapping.MAPPING_DIRECTION_FOR_CREATE_ONLY) != 0))
             {
                 return false;
             }
 
             // writable fields
-            if (((int)fieldMapping.MappingDirection & (int)MappingDirection.Jira_To_TFS) != 0)
+            if ((fieldMapping.MappingDirection & MappingDirection.Jira_To_TFS) != 0)
             {
                 return true;
             }

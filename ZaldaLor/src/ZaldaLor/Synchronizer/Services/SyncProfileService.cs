@@ -557,26 +557,26 @@ namespace ZaldaLor.Synchronizer.Services
             // lists are present.
             if (jiraMeta.AllowedValues != null && tfsMeta.AllowedValues != null && !mapping.IsUserMapping(jiraMeta, tfsMeta))
             {
-                mapping.MappingMode = 2;
+                mapping.MappingMode = FieldMapping.MAPPING_MODE_VALUEMAP;
             }
             if (mapping.IsUserMapping(jiraMeta, tfsMeta))
             {
-                mapping.MappingMode = 3;
+                mapping.MappingMode = FieldMapping.MAPPING_MODE_USERMAP;
             }
             // The direction checks run in order. If a field cannot be mapped to either side, the
             // last assignment (2) wins. The create-only bit 4 is then ORed onto whatever direction
             // was set.
             if (!mapping.IsMappableToTfs())
             {
-                mapping.MappingDirection = 1;
+                mapping.MappingDirection = FieldMapping.MAPPING_DIRECTION_TO_JIRA;
             }
             if (!mapping.IsMappableToJira(jiraMeta))
             {
-                mapping.MappingDirection = 2;
+                mapping.MappingDirection = FieldMapping.MAPPING_DIRECTION_TO_TFS;
             }
             if (mapping.IsMappableOnlyOnCreate(jiraMeta))
             {
-                mapping.MappingDirection = mapping.MappingDirection | 4;
+                mapping.MappingDirection = mapping.MappingDirection | FieldMapping.MAPPING_DIRECTION_FOR_CREATE_ONLY;
             }
             dbProfile.FieldMappings.Add(mapping);
             context.SaveChanges();
@@ -632,15 +632,15 @@ namespace ZaldaLor.Synchronizer.Services
 
                 // Constant defaults always use value-list mode. Direction 1 is used when the TFS
                 // side is the constant, and 2 when the Jira side is.
-                mapping.MappingMode = 2;
+                mapping.MappingMode = FieldMapping.MAPPING_MODE_VALUEMAP;
 
                 if (tfsField.Equals("defaultValue"))
                 {
-                    mapping.MappingDirection = 1;
+                    mapping.MappingDirection = FieldMapping.MAPPING_DIRECTION_TO_JIRA;
                 }
                 else
                 {
-                    mapping.MappingDirection = 2;
+                    mapping.MappingDirection = FieldMapping.MAPPING_DIRECTION_TO_TFS;
                 }
 
                 dbProfile.FieldMappings.Add(mapping);

@@ -177,12 +177,12 @@ namespace ZaldaLor.Synchronizer.Utils
         
         private bool IsPeriodicSyncFromJiraEnabled(SyncProfile syncProfile)
         {
-            return (syncProfile.SyncDirection & (int)SyncDirection.FromJIRA) != 0;
+            return (syncProfile.SyncDirection & SyncDirection.FromJIRA) != 0;
         }
         
         private bool IsPeriodicSyncFromTfsEnabled(SyncProfile syncProfile)
         {
-            return (syncProfile.SyncDirection & (int)SyncDirection.FromTFS) != 0;
+            return (syncProfile.SyncDirection & SyncDirection.FromTFS) != 0;
         }
     }
 }

@@ -66,9 +66,9 @@ namespace ZaldaLor.Synchronizer.Domain.Entity
         /// </summary>
         public LoggingEventEntity(LoggingEventsBunch loggingEventsBunch)
         {
-            GroupingString = loggingEventsBunch.GroupingString.Truncate(800);
+            GroupingString = loggingEventsBunch.GroupingString.Truncate(FieldLength.LOGGING_EVENT_GROUPING_STRING);
             Level = loggingEventsBunch.LogLevel;
-            Message = loggingEventsBunch.Message.Truncate(4000);
+            Message = loggingEventsBunch.Message.Truncate(FieldLength.LOGGING_EVENT_MESSAGE);
             FirstOccurenceTime = loggingEventsBunch.FirstOccurenceTime;
             LastOccurenceTime = loggingEventsBunch.LastOccurenceTime;
             MergedEventsCount = loggingEventsBunch.MergedEventsCount;

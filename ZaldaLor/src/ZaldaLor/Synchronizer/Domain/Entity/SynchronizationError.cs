@@ -118,12 +118,12 @@ namespace ZaldaLor.Synchronizer.Domain.Entity
         protected void SetErrorDetails(string errorDetails)
         {
             // Details are capped at 4000 characters so long stack traces still fit the column.
-            this.ErrorDetails = errorDetails.Truncate(4000);
+            this.ErrorDetails = errorDetails.Truncate(FieldLength.ErrorDetails);
         }
 
         protected void SetErrorSummary(string summary)
         {
-            this.ErrorSummary = summary.Truncate(500);
+            this.ErrorSummary = summary.Truncate(FieldLength.ErrorSummary);
         }
 
         /// <summary>

@@ -29,7 +29,7 @@ namespace ZaldaLor.Synchronizer.Connectors.Tfs.Rest.Sources.IterationPathSource
             WorkItemClassificationNode rootNode =  
                 this.tfsRestConnectionFactory.Create(synchronizationProfile.TfsCredentials)
                                              .GetClient<WorkItemTrackingHttpClient>()
-                                             .GetClassificationNodeAsync(projectId, type, depth: 100, cancellationToken: cancellationToken) 
+                                             .GetClassificationNodeAsync(projectId, type, depth: DEPTH_OF_ITERATION_CHILDREN, cancellationToken: cancellationToken) 
                                              .ConfigureAwait(false)
                                              .GetAwaiter()
                                              .GetResult();

@@ -40,7 +40,7 @@ namespace ZaldaLor.Synchronizer.Connectors.Tfs.Rest.Sources.IterationPathSource
         {
             return this.tfsRestConnectionFactory.Create(tfsCredentials)
                                                 .GetClient<WorkItemTrackingHttpClient>()
-                                                .GetClassificationNodeAsync(projectId, type, depth: 100, cancellationToken: cancellationToken) 
+                                                .GetClassificationNodeAsync(projectId, type, depth: DEPTH_OF_ITERATION_CHILDREN, cancellationToken: cancellationToken) 
                                                 .ConfigureAwait(false)
                                                 .GetAwaiter()
                                                 .GetResult();
