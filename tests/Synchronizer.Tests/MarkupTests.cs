@@ -81,6 +81,9 @@ namespace Synchronizer.Tests
                 "<div>second   line<br>third &amp; <u>last</u> <i>one</i></div><ol><li>a<ol><li>b</li></ol></li></ol>");
 
             Assert.Equal("*Bold inner* and _italic_ text\n\nsecond line  \nthird & +last+ _one_\n# a\n## b", Lines(markup));
+            // An item with formatted text before its nested list keeps all of that text.
+            Assert.Equal("# a *b*\n## c\n* d _e_\n** f", Lines(new Converter(new ConfigService()).Convert(
+                "<ol><li>a <b>b</b><ol><li>c</li></ol></li></ol><ul><li>d <i>e</i><ul><li>f</li></ul></li></ul>")));
         }
 
         [Fact]
