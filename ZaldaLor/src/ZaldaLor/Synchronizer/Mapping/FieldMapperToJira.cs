@@ -59,8 +59,7 @@ namespace ZaldaLor.Synchronizer.Mapping
 
             // NULL_VALUE is passed because at type resolution no current Jira value exists to
             // break ties between value mappings.
-            var value = GetJiraMappedValueFor(context, mapping, issueTypeMeta, wiType, JiraValue.NULL_VALUE);
-            return value;
+            return GetJiraMappedValueFor(context, mapping, issueTypeMeta, wiType, JiraValue.NULL_VALUE);
         }
 
         public Option<JToken> GetJiraFieldValueFromWorkItem(SynchronizationContext context, FieldMapping mapping, Dictionary<string, JiraFieldMeta> fieldsMeta, string fieldName, IItem wi, JiraValue currentJiraValue)

@@ -613,8 +613,7 @@ namespace ZaldaLor.Synchronizer.Services
             var items = workItem.RevisionCollection.Where(s =>
             {
                 //filter only for status changes
-                var tmp = prev == null || prev != s.Status;
-                return tmp;
+                return prev == null || prev != s.Status;
             });
             foreach (var item in items)
             {

@@ -675,8 +675,7 @@ namespace ZaldaLor.Synchronizer.Services
             // metadata is refreshed at most every maxFieldsMetadataTtl seconds (default 300).
             var cachedFieldMetadataToCopy = cache.GetOrAdd(cacheKey, () => GetFieldsMetadata(syncProfile, ensureFieldForMappingIncluded), cacheItemExpiration);
             Log.Debug("Finished getting FieldsMetadata");
-            var cachedFieldsMetadataCopy = DeepCopyOf(cachedFieldMetadataToCopy);
-            return cachedFieldsMetadataCopy;
+            return DeepCopyOf(cachedFieldMetadataToCopy);
         }
 
         private string BuildFieldsCacheKey(SyncProfile syncProfile)
@@ -1066,8 +1065,7 @@ namespace ZaldaLor.Synchronizer.Services
             var cacheItemExpiration = DateTimeOffset.Now.AddSeconds(maxFieldsMetadataTtl);
             var userFieldMetadataToShallowClone = cache.GetOrAdd(cacheKey, () => GetUserFieldMetadata(syncProfile), cacheItemExpiration);
             Log.Debug("Finished getting user field meta");
-            var cachedUserFieldMetadataCopy = ShallowClone(userFieldMetadataToShallowClone);
-            return cachedUserFieldMetadataCopy;
+            return ShallowClone(userFieldMetadataToShallowClone);
         }
 
         private string BuildUsersCacheKey(SyncProfile syncProfile)

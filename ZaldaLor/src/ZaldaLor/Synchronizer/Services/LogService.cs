@@ -123,8 +123,7 @@ namespace ZaldaLor.Synchronizer.Services
             string logconfigfileName = "config.Release.log4net";
             // If DataDirectory is not set, the null becomes an empty string, so the path starts
             // with a backslash.
-            var path = AppDomain.CurrentDomain.GetData("DataDirectory")?.ToString() + @"\" + logconfigfileName;
-            return path;
+            return AppDomain.CurrentDomain.GetData("DataDirectory")?.ToString() + @"\" + logconfigfileName;
         }
 
         private string ReadMinLogLevel()

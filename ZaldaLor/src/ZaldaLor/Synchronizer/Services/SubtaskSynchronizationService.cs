@@ -104,8 +104,7 @@ namespace ZaldaLor.Synchronizer.Services
 
             var parentKey = subtask["fields"]["parent"]["key"].Value<string>();
             // Fetches the full parent issue by key. The subtask carries only a parent summary.
-            var parent = _jiraService.GetIssue(parentKey, syncProfile);
-            return parent;
+            return _jiraService.GetIssue(parentKey, syncProfile);
         }
 
         public async Task LinkToParentAsync(IItem workItem, IItem parentWorkItem, SynchronizationContext context, CancellationToken cancellationToken)

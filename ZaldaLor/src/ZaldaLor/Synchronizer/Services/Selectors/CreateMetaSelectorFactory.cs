@@ -107,8 +107,7 @@ namespace ZaldaLor.Synchronizer.Services.Selectors
         private ISelector<JiraCreateMeta> ReturnClassicMetaSelector(string url, string projectKey, IAuthentication authentication)
         {
             var uri = new Uri(url + $"/rest/api/latest/issue/createmeta?projectKeys={projectKey}&expand=projects.issuetypes.fields");
-            var jiraCreateMeta = new JiraCreateMetaSelector(fetchRawJiraDataFactory.CreateFetchRawJiraData(uri, authentication));
-            return jiraCreateMeta;
+            return new JiraCreateMetaSelector(fetchRawJiraDataFactory.CreateFetchRawJiraData(uri, authentication));
         }
         /// <summary>
         /// The newer endpoint lists issue types per project. Fetching is delegated to a reader that
@@ -117,8 +116,7 @@ namespace ZaldaLor.Synchronizer.Services.Selectors
         private ISelector<JiraCreateMeta> ReturnNewMetaSelector(string url, string projectKey, IAuthentication authentication, bool jiraCloud)
         {
             var uri = new Uri(url + $"/rest/api/latest/issue/createmeta/{projectKey}/issuetypes");
-            var jiraCreateMeta = new JiraCreateMetaSelector(fetchRawJiraDataFactory.CreateRawJiraFromNewCreateMeta(uri, authentication, jsonServiceWrapper, jiraCloud));
-            return jiraCreateMeta;
+            return new JiraCreateMetaSelector(fetchRawJiraDataFactory.CreateRawJiraFromNewCreateMeta(uri, authentication, jsonServiceWrapper, jiraCloud));
         }
     }
 }

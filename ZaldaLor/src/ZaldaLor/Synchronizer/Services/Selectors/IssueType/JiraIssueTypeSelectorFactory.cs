@@ -34,8 +34,7 @@ namespace ZaldaLor.Synchronizer.Services.Selectors.IssueType
             var endpoint = new Uri(syncProfile.JiraUrl + "/rest/api/2/issuetype/" + issueTypeId);
             var authentication = authenticationFactory.CreateAuthenticationForJira(syncProfile);
             var fetchRawJiraData = new FetchRawJiraData(endpoint, authentication);
-            var selector = new JiraIssueTypeSelector(fetchRawJiraData);
-            return selector;
+            return new JiraIssueTypeSelector(fetchRawJiraData);
         }
     }
 }

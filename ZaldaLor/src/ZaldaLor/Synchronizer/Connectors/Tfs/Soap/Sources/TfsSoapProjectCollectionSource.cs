@@ -58,8 +58,7 @@ namespace ZaldaLor.Synchronizer.Connectors.Tfs.Soap.Sources
 
             // Casting to the nullable pair lets FirstOrDefault return null instead of a default
             // pair with null key and value.
-            var tfsProject = tfsProjects.Where(coll => coll.Key == syncProfile.TfsCollection).Select(coll => (KeyValuePair<string, string>?)coll).FirstOrDefault();
-            return tfsProject;
+            return tfsProjects.Where(coll => coll.Key == syncProfile.TfsCollection).Select(coll => (KeyValuePair<string, string>?)coll).FirstOrDefault();
         }
 
         public Guid? GetProjectCollectionInstanceId()
@@ -75,8 +74,7 @@ namespace ZaldaLor.Synchronizer.Connectors.Tfs.Soap.Sources
 
             // The collection id is compared as text, so the argument must match Guid.ToString's
             // lowercase hyphenated form.
-            var projectCollection = projectCollections.FirstOrDefault(coll => coll.InstanceId.ToString().Equals(tfsCollectionGuid));
-            return projectCollection;
+            return projectCollections.FirstOrDefault(coll => coll.InstanceId.ToString().Equals(tfsCollectionGuid));
         }
 
         private List<KeyValuePair<string, string>> GetProjectCollectionsFrom()

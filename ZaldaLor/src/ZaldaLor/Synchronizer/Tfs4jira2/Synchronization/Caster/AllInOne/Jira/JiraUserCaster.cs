@@ -103,8 +103,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.Jira
 					}
 					else
 					{
-						var result = IntermediateValueToJiraServer(syncProfile, value, fieldMeta);
-						return result;
+						return IntermediateValueToJiraServer(syncProfile, value, fieldMeta);
 					}
 				case FieldMapping.MAPPING_MODE_COPY_USER_DISPLAY_NAME:
 					throw new NotImplementedException("Setting user in Jira by DisplayName is not available");
