@@ -1,5 +1,7 @@
 using System.Linq;
+using System.Text;
 using HtmlAgilityPack;
+using ZaldaLor.Synchronizer.Extensions;
 
 namespace ZaldaLor.Synchronizer.MarkupConverter.Converters
 {
@@ -26,6 +28,37 @@ namespace ZaldaLor.Synchronizer.MarkupConverter.Converters
         protected string Treat(HtmlNode node)
         {
             return Converter.Lookup(node.Name).Convert(node);
+        }
+
+        /// <summary>
+        /// Writes a list item that holds nested lists of tagName: the inline children before, between
+        /// and after them make one prefixed line each, written when not blank, and each nested list
+        /// goes to convertNested.
+        /// </summary>
+        protected void ConvertItemWithNestedLists(HtmlNode item, string tagName, string prefix, StringBuilder sb, System.Action<HtmlNode> convertNested)
+        {
+            var inlineContent = new StringBuilder();
+            void WriteInlineContent()
+            {
+                if (!string.IsNullOrWhiteSpace(inlineContent.ToString()))
+                {
+                    sb.AppendWithNewLineCharacter(prefix + " " + inlineContent);
+                }
+                inlineContent.Clear();
+            }
+
+            foreach (var itemChild in item.ChildNodes)
+            {
+                if (itemChild.Name != tagName)
+                {
+                    inlineContent.Append(Treat(itemChild));
+                    continue;
+                }
+
+                WriteInlineContent();
+                convertNested(itemChild);
+            }
+            WriteInlineContent();
         }
 
         protected string ExtractTitle(HtmlNode node)

@@ -37,28 +37,7 @@ namespace ZaldaLor.Synchronizer.MarkupConverter.Converters
                 // the nested list one level deeper.
                 if (child.IsNodeListAndSynchronizedFromJiraRenderedValue(TAG_NAME))
                 {
-                    var inlineContent = new StringBuilder();
-                    foreach (var itemChild in child.ChildNodes)
-                    {
-                        if (itemChild.Name != TAG_NAME)
-                        {
-                            inlineContent.Append(Treat(itemChild));
-                            continue;
-                        }
-
-                        if (!string.IsNullOrWhiteSpace(inlineContent.ToString()))
-                        {
-                            sb.AppendWithNewLineCharacter(markdownOlSignPrefix + " " + inlineContent);
-                        }
-                        inlineContent.Clear();
-
-                        ConvertOl(itemChild, markdownOlSignPrefix, sb);
-                    }
-
-                    if (!string.IsNullOrWhiteSpace(inlineContent.ToString()))
-                    {
-                        sb.AppendWithNewLineCharacter(markdownOlSignPrefix + " " + inlineContent);
-                    }
+                    ConvertItemWithNestedLists(child, TAG_NAME, markdownOlSignPrefix, sb, nested => ConvertOl(nested, markdownOlSignPrefix, sb));
                 }
                 else if (child.Name != TAG_NAME)
                 {

@@ -40,30 +40,8 @@ namespace ZaldaLor.Synchronizer.MarkupConverter.Converters
             {
                 if (childNode.IsNodeListAndSynchronizedFromJiraRenderedValue(TAG_NAME))
                 {
-                    // The item's inline children make one text line, written when not blank, and
-                    // each nested ul among them is converted one level deeper.
-                    var inlineContent = new System.Text.StringBuilder();
-                    foreach (var itemChild in childNode.ChildNodes)
-                    {
-                        if (itemChild.Name != TAG_NAME)
-                        {
-                            inlineContent.Append(Treat(itemChild));
-                            continue;
-                        }
-
-                        if (!string.IsNullOrWhiteSpace(inlineContent.ToString()))
-                        {
-                            sb.AppendWithNewLineCharacter($"{markdownUlSignPrefix} {inlineContent}");
-                        }
-                        inlineContent.Clear();
-
-                        ConvertUl(itemChild, markdownUlSignPrefix, sb);
-                    }
-
-                    if (!string.IsNullOrWhiteSpace(inlineContent.ToString()))
-                    {
-                        sb.AppendWithNewLineCharacter($"{markdownUlSignPrefix} {inlineContent}");
-                    }
+                    // The item's inline text, then each nested ul one level deeper.
+                    ConvertItemWithNestedLists(childNode, TAG_NAME, markdownUlSignPrefix, sb, nested => ConvertUl(nested, markdownUlSignPrefix, sb));
                     continue;
                 }
                 
