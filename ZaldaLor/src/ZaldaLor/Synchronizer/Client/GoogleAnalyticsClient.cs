@@ -15,8 +15,8 @@ namespace ZaldaLor.Synchronizer.Client
     public class GoogleAnalyticsClient: IGoogleAnalyticsClient
     {
         /// <summary>
-        /// Null when the host has no site name. Only the anonymous parameter set reads it, and that
-        /// set is not used by Send.
+        /// Null when the host has no site name. Only the anonymous parameter set reads it, which
+        /// only the anonymous event sends.
         /// </summary>
         private static readonly string GoodEnoughCid = HostingEnvironment.SiteName?.GetHashCode().ToString();
         private readonly IApplicationSettingsService applicationSettingsService;
@@ -46,7 +46,7 @@ namespace ZaldaLor.Synchronizer.Client
                 return Task.CompletedTask;
             }
 
-            return Send(PreparePostData(category.ToLowerSafe(), action.ToLowerSafe(), label.ToLowerSafe(), value));
+            return Send(PreparePostData(category.ToLowerSafe(), action.ToLowerSafe(), label.ToLowerSafe(), value), GetCommonAnalyticsParams);
         }
 
         /// <summary>
@@ -62,7 +62,7 @@ namespace ZaldaLor.Synchronizer.Client
 
             var data = PreparePostData(category.ToLowerSafe(), action.ToLowerSafe(), label.ToLowerSafe(), value);
 
-            return Send(data.Merge(additionalData));
+            return Send(data.Merge(additionalData), GetCommonAnalyticsParams);
         }
 
         /// <summary>
@@ -76,7 +76,7 @@ namespace ZaldaLor.Synchronizer.Client
                 return Task.CompletedTask;
             }
 
-            return Send(PrepareTimingPostData(category.ToLowerSafe(), variable.ToLowerSafe(), (int)timeSpan.TotalMilliseconds, label.ToLowerSafe()));
+            return Send(PrepareTimingPostData(category.ToLowerSafe(), variable.ToLowerSafe(), (int)timeSpan.TotalMilliseconds, label.ToLowerSafe()), GetCommonAnalyticsParams);
         }
 
         /// <summary>
@@ -85,15 +85,7 @@ namespace ZaldaLor.Synchronizer.Client
         /// </summary>
         public Task SendSynchronousAnonymousEvent(string category, string action, string label = null, int? value = null)
         {
-            return SendAnonymous(PreparePostData(category.ToLowerSafe(), action.ToLowerSafe(), label.ToLowerSafe(), value));
-        }
-
-        private async Task SendAnonymous(Dictionary<string, string> data)
-        {
-            var client = httpClientFactory.Create(ApplicationProperties.GoogleAnalyticsUrl, NullAuth.None);
-
-            var httpContent = PreparePostDataString(data, GetAnonymousCommonAnalyticsParams);
-            await client.PostAsync(string.Empty, httpContent);
+            return Send(PreparePostData(category.ToLowerSafe(), action.ToLowerSafe(), label.ToLowerSafe(), value), GetAnonymousCommonAnalyticsParams);
         }
 
         private static Dictionary<string, string> PreparePostData(string category, string action, string label = null, int? value = null)
@@ -162,11 +154,11 @@ namespace ZaldaLor.Synchronizer.Client
         /// The client is created with the full collect URL and no authentication, and the post goes
         /// to an empty relative path, so it lands on that URL. The response is not checked.
         /// </summary>
-        private async Task Send(Dictionary<string, string> data)
+        private async Task Send(Dictionary<string, string> data, Func<Dictionary<string, string>> commonParamsFunc)
         {
             var client = httpClientFactory.Create(ApplicationProperties.GoogleAnalyticsUrl, NullAuth.None);
 
-            var httpContent = PreparePostDataString(data, GetCommonAnalyticsParams);
+            var httpContent = PreparePostDataString(data, commonParamsFunc);
             await client.PostAsync(string.Empty, httpContent);
         }
 
