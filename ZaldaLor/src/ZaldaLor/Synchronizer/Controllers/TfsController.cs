@@ -691,7 +691,7 @@ namespace ZaldaLor.Synchronizer.Controllers
                         ActiveDirectoryServer = Request.Form["host"],
                         AttributeName = Request.Form["type"],
                         Username = Request.Form["user"],
-                        Password = string.IsNullOrEmpty(Request.Unvalidated.Form["password"]) ? profile.CustomAdPassword : Request.Unvalidated.Form["password"],
+                        Password = ActiveDirectoryPasswordFromForm(profile),
                         UseCustomUserNameAttribute = (string.Equals("true", Request.Form["enabled"]))
                     };
 
@@ -714,7 +714,7 @@ namespace ZaldaLor.Synchronizer.Controllers
                     {
                         ActiveDirectoryServer = Request.Form["host"],
                         Username = Request.Form["user"],
-                        Password = string.IsNullOrEmpty(Request.Unvalidated.Form["password"]) ? profile.CustomAdPassword : Request.Unvalidated.Form["password"],
+                        Password = ActiveDirectoryPasswordFromForm(profile),
                         AttributeName = Request.Form["type"]
                     };
 
@@ -722,6 +722,15 @@ namespace ZaldaLor.Synchronizer.Controllers
                     return null;
                 }
             );
+        }
+
+        /// <summary>
+        /// The stored directory password is never sent to the page, so an empty field keeps it.
+        /// </summary>
+        private string ActiveDirectoryPasswordFromForm(SyncProfile profile)
+        {
+            var password = Request.Unvalidated.Form["password"];
+            return string.IsNullOrEmpty(password) ? profile.CustomAdPassword : password;
         }
 
         [CustomAuthorizeForJson]
