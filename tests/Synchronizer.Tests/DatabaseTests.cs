@@ -211,6 +211,10 @@ namespace Synchronizer.Tests
                 context.SaveChanges();
             }
 
+            // The worker's connection for the whole cycle stays open when a nested user of the pool releases its own.
+            using var cycleConnection = DbConnectionPool.CreateManualConnection();
+            DbConnectionPool.CreateManualConnection().Dispose();
+            Assert.True(ZaldaLor.Synchronizer.Domain.NaiveSqlCeConnectionPool.HasOpenConnection());
             using (var context = DbContextProvider.GetContext())
             {
                 var found = context.Synchronizations.LastSynchronization(profile, "ab-2", "42");

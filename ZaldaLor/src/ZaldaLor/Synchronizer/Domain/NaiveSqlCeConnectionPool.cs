@@ -57,12 +57,12 @@ namespace ZaldaLor.Synchronizer.Domain
 
         public static IDisposable CreateManualConnection()
         {
-            // Reentrant: nested calls return the existing wrapper, and disposing it closes the
-            // connection for the outer caller too.
+            // Reentrant: nested calls get a wrapper that leaves the connection open, so only the
+            // outer caller's dispose closes it.
             if (HasOpenConnection())
             {
                 // context already exists
-                return threadConnection.Value;
+                return new Db.DoNothing();
             }
 
             // Set inside this flow, so a parent flow does not see a connection opened by a child.
