@@ -65,13 +65,18 @@ namespace Synchronizer.Tests
         public async Task Jira_issue_created_appears_in_TFS_with_mapped_type_state_and_fields()
         {
             var profile = sync.NewProfile("Jira to TFS");
-            var key = NewJiraIssue("Bug", "Login page hangs", "h2. Steps\n*open* the _page_\n# wait\nsee [docs|http://docs.example.test/]");
+            // A Reason mapping is left to the workflow: creation does not write the mapped Reason.
+            var reason = sync.Profiles.AddMapping(profile, "priority", "System.Reason", CancellationToken.None);
+            sync.Profiles.AddValueMappingToMapping(profile, reason, "High", "Duplicate", false);
+            var key = NewJiraIssue("Bug", "Login page hangs", "h2. Steps\n*open* the _page_\n# wait\nsee [docs|http://docs.example.test/]",
+                new JObject { ["priority"] = new JObject { ["name"] = "High" } });
 
             await sync.RunPeriodic(profile);
 
             var item = TfsItemOf(key);
             Assert.Equal("Bug", (string)item.Fields["System.WorkItemType"]);
             Assert.Equal("New", (string)item.Fields["System.State"]);
+            Assert.NotEqual("Duplicate", (string)item.Fields["System.Reason"]);
             Assert.Equal("Login page hangs", (string)item.Fields["System.Title"]);
             Assert.Contains("<h2>Steps</h2>", (string)item.Fields["System.Description"]);
             Assert.Contains("<b>open</b> the <em>page</em>", (string)item.Fields["System.Description"]);

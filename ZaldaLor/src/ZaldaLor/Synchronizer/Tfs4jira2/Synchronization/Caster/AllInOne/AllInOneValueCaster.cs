@@ -237,7 +237,8 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne
             var mappedFields = ZaldaLor.Synchronizer.Mapping.FieldMapper.GetTfsFieldsMapped(context.SyncProfile.FieldMappings, true)
                 .Where(field => !"Microsoft.VSTS.Common.ResolvedReason".Equals(field))
                 .Where(field => !"System.WorkItemType".Equals(field))
-                .Where(field => !"System.State".Equals(field));
+                .Where(field => !"System.State".Equals(field))
+                .Where(field => !"System.Reason".Equals(field));
 
             foreach (var tfsField in mappedFields)
             {
@@ -310,8 +311,8 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne
                 object oldValue = workItemField.Value; //currently stored in tfs
                 object tfsValue = fieldMapperToTfs.GetTfsFieldValueFromIssue(context, maybeMapping.ValueUnsafe(), fieldsMetadata, jiraIssue, workItemField, false, cancellationToken);
                 // HTML values are compared after decoding before image sync runs, which avoids
-                // re-uploading images for unchanged text. The comparison calls ToString on both
-                // values, so a null old or new value throws here.
+                // re-uploading images for unchanged text. A null old or new value counts as empty
+                // text.
                 if (maybeMapping.ValueUnsafe().IsHtmlMapping)
                 {
                     if (AreDecodedValuesEqual(oldValue, tfsValue))
@@ -319,7 +320,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne
                         continue; //values are the same so we dont want to spend time for this field
                     }
 
-                    string valueStr = tfsValue.ToString();
+                    string valueStr = Convert.ToString(tfsValue);
                     try
                     {
                         tfsValue = embeddedImageSyncFacadeProvider
@@ -354,8 +355,8 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne
         /// </summary>
         private bool AreDecodedValuesEqual(object currentValue, object newValue)
         {
-            string decodedCurrentValue = HttpUtility.HtmlDecode(currentValue.ToString().Replace("\"", "").Trim());
-            string decodedNewValue = HttpUtility.HtmlDecode(newValue.ToString().Replace("\"", "").Trim());
+            string decodedCurrentValue = HttpUtility.HtmlDecode(Convert.ToString(currentValue).Replace("\"", "").Trim());
+            string decodedNewValue = HttpUtility.HtmlDecode(Convert.ToString(newValue).Replace("\"", "").Trim());
 
             return Equals(decodedCurrentValue, decodedNewValue);
         }
