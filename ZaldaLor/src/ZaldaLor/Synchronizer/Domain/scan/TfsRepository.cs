@@ -121,7 +121,8 @@ namespace ZaldaLor.Synchronizer.Domain.scan
         }
 
         /// <summary>
-        /// Project is filled from GitProject, not TfsProject. The password is never returned.
+        /// Project is filled from TfsProject, as the request's Project fills it. The password is
+        /// never returned.
         /// StartRevision is narrowed from long to int.
         /// </summary>
         public TfsRepositoryResponse ToTfsRepositoryResponse()
@@ -134,7 +135,7 @@ namespace ZaldaLor.Synchronizer.Domain.scan
                 User = UserName,
                 Folder = Folder, 
                 Collection = Collection,
-                Project = GitProject, 
+                Project = TfsProject, 
                 StartRevision = (int) StartRevision, 
                 ScanSize = ScanSize,
                 MaxScannedFiles = MaxScannedFiles,
