@@ -6,6 +6,7 @@ using ZaldaLor.Synchronizer.Connectors.Generic.Models;
 using ZaldaLor.Synchronizer.Domain.Entity;
 using ZaldaLor.Synchronizer.Exceptions;
 using ZaldaLor.Synchronizer.Extensions;
+using ZaldaLor.Synchronizer.Helpers;
 using ZaldaLor.Synchronizer.Mapping;
 using ZaldaLor.Synchronizer.Services;
 using ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne.EmbeddedImages.Facades;
@@ -320,7 +321,7 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne
                         continue; //values are the same so we dont want to spend time for this field
                     }
 
-                    string valueStr = Convert.ToString(tfsValue);
+                    string valueStr = tfsValue.NullableToString();
                     try
                     {
                         tfsValue = embeddedImageSyncFacadeProvider
@@ -355,8 +356,8 @@ namespace ZaldaLor.Synchronizer.Tfs4jira2.Synchronization.Caster.AllInOne
         /// </summary>
         private bool AreDecodedValuesEqual(object currentValue, object newValue)
         {
-            string decodedCurrentValue = HttpUtility.HtmlDecode(Convert.ToString(currentValue).Replace("\"", "").Trim());
-            string decodedNewValue = HttpUtility.HtmlDecode(Convert.ToString(newValue).Replace("\"", "").Trim());
+            string decodedCurrentValue = HttpUtility.HtmlDecode(currentValue.NullableToString().Replace("\"", "").Trim());
+            string decodedNewValue = HttpUtility.HtmlDecode(newValue.NullableToString().Replace("\"", "").Trim());
 
             return Equals(decodedCurrentValue, decodedNewValue);
         }
